@@ -23,7 +23,7 @@ public sealed class ErpOptions
         set => _baseUrl = (value ?? string.Empty).Trim().TrimEnd('/');
     }
 
-    /// <summary>Ulash kaliti (X-Api-Key). Sir — jurnalga chiqarilmaydi.</summary>
+    /// <summary>Ulash kaliti (Authorization: Bearer). Sir — jurnalga chiqarilmaydi.</summary>
     public string Key
     {
         get => _key;
