@@ -1,6 +1,5 @@
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
-using ZalmeVex.Data.Restaurant;
 
 namespace ZalmeVex.Web;
 

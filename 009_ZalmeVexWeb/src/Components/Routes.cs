@@ -32,10 +32,9 @@ public class Routes : ComponentBase
         // Stations is a comma-separated id list, for example "3,x,,7,-2" yields [3, 7]. Entries
         // that fail to parse, zero and negatives are dropped, and an empty string gives an empty
         // list.
-        Session.Stations  = new ZalmeVex.Core.Infrastructure.EventBus.ChangeBus<long>(
-            Stations.Split(',', StringSplitOptions.RemoveEmptyEntries)
+        Session.Stations  = Stations.Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(s => long.TryParse(s, out var id) ? id : 0)
-                    .Where(id => id > 0).ToList());
+                    .Where(id => id > 0).ToList();
         // The session fields must all be set before resuming, since ResumeAsync reads the session
         // this method has just filled in.
         await Session.ResumeAsync();
