@@ -55,7 +55,7 @@ public sealed class SecretProtector : ISecretProtector
     }
 
     /// <summary>The id the operating system keeps for this installation; the host name where there is none.</summary>
-    private static string MachineId()
+    internal static string MachineId()
     {
         foreach (var path in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
         {
