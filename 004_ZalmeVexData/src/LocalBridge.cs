@@ -36,10 +36,6 @@ public sealed class LocalBridge : ZalmeVex.Core.Ports.IDbBridge, IAsyncDisposabl
             Directory.CreateDirectory(directory);
         }
 
-        // This runs before the connection opens, since the file must be in its final form before
-        // it is keyed and read.
-        PlainDatabase.EncryptIfPlain(databasePath, log);
-
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = databasePath,
@@ -51,7 +47,6 @@ public sealed class LocalBridge : ZalmeVex.Core.Ports.IDbBridge, IAsyncDisposabl
         };
         this._connection = new SqliteConnection(builder.ToString());
         this._connection.Open();
-        PlainDatabase.Key(this._connection);
         this.ExecutePragmas();
     }
 
