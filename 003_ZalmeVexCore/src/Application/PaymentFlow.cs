@@ -1,10 +1,5 @@
-using ZalmeVex.Core.Audit;
-using ZalmeVex.Core.Application.Documents;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
-using ZalmeVex.Core.Domain.Preparation;
-using ZalmeVex.Core.Domain.Promotions;
-using ZalmeVex.Core.Domain.Vouchers;
 using ZalmeVex.Core.Licensing;
 using ZalmeVex.Core.Ports;
 

@@ -1,4 +1,3 @@
-using ZalmeVex.Core.Domain.Domain;
 
 namespace ZalmeVex.Core.Application;
 

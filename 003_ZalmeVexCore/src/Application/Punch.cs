@@ -5,10 +5,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using ZalmeVex.Core.Configuration;
 using ZalmeVex.Core.Domain;
-using ZalmeVex.Core.Policies;
-using ZalmeVex.Core.Services;
 
 namespace ZalmeVex.Core.Application;
 
@@ -16,4 +13,4 @@ namespace ZalmeVex.Core.Application;
 /// Result of a time-clock punch: whether the staff member is now clocked in, the shift involved,
 /// and any earlier shift left open.
 /// </summary>
-public sealed record Punch(bool ClockedIn, WorkShift Shift, WorkShift LeftOpen);
+public sealed record Punch(bool ClockedIn, WorkShift Shift, WorkShift? LeftOpen = null);

@@ -168,7 +168,7 @@ public static class MoneyText
     /// </summary>
     public static bool TryParse(string? text, out Money value, bool allowNegative = false)
     {
-        var read = TryParse(text, out var decimals, allowNegative);
+        var read = TryParse(text, out decimal decimals, allowNegative);
         value = read ? Money.FromDecimal(decimals) : Money.Zero;
         return read;
     }

@@ -60,7 +60,7 @@ public static class DesktopLicencePolicy
         // The till turns free at the start of the business day after expiry. An expiry late on the
         // 5th gives the start of the 6th's business day, which may fall after midnight.
         BusinessDay day = businessDay;
-        DateTime untilMidnight = day.RangeOf(day.DateOf(expiry).AddDays(1)).Start;
+        DateTime untilMidnight = day.RangeOf(day.DateOf(expiry).AddDays(1)).From;
 
         // The cutoff moment is given as the time the till went free.
         if (now >= untilMidnight)

@@ -8,6 +8,6 @@ namespace ZalmeVex.Core.Ports;
 /// </summary>
 public sealed record DbCommand(
     string Sql,
-    IReadOnlyDictionary<string, object>? Parameters = null,
+    IReadOnlyDictionary<string, object?>? Parameters = null,
     bool ReturnsRows = false,
     int? MustAffect = null);

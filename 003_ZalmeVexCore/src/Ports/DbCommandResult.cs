@@ -6,4 +6,4 @@ namespace ZalmeVex.Core.Ports;
 /// </summary>
 public sealed record DbCommandResult(
     int AffectedRows,
-    DbResult Rows);
+    DbResult? Rows = null);

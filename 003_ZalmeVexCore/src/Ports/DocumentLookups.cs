@@ -1,7 +1,6 @@
 using System;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
-using ZalmeVex.Core.Domain.Menu;
 
 namespace ZalmeVex.Core.Ports;
 

@@ -22,5 +22,5 @@ public interface ISettingsStore
     /// <summary>
     /// Writes key, replacing an existing value.
     /// </summary>
-    Task SetAsync(string key, string value, CancellationToken cancellationToken = default);
+    Task SetAsync(string key, string? value, CancellationToken cancellationToken = default);
 }

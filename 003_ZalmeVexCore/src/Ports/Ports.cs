@@ -2,7 +2,7 @@ namespace ZalmeVex.Core.Ports;
 
 public interface IButtonLookEditor
 {
-    Task<ButtonLook> GetAsync(ButtonKind kind, long id, CancellationToken cancellationToken = default);
+    Task<ButtonLook?> GetAsync(ButtonKind kind, long id, CancellationToken cancellationToken = default);
     Task SetColorAsync(ButtonKind kind, long id, string color, CancellationToken cancellationToken = default);
     /// <summary>
     /// The picture is passed as PNG bytes.
