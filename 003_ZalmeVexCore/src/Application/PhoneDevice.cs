@@ -27,4 +27,6 @@ public sealed record PhoneDevice(
 	public bool IsScreen => Kind == DeviceKind.Screen;
 	public bool IsTill => Kind == DeviceKind.Till;
 	public bool IsScanner => Kind == DeviceKind.Scanner;
+	/// <summary>A revoked device may no longer reach the till.</summary>
+	public bool IsRevoked => RevokedAt is not null;
 }
