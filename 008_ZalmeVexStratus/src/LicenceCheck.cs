@@ -12,11 +12,11 @@ public sealed class LicenceCheck
 {
     private readonly StratusClient _client;
     private readonly StratusOptions _options;
-    private readonly LicenceGate _gate;
+    private readonly DesktopLicenceGate _gate;
     private readonly string _tillId;
     private readonly ILogger<LicenceCheck>? _log;
 
-    public LicenceCheck(StratusClient client, StratusOptions options, LicenceGate gate, Guid tillId, ILogger<LicenceCheck>? log = null)
+    public LicenceCheck(StratusClient client, StratusOptions options, DesktopLicenceGate gate, Guid tillId, ILogger<LicenceCheck>? log = null)
     {
         _client = client;
         _options = options;
