@@ -84,8 +84,8 @@ public sealed class FiscalPrintQueue
 
     /// <summary>
     /// Settles the receipts left half-way (at start-up, or before printing): a receipt the device
-    /// still holds open is finished and counts as printed; one the device knows nothing of waits
-    /// for a check. The receipts still unresolved come back.
+    /// still held open is finished and counts as printed; any other waits for a check, and nothing
+    /// new prints before it is settled. The receipts still unresolved come back.
     /// </summary>
     public async Task<IReadOnlyList<PrintJob>> RecoverAsync(CancellationToken cancellationToken = default)
     {
@@ -97,13 +97,16 @@ public sealed class FiscalPrintQueue
     private async Task<IReadOnlyList<PrintJob>> RecoverLockedAsync(CancellationToken cancellationToken)
     {
         var unresolved = await _jobs.GetUnresolvedAsync(cancellationToken).ConfigureAwait(false);
+        if (unresolved.Count == 0) return unresolved;
+        // The device holds at most one open receipt: the latest job's.
+        FiscalPrintResult answer;
+        try { answer = await _device.RecoverOpenReceiptAsync(cancellationToken).ConfigureAwait(false); }
+        catch (Exception e) when (e is not OperationCanceledException) { answer = FiscalPrintResult.Offline(e.Message); }
+        var latest = unresolved.MaxBy(j => j.UpdatedAt)!;
         var left = new List<PrintJob>();
         foreach (var job in unresolved)
         {
-            var answer = job.State == PrintJobState.Sent
-                ? await _device.RecoverOpenReceiptAsync(cancellationToken).ConfigureAwait(false)
-                : null;
-            if (answer is { Success: true } && !answer.PrintedTotal.IsZero)
+            if (job == latest && answer is { Success: true } && !answer.PrintedTotal.IsZero)
             {
                 await _jobs.UpdateAsync(job with { State = PrintJobState.Printed, SlipNumber = answer.SlipNumber, LastError = null, UpdatedAt = _clock.Now },
                     cancellationToken).ConfigureAwait(false);
@@ -112,10 +115,10 @@ public sealed class FiscalPrintQueue
                         data: new { answer.SlipNumber, Total = answer.PrintedTotal.Minor }, cancellationToken: cancellationToken).ConfigureAwait(false);
                 continue;
             }
+            var check = job with { State = PrintJobState.NeedsCheck, LastError = answer.ErrorMessage ?? job.LastError, UpdatedAt = _clock.Now };
             if (job.State == PrintJobState.Sent)
-                await _jobs.UpdateAsync(job with { State = PrintJobState.NeedsCheck, LastError = answer?.ErrorMessage, UpdatedAt = _clock.Now },
-                    cancellationToken).ConfigureAwait(false);
-            left.Add(job);
+                await _jobs.UpdateAsync(check, cancellationToken).ConfigureAwait(false);
+            left.Add(check);
         }
         return left;
     }
