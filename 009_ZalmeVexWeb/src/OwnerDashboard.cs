@@ -89,7 +89,7 @@ public sealed class OwnerDashboard
         bars.AddRange(closed.GroupBy(c => c.ClosedAt.Hour)
             .Select(g => new HourBar(g.Key,
                 g.Aggregate(Money.Zero, (sum, c) =>
-                    c.Kind == DocumentKind.Credit ? sum - c.Total : sum + c.Total)))
+                    c.Kind == DocumentKind.Void ? sum - c.Total : sum + c.Total)))
             .OrderBy(b => b.Hour));
         return bars;
     }
@@ -115,7 +115,7 @@ public sealed class OwnerDashboard
         var lastWeekToNow = lastWeek
             .Where(c => MinutesIntoDay(c.ClosedAt, _businessDay.Start) <= cut)
             .Aggregate(Money.Zero, (sum, c) =>
-                c.Kind == DocumentKind.Credit ? sum - c.Total : sum + c.Total);
+                c.Kind == DocumentKind.Void ? sum - c.Total : sum + c.Total);
 
         var bills = summary.FiscalBills + summary.NonFiscalBills;
         var cash = summary.Payments.Where(p => IsCash(p.Type))
@@ -129,8 +129,7 @@ public sealed class OwnerDashboard
             .ConfigureAwait(false);
         // Only sales and orders sit on a table; other open kinds are left out of table counts and
         // the table total.
-        var onTables = open.Where(o => o.Kind == DocumentKind.Sale ||
-            o.Kind == DocumentKind.Order).ToList();
+        var onTables = open.Where(o => o.Kind == DocumentKind.Receipt).ToList();
         var ages = await _control.OpenBillsNowAsync(now, cancellationToken).ConfigureAwait(false);
 
         var waiting = 0;
@@ -169,19 +168,19 @@ public sealed class OwnerDashboard
             Turnover: summary.Turnover,
             LastWeekToNow: lastWeek.Count == 0 ? null : lastWeekToNow,
             Bills: bills,
-            AverageBill: bills == 0 ? Money.Zero : new Money(summary.Turnover.Minor / bills),
+            Average: bills == 0 ? Money.Zero : new Money(summary.Turnover.Minor / bills),
             Cash: cash,
             Card: card,
             Discounts: discounts,
-            Voided: summary.VoidBills,
-            Hours: ByHour(closedToday),
-            LastWeek: ByHour(lastWeek),
-            OccupiedTables: onTables.Select(o => o.TableId).Distinct().Count(),
-            TablesTurnover: onTables.Aggregate(Money.Zero, (sum, o) => sum + o.Total),
-            OldestOpen: ages.Count == 0 ? null : ages.MaxBy(a => a.Age),
-            WaitingTickets: waiting,
-            OldestMinutes: oldest,
-            Alerts: alerts);
+            Voids: summary.VoidBills,
+            ByHour: ByHour(closedToday),
+            ByHourLastWeek: ByHour(lastWeek),
+            OpenTables: onTables.Select(o => o.TableId).Distinct().Count(),
+            OnTables: onTables.Aggregate(Money.Zero, (sum, o) => sum + o.Total),
+            Longest: ages.Count == 0 ? null : ages.MaxBy(a => a.Age),
+            KitchenWaiting: waiting,
+            KitchenOldestMinutes: oldest,
+            FailedSlipTables: alerts);
     }
 
     /// <summary>Who is working, and what the money looks like.</summary>

@@ -18,7 +18,7 @@ internal static class PairingEndpoints
         // into the lookup, so the kind can depend on how the phone reached the till.
         app.MapGet("/pair", (HttpContext context, string? t, PhonePairing pairing)
             => Results.Content(t is not null && pairing.KindOf(t, PulseAccess.IsRemote(context)) is { } kind
-                ? PhonePages.PairForm(t, kind is DeviceKind.Controller)
+                ? PhonePages.PairForm(t, kind is DeviceKind.Screen)
                 : PhonePages.CodeGone(), "text/html; charset=utf-8"));
 
         app.MapPost("/pair", async (HttpContext context, PhonePairing pairing, ILoggerFactory logs) =>

@@ -73,7 +73,7 @@ public sealed class PhoneSession
     {
         // Resuming never happens remotely, over an existing user, outside Classic mode, or without
         // a store and a day rule; any of these leaves the phone waiting for a PIN.
-        if (IsRemote || User is not null || PhoneMode != PhoneMode.Classic
+        if (IsRemote || User is not null || PhoneMode != PhoneMode.Own
             || _logins is null || Today is not { } day || _logins.Who(PhoneId, day) is not { } userId) return;
         _resumed = await _masterData.GetUserAsync(userId);
         Changed?.Invoke();
@@ -86,7 +86,7 @@ public sealed class PhoneSession
         // A local login skips the remote lockout and the supervisor check.
         var user = await _login.LoginAsync(pin);
         // In Classic mode the store remembers who is on this phone, today only.
-        if (user is not null && PhoneMode == PhoneMode.Classic && _logins is not null
+        if (user is not null && PhoneMode == PhoneMode.Own && _logins is not null
             && Today is { } day) _logins.Remember(PhoneId, user.Id, day);
         Changed?.Invoke();
         // Null means success, so every refusal must come back as text; the login service's own

@@ -45,7 +45,7 @@ internal static class ScannerPage
 	{
 		// A request with no phone in the context still gets the page, with an empty name in the
 		// top bar.
-		app.MapGet("/scan", context => Results.Content(
+		app.MapGet("/scan", (HttpContext context) => Results.Content(
 			Html(Phone(context)?.Name ?? string.Empty),
 			"text/html; charset=utf-8"));
 
@@ -81,7 +81,7 @@ internal static class ScannerPage
 			})
 			.DisableAntiforgery();
 
-		app.MapGet("/scan/total", context =>
+		app.MapGet("/scan/total", (HttpContext context) =>
 		{
 			// Without a PhoneScans service the total comes back null and the page shows a dash.
 			var scans = context.RequestServices.GetService<PhoneScans>();

@@ -18,7 +18,6 @@ public partial class KitchenScreen
 
     [Inject] private PhoneSession Session { get; set; } = null!;
     [Inject] private KitchenBoard Board { get; set; } = null!;
-    [Inject] private IKitchenTicketStore Tickets { get; set; } = null!;
     [Inject] private IClock Clock { get; set; } = null!;
     [Inject] private IServiceProvider Services { get; set; } = null!;
 
@@ -47,7 +46,7 @@ public partial class KitchenScreen
     private async Task LoadAsync()
     {
         _now = Clock.Now;
-        _tickets = (await Board.OpenAsync(Session.Stations, CancellationToken.None)).OrderBy(t => t.CreatedAt).ToList();
+        _tickets = await Board.OpenAsync(Session.Stations);
     }
 
     /// <summary>Board events and the timer come off the render thread.</summary>
@@ -57,17 +56,12 @@ public partial class KitchenScreen
 
     private int Age(int minutes) => minutes >= _red ? 2 : minutes >= _amber ? 1 : 0;
 
-    private async Task ToggleAsync(Guid ticket, Guid line)
-    {
-        await Tickets.ToggleLineAsync(ticket, line);
-        await Board.ReloadScreensAsync(CancellationToken.None);
-    }
+    private Task ToggleAsync(Guid ticket, Guid line) => Board.ToggleLineAsync(ticket, line);
 
     private async Task DoneAsync(Guid ticket)
     {
-        await Tickets.SetDoneAsync(ticket, Clock.Now);
         _lastDone = ticket;
-        await Board.ReloadScreensAsync(CancellationToken.None);
+        await Board.SetDoneAsync(ticket, true);
     }
 
     private async Task UndoAsync()
@@ -77,13 +71,12 @@ public partial class KitchenScreen
 
     private async Task RecallAsync(Guid ticket)
     {
-        await Tickets.SetDoneAsync(ticket, null);
         if (_lastDone == ticket) _lastDone = null;
         _done = null;
-        await Board.ReloadScreensAsync(CancellationToken.None);
+        await Board.SetDoneAsync(ticket, false);
     }
 
-    private async Task ShowDoneAsync() => _done = await Tickets.RecentlyDoneAsync(Session.Stations.ToList(), 20);
+    private async Task ShowDoneAsync() => _done = await Board.RecentlyDoneAsync(Session.Stations, 20);
 
     public void Dispose()
     {
