@@ -157,7 +157,7 @@ public static class SlipPrinterFactory
 
     /// <summary>
     /// What kind of printer a target name is, judged by the name alone. A .txt file is the
-    /// simulator, and a COM port is serial. A bare address, or a name with a port, is an
+    /// simulator, and a COM port or a /dev/tty device is serial. A bare address, or a name with a port, is an
     /// Ethernet printer. Anything else is handed to the queue.
     /// </summary>
     public static string KindOf(string target)
@@ -168,7 +168,7 @@ public static class SlipPrinterFactory
             return "file";
         }
 
-        if (name.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
+        if (name.StartsWith("COM", StringComparison.OrdinalIgnoreCase) || name.StartsWith("/dev/tty", StringComparison.Ordinal))
         {
             return "serial";
         }

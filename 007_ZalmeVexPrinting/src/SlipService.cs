@@ -96,13 +96,8 @@ public sealed class SlipService
         ArgumentNullException.ThrowIfNull(lines);
         ArgumentNullException.ThrowIfNull(parts);
 
-        var items = lines.Select(line =>
-        {
-            var item = Item(line);
-            // A line with no entry in parts gets null Parts and prints without sub-items.
-            item.Parts = parts.GetValueOrDefault(line.Id);
-            return item;
-        }).ToList();
+        // A line with no entry in parts gets null Parts and prints without sub-items.
+        var items = lines.Select(line => Item(line) with { Parts = parts.GetValueOrDefault(line.Id) }).ToList();
 
         if (items.Count == 0)
         {
@@ -171,7 +166,7 @@ public sealed class SlipService
             return Task.FromResult(SlipPrintResult.Ok);
         }
 
-        var slip = SlipBuilder.Bill(number, document.Kind == DocumentKind.KitchenBill, document.TableName ?? string.Empty, waiterName, items, at, document.Id);
+        var slip = SlipBuilder.Bill(number, document.Kind == DocumentKind.Void, document.TableName ?? string.Empty, waiterName, items, at, document.Id);
         return PrintAsync(slip, cancellationToken);
     }
 
@@ -208,6 +203,6 @@ public sealed class SlipService
 
     private static SlipItem Item(DocumentLine line) =>
         new(line.Name, line.Quantity.Value, line.UnitPrice.Amount, line.Total.Amount,
-            Discount: line.DiscountKind == DiscountKind.Percent ? line.DiscountPercent.Value : 0m,
-            Note: line.Comment);
+            DiscountPercent: line.DiscountKind == DiscountKind.Percent ? line.DiscountPercent.Value : 0m,
+            Comment: line.Comment);
 }

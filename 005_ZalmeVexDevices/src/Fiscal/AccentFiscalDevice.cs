@@ -45,16 +45,16 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             var status = packet.DeviceStatus;
             // Without a status block the device is assumed to be ready, with no receipt open.
             return status is null
-                ? new FiscalDeviceStatus(Online: true, WillAcceptSale: true, ReceiptOpen: false, Name)
+                ? new FiscalDeviceStatus(IsOnline: true, HasPaper: true, ReceiptIsOpen: false, Name)
                 : new FiscalDeviceStatus(
-                    Online: true,
-                    WillAcceptSale: !status.NoPaper && !status.NoControlPaper,
+                    IsOnline: true,
+                    HasPaper: !status.NoPaper && !status.NoControlPaper,
                     status.ReceiptOpen,
                     status.Describe());
         }
         catch (AccentException exception)
         {
-            return new FiscalDeviceStatus(Online: false, WillAcceptSale: false, ReceiptOpen: false, exception.Message);
+            return new FiscalDeviceStatus(IsOnline: false, HasPaper: false, ReceiptIsOpen: false, exception.Message);
         }
     }
 
@@ -120,10 +120,10 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             }
 
             return new FiscalPrintResult(
-                Accepted: true,
+                Success: true,
                 SlipNumber: slip,
-                WholeDenarSent: FiscalRounding.ToWholeDenars(deviceTotal),
-                Error: null);
+                PrintedTotal: FiscalRounding.ToWholeDenars(deviceTotal),
+                ErrorMessage: null);
         }
         catch (AccentException exception)
         {
@@ -150,7 +150,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             if (was.Length == 0 || was[0].Trim() != "1")
             {
                 var done = await LastDocumentNumberAsync(cancellationToken).ConfigureAwait(false);
-                return new FiscalPrintResult(Accepted: true, SlipNumber: done, WholeDenarSent: Money.Zero, Error: null);
+                return new FiscalPrintResult(Success: true, SlipNumber: done, PrintedTotal: Money.Zero, ErrorMessage: null);
             }
 
             // Missing fields count as zero. With both missing nothing is owed, so the receipt is
@@ -182,7 +182,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             }
 
             var slip = await SlipNumberOrZeroAsync(cancellationToken).ConfigureAwait(false);
-            return new FiscalPrintResult(Accepted: true, SlipNumber: slip, WholeDenarSent: FiscalRounding.ToWholeDenars(total), Error: null);
+            return new FiscalPrintResult(Success: true, SlipNumber: slip, PrintedTotal: FiscalRounding.ToWholeDenars(total), ErrorMessage: null);
         }
         catch (AccentException exception)
         {
@@ -402,9 +402,8 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
                 return null;
             }
 
-            // A rate written with a decimal point is parsed as a fraction of a percent. Without
-            // one it is taken as a whole percent.
-            rates.Add(text.Contains('.') ? Percent.FromDecimal(value) : new Percent((int)value));
+            // A rate is a percent with or without a decimal point: "18" and "18.00" are both 18 %.
+            rates.Add(Percent.FromDecimal(value));
         }
 
         return rates;
@@ -430,11 +429,11 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
 
         return new FiscalDayPayments(
             Cash: DeviceAmount(fields[0]),
-            Cards: DeviceAmount(fields[1]),
-            Bank: DeviceAmount(fields[2]),
-            Other: DeviceAmount(fields[3]),
-            CashTake: ParseIntOrZero(fields[4]),
-            CashPay: ParseIntOrZero(fields[5]));
+            Credit: DeviceAmount(fields[1]),
+            Card: DeviceAmount(fields[2]),
+            Cheque: DeviceAmount(fields[3]),
+            LastClosure: ParseIntOrZero(fields[4]),
+            NextReceipt: ParseIntOrZero(fields[5]));
     }
 
     /// <summary>
@@ -753,8 +752,8 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     {
         var letter = type switch
         {
-            PaymentType.BankCard => 'D',
-            PaymentType.Mobile => 'N',
+            PaymentType.Card => 'D',
+            PaymentType.Invoice => 'N',
             _ => 'P',
         };
         // The amount always goes out with a plus sign.

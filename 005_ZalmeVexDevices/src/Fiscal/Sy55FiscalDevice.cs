@@ -369,8 +369,8 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
                 ? rest : payment.Amount;
             var code = payment.Type switch
             {
-                PaymentType.Debit => "1",
-                PaymentType.Transfer => "2",
+                PaymentType.Card => "1",
+                PaymentType.Invoice => "2",
                 _ => "0",
             };
             commands.Add([code, leaving.ToWire()]);
