@@ -14,4 +14,7 @@ public enum MigrationAction
 
     /// <summary>Removed on the Erp side.</summary>
     Retire,
+
+    /// <summary>Not sure it is the same one: the operator has to choose; until then nothing is done.</summary>
+    Ask,
 }
