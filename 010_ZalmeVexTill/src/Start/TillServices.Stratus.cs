@@ -1,0 +1,69 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Domain;
+using ZalmeVex.Core.Licensing;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
+using ZalmeVex.Stratus;
+
+namespace ZalmeVex.Till;
+
+public static partial class TillServices
+{
+    /// <summary>
+    /// The Stratus back office: its client over the settings' address and key, the syncs, the
+    /// licence and plan checks, telemetry and the time source.
+    /// </summary>
+    static partial void AddStratus(IServiceCollection services, TillOptions options)
+    {
+        static StratusClient Client(IServiceProvider sp) => sp.GetRequiredService<StratusClient>();
+        static IDbBridge Db(IServiceProvider sp) => sp.GetRequiredService<IDbBridge>();
+        static Guid Terminal(IServiceProvider sp) => sp.GetRequiredService<TerminalSettings>().Id;
+
+        services.AddSingleton(sp =>
+        {
+            var stratus = new StratusOptions
+            {
+                MachineId = PcHash(),
+                AppVersion = AppBuild.Version,
+                Role = sp.GetRequiredService<TerminalSettings>().Role,
+            };
+            stratus.LoadAsync(sp.GetRequiredService<ISettingsStore>()).GetAwaiter().GetResult();
+            return stratus;
+        });
+        services.AddSingleton(sp => new StratusClient(sp.GetRequiredService<HttpClient>(), sp.GetRequiredService<StratusOptions>(),
+            sp.GetService<ILogger<StratusClient>>()));
+        services.AddSingleton(sp => new StratusStatus { IsConfigured = sp.GetRequiredService<StratusOptions>().IsConfigured });
+        services.AddSingleton(sp => new ButtonImageSync(Client(sp), Db(sp), AppPaths.ImagesFolder, sp.GetService<ILogger<ButtonImageSync>>()));
+        services.AddSingleton(sp => new PriceRuleSync(Client(sp), Db(sp), sp.GetRequiredService<IIdGenerator>(),
+            sp.GetRequiredService<HappyHour>(), sp.GetService<ILogger<PriceRuleSync>>()));
+        services.AddSingleton(sp => new StationSync(Client(sp), Db(sp)));
+        services.AddSingleton(sp => new ModifierSync(Client(sp), Db(sp)));
+        services.AddSingleton(sp => new GuestPromotionSync(Client(sp), sp.GetRequiredService<IGuestPromotionStore>(),
+            sp.GetService<ILogger<GuestPromotionSync>>()));
+        services.AddSingleton(sp => new InvoiceHeaderSync(Client(sp), sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<IClock>(),
+            sp.GetService<ILogger<InvoiceHeaderSync>>()));
+        services.AddSingleton(sp => new MasterDataSync(Client(sp), Db(sp), sp.GetRequiredService<ButtonImageSync>(),
+            sp.GetService<ILogger<MasterDataSync>>(), sp.GetRequiredService<PriceRuleSync>(), sp.GetRequiredService<StationSync>(),
+            sp.GetRequiredService<ModifierSync>(), sp.GetRequiredService<GuestPromotionSync>(), sp.GetRequiredService<InvoiceHeaderSync>()));
+        services.AddSingleton(sp => new CatalogueMigration(Client(sp), Db(sp), AppPaths.ImagesFolder, sp.GetService<ILogger<CatalogueMigration>>()));
+        services.AddSingleton(sp => new FloorPlanRestore(Client(sp), sp.GetRequiredService<IFloorBackupStore>(), AppPaths.FloorFolder,
+            sp.GetService<ILogger<FloorPlanRestore>>()));
+        services.AddSingleton(sp => new LicenceCheck(Client(sp), sp.GetRequiredService<StratusOptions>(),
+            sp.GetRequiredService<DesktopLicenceGate>(), Terminal(sp), sp.GetService<ILogger<LicenceCheck>>()));
+        services.AddSingleton(sp => new StratusPlanCheck(Client(sp), sp.GetRequiredService<StratusOptions>(),
+            sp.GetRequiredService<StratusLicenceGate>(), sp.GetRequiredService<EditionService>(), Terminal(sp),
+            sp.GetService<ILogger<StratusPlanCheck>>()));
+        services.AddSingleton(sp => new DesktopLicenceCheck(sp.GetRequiredService<HttpClient>(), sp.GetRequiredService<ISettingsStore>(),
+            sp.GetRequiredService<DesktopLicenceGate>(), Terminal(sp), PcHash(), sp.GetService<ILogger<DesktopLicenceCheck>>()));
+        services.AddSingleton(sp => new QrActivationClient(sp.GetRequiredService<HttpClient>(), sp.GetRequiredService<ISettingsStore>(),
+            sp.GetRequiredService<DesktopLicenceGate>(), Terminal(sp), PcHash(), sp.GetService<ILogger<QrActivationClient>>()));
+        services.AddSingleton(sp => new TelemetryUploader(sp.GetRequiredService<HttpClient>(), Db(sp), sp.GetRequiredService<ISettingsStore>(),
+            sp.GetService<ILogger<TelemetryUploader>>()));
+        services.AddSingleton<ITimeSource>(sp => new StratusTimeSource(Client(sp), sp.GetRequiredService<StratusOptions>()));
+        services.AddSingleton(sp => new UpdateQuestion(Client(sp), sp.GetRequiredService<StratusOptions>(),
+            sp.GetRequiredService<BackendSelection>(), sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<HttpClient>()));
+        services.AddSingleton<RemoteSupportBell>();
+    }
+}
