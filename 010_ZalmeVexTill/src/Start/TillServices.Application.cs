@@ -51,8 +51,6 @@ public static partial class TillServices
             sp.GetRequiredService<HappyHour>()));
         services.AddSingleton(sp => new LoginService(sp.GetRequiredService<IMasterDataStore>(), sp.GetRequiredService<IAuditLog>(),
             sp.GetRequiredService<IClock>(), sp.GetRequiredService<IUserKeyStore>()));
-        services.AddSingleton(sp => new UpdateService(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<HttpClient>(),
-            sp.GetRequiredService<IDocumentStore>(), downloadFolder: Path.Combine(AppPaths.Root, "updates")));
         services.AddSingleton(sp => new TelemetryReport(sp.GetRequiredService<IDbBridge>(), sp.GetRequiredService<IClock>(),
             sp.GetRequiredService<IIdGenerator>(), Terminal(sp)));
         // Still to come from Core: TrustedClock with ClockSync over the time sources, the

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
@@ -25,5 +26,42 @@ public static partial class TillServices
             sp.GetRequiredService<IClock>(), sp.GetService<ILogger<ErpOutboxUploader>>()));
         services.AddSingleton(sp => new ErpDoorbell(sp.GetRequiredService<ErpOptions>(), sp.GetRequiredService<SyncSignals>(),
             sp.GetService<ILogger<ErpDoorbell>>()));
+
+        // On an ERP till: the pull (woken early by the doorbell or a save), the upload and the doorbell.
+        services.AddSingleton<IHostedService>(sp => new TillLoop("ERP pull", TimeSpan.FromSeconds(10),
+            () => sp.GetRequiredService<ErpOptions>().PullInterval, async token =>
+            {
+                if (!await ErpReadyAsync(sp, token).ConfigureAwait(false)) return;
+                var parts = sp.GetRequiredService<SyncSignals>().TakePull(out var wanted) ? wanted : null;
+                await sp.GetRequiredService<ErpMasterDataSync>().RunAsync(parts, cancellationToken: token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
+            {
+                if (sp.GetRequiredService<BackendSelection>().IsErp) await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
+                else await Task.Delay(time, token).ConfigureAwait(false);
+            }));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("ERP upload", TimeSpan.FromSeconds(20), () => TimeSpan.FromMinutes(1),
+            async token =>
+            {
+                if (await ErpReadyAsync(sp, token).ConfigureAwait(false))
+                    await sp.GetRequiredService<ErpOutboxUploader>().RunAsync(null, token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>()));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("ERP doorbell", TimeSpan.FromSeconds(5), () => TimeSpan.FromSeconds(30),
+            async token =>
+            {
+                if (await ErpReadyAsync(sp, token).ConfigureAwait(false))
+                    await sp.GetRequiredService<ErpDoorbell>().RunAsync(token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>()));
+    }
+
+    /// <summary>Whether this till works with the ERP and its address and key are set (read afresh).</summary>
+    private static async Task<bool> ErpReadyAsync(IServiceProvider sp, CancellationToken token)
+    {
+        var settings = sp.GetRequiredService<ISettingsStore>();
+        var backend = sp.GetRequiredService<BackendSelection>();
+        await backend.LoadAsync(settings, token).ConfigureAwait(false);
+        if (!backend.IsErp) return false;
+        var erp = sp.GetRequiredService<ErpOptions>();
+        await erp.LoadAsync(settings, token).ConfigureAwait(false);
+        return erp.IsConfigured;
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
@@ -65,5 +66,51 @@ public static partial class TillServices
         services.AddSingleton(sp => new UpdateQuestion(Client(sp), sp.GetRequiredService<StratusOptions>(),
             sp.GetRequiredService<BackendSelection>(), sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<HttpClient>()));
         services.AddSingleton<RemoteSupportBell>();
+        // Stratus (or the public endpoint) answers whether a newer version may be installed.
+        services.AddSingleton(sp => new UpdateService(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<HttpClient>(),
+            sp.GetRequiredService<IDocumentStore>(), sp.GetRequiredService<UpdateQuestion>().AskAsync,
+            Path.Combine(AppPaths.Root, "updates")));
+
+        // The background work: the sync (woken early when a save asks for it), the licence and
+        // plan checks, telemetry and the update question.
+        services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(10),
+            () => sp.GetRequiredService<StratusOptions>().SyncInterval, token => SyncStratusAsync(sp, token),
+            sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
+            {
+                if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
+                else await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
+            }));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("licence", TimeSpan.FromMinutes(1), () => DesktopLicenceCheck.Interval,
+            async token =>
+            {
+                await sp.GetRequiredService<DesktopLicenceCheck>().RunAsync(token).ConfigureAwait(false);
+                if (sp.GetRequiredService<StratusOptions>().IsConfigured)
+                    await sp.GetRequiredService<StratusPlanCheck>().RunAsync(token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>()));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromHours(1),
+            token => sp.GetRequiredService<TelemetryUploader>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("update", TimeSpan.FromMinutes(5), () => TimeSpan.FromHours(6),
+            token => sp.GetRequiredService<UpdateService>().CheckAsync(token), sp.GetService<ILogger<TillLoop>>()));
+    }
+
+    /// <summary>One round with Stratus: the parts a save asked for, else everything.</summary>
+    private static async Task SyncStratusAsync(IServiceProvider sp, CancellationToken token)
+    {
+        var stratus = sp.GetRequiredService<StratusOptions>();
+        await stratus.LoadAsync(sp.GetRequiredService<ISettingsStore>(), token).ConfigureAwait(false);
+        var status = sp.GetRequiredService<StratusStatus>();
+        status.IsConfigured = stratus.IsConfigured;
+        if (!stratus.IsConfigured || sp.GetRequiredService<BackendSelection>().IsErp) return;
+        sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
+        status.SyncStarted();
+        var ok = false;
+        try
+        {
+            ok = !(await sp.GetRequiredService<MasterDataSync>().RunAsync(token, parts).ConfigureAwait(false)).Failed;
+        }
+        finally
+        {
+            status.SyncFinished(ok);
+        }
     }
 }
