@@ -125,6 +125,11 @@ CREATE TABLE zalmevex_phone (id TEXT PRIMARY KEY, name TEXT, token_hash TEXT, pa
 -- the quick buttons of one terminal, in screen order (IQuickLayoutStore); product_id is md_product.id
 CREATE TABLE zalmevex_quick_layout_item (terminal_id TEXT, position INTEGER, product_id INTEGER,
   caption TEXT, color TEXT, PRIMARY KEY (terminal_id, position));
+-- a product's allergen mask and QR-menu description (IProductMenuStore)
+CREATE TABLE zalmevex_product_menu (product_id INTEGER PRIMARY KEY, allergens INTEGER DEFAULT 0, description TEXT DEFAULT '');
+-- the orders guests sent from a table's QR code (IQrOrderStore); queued: a local change still to be passed on
+CREATE TABLE zalmevex_qr_order (id INTEGER PRIMARY KEY, token TEXT, table_name TEXT, lines_json TEXT, total_minor INTEGER DEFAULT 0,
+  status TEXT, created_at TEXT, status_at TEXT, claimed_by TEXT, reason TEXT, document_id TEXT, queued INTEGER DEFAULT 0);
 
 -- indexes (ix_document_original and ix_document_status_day are named in SqliteDocumentStore comments)
 CREATE INDEX ix_document_original ON document(original_document_id);

@@ -55,7 +55,7 @@ public static class DemoData
         if ((used.First?.GetInt64("used") ?? 0) > 0)
             return;
 
-        var commands = new List<DbCommand> { new("UPDATE md_user SET id = id + (SELECT MAX(id) FROM md_user) WHERE id <= 3;") };
+        var commands = new List<DbCommand> { new("UPDATE md_user SET id = id + (SELECT MAX(MAX(id), 3) FROM md_user) WHERE id <= 3;") };
         commands.AddRange(Users.Select(u => new DbCommand(
             "INSERT INTO md_user (id, is_local, username, display_name, pin, is_supervisor, can_discount, is_active, removed)\n" +
             "VALUES (@id, 1, @username, @name, @pin, @supervisor, @supervisor, 1, 0);",

@@ -33,10 +33,10 @@ public sealed partial class SqliteButtonLookEditor : IButtonLookEditor
     /// splicing them into SQL cannot inject anything.
     /// </summary>
     private static string Table(ButtonKind kind) =>
-        kind == ButtonKind.ProductGroup ? "md_product_group" : "md_product";
+        kind == ButtonKind.Group ? "md_product_group" : "md_product";
 
     private static string ColorColumn(ButtonKind kind) =>
-        kind == ButtonKind.ProductGroup ? "color" : "button_color";
+        kind == ButtonKind.Group ? "color" : "button_color";
 
     /// <summary>
     /// One picture per button, named by kind and id, e.g. product 42 -&gt; "product-42.png";
@@ -44,7 +44,7 @@ public sealed partial class SqliteButtonLookEditor : IButtonLookEditor
     /// </summary>
     private string PathFor(ButtonKind kind, long id) =>
         Path.Combine(_folder, 
-            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{(kind == ButtonKind.ProductGroup ? "group" : "product")}-{id}.png"));
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{(kind == ButtonKind.Group ? "group" : "product")}-{id}.png"));
 
     public async Task<ButtonLook?> GetAsync(ButtonKind kind, long id, CancellationToken cancellationToken = default)
     {

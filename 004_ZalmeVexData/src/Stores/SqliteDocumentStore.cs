@@ -165,7 +165,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
     private static DbCommand BumpOpenVersion(Guid documentId) => new(
         "UPDATE document SET version = version + 1 WHERE id = @documentId AND status = 'Open';",
         new Dictionary<string, object?> { ["documentId"] = documentId },
-        AffectedRowsMustBe: 1);
+        MustAffect: 1);
 
     private DbCommand ChangeLog(string entity, Guid entityId, DateTime at) => new(
         "INSERT INTO change_log (entity, entity_id, changed_at) VALUES (@entity, @entityId, @at);",
@@ -436,7 +436,7 @@ VALUES (@id, @documentId, @type, @amount, @tendered, @change, @createdAt);",
             new DbCommand(@"UPDATE document SET status = 'Paying', version = version + 1
  WHERE id = @id AND status IN ('Open', 'Paying');",
                 new Dictionary<string, object?> { ["id"] = document.Id },
-                AffectedRowsMustBe: 1)
+                MustAffect: 1)
         };
         commands.AddRange(ReplacePayments(document, at));
         commands.Add(ChangeLog("document", document.Id, at));
@@ -446,7 +446,7 @@ VALUES (@id, @documentId, @type, @amount, @tendered, @change, @createdAt);",
     /// <summary>
     /// The payment DELETE must run before the status UPDATE. Its EXISTS test still needs to see
     /// 'Paying'. If the order were swapped, the status would already be 'Open' and the payments
-    /// would stay. The status UPDATE has no AffectedRowsMustBe, so reopening a bill that is not
+    /// would stay. The status UPDATE has no MustAffect, so reopening a bill that is not
     /// Paying changes nothing and does not fail the batch.
     /// </summary>
     public Task ReopenAsync(Guid documentId, DateTime at, CancellationToken cancellationToken = default)
@@ -530,7 +530,7 @@ ON CONFLICT (kind, year) DO UPDATE SET last_number = last_number + 1;", sequence
                     ["userId"] = document.OwnerUserId,
                     ["id"] = document.Id
                 },
-                AffectedRowsMustBe: 1)
+                MustAffect: 1)
         };
         // Payments get closedAt as their created_at, replacing any rows written while Paying.
         commands.AddRange(ReplacePayments(document, closedAt));
@@ -589,7 +589,7 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
             new(@"UPDATE document SET status = 'Cancelled', closed_at = @at, version = version + 1
  WHERE id = @id AND status = 'Open';",
                 new Dictionary<string, object?> { ["at"] = cancelledAt, ["id"] = document.Id },
-                AffectedRowsMustBe: 1),
+                MustAffect: 1),
             ChangeLog("document", document.Id, cancelledAt)
         };
         // A table opened only for this bill goes away with it; fixed tables stay.
@@ -694,7 +694,7 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
    SET status = 'Cancelled', closed_at = @at, note = @note, version = version + 1
  WHERE id = @id AND status = 'Open';",
             new Dictionary<string, object?> { ["at"] = at, ["note"] = $"Споена со {targetDocumentId}", ["id"] = sourceDocumentId },
-            AffectedRowsMustBe: 1));
+            MustAffect: 1));
         // The source's table is found through the source document's table_id. Only a non-fixed
         // table is deleted, and fixed tables stay.
         commands.Add(new DbCommand(
@@ -719,7 +719,7 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
    SET pre_bill_printed_at = @at, pre_bill_copies = @copy, version = version + 1
  WHERE id = @id AND status = 'Open';",
                     new Dictionary<string, object?> { ["at"] = at, ["copy"] = copy, ["id"] = documentId },
-                    AffectedRowsMustBe: 1),
+                    MustAffect: 1),
                 ChangeLog("document", documentId, at)
             ],
             cancellationToken);
@@ -739,7 +739,7 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
 
     /// <summary>
     /// Every bill must move from exactly this table and be open. If one of them does not match, the
-    /// AffectedRowsMustBe check fails the whole move, and no bill or note changes.
+    /// MustAffect check fails the whole move, and no bill or note changes.
     /// </summary>
     public Task MoveToTableAsync(IReadOnlyList<Guid> documentIds, Guid fromTableId, Guid toTableId, string toTableName, DateTime at, CancellationToken cancellationToken = default)
     {
@@ -752,7 +752,7 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
    SET table_id = @to, table_name = @name, version = version + 1
  WHERE id = @id AND table_id = @from AND status = 'Open';",
                 new Dictionary<string, object?> { ["to"] = toTableId, ["name"] = toTableName, ["id"] = id, ["from"] = fromTableId },
-                AffectedRowsMustBe: 1));
+                MustAffect: 1));
             cmds.Add(ChangeLog("document", id, at));
         }
         // The table note moves with the bills to the target table.
@@ -820,14 +820,14 @@ SELECT @id, IFNULL((SELECT section_id FROM zalmevex_table WHERE id = @targetTabl
             commands.Add(new DbCommand(
                 "DELETE FROM document_line WHERE id = @id AND document_id = @document;",
                 new Dictionary<string, object?> { ["id"] = id, ["document"] = targetDocumentId },
-                AffectedRowsMustBe: 1));
+                MustAffect: 1));
         }
         // Guests never drop below zero: 4 guests minus 6 going back leaves 0. A negative
         // guestsBack is taken as 0. The target must still be open.
         commands.Add(new DbCommand(
             "UPDATE document SET guests = MAX(0, guests - @guests), version = version + 1 WHERE id = @id AND status = 'Open';",
             new Dictionary<string, object?> { ["guests"] = Math.Max(0, guestsBack), ["id"] = targetDocumentId },
-            AffectedRowsMustBe: 1));
+            MustAffect: 1));
         commands.Add(ChangeLog("document", restored.Id, at));
         commands.Add(ChangeLog("document", targetDocumentId, at));
         return _bridge.ExecuteBatchAsync(commands, cancellationToken);

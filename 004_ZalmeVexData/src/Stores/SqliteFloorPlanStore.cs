@@ -195,7 +195,7 @@ public sealed class SqliteFloorPlanStore : IFloorPlanStore
         return [.. result.Rows.Select(r => new FloorObject(
             r.GetGuid("id") ?? Guid.Empty,
             r.GetGuid("section_id") ?? Guid.Empty,
-            Enum.TryParse<FloorObjectKind>(r.GetString("kind"), out var kind) ? kind : FloorObjectKind.Furniture,
+            Enum.TryParse<FloorObjectKind>(r.GetString("kind"), out var kind) ? kind : FloorObjectKind.Shape,
             r.GetInt32("plan_x") ?? 5000,
             r.GetInt32("plan_y") ?? 5000,
             r.GetInt32("plan_w") ?? 900,

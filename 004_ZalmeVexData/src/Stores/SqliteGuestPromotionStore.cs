@@ -121,7 +121,7 @@ public sealed class SqliteGuestPromotionStore : IGuestPromotionStore
     /// swapped as a whole; an empty list simply clears it. Order follows the list, from 1.
     /// </summary>
     public async Task ReplaceFromStratusAsync(
-        IReadOnlyList<(string RemoteKey, string Hash, byte[] Jpeg)> pictures,
+        IReadOnlyList<(string RemoteId, string? Md5, byte[] Jpeg)> pictures,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(pictures);
@@ -142,8 +142,8 @@ public sealed class SqliteGuestPromotionStore : IGuestPromotionStore
             new Dictionary<string, object?>
             {
                 ["id"] = _ids.NewId(),
-                ["key"] = p.RemoteKey,
-                ["hash"] = p.Hash,
+                ["key"] = p.RemoteId,
+                ["hash"] = p.Md5,
                 ["order"] = i + 1,
                 ["image"] = Convert.ToBase64String(p.Jpeg),
                 ["now"] = DateTime.UtcNow.ToString("O"),

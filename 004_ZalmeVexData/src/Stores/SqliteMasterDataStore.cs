@@ -298,12 +298,12 @@ public sealed class SqliteMasterDataStore : IMasterDataStore
         ShortName: row.GetString("short_name") ?? string.Empty,
         GroupId: row.GetInt64("group_id"),
         Uom: row.GetString("uom") ?? string.Empty,
-        PriceWithVat: new Money(row.GetInt64("price_with_vat") ?? 0),
+        Price: new Money(row.GetInt64("price_with_vat") ?? 0),
         VatRate: new Percent(row.GetInt32("vat_rate") ?? 0),
         VatGroup: ParseGroup(row.GetString("vat_group")),
         MadeInMk: row.GetBoolean("made_in_mk"),
         ButtonColor: row.GetString("button_color"),
-        StockQty: new Quantity(row.GetInt64("stock_qty") ?? 0),
+        Stock: new Quantity(row.GetInt64("stock_qty") ?? 0),
         GroupColor: row.GetString("group_color"));
 
     /// <summary>

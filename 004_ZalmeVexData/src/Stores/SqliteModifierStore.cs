@@ -82,7 +82,7 @@ SELECT @name, @kind, @min, @max, IFNULL(MAX(sort_order), 0) + 1 FROM zalmevex_mo
         var result = await _bridge.ExecuteBatchAsync(new DbCommand[]
         {
             new(insertSql, new Dictionary<string, object?> { ["name"] = name, ["kind"] = KindText(kind), ["min"] = minChoices, ["max"] = maxChoices }),
-            new(idSql, readsRows: true),
+            new(idSql, ReturnsRows: true),
         }, cancellationToken).ConfigureAwait(false);
 
         return result[1].Rows.Single!.GetInt64("id") ?? 0;
@@ -135,7 +135,7 @@ SELECT @group, @name, @delta, @product, IFNULL(MAX(sort_order), 0) + 1 FROM zalm
             {
                 ["group"] = groupId, ["name"] = name, ["delta"] = priceDelta.Minor, ["product"] = productId,
             }),
-            new(idSql, readsRows: true),
+            new(idSql, ReturnsRows: true),
         }, cancellationToken).ConfigureAwait(false);
 
         return result[1].Rows.Single!.GetInt64("id") ?? 0;

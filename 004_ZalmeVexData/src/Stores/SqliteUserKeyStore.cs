@@ -29,11 +29,13 @@ public sealed class SqliteUserKeyStore : IUserKeyStore
             row.GetString("username") ?? string.Empty,
             row.GetString("display_name") ?? string.Empty,
             row.GetInt64("is_supervisor").GetValueOrDefault() != 0,
-            row.GetInt64("can_discount").GetValueOrDefault() != 0);
-        // The limit depends on the discount flag as well as the stored value, so both are passed
-        // to LimitOf.
-        user.DiscountLimit = UserInfo.LimitOf(row.GetInt64("can_discount").GetValueOrDefault() != 0,
-                                              row.GetInt64("discount_limit"));
+            row.GetInt64("can_discount").GetValueOrDefault() != 0)
+        {
+            // The limit depends on the discount flag as well as the stored value, so both are passed
+            // to LimitOf.
+            DiscountLimit = UserInfo.LimitOf(row.GetInt64("can_discount").GetValueOrDefault() != 0,
+                                             row.GetInt64("discount_limit")),
+        };
         return user;
     }
 
