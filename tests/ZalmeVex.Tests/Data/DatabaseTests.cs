@@ -1,3 +1,4 @@
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
@@ -132,6 +133,39 @@ public sealed class DatabaseTests : IDisposable
 
         File.WriteAllText(path!, "not a database");
         Assert.False((await DatabaseBackup.VerifyAsync(path!)).Ok);
+    }
+
+    [Fact]
+    public async Task QuickLayout_SaveReplacesTheTerminalsWholeSetInOrder()
+    {
+        await using var bridge = await OpenAsync();
+        var store = new SqliteQuickLayoutStore(bridge);
+        var till = Guid.NewGuid();
+        await store.SaveAsync(till, [new(101, "Еспресо", "#6D4C41"), new(203, "Вода")]);
+        await store.SaveAsync(Guid.NewGuid(), [new(301, "Пиво")]);
+        await store.SaveAsync(till, [new(402, "Бурек"), new(101, "Еспресо", "#6D4C41")]);
+        Assert.Equal([new QuickButton(402, "Бурек"), new QuickButton(101, "Еспресо", "#6D4C41")], await store.GetAsync(till));
+    }
+
+    [Fact]
+    public async Task QrOrders_MergeTellsANewOrderAndAClaimMovesOnlyFromTheExpectedState()
+    {
+        await using var bridge = await OpenAsync();
+        var store = new SqliteQrOrderStore(bridge);
+        var at = new DateTime(2026, 3, 14, 20, 0, 0);
+        RemoteQrOrder Order(string status, DateTime? statusAt) => new(9001, "tok", "6", "[]", 16000, status, at, statusAt, "", "");
+
+        Assert.True(await store.MergeAsync([Order("sent", null)]));
+        Assert.False(await store.MergeAsync([Order("sent", null)]));
+        Assert.Single(await store.ActiveAsync());
+
+        await store.ClaimAsync(9001, "confirmed", "done", "Марко", "", null, at.AddMinutes(1), false);
+        Assert.Equal("sent", (await store.GetAsync(9001))!.Status);
+        await store.ClaimAsync(9001, "sent", "rejected", "Марко", "—", null, at.AddMinutes(2), true);
+        Assert.Empty(await store.ActiveAsync());
+        // An older remote state does not undo the till's own later move.
+        await store.MergeAsync([Order("confirmed", at.AddMinutes(1))]);
+        Assert.Equal("rejected", (await store.GetAsync(9001))!.Status);
     }
 
     [Fact]
