@@ -61,4 +61,25 @@ public sealed class StratusOptions
     /// Defaults to 15 minutes; separate from StratusPlanCheck.Interval.
     /// </summary>
     public TimeSpan SyncInterval { get; set; } = TimeSpan.FromMinutes(15);
+
+    /// <summary>
+    /// Reads both endpoints, the test switch, plain-http permission (<c>network.allowHttp</c> = "1", as
+    /// for the ERP) and the sync interval from the settings rows. A missing row leaves the field empty.
+    /// </summary>
+    public async Task LoadAsync(ZalmeVex.Core.Ports.ISettingsStore settings, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        async Task<string> Read(string key) => (await settings.GetAsync(key, cancellationToken).ConfigureAwait(false) ?? string.Empty).Trim();
+        Production.BaseUrl = await Read(BaseUrlKey).ConfigureAwait(false);
+        Production.ApiKey = await Read(ApiKeyKey).ConfigureAwait(false);
+        Production.PosId = long.TryParse(await Read(PosIdKey).ConfigureAwait(false), out var pos) ? pos : 0;
+        Test.BaseUrl = await Read(TestBaseUrlKey).ConfigureAwait(false);
+        Test.ApiKey = await Read(TestApiKeyKey).ConfigureAwait(false);
+        Test.PosId = long.TryParse(await Read(TestPosIdKey).ConfigureAwait(false), out var testPos) ? testPos : 0;
+        UseTest = await Read(UseTestKey).ConfigureAwait(false) is "1" or "true";
+        AllowHttp = await Read("network.allowHttp").ConfigureAwait(false) == "1";
+        // Only a positive whole number of minutes replaces the interval.
+        if (int.TryParse(await Read(SyncMinutesKey).ConfigureAwait(false), out var minutes) && minutes > 0)
+            SyncInterval = TimeSpan.FromMinutes(minutes);
+    }
 }
