@@ -13,8 +13,8 @@ public sealed record ModifierChoice(ModifierOption? Variant, IReadOnlyList<Modif
         Extras.Aggregate(price + (Variant?.PriceDelta ?? Money.Zero), (sum, extra) => sum + extra.PriceDelta);
 
     /// <summary>
-    /// Why the choice does not fit the groups, or null when it does: one of the variant groups'
-    /// options is the variant, an extras group its least and at most its most options.
+    /// Why the choice does not fit the groups, or null when it does: the variant must be an option
+    /// of a variant group, and each extras group needs between its least and its most options.
     /// </summary>
     public static string? WhyNot(IReadOnlyList<ModifierGroup> groups, ModifierOption? variant, IReadOnlyList<ModifierOption> extras)
     {
