@@ -53,7 +53,7 @@ public static partial class TillServices
             sp.GetRequiredService<IClock>(), sp.GetRequiredService<IUserKeyStore>()));
         services.AddSingleton(sp => new TelemetryReport(sp.GetRequiredService<IDbBridge>(), sp.GetRequiredService<IClock>(),
             sp.GetRequiredService<IIdGenerator>(), Terminal(sp)));
-        // Still to come from Core: TrustedClock with ClockSync over the time sources, the
-        // IQrOrderStore behind QrOrders, IQuickLayoutStore and IProductMenuStore.
+        services.AddSingleton(sp => new QrOrders(sp.GetRequiredService<IQrOrderStore>()));
+        // Still to come from Core: TrustedClock with ClockSync over the time sources.
     }
 }

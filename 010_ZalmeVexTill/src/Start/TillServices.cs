@@ -134,6 +134,10 @@ public static partial class TillServices
         services.AddSingleton(sp => new SqliteModifierStore(Db(sp)));
         services.AddSingleton<IModifierStore>(sp => sp.GetRequiredService<SqliteModifierStore>());
         services.AddSingleton<IModifierEditor>(sp => sp.GetRequiredService<SqliteModifierStore>());
+        services.AddSingleton<IQuickLayoutStore>(sp => new SqliteQuickLayoutStore(Db(sp)));
+        services.AddSingleton<IFavouriteProducts>(sp => new SqliteFavouriteProducts(Db(sp), sp.GetRequiredService<IQuickLayoutStore>()));
+        services.AddSingleton<IProductMenuStore>(sp => new SqliteProductMenuStore(Db(sp)));
+        services.AddSingleton<IQrOrderStore>(sp => new SqliteQrOrderStore(Db(sp)));
         services.AddSingleton<IWorkShiftStore>(sp => new SqliteWorkShiftStore(Db(sp), Ids(sp)));
         services.AddSingleton(sp => new DayReportService(Db(sp)));
         services.AddSingleton(sp => new SupervisorReports(Db(sp)));
