@@ -2,6 +2,8 @@ using System.Text;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Licensing;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
 
 namespace ZalmeVex.Tests.Core;
 
@@ -38,5 +40,32 @@ public sealed class LicenceTests
         // A server can tune the trial, but not past its bounds.
         Assert.Equal(1, TrialPolicy.Clamp(-5, null, " ").ProductLimit);
         Assert.Equal(TrialPolicy.Default.NagText, TrialPolicy.Clamp(null, null, " ").NagText);
+    }
+
+    [Fact]
+    public async Task EnteringALicence_IsRefusedAndNothingIsStored()
+    {
+        var folder = Directory.CreateTempSubdirectory("zv-licence-").FullName;
+        try
+        {
+            var bridge = new LocalBridge(Path.Combine(folder, "till.db"));
+            var settings = await LocalSettings.OpenAsync(bridge);
+            var gate = new DesktopLicenceGate(settings, bridge, new SystemClock(), new BusinessDay(BusinessDay.DefaultStart),
+                new BackendSelection(), Guid.NewGuid(), _ => Task.FromResult("abc"));
+
+            var why = await gate.EnterAsync("NSL1." + Url(Grant) + "." + Url("signature"));
+
+            Assert.NotNull(why);
+            Assert.Null(await settings.GetAsync(DesktopLicenceGate.GrantKey));
+            Assert.Null(await gate.ReadGrantAsync());
+            Assert.False(gate.IsLicensed);
+            Assert.Equal(LicenceMode.Free, (await gate.RefreshAsync()).Mode);
+            Assert.Equal(0, gate.MaxPhones);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+        }
     }
 }
