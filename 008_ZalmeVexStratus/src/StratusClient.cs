@@ -154,6 +154,18 @@ public sealed class StratusClient
         => CallAsync<StratusBackupResponse>("getBackup",
             new() { ["backupPosId"] = backup.PosId.ToString(CultureInfo.InvariantCulture), ["name"] = backup.Name }, cancellationToken);
 
+    /// <summary>Tells Stratus the till's LAN address; the answer names the host the phones reach it by, if Stratus gives one.</summary>
+    public Task<StratusPhoneNameResponse?> SetPhoneAddressAsync(string? lanIp, CancellationToken cancellationToken = default)
+        => CallAsync<StratusPhoneNameResponse>("setPhoneAddress", new() { ["lanIp"] = lanIp ?? string.Empty }, cancellationToken);
+
+    /// <summary>Asks Stratus to sign a certificate request for the phones' host name.</summary>
+    public Task<StratusPhoneNameResponse?> RequestPhoneCertificateAsync(string csrPem, CancellationToken cancellationToken = default)
+        => CallAsync<StratusPhoneNameResponse>("requestPhoneCertificate", new() { ["csr"] = csrPem }, cancellationToken);
+
+    /// <summary>The state of the requested certificate, with it once issued.</summary>
+    public Task<StratusPhoneNameResponse?> GetPhoneCertificateAsync(CancellationToken cancellationToken = default)
+        => CallAsync<StratusPhoneNameResponse>("getPhoneCertificate", [], cancellationToken);
+
     private static Dictionary<string, string> Cursor(string? cursor) => new() { ["cursor"] = cursor ?? string.Empty };
 
     /// <summary>

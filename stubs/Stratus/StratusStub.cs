@@ -189,6 +189,11 @@ public sealed class StubState
                 QrPictures[form("sha1")] = form("content");
                 return StratusStub.Ok(new JsonObject());
             case "getQrOrders": return StratusStub.Ok(new JsonObject { ["orders"] = Array(Rows("qrOrders")) });
+            case "setPhoneAddress":
+            case "requestPhoneCertificate":
+            case "getPhoneCertificate":
+                // This stand-in names no phone hosts and signs nothing: the phones keep the self-signed certificate.
+                return StratusStub.Ok(new JsonObject { ["name"] = "", ["certState"] = "failed", ["certError"] = "Замената за Stratus не издава сертификати." });
             case "getLicence":
             case "getPlanLease":
                 return StratusStub.Ok(StratusStub.Refusal());

@@ -117,15 +117,20 @@ public sealed class StratusJobTests(StratusStubFixture stub) : IClassFixture<Str
         Assert.Equal(0, await uploader.PendingCountAsync(Ct));
     }
 
-    [Fact]
-    public async Task ThePlanCheckLeavesTheTillUnlicensed()
+    private (SqliteSettingsStore Settings, StratusLicenceGate Stratus, DesktopLicenceGate Desktop, Guid Till) Gates()
     {
         var settings = new SqliteSettingsStore(_bridge);
         var clock = new SystemClock();
         var day = new BusinessDay(new TimeOnly(5, 0));
         var till = Guid.NewGuid();
         var stratusGate = new StratusLicenceGate(settings, clock, day, till);
-        var desktop = new DesktopLicenceGate(settings, _bridge, clock, day, new BackendSelection(), till, _ => Task.FromResult("install"), stratus: stratusGate);
+        return (settings, stratusGate, new DesktopLicenceGate(settings, _bridge, clock, day, new BackendSelection(), till, _ => Task.FromResult("install"), stratus: stratusGate), till);
+    }
+
+    [Fact]
+    public async Task ThePlanCheckLeavesTheTillUnlicensed()
+    {
+        var (_, stratusGate, desktop, till) = Gates();
         var client = stub.Client();
 
         var (outcome, _) = await new StratusPlanCheck(client, client.Options, stratusGate, new EditionService(desktop, stratusGate), till).RunAsync(Ct);
@@ -133,5 +138,34 @@ public sealed class StratusJobTests(StratusStubFixture stub) : IClassFixture<Str
         Assert.Equal(LicenceCheckOutcome.NotLicensed, outcome);
         Assert.False(stratusGate.IsLicensed);
         Assert.False(desktop.IsLicensed);
+    }
+
+    [Fact]
+    public async Task QrActivationIsRefusedAndLeavesNoCodeOpen()
+    {
+        var (settings, _, desktop, till) = Gates();
+        await settings.SetAsync(TelemetryUploader.BaseUrlKey, stub.Url + "/", Ct);
+        var activation = new QrActivation(new QrActivationClient(stub.Http, settings, desktop, till, "pc"),
+            (_, _) => Task.FromResult<string?>(null), _ => Task.FromResult((LicenceCheckOutcome.NoAnswer, string.Empty)));
+
+        var view = await activation.StartAsync(DateTime.Now, Ct);
+
+        Assert.Equal(QrActivationPhase.Expired, view.Phase);
+        Assert.False(activation.IsOpen);
+    }
+
+    [Fact]
+    public async Task TheUsageReportGoesOnceAndThePolicyStaysTheDefault()
+    {
+        var settings = new SqliteSettingsStore(_bridge);
+        await settings.SetAsync(TelemetryUploader.BaseUrlKey, stub.Url + "/", Ct);
+        await _bridge.ExecuteAsync("INSERT INTO outbox (id, entity_type, entity_id, payload_json, status, created_at) VALUES (@id, 'Telemetry', 't1', '{\"bills\":3}', 'Pending', @at);",
+            new Dictionary<string, object?> { ["id"] = Guid.NewGuid(), ["at"] = DateTime.Now }, Ct);
+        var uploader = new TelemetryUploader(stub.Http, _bridge, settings);
+
+        Assert.True(await uploader.RunAsync(Ct));
+        Assert.False(await uploader.RunAsync(Ct));
+        Assert.Equal(TrialPolicy.Default, await uploader.PolicyAsync(Ct));
+        Assert.Contains(JsonNode.Parse(await stub.ReadAsync("/admin/telemetry"))!.AsArray(), t => (int?)t!["bills"] == 3);
     }
 }
