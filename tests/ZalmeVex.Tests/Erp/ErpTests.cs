@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using System.Text;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Erp;
 using ZalmeVex.Stubs.Erp;
 
@@ -42,5 +44,36 @@ public sealed class ErpTests : IAsyncLifetime
         Assert.False(call.Ok);
         Assert.Equal(ErpOutcome.Unreachable, call.Outcome);
         Assert.NotEmpty(call.Message);
+    }
+
+    [Fact]
+    public async Task DoorbellRingAsksForAPullOfTheEditedList()
+    {
+        var signals = new SyncSignals();
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(TestContext.Current.CancellationToken);
+        stop.CancelAfter(TimeSpan.FromSeconds(30));
+        var bell = new ErpDoorbell(Options(), signals);
+        var listening = bell.RunAsync(stop.Token);
+        while (!bell.IsConnected) await Task.Delay(20, stop.Token);
+
+        // The hub may still be registering the socket it just accepted, so the edit is repeated until it rings.
+        var rang = false;
+        for (var i = 0; i < 20 && !rang; i++)
+        {
+            await AdminPutAsync("products", """[{"id":"p1","name":"Espresso","price":8000,"vatGroup":"A"}]""");
+            rang = await signals.WaitAsync(TimeSpan.FromMilliseconds(500), stop.Token);
+        }
+
+        Assert.True(rang);
+        Assert.True(signals.TakePull(out var parts));
+        Assert.Equal(["products"], parts!);
+        await stop.CancelAsync();
+        await listening;
+    }
+
+    private async Task AdminPutAsync(string list, string json)
+    {
+        using var response = await _http.PutAsync($"{BaseUrl}/admin/{list}", new StringContent(json, Encoding.UTF8, "application/json"));
+        response.EnsureSuccessStatusCode();
     }
 }
