@@ -1,4 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Licensing;
@@ -54,6 +56,10 @@ public static partial class TillServices
         services.AddSingleton(sp => new TelemetryReport(sp.GetRequiredService<IDbBridge>(), sp.GetRequiredService<IClock>(),
             sp.GetRequiredService<IIdGenerator>(), Terminal(sp)));
         services.AddSingleton(sp => new QrOrders(sp.GetRequiredService<IQrOrderStore>()));
-        // Still to come from Core: TrustedClock with ClockSync over the time sources.
+        services.AddSingleton(sp => new ClockSync(sp.GetRequiredService<TrustedClock>(), sp.GetServices<ITimeSource>(),
+            sp.GetRequiredService<ISettingsStore>(), sp.GetService<ILogger<ClockSync>>()));
+        // The start-up check asks the time sources first; then once an hour.
+        services.AddSingleton<IHostedService>(sp => new TillLoop("time", TimeSpan.FromHours(1), () => TimeSpan.FromHours(1),
+            token => sp.GetRequiredService<ClockSync>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
     }
 }

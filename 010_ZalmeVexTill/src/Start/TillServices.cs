@@ -27,7 +27,9 @@ public static partial class TillServices
     {
         ArgumentNullException.ThrowIfNull(options);
         services.AddSingleton(options);
-        services.AddSingleton<IClock, SystemClock>();
+        // The till reads its time through the clock that the trusted time sources put right.
+        services.AddSingleton<TrustedClock>();
+        services.AddSingleton<IClock>(sp => sp.GetRequiredService<TrustedClock>());
         services.AddSingleton<IIdGenerator, UuidV7Generator>();
         services.AddSingleton(_ => SecretProtector.ForThisMachine());
         services.AddSingleton(_ => new HttpClient { Timeout = TimeSpan.FromSeconds(30) });

@@ -41,6 +41,11 @@ public static class TillStartup
         });
     }
 
-    // Here the trusted clock's sync and the fiscal device check run once their types are in.
-    private static Task SlowChecksAsync(IServiceProvider services, bool client, Action<string> progress) => Task.CompletedTask;
+    private static async Task SlowChecksAsync(IServiceProvider services, bool client, Action<string> progress)
+    {
+        var time = await services.GetRequiredService<ClockSync>().RunAsync().ConfigureAwait(false);
+        services.GetService<ILoggerFactory>()?.CreateLogger(nameof(TillStartup))
+            .LogInformation("Time: {Source}, off by {Offset}", time.Source, time.Offset);
+        // Here the fiscal device check (FiscalDeviceCheck) runs once its type is in.
+    }
 }
