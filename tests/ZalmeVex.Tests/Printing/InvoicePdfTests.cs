@@ -1,0 +1,27 @@
+using System.Text;
+using ZalmeVex.Avalonia.Printing;
+using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Domain;
+using ZalmeVex.Core.Domain.Documents;
+using ZalmeVex.Core.Ports;
+
+namespace ZalmeVex.Tests.Printing;
+
+public class InvoicePdfTests
+{
+    [Fact]
+    public void A_document_becomes_a_one_page_a4_invoice_pdf()
+    {
+        var document = new Document { Id = Guid.NewGuid(), TableName = "5", OpenedAt = new DateTime(2026, 12, 13, 12, 0, 0) };
+        document.AddLine(new DocumentLine { Id = Guid.NewGuid(), Code = "101", Name = "Пастрмалија", Uom = "пор", UnitPrice = Money.FromDecimal(320m), Quantity = Quantity.FromDecimal(2m), VatGroup = VatGroup.B, VatRate = Percent.FromDecimal(10m) });
+        var customer = new CustomerInfo(Guid.NewGuid(), null, "K1", "Фирма ДООЕЛ", "4030000000000", "Партизанска 1", "Скопје", true, "", "");
+        var sheet = InvoiceSheet.From(document, customer, new InvoiceHeader { CompanyName = "Ресторан" }, "1/2026", new DateOnly(2026, 12, 13), "Марко");
+
+        var pdf = InvoicePdf.Pdf(sheet);
+
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        var text = Encoding.Latin1.GetString(pdf);
+        Assert.Contains("/Count 1", text);
+        Assert.Contains("/MediaBox [0 0 595 842]", text);
+    }
+}
