@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -117,4 +118,11 @@ public sealed class MasterBridge : IDbBridge, IDisposable
     }
 
     public void Dispose() => _http.Dispose();
+}
+
+public static partial class TillServices
+{
+    /// <summary>A second till works on the master's database.</summary>
+    static partial void AddMasterBridge(IServiceCollection services, TillOptions options)
+        => services.AddSingleton<IDbBridge>(_ => new MasterBridge(options.Client!));
 }

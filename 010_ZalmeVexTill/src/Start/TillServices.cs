@@ -41,19 +41,34 @@ public static partial class TillServices
         AddStratus(services, options);
         AddErp(services, options);
         AddPhones(services, options);
-        AddTillParts(services, options);
-        AddBackground(services, options);
+        AddOrdering(services, options);
+        AddFloor(services, options);
+        AddStaff(services, options);
+        AddAdmin(services, options);
+        AddBackupAndLicence(services, options);
+        AddSecondTill(services, options);
+        AddHardware(services, options);
         return services;
     }
 
-    // Each part below lives in its own file, TillServices.<Part>.cs.
+    // Each part below lives in its own file, TillServices.<Part>.cs; a part whose file is not
+    // written yet registers nothing.
     static partial void AddApplication(IServiceCollection services, TillOptions options);
     static partial void AddDevices(IServiceCollection services, TillOptions options);
     static partial void AddStratus(IServiceCollection services, TillOptions options);
     static partial void AddErp(IServiceCollection services, TillOptions options);
     static partial void AddPhones(IServiceCollection services, TillOptions options);
-    static partial void AddTillParts(IServiceCollection services, TillOptions options);
-    static partial void AddBackground(IServiceCollection services, TillOptions options);
+    // The Till's own groups, one file each: ordering (ParkedReceipts, KitchenSlips), the floor
+    // (ICurrentEmployee, ITrainingMode, IMasterDataDeleter, IOrderSplitStore), staff, admin, backup
+    // and licence (BackupWorker, OutboxUploader), the second till (MasterPulse, PulseTunnel) and
+    // hardware (FiscalDeviceCheck, FiscalCashService), with their background work.
+    static partial void AddOrdering(IServiceCollection services, TillOptions options);
+    static partial void AddFloor(IServiceCollection services, TillOptions options);
+    static partial void AddStaff(IServiceCollection services, TillOptions options);
+    static partial void AddAdmin(IServiceCollection services, TillOptions options);
+    static partial void AddBackupAndLicence(IServiceCollection services, TillOptions options);
+    static partial void AddSecondTill(IServiceCollection services, TillOptions options);
+    static partial void AddHardware(IServiceCollection services, TillOptions options);
     static partial void AddMasterBridge(IServiceCollection services, TillOptions options);
 
     /// <summary>The database, its settings, the till's own row and the business day.</summary>
