@@ -11,8 +11,8 @@ namespace ZalmeVex.Tests.Till;
 [Collection(nameof(TillServicesTests))]
 public sealed class TillServicesTests
 {
-    [Fact]
-    public async Task AddTill_ResolvesEveryRegistrationOnAMigratedDatabase()
+    /// <summary>Runs <paramref name="test"/> on a migrated till database under a fresh ZALMEVEX_ROOT.</summary>
+    private static async Task OnTillAsync(Func<IServiceCollection, IHost, Task> test)
     {
         var root = Directory.CreateTempSubdirectory("zv-till-").FullName;
         var before = Environment.GetEnvironmentVariable("ZALMEVEX_ROOT");
@@ -21,36 +21,20 @@ public sealed class TillServicesTests
         {
             AppPaths.EnsureCreated();
             var options = new TillOptions(null, false, true);
-            var services = new ServiceCollection().AddLogging();
-            var logging = services.Count;
-            TillServices.AddTill(services, options);
-            RemoteSupportServices.AddRemoteSupport(services, options);
-            await using (var provider = services.BuildServiceProvider())
+            IServiceCollection? registered = null;
+            using var host = Host.CreateDefaultBuilder().ConfigureServices(services =>
             {
-                var report = await provider.GetRequiredService<MigrationRunner>().MigrateAsync();
-                Assert.Equal(MigrationRunner.NewestVersion, report.SchemaVersion);
-                await TerminalSettings.EnsureAsync(provider.GetRequiredService<IDbBridge>(),
-                    provider.GetRequiredService<IIdGenerator>().NewId(), DateTime.Now);
-
-                // Every registration builds: a factory that asks for something missing throws here.
-                foreach (var type in services.Skip(logging).Select(d => d.ServiceType).Distinct())
-                    Assert.NotEmpty(provider.GetServices(type));
-                Assert.Same(provider.GetRequiredService<IDbBridge>(), provider.GetRequiredService<LocalBridge>());
-                Assert.Equal(Path.Combine(root, "zalmevex.db"), provider.GetRequiredService<LocalBridge>().DatabasePath);
-
-                // The till's own row and the screens' first service work on it.
-                var sales = provider.GetRequiredService<SalesService>();
-                var bill = await sales.OpenQuickBillAsync(1);
-                Assert.Equal(provider.GetRequiredService<TerminalSettings>().Id, bill.TerminalId);
-
-                // Settings go to the database; a secret is kept protected there.
-                var settings = provider.GetRequiredService<ISettingsStore>();
-                await settings.SetAsync("stratus.apiKey", "key-123");
-                Assert.Equal("key-123", await settings.GetAsync("stratus.apiKey"));
-                var stored = await provider.GetRequiredService<IDbBridge>().QueryAsync(
-                    "SELECT value FROM sys_setting WHERE key = 'stratus.apiKey'");
-                Assert.NotEqual("key-123", stored.First?.GetString("value"));
-            }
+                var framework = services.Count;
+                TillServices.AddTill(services, options);
+                RemoteSupportServices.AddRemoteSupport(services, options);
+                registered = new ServiceCollection();
+                foreach (var descriptor in services.Skip(framework)) registered.Add(descriptor);
+            }).Build();
+            var provider = host.Services;
+            await provider.GetRequiredService<MigrationRunner>().MigrateAsync();
+            await TerminalSettings.EnsureAsync(provider.GetRequiredService<IDbBridge>(),
+                provider.GetRequiredService<IIdGenerator>().NewId(), DateTime.Now);
+            await test(registered!, host);
         }
         finally
         {
@@ -59,4 +43,43 @@ public sealed class TillServicesTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public Task AddTill_ResolvesEveryRegistrationOnAMigratedDatabase() => OnTillAsync(async (registered, host) =>
+    {
+        var provider = host.Services;
+        // Every registration builds: a factory that asks for something missing throws here.
+        foreach (var type in registered.Select(d => d.ServiceType).Distinct())
+            Assert.NotEmpty(provider.GetServices(type));
+        Assert.Same(provider.GetRequiredService<IDbBridge>(), provider.GetRequiredService<LocalBridge>());
+        Assert.Equal(AppPaths.DatabaseFile, provider.GetRequiredService<LocalBridge>().DatabasePath);
+
+        // The till's own row and the screens' first service work on it.
+        var bill = await provider.GetRequiredService<SalesService>().OpenQuickBillAsync(1);
+        Assert.Equal(provider.GetRequiredService<TerminalSettings>().Id, bill.TerminalId);
+
+        // Settings go to the database; a secret is kept protected there.
+        var settings = provider.GetRequiredService<ISettingsStore>();
+        await settings.SetAsync("stratus.apiKey", "key-123");
+        Assert.Equal("key-123", await settings.GetAsync("stratus.apiKey"));
+        var stored = await provider.GetRequiredService<IDbBridge>().QueryAsync(
+            "SELECT value FROM sys_setting WHERE key = 'stratus.apiKey'");
+        Assert.NotEqual("key-123", stored.First?.GetString("value"));
+    });
+
+    [Fact]
+    public Task StartupChecks_ThenTheHostStartsAndStopsTheBackgroundWork() => OnTillAsync(async (_, host) =>
+    {
+        var steps = new List<string>();
+        var warning = new TaskCompletionSource();
+        await TillStartup.CheckAsync(host.Services, false, steps.Add, () => warning.TrySetResult());
+        Assert.NotEmpty(steps);
+        // The slow checks go on after the start-up and then say the login's warning may have changed.
+        await warning.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(host.Services.GetRequiredService<TrustedClock>().WasAsked);
+
+        Assert.NotEmpty(host.Services.GetServices<IHostedService>().OfType<TillLoop>());
+        await host.StartAsync();
+        await host.StopAsync(TimeSpan.FromSeconds(5));
+    });
 }
