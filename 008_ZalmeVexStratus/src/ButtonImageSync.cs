@@ -39,6 +39,7 @@ public sealed class ButtonImageSync
         var page = await _client.GetButtonImagesAsync(cursor, cancellationToken).ConfigureAwait(false);
         if (page is null || !page.Success) return 0;
 
+        Directory.CreateDirectory(_imagesFolder);
         // The till's product for each picture, unless its picture was chosen here or is already held.
         var wanted = new List<(StratusButtonImage Image, long ProductId)>();
         foreach (var image in page.Images)
@@ -60,7 +61,6 @@ public sealed class ButtonImageSync
         }
 
         var written = 0;
-        Directory.CreateDirectory(_imagesFolder);
         foreach (var batch in wanted.Chunk(BatchSize))
         {
             var data = await _client.GetButtonImageDataAsync(batch.Select(w => w.Image.Id), cancellationToken).ConfigureAwait(false);

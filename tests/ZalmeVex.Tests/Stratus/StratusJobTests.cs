@@ -57,6 +57,26 @@ public sealed class StratusJobTests(StratusStubFixture stub) : IClassFixture<Str
     }
 
     [Fact]
+    public async Task ButtonPicturesComeDownOnlyWhenTheirHashHolds()
+    {
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(png));
+        await stub.SeedAsync("products", """[{"id":603,"code":"603","name":"Торта"},{"id":604,"code":"604","name":"Пита"}]""");
+        // The second picture does not match its hash and must not be written.
+        await stub.SeedAsync("buttonImages", $"[{{\"id\":31,\"productId\":603,\"hash\":\"{hash}\",\"content\":\"{Convert.ToBase64String(png)}\"}},"
+            + $"{{\"id\":32,\"productId\":604,\"hash\":\"{hash}\",\"content\":\"AAAA\"}}]");
+        await new MasterDataSync(stub.Client(), _bridge).RunAsync(Ct, new HashSet<string> { "products" });
+        var images = Path.Combine(_folder, "images");
+
+        var written = await new ButtonImageSync(stub.Client(), _bridge, images).RunAsync(Ct);
+
+        var local = (await QueryAsync("SELECT id FROM md_product WHERE remote_id = 603;")).First!.GetInt64("id");
+        Assert.Equal(1, written);
+        Assert.Equal(png, await File.ReadAllBytesAsync(Path.Combine(images, $"product-{local}.png"), Ct));
+        Assert.Single(Directory.GetFiles(images));
+    }
+
+    [Fact]
     public async Task CatalogueMigrationSendsNewLocalProductsAndLeavesDoubtfulOnesToTheOperator()
     {
         await stub.SeedAsync("products", """[{"id":602,"code":"X-602","name":"Чај"}]""");
