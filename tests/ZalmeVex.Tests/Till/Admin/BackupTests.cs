@@ -1,0 +1,53 @@
+using ZalmeVex.Data;
+using ZalmeVex.Data.Stores;
+using ZalmeVex.Tests.CoreServices;
+using ZalmeVex.Till;
+
+namespace ZalmeVex.Tests.Till.Admin;
+
+public sealed class BackupTests
+{
+    [Fact]
+    public async Task ACopyGoesToTheFolder_AndIsRestoredAtTheNextStart()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("zv-backup-").FullName;
+        try
+        {
+            var settings = new SqliteSettingsStore(db.Bridge);
+            var clock = new TestClock();
+            var backup = new DatabaseBackup(db.Bridge, Path.Combine(dir, "copies"));
+            var worker = new BackupWorker(backup, settings, clock);
+            var rules = new BackupRules(backup, settings, clock, worker);
+            var dialogs = new ScriptedDialogs();
+
+            // A bad hour is refused; a good setting is saved and a copy made now goes to the folder too.
+            Assert.False(await rules.SaveAsync(this, dialogs, "25:99", string.Empty, false, 5));
+            Assert.True(await rules.SaveAsync(this, dialogs, "04:00", Path.Combine(dir, "usb"), false, 5));
+            Assert.True(await rules.NowAsync(this, dialogs));
+            var shown = await rules.LoadAsync();
+            Assert.Equal(BackupTone.Good, shown.Tone);
+            var copy = Assert.Single(shown.Copies);
+            Assert.Single(Directory.GetFiles(Path.Combine(dir, "usb"), "*.db.gz"));
+            // The daily copy is taken once the hour has passed, once a day.
+            Assert.NotNull(await worker.DailyAsync());
+            Assert.Null(await worker.DailyAsync());
+
+            // The packed copy is checked and parked; the next start puts it in place.
+            var live = Path.Combine(dir, "live.db");
+            File.WriteAllText(live, "old");
+            var restore = new RestoreRules(live, dialogs);
+            Assert.True(await restore.RestoreAsync(this, Directory.GetFiles(Path.Combine(dir, "usb"))[0], null, "", "", _ => { }));
+            Assert.True(DatabaseRestore.HasPending(live));
+            DatabaseRestore.ApplyPending(live, Path.Combine(dir, "copies"), clock.Now);
+            Assert.Equal(File.ReadAllBytes(copy.Path).Length, new FileInfo(live).Length);
+            // A file that is not a till database is refused.
+            Assert.False(await restore.RestoreAsync(this, live + "x", null, "", "", _ => { }));
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+    }
+}
