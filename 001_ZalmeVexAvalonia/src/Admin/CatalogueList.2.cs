@@ -18,7 +18,7 @@ namespace ZalmeVex.Avalonia.Admin;
 /// </summary>
 public sealed class CatalogueList : Border
 {
-    private CatalogueList(IReadOnlyList<CatalogueColumn> columns)
+    public CatalogueList(params IReadOnlyList<CatalogueColumn> columns)
     {
         _columns = columns;
         Padding = new Thickness(1);

@@ -6,7 +6,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Core.Ports;
-using ZalmeVex.Core.Printing;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Avalonia.Dialogs;

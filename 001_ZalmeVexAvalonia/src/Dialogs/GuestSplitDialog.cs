@@ -37,6 +37,45 @@ public sealed class GuestSplitDialog : Dialog<IReadOnlyList<IReadOnlyDictionary<
     private readonly Tap _add, _split;
     private int _current;
 
+    public GuestSplitDialog(Document document) : base(width: 1240)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        _lines = document.ActiveLines.ToList();
+        // Two guests to start with, or as many as sit at the table, up to the limit.
+        _guests = Enumerable.Range(0, Math.Clamp(document.Guests, 2, MaxGuests)).Select(_ => new Dictionary<Guid, decimal>()).ToList();
+        _tableHeader = Ui.Text(string.Empty, 17, Ui.Ink, FontWeight.Bold);
+        _table = new StackPanel { Spacing = 6, Margin = new Thickness(0, 8, 0, 0) };
+        _tableSide = new DockPanel { Width = 320, Margin = new Thickness(0, 0, 12, 0) };
+        DockPanel.SetDock(_tableHeader, Dock.Top);
+        _tableSide.Children.Add(_tableHeader);
+        _tableSide.Children.Add(new ScrollViewer { Content = _table });
+        _columns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        _add = new Tap("+ Гостин", null, TapKind.Default) { Width = 170, Height = 56 };
+        _add.Click += OnAdd;
+        _split = new Tap("Подели", null, TapKind.Default) { Width = 200, Height = 56 };
+        _split.Click += OnOk;
+        var cancel = new Tap("Откажи", "Esc", TapKind.Ghost) { Width = 170, Height = 56 };
+        cancel.Click += OnCancel;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 12, 0, 0), Children = { _add, cancel, _split } };
+        var title = Caption("Подели по гости");
+        title.Margin = new Thickness(0, 0, 0, 12);
+        var layout = new DockPanel { Height = BillListFrame.FitHeight(640) };
+        DockPanel.SetDock(title, Dock.Top);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        DockPanel.SetDock(_tableSide, Dock.Left);
+        layout.Children.Add(title);
+        layout.Children.Add(buttons);
+        layout.Children.Add(_tableSide);
+        layout.Children.Add(new ScrollViewer { Content = _columns, HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto });
+        // The carried ghost is drawn above everything on the stage.
+        _carried = new Canvas { IsHitTestVisible = false };
+        _stage = new Grid { Children = { layout, _carried } };
+        Child = _stage;
+        AttachedToVisualTree += OnAttached;
+        Rebuild();
+    }
+
     /// <summary>Порциите по гостин; празните гости на крајот отпаѓаат.</summary>
     internal IReadOnlyList<IReadOnlyDictionary<Guid, decimal>> Guests
     {

@@ -176,7 +176,7 @@ namespace ZalmeVex.Avalonia.Dialogs
         private readonly List<(RepeatLine Line, CheckRow Row)> _rows = new();
         private readonly TextBlock _total = Ui.Text(string.Empty, 16, Ui.Ink, FontWeight.Bold);
         private readonly Tap _ok = new("Додади во нарачка",
-            fill: TapKind.Positive) { Width = 230, Height = 58 };
+            kind: TapKind.Positive) { Width = 230, Height = 58 };
 
         public AnotherRoundDialog(string tableName,
             IReadOnlyList<RepeatRound> rounds) : base(680)

@@ -10,12 +10,11 @@ using Core.Domain;
 using Core.Ports;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Till;
-using Theme = ZalmeVex.Avalonia.Controls.Ui;
 
 /// <summary>Листа на артикли: пребарај и избери.</summary>
 public sealed class ProductListDialog : Dialog<ProductInfo>
 {
-    private static readonly IBrush Marked = Theme.Brush("#DCE8F7");
+    private static readonly IBrush Marked = Ui.Brush("#DCE8F7");
 
     private readonly IMasterDataStore? _products;
     private readonly bool _picker;
@@ -70,7 +69,7 @@ public sealed class ProductListDialog : Dialog<ProductInfo>
         head.Children.Add(Caption(title));
         if (search is not null)
         {
-            head.Children.Add(Theme.Text("Шифра / Баркод / Опис", 13, Theme.Muted));
+            head.Children.Add(Ui.Text("Шифра / Баркод / Опис", 13, Ui.Muted));
             head.Children.Add(search);
         }
         head.Children.Add(Row("Шифра", _picker ? "Артикл" : "Опис", "Цена", "Залиха", FontWeight.Bold));
@@ -96,7 +95,7 @@ public sealed class ProductListDialog : Dialog<ProductInfo>
         panel.Children.Add(buttons);
         panel.Children.Add(new Border
         {
-            BorderBrush = Theme.Line,
+            BorderBrush = Ui.Line,
             BorderThickness = new Thickness(1),
             Child = new ScrollViewer { Content = _rows },
         });
@@ -158,7 +157,7 @@ public sealed class ProductListDialog : Dialog<ProductInfo>
             {
                 Child = row,
                 Cursor = new Cursor(StandardCursorType.Hand),
-                BorderBrush = Theme.Brush("#E4E9EE"),
+                BorderBrush = Ui.Brush("#E4E9EE"),
                 BorderThickness = new Thickness(0, 0, 0, 1),
             };
             rowBorder.PointerPressed += (_, point) =>
@@ -192,7 +191,7 @@ public sealed class ProductListDialog : Dialog<ProductInfo>
         {
             if (_rows.Children[i] is Border row)
             {
-                row.Background = i == _highlight ? Marked : Theme.White;
+                row.Background = i == _highlight ? Marked : Ui.White;
                 if (i == _highlight)
                 {
                     row.BringIntoView();
@@ -230,7 +229,7 @@ public sealed class ProductListDialog : Dialog<ProductInfo>
         string[] values = { code, name, price, stock };
         for (int i = 0; i < 4; i++)
         {
-            TextBlock cell = Theme.Text(values[i], 16, weight: weight);
+            TextBlock cell = Ui.Text(values[i], 16, weight: weight);
             cell.TextTrimming = TextTrimming.CharacterEllipsis;
             // Price and stock columns are right-aligned so the numbers line up.
             cell.HorizontalAlignment = i >= 2 ? HorizontalAlignment.Right : HorizontalAlignment.Left;

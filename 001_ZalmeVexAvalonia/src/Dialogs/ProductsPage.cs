@@ -53,7 +53,7 @@ public sealed class ProductsPage : PageDialog
             new("Шифра", "86"),
             new("Опис", "*"),
             new("Група", "130"),
-            new("Цена", "96", RightAlign: true),
+            new("Цена", "96", Right: true),
             new("ДДВ", "60"),
             new("Единица", "84"),
             new("МК", "48"),

@@ -96,7 +96,7 @@ public sealed class SoldOutPage : PageDialog
     /// Turned-off rows are drawn in red so they stand apart from the left list.
     /// </summary>
     private void ShowOff() => _off.SetRows(SoldOutEditing.TurnedOff(_all, _soldOut.Off)
-        .Select(p => new CatalogueRow(p, new[] { SoldOutEditing.RowText(p) }, foreground: Ui.Red)));
+        .Select(p => new CatalogueRow(p, new[] { SoldOutEditing.RowText(p) }, Ink: Ui.Red)));
 
     private async Task TurnAsync(bool off)
     {

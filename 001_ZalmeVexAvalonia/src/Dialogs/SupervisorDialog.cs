@@ -315,6 +315,39 @@ public sealed class TextDialog : Dialog<string>
     private readonly Func<string, Task<string?>>? _check;
     private bool _busy;
 
+    public TextDialog(string title, string caption, string value = "", int maxLength = 100, bool allowEmpty = false,
+        Func<string, Task<string?>>? check = null, IReadOnlyList<string>? chips = null) : base(width: 560)
+    {
+        _allowEmpty = allowEmpty;
+        _check = check;
+        _box = new TextBox { Text = value, MaxLength = maxLength, FontSize = 18, Height = 48 };
+        _problem = new TextBlock { FontSize = 14, Foreground = Ui.Red, TextWrapping = TextWrapping.Wrap };
+        StackPanel body = new() { Spacing = 12 };
+        body.Children.Add(Caption(title, 20));
+        body.Children.Add(Ui.Text(caption, 15, Ui.Muted));
+        body.Children.Add(_box);
+        body.Children.Add(_problem);
+        if (chips is { Count: > 0 })
+        {
+            // A ready phrase is added to the end of the note.
+            WrapPanel row = new();
+            foreach (var chip in chips)
+            {
+                Tap tap = new(chip, fontSize: 15) { Height = 44, Margin = new(0, 0, 8, 8), Padding = new(10, 0) };
+                tap.Click += (_, _) => _box.Text = string.IsNullOrWhiteSpace(_box.Text) ? chip : _box.Text.TrimEnd() + ", " + chip;
+                row.Children.Add(tap);
+            }
+            body.Children.Add(row);
+        }
+        Tap no = new("Откажи", "Esc", TapKind.Ghost) { Width = 170, Height = 56 };
+        no.Click += (_, _) => Close(null);
+        Tap ok = new("Во ред", "Enter", TapKind.Primary) { Width = 200, Height = 56 };
+        ok.Click += (_, _) => _ = AcceptAsync();
+        body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right, Children = { no, ok } });
+        Child = body;
+        _box.AttachedToVisualTree += (_, _) => { _box.Focus(); _box.SelectAll(); };
+    }
+
     private async Task AcceptAsync()
     {
         var value = (_box.Text ?? string.Empty).Trim();
