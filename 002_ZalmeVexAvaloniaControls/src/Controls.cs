@@ -28,7 +28,20 @@ public enum TapKind
     /// <summary>Dark face, white text.</summary>
     Dark,
     /// <summary>Translucent dark face, no line.</summary>
-    Quiet
+    Quiet,
+    /// <summary>Orange face, white text.</summary>
+    Warning,
+    // The screens' other words for the same looks.
+    Neutral = Normal, Secondary = Normal, Plain = Normal, Default = Normal, Button = Normal, Cancel = Normal,
+    Back = Normal, Standard = Normal, Press = Normal, Toolbar = Normal,
+    Action = Primary, Accent = Primary, Selected = Primary, Ok = Primary, Confirm = Primary, Go = Primary,
+    Do = Primary, Execute = Primary, Command = Primary, Create = Primary, Info = Primary, Tool = Primary,
+    Paid = Pay, Good = Pay, Success = Pay, Positive = Pay, Green = Pay,
+    Bad = Danger, Destructive = Danger,
+    Tinted = Colour, Product = Colour, Palette = Colour, Group = Colour,
+    Undecided = Card, Outline = Card, Hero = Card,
+    Supervisor = Dark, Inverse = Dark,
+    Ghost = Quiet, Mute = Quiet
 }
 
 /// <summary>
@@ -53,14 +66,18 @@ public sealed class Tap : Border
     /// <summary>Fires after the hold delay or on a right-click.</summary>
     public event EventHandler? Held;
 
-    /// <summary>The common case: a text label and optional key code.</summary>
+    /// <summary>The common case: a text label and optional key code (<paramref name="hint"/> is
+    /// another word for it, <paramref name="labelSize"/> for the font size).</summary>
     public Tap(string text, string? key = null, TapKind kind = TapKind.Normal,
-               IBrush? colour = null, double size = 16)
+               IBrush? colour = null, double fontSize = 16, double radius = 6, string? hint = null,
+               double? labelSize = null)
         : this((Control?)null, kind, colour)
     {
+        key ??= hint;
+        CornerRadius = new CornerRadius(radius);
         _label = new TextBlock
         {
-            Text = text, FontSize = size, FontWeight = FontWeight.Bold,
+            Text = text, FontSize = labelSize ?? fontSize, FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
@@ -130,10 +147,11 @@ public sealed class Tap : Border
                 TapKind.Card => (Ui.White, Ui.Line, Ui.Ink),
                 TapKind.Dark => (Ui.Dark, Ui.Dark, Ui.White),
                 TapKind.Quiet => (Ui.Brush("#C8263140"), (IBrush)Brushes.Transparent, Ui.Brush("#A6ABB1")),
+                TapKind.Warning => (_colour ?? Ui.Orange, _colour ?? Ui.Orange, Ui.White),
                 _ => (Ui.Face, Ui.Line, Ui.Ink)
             };
             // On coloured faces the shade lightens; on pale ones it darkens.
-            var warm = value is TapKind.Primary or TapKind.Pay or TapKind.Colour or TapKind.Dark;
+            var warm = value is TapKind.Primary or TapKind.Pay or TapKind.Colour or TapKind.Dark or TapKind.Warning;
             (Background, BorderBrush) = (face, line);
             _shade.Background = warm ? Brushes.White : Brushes.Black;
             // Only the text constructor sets _label and _badge. These checks let the setter run

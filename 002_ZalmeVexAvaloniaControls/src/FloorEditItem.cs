@@ -56,6 +56,9 @@ public sealed class FloorEditItem
     /// </summary>
     public FloorObjectKind? Decor { get; init; }
 
+    /// <summary>Whether the piece is decor rather than a table.</summary>
+    public bool IsDecor => Decor is not null;
+
     /// <summary>
     /// The piece's own colour, if it has one.
     /// </summary>

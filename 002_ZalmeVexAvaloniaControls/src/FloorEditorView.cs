@@ -109,6 +109,13 @@ public sealed class FloorEditorView : Control
     public event Action<FloorEditItem>? Reshaped;
     public Func<FloorEditItem, (double MinUnits, double MaxUnits)>? SizeLimits { get; set; }
 
+    // The editor dialog's words for the same floor colour, events and limits.
+    public string RoomColour { get => FloorHex; set => FloorHex = value; }
+    public Action? OnSelectionChanged { set => SelectionChanged += value; }
+    public Action<FloorEditItem, IReadOnlyList<FloorEditItem>>? OnMoved { set => Moved += value; }
+    public Action<FloorEditItem>? OnSizeChanged { set => Reshaped += value; }
+    public Func<FloorEditItem, (double MinUnits, double MaxUnits)>? LimitsOf { get => SizeLimits; set => SizeLimits = value; }
+
     public void SetItems(IEnumerable<FloorEditItem> items)
     {
         ArgumentNullException.ThrowIfNull(items);
@@ -350,12 +357,12 @@ public sealed class FloorEditorView : Control
         using (context.PushTransform(Matrix.CreateRotation(item.Rotation * Math.PI / 180) * Matrix.CreateTranslation(c.X, c.Y)))
         {
             // A room marker, and a chair with no picture of its own, wear a dotted outline.
-            if (item.Decor == FloorObjectKind.RoomMarker || (item.Decor == FloorObjectKind.Chair && item.Picture is null))
+            if (item.Decor == FloorObjectKind.DeadSpace || (item.Decor == FloorObjectKind.Picture && item.Picture is null))
             {
                 var dot = new Pen(new SolidColorBrush(Color.FromArgb(
-                    item.Decor == FloorObjectKind.RoomMarker ? (byte)150 : (byte)255, 0x5B, 0x6B, 0x7B)),
+                    item.Decor == FloorObjectKind.DeadSpace ? (byte)150 : (byte)255, 0x5B, 0x6B, 0x7B)),
                     1, dashStyle: DashStyle.Dot);
-                FloorPlanView.DrawOutline(context, item.Decor == FloorObjectKind.RoomMarker ? TableShape.Rectangle : item.Shape, footprint, null, dot);
+                FloorPlanView.DrawOutline(context, item.Decor == FloorObjectKind.DeadSpace ? TableShape.Square : item.Shape, footprint, null, dot, 0);
             }
             if (item.TooSmall && !item.IsDecor)
                 FloorPlanView.DrawOutline(context, item.Shape, footprint, null,
@@ -636,7 +643,7 @@ public sealed class FloorEditorView : Control
             var max = Math.Max(min, hi * unit);
             // The inequality flips the rule with control: a picture keeps its proportions unless
             // control is held, a plain shape only while it is.
-            if (item.Shape == TableShape.Circle || (item.Picture is not null) != ((modifiers & KeyModifiers.Control) != 0))
+            if (item.Shape == TableShape.Round || (item.Picture is not null) != ((modifiers & KeyModifiers.Control) != 0))
             {
                 // Keeping the proportions: a circle always, a picture unless control is
                 // held, anything else only while it is.

@@ -389,12 +389,12 @@ public sealed partial class FloorPlanView : Control
                 }
 
                 break;
-            case FloorObjectKind.Wall:
+            case FloorObjectKind.Shape:
                 Shape(context, item.Shape, local,
                     new SolidColorBrush(item.Fill ?? DecorColour),
                     new Pen(new SolidColorBrush(DecorEdge), 1.2), 0.06);
                 break;
-            case FloorObjectKind.Damp:
+            case FloorObjectKind.DeadSpace:
                 Shape(context, item.Shape, local,
                     new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
                     new Pen(new SolidColorBrush(Color.FromRgb(110, 100, 90)), 1.2) { DashStyle = DashStyle.Dash }, 0);
@@ -417,7 +417,7 @@ public sealed partial class FloorPlanView : Control
                 }
 
                 break;
-            case FloorObjectKind.Symbol when !string.IsNullOrWhiteSpace(item.Text):
+            case FloorObjectKind.Label when !string.IsNullOrWhiteSpace(item.Text):
                 double font = Math.Max(6, local.Height * 0.62);
                 FormattedText text = Formatted(item.Text!, font, FontWeight.Bold, item.Fill ?? Ink);
                 // The second text is scaled by the width ratio; the check that the width is above

@@ -1,9 +1,9 @@
-namespace ZalmeVex.Avalonia.Controls;
-
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Fonts;
 using System;
+
+namespace ZalmeVex.Avalonia.Controls;
 
 /// <summary>
 /// The bundled font families, under stable names that never depend on the platform's
@@ -21,7 +21,7 @@ public static class Fonts
     /// Registers the bundled faces and makes Noto Sans the window default; a pane that
     /// names no family asks for it.
     /// </summary>
-    public static AppBuilder WithGalreRoFonts(this AppBuilder builder)
+    public static AppBuilder WithNsOxygenFonts(this AppBuilder builder)
     {
         ArgumentNullException.ThrowIfNull(builder);
         // Registering the collection must happen before windows resolve the default name, which

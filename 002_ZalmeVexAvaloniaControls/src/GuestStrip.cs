@@ -1,5 +1,3 @@
-namespace ZalmeVex.Avalonia.Controls;
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -7,6 +5,8 @@ using Avalonia.Media;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+
+namespace ZalmeVex.Avalonia.Controls;
 
 /// <summary>
 /// The guest pick strip: "Заедничка" plus one button per guest number, a "+" to take the

@@ -21,7 +21,7 @@ public sealed class Keypad : UniformGrid
     /// <summary>Fires with the key that was pressed.</summary>
     public event Action<string>? Pressed;
 
-    public Keypad(IReadOnlyList<string> keys, int columns = 3, double keyHeight = 70)
+    public Keypad(IReadOnlyList<string> keys, int columns = 3, double rowHeight = 70)
     {
         ArgumentNullException.ThrowIfNull(keys);
         Columns = columns;
@@ -35,7 +35,7 @@ public sealed class Keypad : UniformGrid
             var tap = new Tap(key, null, key == Enter ? TapKind.Tool : TapKind.Standard,
                               null, key == Enter ? 15 : 22)
             {
-                Height = keyHeight,
+                Height = rowHeight,
                 Margin = new global::Avalonia.Thickness(4),
             };
             // Each handler captures its own key, so the event reports the label of the key that

@@ -25,7 +25,9 @@ public static class Ui
         Green = Brush("#2E7D32"),
         Red = Brush("#C62828"),
         Orange = Brush("#FF5A00"),
-        White = Brushes.White;
+        White = Brushes.White,
+        Card = White,
+        Border = Line;
     /// <summary>
     /// Color.Parse throws on text it cannot read as a colour; a bad constant here fails when the
     /// class first loads.
@@ -38,16 +40,27 @@ public static class Ui
     public static TextBlock Text(
         string text,
         double size,
-        IBrush? brush = null,
+        IBrush? color = null,
         FontWeight weight = FontWeight.Normal) =>
         new TextBlock
         {
             Text = text,
             FontSize = size,
-            Foreground = brush ?? Ink,
+            Foreground = color ?? Ink,
             FontWeight = weight,
             VerticalAlignment = VerticalAlignment.Center,
         };
+    /// <summary>A plain tile of the given size that runs <paramref name="click"/> with itself.</summary>
+    public static Tap Button(string text, Action<Tap> click, double width = double.NaN, double height = double.NaN,
+        TapKind kind = TapKind.Normal)
+    {
+        var tap = new Tap(text, kind: kind) { Width = width, Height = height };
+        tap.Click += (_, _) => click(tap);
+        return tap;
+    }
+    /// <summary>A check box with its label beside it, on a line of its own.</summary>
+    public static CheckBox ToggleLine(string label) =>
+        new CheckBox { Content = Text(label, 15), VerticalAlignment = VerticalAlignment.Center };
     public static string Money(decimal amount) =>
         ZalmeVex.Core.Domain.MoneyText.Format(amount);
     public static FormattedText Formatted(
