@@ -96,7 +96,7 @@ public sealed class PhoneTables : IAsyncDisposable
         var mineOnly = !overview && await _settings.GetBoolAsync(SettingKeys.FloorMineOnly(user.Id), false).ConfigureAwait(false);
         var seeOthers = await _settings.GetBoolAsync("tables.waiters_see_other_amounts", true).ConfigureAwait(false);
 
-        var open = await _documents.GetOpenAsync(storeId: null).ConfigureAwait(false);
+        var open = await _documents.GetOpenAsync(ownerUserId: null).ConfigureAwait(false);
         var byTable = open.Where(o => o.TableId != null)
                           .GroupBy(o => o.TableId!.Value)
                           .ToDictionary(g => g.Key, g => g.OrderBy(o => o.OpenedAt).ToList());
@@ -144,33 +144,34 @@ public sealed class PhoneTables : IAsyncDisposable
                 }
             }
 
-            // A lock held elsewhere wins over everything, then free, then ownership. Outside the
-            // overview, a table with no bills of this waiter is Others, so Busy is reached only in
-            // the overview.
-            var state = held != null ? TableState.Taken
+            // A lock held elsewhere wins over everything, then free, then a bill given, then ownership. Outside the
+            // overview, a table with no bills of this waiter is OtherWaiter; in the overview every
+            // busy table is drawn as Mine, which its legend calls occupied.
+            var state = held != null ? TableState.Locked
                 : !busy ? TableState.Free
-                : overview ? (bills!.Any(b => b.OwnerUserId == user.Id) ? TableState.Mine : TableState.Busy)
-                : bills!.All(b => b.OwnerUserId != user.Id) ? TableState.Others
+                : bills!.Any(b => b.PreBillPrintedAt != null) ? TableState.BillPrinted
+                : overview ? TableState.Mine
+                : bills!.All(b => b.OwnerUserId != user.Id) ? TableState.OtherWaiter
                 : bills!.Any(b => b.OwnerUserId == user.Id) ? TableState.Mine
-                : TableState.Busy;
+                : TableState.Mine;
 
             tiles.Add(new PhoneTableTile(
                 table.Id, table.Name, state,
                 // Amounts only where this waiter may see them.
-                total: busy && bills!.Any(b => TableAccess.MaySeeAmount(user, b.OwnerUserId, seeOthers))
+                Amount: busy && bills!.Any(b => TableAccess.MaySeeAmount(user, b.OwnerUserId, seeOthers))
                     ? MoneyText.Format(bills!.Sum(b => b.Total.Amount)) : null,
-                minutes: busy ? FloorTimer.Minutes(bills!.Min(b => b.OpenedAt), now) : null,
-                late: busy && FloorTimer.Of(bills!.Min(b => b.OpenedAt),
+                Minutes: busy ? FloorTimer.Minutes(bills!.Min(b => b.OpenedAt), now) : null,
+                Late: busy && FloorTimer.Of(bills!.Min(b => b.OpenedAt),
                                             bills!.Max(b => b.LastOrderAt), now, timers) != default,
-                guests: busy ? bills!.Sum(b => b.Guests) : 0,
-                servedBy: served,
-                hasRemark: busy && !string.IsNullOrWhiteSpace(memo?.Note),
-                reservedAt: !busy && memo is { IsReserved: true }
+                Guests: busy ? bills!.Sum(b => b.Guests) : 0,
+                Owner: served,
+                HasNote: busy && !string.IsNullOrWhiteSpace(memo?.Note),
+                Reservation: !busy && memo is { IsReserved: true }
                     ? (memo.ReservedTime + " " + memo.ReservedName).Trim() : null,
-                heldBy: held == null ? null : $"{held.DeviceName} · {held.UserName}",
-                mineOnlyMuffled: mineOnly && busy && bills!.All(b => b.OwnerUserId != user.Id),
-                kitchen: KitchenOf(bills, kitchen)?.Text,
-                kitchenDone: KitchenOf(bills, kitchen)?.Done ?? false));
+                HeldBy: held == null ? null : $"{held.DeviceName} · {held.UserName}",
+                Faded: mineOnly && busy && bills!.All(b => b.OwnerUserId != user.Id),
+                Kitchen: KitchenOf(bills, kitchen)?.Text,
+                KitchenDone: KitchenOf(bills, kitchen)?.Done ?? false));
         }
 
         // Messages for this business day.
