@@ -59,7 +59,7 @@ public sealed class PhoneTablesTests
         pulse.Open("remote-test.example");
         Assert.NotNull(await session.LogInAsync("1111"));   // a waiter
         Assert.Null(session.User);
-        for (var i = 0; i < PulseAccess.MaxFailures; i++) await session.LogInAsync("0000");
+        for (var i = 0; i < PulseAccess.MaxFailures; i++) await session.LogInAsync("9876");
         Assert.NotNull(await session.LogInAsync("3333"));   // locked out, even with the right PIN
         Assert.Null(session.User);
     }
