@@ -30,7 +30,7 @@ public sealed class PhoneHost : IAsyncDisposable
     /// <summary>The server's own container, for scopes like a phone's connection.</summary>
     public IServiceProvider Services { get; private set; } = null!;
 
-    private PhoneHost(string folder, LocalBridge bridge, Action<IServiceCollection> extra)
+    private PhoneHost(string folder, LocalBridge bridge, Action<IServiceCollection> extra, PhoneTls? tls)
     {
         _folder = folder;
         _bridge = bridge;
@@ -44,7 +44,7 @@ public sealed class PhoneHost : IAsyncDisposable
         Locks = new TableLocks(clock);
         Board = new KitchenBoard(new SqliteKitchenTicketStore(bridge), clock);
         var audit = new SqliteAuditLog(bridge, ids, clock, Guid.Empty);
-        _server = new PhoneServer(new PhoneServerOptions(0, null, LoopbackOnly: true), services =>
+        _server = new PhoneServer(new PhoneServerOptions(0, tls, LoopbackOnly: true), services =>
         {
             services.AddSingleton<IDbBridge>(bridge);
             services.AddSingleton<IClock>(clock);
@@ -70,13 +70,13 @@ public sealed class PhoneHost : IAsyncDisposable
         });
     }
 
-    public static async Task<PhoneHost> StartAsync(Action<IServiceCollection>? extra = null)
+    public static async Task<PhoneHost> StartAsync(Action<IServiceCollection>? extra = null, bool tls = false)
     {
         var folder = Directory.CreateTempSubdirectory("zv-phone-").FullName;
         var bridge = new LocalBridge(Path.Combine(folder, "till.db"));
         await new MigrationRunner(bridge).MigrateAsync();
         await DemoData.SeedIfEmptyAsync(bridge, new UuidV7Generator());
-        var host = new PhoneHost(folder, bridge, extra ?? (_ => { }));
+        var host = new PhoneHost(folder, bridge, extra ?? (_ => { }), tls ? PhoneCertificate.LoadOrCreate(folder) : null);
         await host._server.StartAsync();
         return host;
     }
@@ -84,7 +84,13 @@ public sealed class PhoneHost : IAsyncDisposable
     /// <summary>A client that keeps no cookies and follows no redirects, so each answer is seen as sent.</summary>
     public HttpClient Client(string? cookie = null)
     {
-        var client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false })
+        var client = new HttpClient(new HttpClientHandler
+        {
+            UseCookies = false, AllowAutoRedirect = false,
+            // The till's own certificate is self-signed: trust exactly the one in its folder.
+            ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
+                certificate?.Thumbprint == PhoneCertificate.LoadOrCreate(_folder).Leaf.Thumbprint,
+        })
         {
             BaseAddress = Address,
             Timeout = TimeSpan.FromSeconds(20),

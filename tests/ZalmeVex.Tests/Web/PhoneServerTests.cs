@@ -111,9 +111,12 @@ public sealed class PhoneServerTests
 
         var batch = await Json(client, "/till/batch", token, new JsonObject
         {
-            ["commands"] = new JsonArray(new JsonObject { ["sql"] = "UPDATE md_user SET display_name = display_name WHERE id <= 3" }),
+            ["commands"] = new JsonArray(
+                new JsonObject { ["sql"] = "UPDATE md_user SET display_name = display_name WHERE id <= 3" },
+                new JsonObject { ["sql"] = "SELECT display_name AS name FROM md_user WHERE id = 2", ["rows"] = true }),
         });
         Assert.Equal(3, batch["results"]![0]!["affected"]!.GetValue<int>());
+        Assert.Equal("Ана", batch["results"]![1]!["rows"]![0]!["name"]!["s"]!.GetValue<string>());
 
         var table = Guid.NewGuid();
         var take = await Json(client, "/till/locks/take", token, new JsonObject { ["table"] = table.ToString(), ["userId"] = 1, ["userName"] = "Марко" });
@@ -122,6 +125,16 @@ public sealed class PhoneServerTests
         var pulse = await Json(client, "/till/pulse", token, new JsonObject { ["holds"] = new JsonArray(table.ToString()) });
         Assert.Equal(table, pulse["locks"]![0]!["table"]!.GetValue<Guid>());
         Assert.True(pulse["floor"]!.GetValue<int>() > 0);
+    }
+
+    [Fact]
+    public async Task Tls_ServesWithTheCertificateKeptInTheFolder_AndTheCookieIsSecure()
+    {
+        await using var host = await PhoneHost.StartAsync(tls: true);
+        Assert.Equal("https", host.Address.Scheme);
+        Assert.Contains("Каса 1", await host.Client().GetStringAsync("/till/ping"));
+        using var paired = await host.Client().PostAsync("/pair", Form(host.Pairing.NewCode(3, DeviceKind.Phone, null, false), "Марко"));
+        Assert.Contains("secure", paired.Headers.GetValues("Set-Cookie").Single(), StringComparison.OrdinalIgnoreCase);
     }
 
     private static FormUrlEncodedContent Form(string code, string name) =>
