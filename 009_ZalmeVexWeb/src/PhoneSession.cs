@@ -51,7 +51,7 @@ public sealed class PhoneSession
     /// and the audit entries are keyed on it.</summary>
     public Guid PhoneId { get; set; }
 
-    /// <summary>Only the Classic mode remembers the phone's user for the
+    /// <summary>Only the Own mode (a waiter's own phone) remembers the phone's user for the
     /// rest of the business day.</summary>
     public PhoneMode PhoneMode { get; set; }
 
@@ -67,11 +67,11 @@ public sealed class PhoneSession
     /// <summary>The stations this phone's waiter covers.</summary>
     public IReadOnlyList<long> Stations { get; set; } = Array.Empty<long>();
 
-    /// <summary>In Classic mode, a waiter who logged in on this phone today
+    /// <summary>In Own mode, a waiter who logged in on this phone today
     /// comes back without a new PIN.</summary>
     public async Task ResumeAsync()
     {
-        // Resuming never happens remotely, over an existing user, outside Classic mode, or without
+        // Resuming never happens remotely, over an existing user, outside Own mode, or without
         // a store and a day rule; any of these leaves the phone waiting for a PIN.
         if (IsRemote || User is not null || PhoneMode != PhoneMode.Own
             || _logins is null || Today is not { } day || _logins.Who(PhoneId, day) is not { } userId) return;
@@ -85,7 +85,7 @@ public sealed class PhoneSession
         if (IsRemote) return await LogInRemotelyAsync(pin);
         // A local login skips the remote lockout and the supervisor check.
         var user = await _login.LoginAsync(pin);
-        // In Classic mode the store remembers who is on this phone, today only.
+        // In Own mode the store remembers who is on this phone, today only.
         if (user is not null && PhoneMode == PhoneMode.Own && _logins is not null
             && Today is { } day) _logins.Remember(PhoneId, user.Id, day);
         Changed?.Invoke();

@@ -45,6 +45,26 @@ public sealed class PhoneTablesTests
         Assert.NotNull(mine.Amount);
     }
 
+    [Theory]
+    [InlineData(PhoneMode.Own, true)]
+    [InlineData(PhoneMode.Shared, false)]
+    public async Task OwnPhone_BringsTheWaiterBackForTheDay_ASharedOneAsksAgain(PhoneMode mode, bool resumes)
+    {
+        await using var host = await PhoneHost.StartAsync();
+        var phone = Guid.NewGuid();
+        await using (var first = host.Services.CreateAsyncScope())
+        {
+            var session = first.ServiceProvider.GetRequiredService<PhoneSession>();
+            (session.PhoneId, session.PhoneMode) = (phone, mode);
+            await session.LogInAsync("1111");
+        }
+        await using var next = host.Services.CreateAsyncScope();
+        var again = next.ServiceProvider.GetRequiredService<PhoneSession>();
+        (again.PhoneId, again.PhoneMode) = (phone, mode);
+        await again.ResumeAsync();
+        Assert.Equal(resumes, again.User?.Id == 1);
+    }
+
     [Fact]
     public async Task RemoteLogin_IsForSupervisorsOnly_AndLocksOutAfterFiveMisses()
     {
