@@ -96,7 +96,7 @@ public sealed class TouchKeyboard : Border
 
     private UniformGrid Row(IReadOnlyList<string> keys)
     {
-        var grid = new UniformGrid { Rows = 1, Columns = keys.Count, Height = 64 };
+        var grid = new UniformGrid { Rows = 1, Columns = keys.Count, Height = 52 };
         foreach (var key in keys)
         {
             var label = key.Length == 1 && _shift ? key.ToUpperInvariant() : key;

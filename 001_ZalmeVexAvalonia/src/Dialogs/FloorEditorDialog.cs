@@ -101,7 +101,7 @@ public sealed class FloorEditorDialog : Dialog<string>
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = _tools
         };
-        _floor = new FloorEditorView(_pictures)
+        _floor = new FloorEditorView
         {
             RoomColour = Palette.Hex(0xFAF3E2),
             OnSelectionChanged = ShowSelection,
