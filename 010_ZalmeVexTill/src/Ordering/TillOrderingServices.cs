@@ -1,0 +1,21 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Printing;
+
+namespace ZalmeVex.Till;
+
+/// <summary>The selling side's services that the till registers through <see cref="AddTillOrdering"/>.</summary>
+public static class TillOrderingServices
+{
+    /// <summary>The kitchen slips (also the phones' round printer).</summary>
+    public static IServiceCollection AddTillOrdering(this IServiceCollection services)
+    {
+        services.AddSingleton(sp => new KitchenSlips(sp.GetRequiredService<SlipService>(), sp.GetRequiredService<IStationStore>(),
+            sp.GetRequiredService<IMasterDataStore>(), sp.GetRequiredService<ISettingsStore>(),
+            sp.GetRequiredService<ISlipFailureStore>(), sp.GetRequiredService<IIdGenerator>(), sp.GetRequiredService<IClock>(),
+            sp.GetService<KitchenBoard>()));
+        services.AddSingleton<IRoundPrinter>(sp => sp.GetRequiredService<KitchenSlips>());
+        return services;
+    }
+}

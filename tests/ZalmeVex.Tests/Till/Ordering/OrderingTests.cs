@@ -1,0 +1,112 @@
+using ZalmeVex.Core.Domain;
+using ZalmeVex.Core.Domain.Documents;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Till;
+
+namespace ZalmeVex.Tests.Till.Ordering;
+
+public sealed class OrderingTests
+{
+    private static readonly ProductInfo Espresso = TillDb.Product(101, "Еспресо", 80m);
+    private static readonly ProductInfo Pizza = TillDb.Product(301, "Пица", 450m);
+
+    [Fact]
+    public async Task A_table_bill_gets_a_round_is_split_and_both_parts_are_paid_with_fiscal_receipts()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var bill = await till.Sales.OpenBillAsync(TillDb.Marko.Id, Guid.NewGuid(), "Маса 4");
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, bill);
+
+        await order.AddAsync(Espresso, 2m);
+        await order.AddAsync(Pizza, 1m);
+        Assert.True(order.HasPendingRound);
+        var slip = await order.ConfirmRoundAsync();
+        Assert.True(slip.Success, slip.Message);
+        Assert.False(order.HasPendingRound);
+        Assert.Contains("Пица", await File.ReadAllTextAsync(till.SlipFile));
+
+        // The pizza goes to a part of its own; the espressos stay.
+        var pizzaLine = order.Lines().Single(l => l.Name == "Пица");
+        till.Dialogs.Answers.Enqueue(new Dictionary<Guid, decimal> { [pizzaLine.Id] = 1m });
+        var part = await order.SplitAsync(this);
+        Assert.NotNull(part);
+        Assert.Equal(160m, order.Total);
+        Assert.Equal(2, (await order.PartsAsync()).Count);
+
+        // Cash: 200 handed over for 160 gives 40 back, on a fiscal receipt.
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "200", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+        Assert.Equal(DocumentStatus.Closed, order.Document.Status);
+        Assert.Equal(Money.FromDecimal(40m), Assert.Single(order.Document.Payments).Change);
+        Assert.Equal(Money.FromDecimal(200m), Assert.Single(till.Device.Printed).Payments.Single().Amount);
+
+        // The pizza's part comes next and is paid by card.
+        Assert.True(await order.NextPartAsync());
+        Assert.Equal(part!.Id, order.Document.Id);
+        Assert.Equal(450m, order.Total);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Card, order.Total, "", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+        Assert.Equal(2, till.Device.Printed.Count);
+        Assert.Equal(PaymentType.Card, till.Device.Printed[1].Payments.Single().Type);
+        Assert.Empty(await till.Documents.GetOpenAsync());
+    }
+
+    [Fact]
+    public async Task A_bill_the_fiscal_device_refuses_stays_open_and_unpaid()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(Espresso, 1m);
+        till.Device.NextFailure = FiscalPrintResult.Failed("PAPER", "Нема хартија");
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", true, true, out _));
+
+        Assert.False(await order.PayAsync(this));
+
+        var stored = await till.Documents.GetAsync(order.Document.Id);
+        Assert.Equal(DocumentStatus.Open, stored!.Status);
+        Assert.Empty(stored.Payments);
+        Assert.Contains(till.Dialogs.Told, t => t.Contains("Нема хартија"));
+    }
+
+    [Fact]
+    public async Task Leaving_an_empty_bill_drops_it()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(Espresso, 1m);
+        await order.RemoveAsync(order.Lines().Single().Id);
+        await order.LeaveAsync(this);
+        Assert.Empty(await till.Documents.GetOpenAsync());
+    }
+
+    [Fact]
+    public void Payment_rules_round_cash_give_change_and_split_a_card_part()
+    {
+        Assert.Equal(160m, PaymentRules.ToCollect(159.6m, true));
+        Assert.Equal(159.6m, PaymentRules.ToCollect(159.6m, false));
+        Assert.Equal(40m, PaymentRules.Change(PaymentType.Cash, 159.6m, 200m, true));
+        Assert.Equal(0m, PaymentRules.Change(PaymentType.Card, 159.6m, 200m, true));
+
+        Assert.Null(PaymentRules.Compose(PaymentType.Cash, 160m, "100", true, true, out var failure));
+        Assert.NotEmpty(failure);
+
+        var split = PaymentRules.ComposeSplit(1000m, 300m, "1000", true, true, out _);
+        Assert.NotNull(split);
+        Assert.Equal([PaymentType.Card, PaymentType.Cash], split!.Payments.Select(p => p.Type));
+        Assert.Equal(Money.FromDecimal(700m), split.Payments[1].Amount);
+        Assert.Equal(Money.FromDecimal(300m), split.Payments[1].Change);
+        Assert.Null(PaymentRules.ComposeSplit(1000m, 1000m, "", true, true, out _));
+    }
+
+    [Fact]
+    public void Quantities_are_read_with_a_comma_and_zero_only_when_setting()
+    {
+        Assert.True(QuantityRules.TryRead("1,5", false, out var value, out _));
+        Assert.Equal(1.5m, value);
+        Assert.False(QuantityRules.TryRead("0", false, out _, out var problem));
+        Assert.NotEmpty(problem);
+        Assert.True(QuantityRules.TryRead("0", true, out _, out _));
+        Assert.False(QuantityRules.TryRead("1,2345", true, out _, out _));
+        Assert.Equal("1,5", QuantityRules.Format(1.5m));
+    }
+}
