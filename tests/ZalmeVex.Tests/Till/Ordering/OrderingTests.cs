@@ -80,6 +80,30 @@ public sealed class OrderingTests
     }
 
     [Fact]
+    public async Task A_closed_fiscal_bill_is_voided_once_on_the_fiscal_device()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(Pizza, 2m);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Card, order.Total, "", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+
+        var voiding = new ClosedBillVoiding(till.Services, till.Dialogs, TillDb.Boss);
+        var bill = Assert.Single(await voiding.BetweenAsync(voiding.Today, voiding.Today));
+        Assert.True(ClosedBillVoiding.MayVoid(bill));
+        till.Dialogs.Answers.Enqueue(true);
+        Assert.True(await voiding.VoidAsync(this, bill));
+
+        Assert.True(till.Device.Printed[1].IsVoid);
+        Assert.Equal(Money.FromDecimal(900m), till.Device.Printed[1].Payments.Single().Amount);
+        var bills = await voiding.BetweenAsync(voiding.Today, voiding.Today);
+        var voided = bills.Single(b => b.Id == bill.Id);
+        Assert.NotNull(voided.VoidedByNumber);
+        Assert.False(ClosedBillVoiding.MayVoid(voided));
+        Assert.Contains(bills, b => b.Kind == DocumentKind.Void);
+    }
+
+    [Fact]
     public void Payment_rules_round_cash_give_change_and_split_a_card_part()
     {
         Assert.Equal(160m, PaymentRules.ToCollect(159.6m, true));
