@@ -145,15 +145,15 @@ public sealed class OrderController
     }
 
     /// <summary>
-    /// A percent off one line or (<paramref name="allLines"/>, or <see cref="Guid.Empty"/>) every
+    /// A percent off one line or (<paramref name="replaceAll"/>, or <see cref="Guid.Empty"/>) every
     /// line. Above the user's limit a supervisor must allow it; zero takes the discount off.
     /// </summary>
-    public async Task ApplyDiscountAsync(object owner, Guid lineId, decimal percent, bool allLines)
+    public async Task ApplyDiscountAsync(object owner, Guid lineId, decimal percent, bool replaceAll)
     {
         if (Math.Abs(percent) > _user.DiscountLimit && !_user.IsSupervisor
             && await Dialogs.SupervisorAsync(owner, "Попуст", $"Попуст од {percent:0.##}% бара супервизор.") is null)
             return;
-        var lines = Document.ActiveLines.Where(l => allLines || lineId == Guid.Empty || l.Id == lineId).ToList();
+        var lines = Document.ActiveLines.Where(l => replaceAll || lineId == Guid.Empty || l.Id == lineId).ToList();
         foreach (var line in lines)
         {
             line.DiscountKind = percent == 0 ? DiscountKind.None : DiscountKind.Percent;

@@ -8,7 +8,7 @@ namespace ZalmeVex.Till;
 /// <summary>The selling side's services that the till registers through <see cref="AddTillOrdering"/>.</summary>
 public static class TillOrderingServices
 {
-    /// <summary>The kitchen slips (also the phones' round printer).</summary>
+    /// <summary>The kitchen slips (also the phones' round printer) and the parked receipts.</summary>
     public static IServiceCollection AddTillOrdering(this IServiceCollection services)
     {
         services.AddSingleton(sp => new KitchenSlips(sp.GetRequiredService<SlipService>(), sp.GetRequiredService<IStationStore>(),
@@ -16,6 +16,7 @@ public static class TillOrderingServices
             sp.GetRequiredService<ISlipFailureStore>(), sp.GetRequiredService<IIdGenerator>(), sp.GetRequiredService<IClock>(),
             sp.GetService<KitchenBoard>()));
         services.AddSingleton<IRoundPrinter>(sp => sp.GetRequiredService<KitchenSlips>());
+        services.AddSingleton(sp => new ParkedReceipts(sp.GetRequiredService<SalesService>(), sp.GetRequiredService<IDocumentStore>()));
         return services;
     }
 }
