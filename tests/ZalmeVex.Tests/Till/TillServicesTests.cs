@@ -1,0 +1,85 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
+using ZalmeVex.Till;
+
+namespace ZalmeVex.Tests.Till;
+
+/// <summary>AddTill as Program.Main uses it, on a data root of its own.</summary>
+[Collection(nameof(TillServicesTests))]
+public sealed class TillServicesTests
+{
+    /// <summary>Runs <paramref name="test"/> on a migrated till database under a fresh ZALMEVEX_ROOT.</summary>
+    private static async Task OnTillAsync(Func<IServiceCollection, IHost, Task> test)
+    {
+        var root = Directory.CreateTempSubdirectory("zv-till-").FullName;
+        var before = Environment.GetEnvironmentVariable("ZALMEVEX_ROOT");
+        Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", root);
+        try
+        {
+            AppPaths.EnsureCreated();
+            var options = new TillOptions(null, false, true);
+            IServiceCollection? registered = null;
+            using var host = Host.CreateDefaultBuilder().ConfigureServices(services =>
+            {
+                var framework = services.Count;
+                TillServices.AddTill(services, options);
+                RemoteSupportServices.AddRemoteSupport(services, options);
+                registered = new ServiceCollection();
+                foreach (var descriptor in services.Skip(framework)) registered.Add(descriptor);
+            }).Build();
+            var provider = host.Services;
+            await provider.GetRequiredService<MigrationRunner>().MigrateAsync();
+            await TerminalSettings.EnsureAsync(provider.GetRequiredService<IDbBridge>(),
+                provider.GetRequiredService<IIdGenerator>().NewId(), DateTime.Now);
+            await test(registered!, host);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", before);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public Task AddTill_ResolvesEveryRegistrationOnAMigratedDatabase() => OnTillAsync(async (registered, host) =>
+    {
+        var provider = host.Services;
+        // Every registration builds: a factory that asks for something missing throws here.
+        foreach (var type in registered.Select(d => d.ServiceType).Distinct())
+            Assert.NotEmpty(provider.GetServices(type));
+        Assert.Same(provider.GetRequiredService<IDbBridge>(), provider.GetRequiredService<LocalBridge>());
+        Assert.Equal(AppPaths.DatabaseFile, provider.GetRequiredService<LocalBridge>().DatabasePath);
+
+        // The till's own row and the screens' first service work on it.
+        var bill = await provider.GetRequiredService<SalesService>().OpenQuickBillAsync(1);
+        Assert.Equal(provider.GetRequiredService<TerminalSettings>().Id, bill.TerminalId);
+
+        // Settings go to the database; a secret is kept protected there.
+        var settings = provider.GetRequiredService<ISettingsStore>();
+        await settings.SetAsync("stratus.apiKey", "key-123");
+        Assert.Equal("key-123", await settings.GetAsync("stratus.apiKey"));
+        var stored = await provider.GetRequiredService<IDbBridge>().QueryAsync(
+            "SELECT value FROM sys_setting WHERE key = 'stratus.apiKey'");
+        Assert.NotEqual("key-123", stored.First?.GetString("value"));
+    });
+
+    [Fact]
+    public Task StartupChecks_ThenTheHostStartsAndStopsTheBackgroundWork() => OnTillAsync(async (_, host) =>
+    {
+        var steps = new List<string>();
+        var warning = new TaskCompletionSource();
+        await TillStartup.CheckAsync(host.Services, false, steps.Add, () => warning.TrySetResult());
+        Assert.NotEmpty(steps);
+        // The slow checks go on after the start-up and then say the login's warning may have changed.
+        await warning.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(host.Services.GetRequiredService<TrustedClock>().WasAsked);
+
+        Assert.NotEmpty(host.Services.GetServices<IHostedService>().OfType<TillLoop>());
+        await host.StartAsync();
+        await host.StopAsync(TimeSpan.FromSeconds(5));
+    });
+}
