@@ -5,9 +5,10 @@ using ZalmeVex.Printing;
 
 namespace ZalmeVex.Till;
 
-/// <summary>The selling side's services that the till registers through <see cref="AddTillOrdering"/>.</summary>
-public static class TillOrderingServices
+public static partial class TillServices
 {
+    static partial void AddOrdering(IServiceCollection services, TillOptions options) => services.AddTillOrdering();
+
     /// <summary>The kitchen slips (also the phones' round printer) and the parked receipts.</summary>
     public static IServiceCollection AddTillOrdering(this IServiceCollection services)
     {
