@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Web;
 using ZalmeVex.Web.Till;
 
 namespace ZalmeVex.Tests.Web;
@@ -60,6 +61,29 @@ public sealed class PhoneServerTests
         Assert.Equal("/", (await host.Client(phone).GetAsync("/scan")).Headers.Location?.ToString());
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Client(phone).PostAsync("/scan/code", JsonContent.Create(new { code = "101" }))).StatusCode);
         Assert.Contains("ZXingBrowser", await host.Client(scanner).GetStringAsync("/scan/zxing.js"));
+    }
+
+    [Fact]
+    public async Task RemoteDoor_ClaimCarriesThePhoneOut_AndLetsOnlyThePagesOnItsList()
+    {
+        var pulse = new PulseAccess();
+        await using var host = await PhoneHost.StartAsync(s => s.AddSingleton(pulse));
+        var phone = await host.PairAsync(DeviceKind.Phone, "Телефон");
+        var scanner = await host.PairAsync(DeviceKind.Scanner, "Скенер");
+        Assert.Equal("/", (await host.Client(phone).GetAsync("/pulse/go")).Headers.Location?.ToString());   // door closed
+
+        pulse.Open("remote-shop.example");
+        var go = (await host.Client(phone).GetAsync("/pulse/go")).Headers.Location!;
+        Assert.Equal("remote-shop.example", go.Host);
+        using var claim = await Remote(host.Client(), go.PathAndQuery);
+        Assert.Equal(HttpStatusCode.Redirect, claim.StatusCode);
+        Assert.Contains($"nsox_phone={phone}", claim.Headers.GetValues("Set-Cookie").Single());
+        Assert.False((await Remote(host.Client(), go.PathAndQuery)).Headers.Contains("Set-Cookie"));   // one-shot
+
+        Assert.Equal(HttpStatusCode.OK, (await Remote(host.Client(phone), "/")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Remote(host.Client(phone), $"/table/{Guid.NewGuid()}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Remote(host.Client(scanner), "/")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Remote(host.Client(), "/")).StatusCode);
     }
 
     [Fact]
@@ -135,6 +159,13 @@ public sealed class PhoneServerTests
         Assert.Contains("Каса 1", await host.Client().GetStringAsync("/till/ping"));
         using var paired = await host.Client().PostAsync("/pair", Form(host.Pairing.NewCode(3, DeviceKind.Phone, null, false), "Марко"));
         Assert.Contains("secure", paired.Headers.GetValues("Set-Cookie").Single(), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static Task<HttpResponseMessage> Remote(HttpClient client, string path)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        request.Headers.Add("Cf-Ray", "test");
+        return client.SendAsync(request);
     }
 
     private static FormUrlEncodedContent Form(string code, string name) =>
