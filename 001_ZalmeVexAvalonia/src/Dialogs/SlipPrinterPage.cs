@@ -37,7 +37,7 @@ public sealed class SlipPrinterPage : PageDialog
     {
         _setup = new SlipPrinterSetup(
             services.GetRequiredService<Core.Ports.ISettingsStore>(),
-            services.GetRequiredService<Printing.SlipService>(),
+            services.GetRequiredService<global::ZalmeVex.Printing.SlipService>(),
             services.GetRequiredService<ITillDialogs>(),
             services.GetService<ILoggerFactory>());
         _profile.ItemsSource = SlipPrinterSetup.Profiles;
