@@ -264,12 +264,12 @@ public sealed class MainWindow : Window
             Save(folder, "avalonia-2-order");
             if (await master.FindByCodeAsync("401") is { } special)
             {
-                var size = new ModifierGroup(1, "Големина", ModifierKind.Required, 1, 1, 1,
+                var size = new ModifierGroup(1, "Големина", ModifierKind.Variant, 1, 1, 1,
                 [
                     new ModifierOption(1, "Мала", new Money(-6000), null, 1), new ModifierOption(2, "Средна", Money.Zero, null, 2),
                     new ModifierOption(3, "Фамилијарна", new Money(24000), null, 3),
                 ]);
-                var extras = new ModifierGroup(2, "Додатоци", ModifierKind.Optional, 0, 0, 2,
+                var extras = new ModifierGroup(2, "Додатоци", ModifierKind.Extra, 0, 0, 2,
                 [
                     new ModifierOption(11, "Сирење", new Money(3000), null, 1), new ModifierOption(12, "Шунка", new Money(4000), null, 2),
                     new ModifierOption(13, "Маслинки", new Money(2000), null, 3), new ModifierOption(14, "Без лук", Money.Zero, null, 4),
@@ -321,18 +321,18 @@ public sealed class MainWindow : Window
                     {
                         X = 1200 + slot * 1450, Y = left ? 3300 : 7000,
                         Width = left ? 1000 : 900, Height = left ? 1000 : 900,
-                        Shape = left ? Core.Ports.TableShape.Round : Core.Ports.TableShape.Rectangle,
+                        Shape = left ? Core.Ports.TableShape.Round : Core.Ports.TableShape.Square,
                         Rotation = index == 11 ? 45 : 0,
                     });
                 }
-                await floorStore.SaveObjectAsync(new Core.Ports.FloorObject(Guid.NewGuid(), floorSection.Id, Core.Ports.FloorObjectKind.Wall,
+                await floorStore.SaveObjectAsync(new Core.Ports.FloorObject(Guid.NewGuid(), floorSection.Id, Core.Ports.FloorObjectKind.Shape,
                     5000, 700, 7000, 700, 0, Core.Ports.TableShape.Round, null, "#8D6E63", null));
-                await floorStore.SaveObjectAsync(new Core.Ports.FloorObject(Guid.NewGuid(), floorSection.Id, Core.Ports.FloorObjectKind.Bar,
+                await floorStore.SaveObjectAsync(new Core.Ports.FloorObject(Guid.NewGuid(), floorSection.Id, Core.Ports.FloorObjectKind.Shape,
                     5000, 700, 2000, 450, 0, Core.Ports.TableShape.Round, null, "#FFFFFF", "Шанк"));
                 var state = _services.GetRequiredService<Core.Ports.ITableStateStore>();
                 await state.SetNoteAsync(floorTables[0].Id, "без глутен");
                 // Assumes at least eight tables in the first section.
-                await state.SetReservationAsync(floorTables[7].Id, "Петровски", "21:30");
+                await state.SetReservationAsync(floorTables[7].Id, "Петровски", "21:30", "");
                 await _services.GetRequiredService<Core.Ports.ISettingsStore>().SetAsync("floor.view", "Plan");
             }
             ShowHome(marko);
@@ -698,7 +698,7 @@ public sealed class MainWindow : Window
     /// </summary>
     internal string? ToastShowing => _toast.Opacity > 0 ? _toastText.Text : null;
 
-    public void Show(Control screen, string title, string user)
+    public void Show(Control screen, string title, string user = "")
     {
         _bar.Show(title, user);
         _screen.Content = screen;

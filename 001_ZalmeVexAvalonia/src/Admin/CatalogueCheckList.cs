@@ -13,8 +13,12 @@ namespace ZalmeVex.Avalonia.Admin;
 /// </summary>
 public sealed class CatalogueCheckList : Border
 {
-    public CatalogueCheckList()
+    public CatalogueCheckList() : this(1) { }
+
+    /// <summary>The switches laid out in <paramref name="columns"/> columns.</summary>
+    public CatalogueCheckList(int columns)
     {
+        _rows = new global::Avalonia.Controls.Primitives.UniformGrid { Columns = columns };
         BorderBrush = Ui.Line;
         BorderThickness = new Thickness(1);
         Background = Ui.White;
@@ -58,7 +62,7 @@ public sealed class CatalogueCheckList : Border
     /// <summary>The values whose switch is on, in the list's order.</summary>
     public IEnumerable<object?> Checked => _boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Value);
 
-    private readonly StackPanel _rows = new();
+    private readonly Panel _rows;
     private readonly List<(object? Value, CheckBox Box)> _boxes = [];
     private bool _filling;
 }

@@ -127,8 +127,8 @@ public sealed class CashCountDialog : Dialog<CashCountAnswer>
 		{
 			var answer = await DialogLayer.Current.ShowAsync<NumberAnswer>(new NumberDialog(
 				MoneyText.Denomination(denomination) + " — колку парчиња?",
-				current: _counts[denomination], minimum: 0, maximum: 100_000,
-				status: null));
+				value: _counts[denomination], minimum: 0, maximum: 100_000,
+				option: null));
 			// A null answer means the pad was cancelled and the count stays as it was. A
 			// fractional entry is cut toward zero, so 3.9 is stored as 3.
 			if (answer is not null) SetCount(denomination, (int)Math.Truncate(answer.Value));

@@ -14,7 +14,7 @@ namespace ZalmeVex.Avalonia.Dialogs;
 /// One tile of a picture dialog. A tile without a picture shows a dashed outline of its <see cref="Shape"/>.
 /// The item is a record, so two items are equal by value.
 /// </summary>
-public sealed record PictureChoiceItem(string Text, string Key, Bitmap? Picture, TableShape Shape = TableShape.Square);
+public sealed record PictureChoiceItem(string Text, string Key, Bitmap? Picture = null, TableShape Shape = TableShape.Square);
 
 /// <summary>
 /// A dialog of picture tiles, each a picture with its text under it. Tapping a tile closes the dialog with that tile's key;
@@ -143,7 +143,7 @@ public sealed class PictureChoiceDialog : Dialog<string>
             var side = Math.Min(bounds.Width, bounds.Height) * 3 / 4;
             // A rectangular table is drawn 4/3 of the side wide and 3/4 of it tall, centred. With
             // a side of 60 that is an 80x45 ellipse.
-            var rect = shape == TableShape.Rect
+            var rect = shape == TableShape.Oval
                 ? new Rect((bounds.Width - (side * 4 / 3)) / 2, (bounds.Height - (side * 3 / 4)) / 2, side * 4 / 3, side * 3 / 4)
                 : new Rect((bounds.Width - side) / 2, (bounds.Height - side) / 2, side, side);
             var pen = new Pen(Ui.Muted, 2, new DashStyle([3, 2], 0));

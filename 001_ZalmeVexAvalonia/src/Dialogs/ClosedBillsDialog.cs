@@ -127,10 +127,10 @@ public sealed class ClosedBillsDialog : Dialog<string>
             ClosedBillVoiding.TableOf(bill), waiters[bill.OwnerUserId], MoneyText.Format(bill.Total),
             ClosedBillVoiding.Describe(bill)
         }, ClosedBillVoiding.IsSpent(bill) ? Spent : null)));
-        var sales = all.Where(b => b.Kind == DocumentKind.Invoice).ToList();
+        var sales = all.Where(b => b.Kind == DocumentKind.Receipt).ToList();
         // The net total is in minor units: invoices minus credit invoices. For example, invoices
         // of 1500 and 800 with a credit of 300 give 2000. Other kinds are not counted either way.
-        var net = sales.Sum(b => b.Total.Minor) - all.Where(b => b.Kind == DocumentKind.CreditInvoice).Sum(b => b.Total.Minor);
+        var net = sales.Sum(b => b.Total.Minor) - all.Where(b => b.Kind == DocumentKind.Void).Sum(b => b.Total.Minor);
         _summary.Text = all.Count == 0 ? "Нема затворени сметки за избраните денови." :
             $"{sales.Count} сметки, вкупно {MoneyText.Format(new Money(net))}"
             + (all.Count > bills.Count ? $" — прикажани се последните {bills.Count}; изберете пократок период за другите." : ".");

@@ -242,7 +242,7 @@ public sealed class DayEndDialog : Dialog<string>
     {
         VatGroup.A => "А — 18%",
         VatGroup.B => "Б — 5%",
-        VatGroup.C => "В — 10%",
+        VatGroup.V => "В — 10%",
         _ => "Г — 0%",
     };
 

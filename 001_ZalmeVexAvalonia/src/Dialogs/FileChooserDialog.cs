@@ -57,6 +57,65 @@ namespace ZalmeVex.Avalonia.Dialogs
             return Math.Min(m, (w != null ? w.Bounds.Width : 1366) - 40);
         }
 
+        public FileChooserDialog(FileChooserRequest request, ZalmeVex.Till.UsbSticks sticks, IReadOnlyList<ZalmeVex.Till.FilePlace> places)
+            : base(WidthFor(request))
+        {
+            _request = request;
+            _sticks = sticks;
+            _places = places;
+            _trail = Ui.Text(string.Empty, 15, Ui.Muted);
+            _trail.TextTrimming = TextTrimming.CharacterEllipsis;
+            _status = Ui.Text(string.Empty, 14, Ui.Muted);
+            _status.TextWrapping = TextWrapping.Wrap;
+            _rows = new StackPanel { Spacing = 2 };
+            _scroll = new ScrollViewer { Content = _rows, Height = BillListFrame.FitHeight(560) - 220 };
+            _back = new Tap("Назад", "⌫", TapKind.Secondary) { Width = 150, Height = 52 };
+            _back.Click += (_, _) => Guard(BackAsync);
+            _refresh = new Tap("Освежи", null, TapKind.Secondary) { Width = 150, Height = 52 };
+            _refresh.Click += (_, _) => Guard(ShowAsync);
+            _primary = new Tap(request.Mode switch { FileChooserMode.Save => "Зачувај", FileChooserMode.Folder => "Избери ја папката", _ => "Отвори" },
+                "Enter", TapKind.Primary) { Width = 220, Height = 56 };
+            _primary.Click += (_, _) => Guard(ChooseAsync);
+            var cancel = new Tap("Откажи", "Esc", TapKind.Ghost) { Width = 160, Height = 56 };
+            cancel.Click += (_, _) => Close(null);
+
+            var top = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+            var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _back, _refresh } };
+            DockPanel.SetDock(tools, Dock.Right);
+            top.Children.Add(tools);
+            top.Children.Add(new StackPanel { Children = { Caption(request.Title, 20), _trail } });
+            var bottom = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 10, 0, 0), Children = { cancel, _primary } };
+            var layout = new DockPanel();
+            DockPanel.SetDock(top, Dock.Top);
+            DockPanel.SetDock(bottom, Dock.Bottom);
+            DockPanel.SetDock(_status, Dock.Bottom);
+            layout.Children.Add(top);
+            layout.Children.Add(bottom);
+            layout.Children.Add(_status);
+            if (request.Mode == FileChooserMode.Save)
+            {
+                // The name to save under, starting from the suggested one.
+                _name = new TextBox { Text = request.SuggestedName ?? string.Empty, FontSize = 17, Height = 46, Margin = new Thickness(0, 8, 0, 0) };
+                DockPanel.SetDock(_name, Dock.Bottom);
+                layout.Children.Add(_name);
+            }
+            if (request.Mode == FileChooserMode.Open && request.Kind.IsPictures)
+            {
+                // The chosen picture is shown beside the list.
+                _preview = new Image { Width = 220, Height = 220, Stretch = Stretch.Uniform };
+                _previewText = Ui.Text(string.Empty, 14, Ui.Muted);
+                _previewText.TextWrapping = TextWrapping.Wrap;
+                var side = new StackPanel { Width = 230, Margin = new Thickness(12, 0, 0, 0), Spacing = 8, Children = { _preview, _previewText } };
+                DockPanel.SetDock(side, Dock.Right);
+                layout.Children.Add(side);
+            }
+            layout.Children.Add(new Border { BorderBrush = Ui.Line, BorderThickness = new Thickness(1), Child = _scroll });
+            Child = layout;
+            // The places are listed once the dialog is on screen.
+            AttachedToVisualTree += (_, _) => global::Avalonia.Threading.Dispatcher.UIThread.Post(() => Guard(ShowAsync));
+        }
+
         public string Folder => _folder!;
 
         public override bool OnKey(Key key, KeyModifiers modifiers = KeyModifiers.None)
@@ -268,7 +327,7 @@ namespace ZalmeVex.Avalonia.Dialogs
 
         private void AddRow(string key, Geometry shape, IBrush colour, string name, string detail, Func<Task> touched)
         {
-            var icon = new Path { Data = shape, Fill = shape == FileShape ? Ui.White : colour, Stroke = colour, StrokeThickness = 1.5, Stretch = Stretch.Uniform, Width = 26, Height = 26, Margin = new Thickness(12, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+            var icon = new global::Avalonia.Controls.Shapes.Path { Data = shape, Fill = shape == FileShape ? Ui.White : colour, Stroke = colour, StrokeThickness = 1.5, Stretch = Stretch.Uniform, Width = 26, Height = 26, Margin = new Thickness(12, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
             var info = Ui.Text(detail, 14, Ui.Muted, FontWeight.Normal);
             info.Margin = new Thickness(10, 0, 14, 0);
             var name2 = Ui.Text(name, 17, Ui.Ink, FontWeight.SemiBold);

@@ -312,7 +312,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         };
         Child = scroll;
 
-        _products.CheckChanged += (tag, on) =>
+        _products.Toggled += (tag, on) =>
         {
             if (on)
             {

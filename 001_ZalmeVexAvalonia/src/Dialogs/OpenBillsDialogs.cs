@@ -217,7 +217,7 @@ public sealed class OpenBillPickerDialog : Dialog<OpenDocumentInfo>
         _list.Activated += _ => Accept();
         // Спои stays disabled until a row is selected. After that it follows the selection.
         _ok.Enabled = false;
-        Child = BillListFrame.Build(title, _list, footer: buttons);
+        Child = BillListFrame.Build(title, _list, null, buttons);
     }
 
     private void Accept()
@@ -263,20 +263,20 @@ public sealed class BillDetailsDialog : Dialog<string>
 
         var lines = new ServiceTable<BillDetailLine>(
             [
-                new ServiceColumn("Тура", 60, RightAligned: true),
+                new ServiceColumn("Тура", 60, Right: true),
                 new ServiceColumn("Артикл"),
-                new ServiceColumn("Кол.", 70, RightAligned: true),
-                new ServiceColumn("Цена", 100, RightAligned: true),
-                new ServiceColumn("Попуст", 95, RightAligned: true),
+                new ServiceColumn("Кол.", 70, Right: true),
+                new ServiceColumn("Цена", 100, Right: true),
+                new ServiceColumn("Попуст", 95, Right: true),
                 new ServiceColumn("ДДВ", 55),
-                new ServiceColumn("Износ", 110, RightAligned: true),
+                new ServiceColumn("Износ", 110, Right: true),
                 new ServiceColumn("Внесено од", 160),
             ],
             38, 15);
         lines.SetRows(details.Lines.Select(line => new ServiceRow<BillDetailLine>(
             line,
             [line.Round, line.Name, line.Quantity, line.Price, line.Discount, line.Vat, line.Total, line.AddedBy],
-            Foreground: line.Cancelled ? Cancelled : null)));
+            Ink: line.Cancelled ? Cancelled : null)));
 
         var summary = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), Margin = new Thickness(0, 0, 0, 10) };
         summary.Children.Add(Pairs(details.Facts));

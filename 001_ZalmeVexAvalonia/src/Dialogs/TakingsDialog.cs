@@ -35,7 +35,7 @@ public sealed class TakingsDialog : Dialog<string>
 			rowHeight: 46, fontSize: 16);
 		table.SetRows(view.Rows.Select(r => new ServiceRow<TakingsRow>(r,
 			new[] { r.What, r.Count, r.Amount },
-			mute: r.Muted ? Ui.Muted : null, bold: r.Bold)));
+			Ink: r.Muted ? Ui.Muted : null, Bold: r.Bold)));
 
 		// The sheet only closes with null, so callers get no result from it.
 		var close = new Tap("Затвори") { Width = 160, Height = 56,

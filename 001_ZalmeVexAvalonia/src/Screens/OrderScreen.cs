@@ -67,6 +67,14 @@ public sealed class OrderScreen : Grid, IKeyed
     /// <summary>Raised once the sale has been left.</summary>
     public event Action? Done;
 
+    /// <summary>The sale of <paramref name="document"/> for <paramref name="user"/>, with the till's own services.</summary>
+    public OrderScreen(IServiceProvider services, UserInfo user, Document document)
+        : this(services, services.GetRequiredService<IMasterDataStore>(),
+            new OrderController(services.GetRequiredService<SalesService>(), services, user, document) { AskModifiers = ModifierDialog.AskAsync },
+            services.GetRequiredService<ITillDialogs>(), new ImageStore(AppPaths.ImagesFolder), user)
+    {
+    }
+
     public OrderScreen(
         IServiceProvider services, IMasterDataStore masterData, OrderController order, ITillDialogs dialogs,
         ImageStore images, UserInfo user)

@@ -146,7 +146,7 @@ public sealed class ReceiptsScreen : Grid, IKeyed
             var (number, status) = ReceiptsFloor.TileOf(receipt, i);
             var mine = _floor.IsMine(receipt);
             // Bills opened by this user show as running, the others as busy.
-            var tile = TableTile.Create(number, status, null, mine ? TableState.Running : TableState.Busy);
+            var tile = TableTile.Create(number, status, null, mine ? TableState.Running : TableState.Busy, FloorAlert.None, false);
             // Tile taps also go through Run, so resuming a bill is blocked while another command
             // is still running.
             tile.Click += (_, _) => Run(() => ResumeAsync(receipt.Id));

@@ -123,7 +123,7 @@ public sealed class RetailScreen : DockPanel, IKeyed
             // it is turned back so the phone asks for a rescan, instead of adding a line under an
             // open dialog.
             if (_busy || (DialogLayer.Current?.IsOpen ?? false))
-                return new PhoneScanResult(PhoneScanState.NeedsRescan,
+                return new PhoneScanResult(PhoneScanState.Busy,
                     "Касата е зафатена — скенирај повторно.");
             // Takes the same single-action flag as Run, so a key press arriving during the lookup
             // is dropped rather than interleaved with this add.
@@ -149,7 +149,7 @@ public sealed class RetailScreen : DockPanel, IKeyed
             {
                 // Rule failures from adding come back to the phone as a rescan with the message;
                 // other exceptions propagate to the phone caller.
-                return new PhoneScanResult(PhoneScanState.NeedsRescan, e.Message);
+                return new PhoneScanResult(PhoneScanState.Busy, e.Message);
             }
             finally
             {
@@ -377,7 +377,7 @@ public sealed class RetailScreen : DockPanel, IKeyed
     {
         // A return document switches the top bar to red and relabels F7 and F12; ShowReceipt calls
         // this on every redraw so the labels follow the current tab.
-        var negative = _counter.Current?.Kind == DocumentKind.Return;
+        var negative = _counter.Current?.Kind == DocumentKind.Void;
         if (MainWindow.Current is { } window)
         {
             window.Bar.Show(negative ? "СТОРНО СМЕТКА" : "Продавница", _user.DisplayName);
@@ -426,7 +426,7 @@ public sealed class RetailScreen : DockPanel, IKeyed
         }
         // Only an exact match is added straight away as one unit; any other match goes through the
         // price and quantity dialog.
-        if (result.Match == LookupMatch.Exact)
+        if (result.Match is LookupMatch.Barcode or LookupMatch.Code)
             await AddAsync(product, 1);
         else
             await AskAndAddAsync(product);
@@ -491,7 +491,7 @@ public sealed class RetailScreen : DockPanel, IKeyed
         var document = _counter.Current;
         if (document is null) return;
         if (!document.IsEmpty && !await _dialogs.AskAsync(this,
-                $"Дали сте сигурни дека сакате да ја откажете сметката?", "Откажи", destructive: true))
+                $"Дали сте сигурни дека сакате да ја откажете сметката?", "Откажи", danger: true))
             return;
         await _counter.DiscardAsync();
         ShowReceipt();

@@ -185,8 +185,11 @@ public sealed class OrderController
         Changed();
     }
 
+    /// <summary>The guest the next lines go to; null for the table as a whole.</summary>
+    public int? Guest => _guest;
+
     /// <summary>The guest the next lines go to; choosing the same one again lets go of it.</summary>
-    public Task ChooseGuestAsync(object owner, int guest)
+    public Task ChooseGuestAsync(object owner, int? guest)
     {
         _guest = _guest == guest ? null : guest;
         Changed();
