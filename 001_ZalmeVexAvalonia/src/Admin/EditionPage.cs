@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Till;
 
 namespace ZalmeVex.Avalonia.Admin;
 

@@ -118,7 +118,7 @@ public sealed class QrActivationDialog : Dialog<string>
 
     private void Show(QrActivationView view)
     {
-        bool waiting = view.Phase == QrActivationPhase.Waiting;
+        bool waiting = view.Phase == QrActivationPhase.Showing;
         // The QR matrix is rebuilt only when the URL changes, so repeated polls for the same code
         // leave the image as it is.
         if (waiting && view.Url != _shownUrl)
@@ -131,12 +131,12 @@ public sealed class QrActivationDialog : Dialog<string>
         _qr.IsVisible = _code.IsVisible = _countdown.IsVisible = waiting;
         _code.Text = view.Code;
         _text.Text = view.Message;
-        _text.Foreground = view.Phase is QrActivationPhase.Expired or QrActivationPhase.Failed ? Ui.Red
-            : view.Phase == QrActivationPhase.Got ? Ui.Green
+        _text.Foreground = view.Phase == QrActivationPhase.Expired ? Ui.Red
+            : view.Phase is QrActivationPhase.Done or QrActivationPhase.Saved ? Ui.Green
             : Ui.Ink;
-        _again.IsVisible = view.Phase is QrActivationPhase.Expired or QrActivationPhase.Failed;
-        // The switch to "Готово" happens only on Got; later views never reset it.
-        if (view.Phase == QrActivationPhase.Got)
+        _again.IsVisible = view.Phase == QrActivationPhase.Expired;
+        // The switch to "Готово" happens only on Done or Saved; later views never reset it.
+        if (view.Phase is QrActivationPhase.Done or QrActivationPhase.Saved)
         {
             _gotLicence = true;
             _done.IsVisible = true;
@@ -148,8 +148,8 @@ public sealed class QrActivationDialog : Dialog<string>
 
     private void ShowCountdown()
     {
-        // Outside Waiting the countdown text is left unchanged, and it is hidden then anyway.
-        if (_activation.Current.Phase == QrActivationPhase.Waiting)
+        // Outside Showing the countdown text is left unchanged, and it is hidden then anyway.
+        if (_activation.Current.Phase == QrActivationPhase.Showing)
         {
             _countdown.Text = _activation.Current.Countdown(DateTime.Now);
         }
