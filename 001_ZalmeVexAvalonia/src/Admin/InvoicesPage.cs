@@ -267,7 +267,7 @@ public sealed class InvoicesPage : PageDialog
         Document document = new()
         {
             Id = Guid.NewGuid(),
-            Kind = DocumentKind.Bill,
+            Kind = DocumentKind.Receipt,
             BusinessDate = DateOnly.FromDateTime(DateTime.Now),
             TerminalId = Guid.Empty,
             OwnerUserId = 0,
@@ -275,9 +275,9 @@ public sealed class InvoicesPage : PageDialog
         };
         (string name, decimal price, VatGroup group, int rate)[] lines =
         [
-            ("Кафе", 80, VatGroup.Group1, 18),
-            ("Пица", 450, VatGroup.Group2, 5),
-            ("Вино", 900, VatGroup.Group1, 18)
+            ("Кафе", 80, VatGroup.A, 18),
+            ("Пица", 450, VatGroup.B, 5),
+            ("Вино", 900, VatGroup.A, 18)
         ];
         foreach ((string name, decimal price, VatGroup group, int rate) in lines)
         {
