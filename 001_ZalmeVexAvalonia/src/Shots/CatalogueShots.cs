@@ -26,7 +26,7 @@ public sealed class CatalogueShots : IShotSequence
         ArgumentNullException.ThrowIfNull(window);
         IServiceProvider services = window.Services;
 
-        var goran = new UserInfo(3, "goran", "Горан", IsActive: true, IsAdmin: true);
+        var goran = new UserInfo(3, "goran", "Горан", IsSupervisor: true, CanDiscount: true);
         var context = new AdminContext(services, goran, services.GetRequiredService<ITillDialogs>());
         // The demo data is added before the try, so if DemoAsync throws, nothing is undone.
         // UndoAsync runs only once the additions are complete.
@@ -261,7 +261,7 @@ public sealed class CatalogueShots : IShotSequence
             // Size group with exactly one choice, minSelected 1 and maxSelected 1. The prices are
             // offsets from the base price, so a small size at -60 is 60 cheaper and the family
             // size is 240 dearer.
-            long size = await editor.AddGroupAsync("Големина на пица", ModifierKind.Option, minSelected: 1, maxSelected: 1);
+            long size = await editor.AddGroupAsync("Големина на пица", ModifierKind.Variant, minSelected: 1, maxSelected: 1);
             added.Groups.Add(size);
             await editor.AddOptionAsync(size, "Мала", Money.FromDecimal(-60));
             await editor.AddOptionAsync(size, "Средна", Money.Zero);

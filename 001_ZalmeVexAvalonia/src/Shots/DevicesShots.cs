@@ -55,7 +55,7 @@ public sealed class DevicesShots : IShotSequence
         }
         try
         {
-            StationsPage page = new(services, administrator, StationSource.Stations);
+            StationsPage page = new(services, administrator, StationSource.Local);
             Task<string?> shown = DialogLayer.Current.ShowAsync<string>(page);
             await Task.Delay(1000);
             window.SaveShot(folder, "avalonia-devices-stations");
@@ -71,7 +71,7 @@ public sealed class DevicesShots : IShotSequence
             // full width.
             window.Width = 1024;
             await Task.Delay(600);
-            StationsPage small = new(services, administrator, StationSource.Stations);
+            StationsPage small = new(services, administrator, StationSource.Local);
             Task<string?> smallShown = DialogLayer.Current.ShowAsync<string>(small);
             await Task.Delay(900);
             window.SaveShot(folder, "avalonia-devices-stations-1024");

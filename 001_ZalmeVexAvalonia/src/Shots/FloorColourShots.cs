@@ -19,7 +19,7 @@ public sealed class FloorColourShots : IShotSequence
     public async Task RunAsync(MainWindow window, string folder)
     {
         ArgumentNullException.ThrowIfNull(window);
-        var goran = new UserInfo(3, "goran", "Горан", IsSupervisor: true, IsManager: true);
+        var goran = new UserInfo(3, "goran", "Горан", IsSupervisor: true, CanDiscount: true);
         var services = window.Services;
         var settings = services.GetRequiredService<ISettingsStore>();
         var plan = services.GetRequiredService<IFloorPlanStore>();
@@ -56,7 +56,7 @@ public sealed class FloorColourShots : IShotSequence
                 window.Dialogs.OnKey(Key.Escape);
                 await editing;
                 // Reopens the floor so it redraws with the new colour before the floor shot.
-                window.ShowHome(new UserInfo(1, "marko", "Марко", IsSupervisor: false, IsManager: false));
+                window.ShowHome(new UserInfo(1, "marko", "Марко", IsSupervisor: false, CanDiscount: false));
                 await Task.Delay(1200);
                 window.SaveShot(folder, "avalonia-floorcolour-floor-" + slug);
             }
@@ -70,7 +70,7 @@ public sealed class FloorColourShots : IShotSequence
             await setup.SetRoomColourAsync(section.Id, "#ECE2D2");
             // Falls back to Grid when the view setting was never set.
             await settings.SetAsync("floor.view", view ?? "Grid");
-            window.ShowHome(new UserInfo(1, "marko", "Марко", IsSupervisor: false, IsManager: false));
+            window.ShowHome(new UserInfo(1, "marko", "Марко", IsSupervisor: false, CanDiscount: false));
         }
     }
 }

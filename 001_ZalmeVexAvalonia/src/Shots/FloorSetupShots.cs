@@ -21,7 +21,7 @@ public sealed class FloorSetupShots : IShotSequence
     public async Task RunAsync(MainWindow window, string folder)
     {
         ArgumentNullException.ThrowIfNull(window);
-        var goran = new UserInfo(3, "goran", "Горан", IsSupervisor: true, IsManager: true);
+        var goran = new UserInfo(3, "goran", "Горан", IsSupervisor: true, CanDiscount: true);
         var services = window.Services;
         var dialogs = services.GetRequiredService<ZalmeVex.Till.ITillDialogs>();
         var openPage = FloorSetupEntry.OpenAsync(new AdminContext(services, goran, dialogs));

@@ -23,7 +23,7 @@ public sealed class OrderShots : IShotSequence
     public async Task RunAsync(MainWindow window, string folder)
     {
         var services = window.Services;
-        var marko = new UserInfo(1, "marko", "Марко");
+        var marko = new UserInfo(1, "marko", "Марко", false, false);
         var sales = services.GetRequiredService<SalesService>();
         var products = services.GetRequiredService<IMasterDataStore>();
         var section = (await products.GetSectionsAsync()).First();

@@ -18,7 +18,7 @@ public sealed class OwnerReportShots : IShotSequence
     {
         var services = window.Services;
         var dialogs = services.GetRequiredService<ITillDialogs>();
-        var marko = new ZalmeVex.Core.Ports.UserInfo(1, "marko", "Марко");
+        var marko = new ZalmeVex.Core.Ports.UserInfo(1, "marko", "Марко", false, false);
 
         // ===== Печатење =====
         using (dialogs.Busy(window, "Се печати фискалната сметка…"))

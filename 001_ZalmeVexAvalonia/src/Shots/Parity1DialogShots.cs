@@ -23,7 +23,7 @@ public sealed class Parity1DialogShots : IShotSequence
     public async Task RunAsync(MainWindow window, string folder)
     {
         var services = window.Services;
-        var marko = new UserInfo(1, "marko", "Марко");
+        var marko = new UserInfo(1, "marko", "Марко", false, false);
         var sales = services.GetRequiredService<SalesService>();
         var products = services.GetRequiredService<IMasterDataStore>();
         var section = (await products.GetSectionsAsync()).First();
@@ -89,20 +89,20 @@ public sealed class Parity1DialogShots : IShotSequence
                 : window.Dialogs.ShowAsync(new ModifierDialog(pizza,
                     new System.Collections.Generic.List<ModifierGroup>
                     {
-                        new(1, "Големина", ModifierKind.Single, 1, 1, 1,
+                        new(1, "Големина", ModifierKind.Variant, 1, 1, 1,
                             new System.Collections.Generic.List<ModifierOption>
                             {
                                 new(1, "Мала", new Money(-6000), null, 1),
                                 new(2, "Средна", Money.Zero, null, 2),
                                 new(3, "Фамилијарна", new Money(24000), null, 3),
                             }),
-                        new(2, "Додатоци", ModifierKind.Multiple, 0, 0, 2,
+                        new(2, "Додатоци", ModifierKind.Extra, 0, 0, 2,
                             new System.Collections.Generic.List<ModifierOption>
                             {
                                 new(11, "Сирење", new Money(3000), null, 1),
                                 new(14, "Без лук", Money.Zero, null, 4),
                             }),
-                    })), null),
+                    }, 1)), null),
             // another round, every line ticked
             ("another-round", () => window.Dialogs.ShowAsync(
                 new AnotherRoundDialog(table.Name, [new RepeatRound(
@@ -110,7 +110,7 @@ public sealed class Parity1DialogShots : IShotSequence
                     bill.OpenedAt,
                     new System.Collections.Generic.List<RepeatLine>(
                         bill.ActiveLines.Select(l => new RepeatLine(
-                            l.Id, l.Name, l.Quantity, l.UnitPrice, true))))])), null),
+                            l.Id, l.Name, l.Quantity, l.UnitPrice, true, false, true))))])), null),
             // split by lines
             ("split-lines", () => window.Dialogs.ShowAsync(
                 new SplitLinesDialog(bill)), null),

@@ -90,9 +90,9 @@ public sealed class Parity1Shots : IShotSequence
         await settings.SetAsync("tables.users_can_create", newTables ?? "0");
 
         var documents = services.GetRequiredService<IDocumentStore>();
-        // Only the first open document with a positive id is used; with none, the not-yours
+        // Only the first open document with a non-empty id is used; with none, the not-yours
         // capture is skipped entirely.
-        var held = (await documents.GetOpenAsync()).FirstOrDefault(o => o.Id > 0);
+        var held = (await documents.GetOpenAsync()).FirstOrDefault(o => o.Id != Guid.Empty);
         Document? bill = null;
         if (held is not null)
             bill = await documents.GetAsync(held.Id);

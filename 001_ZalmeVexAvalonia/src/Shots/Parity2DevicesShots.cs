@@ -66,12 +66,12 @@ public sealed class Parity2DevicesShots : IShotSequence
             () => DevicesEntries.OpenPrinterAsync(context), 900);
 
         var stations = new StationsPage(context.Services, context.User,
-            StationSource.Database);
+            StationSource.Local);
 
         // The XML-source page is wrapped in a function so it is created only when its capture
         // starts, after the database page is closed.
         Task openStations() => DialogLayer.Current.ShowAsync<string>(new StationsPage(
-            context.Services, context.User, StationSource.Xml));
+            context.Services, context.User, StationSource.Stratus));
         var shown = DialogLayer.Current.ShowAsync<string>(stations);
         await Task.Delay(1000);
         window.SaveShot(folder, Shot("stations"));

@@ -62,8 +62,8 @@ public sealed class PeopleShots : IShotSequence
         // 2. A clocked-in pair, so the table has something to correct.
         var clock = services.GetRequiredService<WorkClock>();
         // Both punches are made before the clock page opens, so the table already shows two rows.
-        await clock.PunchAsync(new UserInfo(1, "marko", "Марко"), default);
-        await clock.PunchAsync(new UserInfo(2, "ana", "Ана"), default);
+        await clock.PunchAsync(new UserInfo(1, "marko", "Марко", false, false), default);
+        await clock.PunchAsync(new UserInfo(2, "ana", "Ана", false, false), default);
 
         var clockPage = new ClockPage(context);
         var hoursShown = layer.ShowAsync<string>(clockPage);
@@ -96,7 +96,7 @@ public sealed class PeopleShots : IShotSequence
         window.SaveShot(folder, "avalonia-people-phones");
 
         var pairing = services.GetRequiredService<PhonePairing>();
-        var code = pairing.NewCode(goran.Id, DeviceKind.Waiter, null, false);
+        var code = pairing.NewCode(goran.Id, DeviceKind.Phone, null, false);
         // A null result means no QR could be built from the address, and only the QR shot is
         // skipped.
         var modules = QrCode.Modules("https://192.168.1.10/pair?t=" + code);

@@ -95,8 +95,8 @@ public sealed class QrOrderShots : IShotSequence
         await Task.Delay(300);
 
         // Leave the floor free of fixture waiters for every later shot.
-        await orders.Store.ClaimAsync(9001, "sent", "rejected", "Марко", "—", null, now);
-        await orders.Store.ClaimAsync(9002, "confirmed", "done", "Марко", "", null, now);
+        await orders.Store.ClaimAsync(9001, "sent", "rejected", "Марко", "—", null, now, false);
+        await orders.Store.ClaimAsync(9002, "confirmed", "done", "Марко", "", null, now, false);
         // GetService returns null when no FloorSignal is registered, and the refresh is then
         // skipped.
         window.Services.GetService<FloorSignal>()?.Raise();

@@ -19,7 +19,7 @@ public sealed class StartShots : IShotSequence
         var p = window.Services;
         var store = p.GetRequiredService<ISettingsStore>();
         var dialogs = DialogLayer.Current;
-        var admin = new UserInfo(3, "goran", "Горан", Admin: true, ProtectedAdmin: true);
+        var admin = new UserInfo(3, "goran", "Горан", IsSupervisor: true, CanDiscount: true);
         var ctx = new AdminContext(p, admin, p.GetRequiredService<ITillDialogs>());
 
         var login = new LoginScreen(p);

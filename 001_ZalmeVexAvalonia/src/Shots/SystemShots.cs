@@ -18,7 +18,7 @@ public sealed class SystemShots : IShotSequence
 
     public async Task RunAsync(MainWindow window, string folder)
     {
-        var user = new UserInfo(3, "petar", "Петар", HasAdmin: true, IsAdmin: true);
+        var user = new UserInfo(3, "petar", "Петар", IsSupervisor: true, CanDiscount: true);
         var services = window.Services;
         var dialogs = services.GetRequiredService<ITillDialogs>();
         var context = new AdminContext(services, user, dialogs);
