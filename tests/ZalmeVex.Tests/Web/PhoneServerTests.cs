@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Domain;
 using ZalmeVex.Web;
 using ZalmeVex.Web.Till;
 
@@ -84,6 +85,24 @@ public sealed class PhoneServerTests
         Assert.Equal(HttpStatusCode.NotFound, (await Remote(host.Client(phone), $"/table/{Guid.NewGuid()}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Remote(host.Client(scanner), "/")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Remote(host.Client(), "/")).StatusCode);
+    }
+
+    [Fact]
+    public async Task KitchenScreen_ShowsTheOpenTicketsOfItsOwnStations()
+    {
+        await using var host = await PhoneHost.StartAsync();
+        KitchenTicket Ticket(long station, string table) => new(Guid.NewGuid(), Guid.NewGuid(), 1, station, "Кујна", table, "Марко", 2,
+            null, DateTime.Now, null, [new KitchenTicketLine(Guid.NewGuid(), "Пица Капричиоза", Quantity.FromDecimal(2), "без печурки", false)]);
+        await host.Board.AddAsync(Ticket(1, "Маса 7"));
+        await host.Board.AddAsync(Ticket(2, "Маса 9"));
+        var screen = await host.PairAsync(DeviceKind.Screen, "Екран", [1]);
+
+        var page = WebUtility.HtmlDecode(await host.Client(screen).GetStringAsync("/"));
+
+        Assert.Contains("class=\"kds\"", page);
+        Assert.Contains("Маса 7", page);
+        Assert.Contains("без печурки", page);
+        Assert.DoesNotContain("Маса 9", page);
     }
 
     [Fact]
