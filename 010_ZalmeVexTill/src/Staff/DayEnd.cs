@@ -45,15 +45,26 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
 
     private IFiscalReports? Reports => services.GetService<IFiscalReports>() ?? services.GetService<IFiscalDevice>() as IFiscalReports;
 
-    /// <summary>The closure row, its outbox entry for the back office, and the audit.</summary>
+    /// <summary>
+    /// The closure row (under the latest day of fiscal bills it closes, today when there are
+    /// none, so a Z taken the next morning closes the day before), its outbox entry for the back
+    /// office, and the audit.
+    /// </summary>
     private async Task KeepAsync(FiscalReportResult report, UserInfo approver)
     {
         var clock = services.GetRequiredService<IClock>();
         var ids = services.GetRequiredService<IIdGenerator>();
+        var bridge = services.GetRequiredService<IDbBridge>();
         var now = clock.Now;
         var id = ids.NewId();
+        var unclosed = (await bridge.QueryAsync("""
+            SELECT MAX(business_date) AS day FROM document
+             WHERE status = 'Closed' AND fiscal_mode = 'Fiscal'
+               AND business_date NOT IN (SELECT business_date FROM fiscal_closure WHERE business_date IS NOT NULL);
+            """).ConfigureAwait(false)).First?.GetString("day");
+        var day = DateOnly.TryParse(unclosed, out var last) ? last : services.GetRequiredService<BusinessDay>().DateOf(now);
         var totals = JsonSerializer.Serialize(report.ByVatGroup.ToDictionary(g => g.Key.ToString(), g => g.Value.ToWire()));
-        await services.GetRequiredService<IDbBridge>().ExecuteBatchAsync(
+        await bridge.ExecuteBatchAsync(
         [
             new DbCommand("""
                 INSERT INTO fiscal_closure (id, device_id, business_date, z_number, totals_json, created_at)
@@ -61,7 +72,7 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
                 """, new Dictionary<string, object?>
             {
                 ["id"] = id.ToString(), ["device"] = services.GetService<IFiscalDevice>()?.Name,
-                ["day"] = services.GetRequiredService<BusinessDay>().DateOf(now), ["number"] = report.Number,
+                ["day"] = day, ["number"] = report.Number,
                 ["totals"] = totals, ["at"] = now,
             }),
             new DbCommand("""

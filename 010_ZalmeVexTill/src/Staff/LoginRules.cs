@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Data.Stores;
 
 namespace ZalmeVex.Till;
 
@@ -32,6 +33,23 @@ public static class LoginRules
 
     /// <summary>The hint over the PIN when a table was tapped.</summary>
     public static string TableHint(string tableName) => $"{tableName} — внесете го вашиот ПИН";
+
+    /// <summary>
+    /// The warning over the login: a day closed without its Z, a computer clock that is off (or
+    /// that no time source confirmed), a fiscal device that cannot print. Null when all is well.
+    /// </summary>
+    public static async Task<string?> WarningAsync(ClosureCheck? closures, TrustedClock? clock, FiscalDeviceCheck? device)
+    {
+        var lines = new List<string>();
+        if (closures is not null && await closures.MissingZReportAsync().ConfigureAwait(false) is { } day)
+            lines.Add($"Денот {day:dd.MM.yyyy} не е затворен со Z-извештај. Затворете го пред да продавате.");
+        if (clock is { WasAsked: true } && (!clock.IsTrusted || Math.Round(clock.Offset.Duration().TotalMinutes) >= 1))
+            lines.Add(clock.Describe());
+        if (device is not null
+            && (device.Status is null ? await device.CheckAsync().ConfigureAwait(false) : device.Problem) is { } problem)
+            lines.Add(problem);
+        return lines.Count == 0 ? null : string.Join(Environment.NewLine, lines);
+    }
 
     /// <summary>What is said after a punch of the work clock.</summary>
     public static string Punched(UserInfo user, Punch punch)

@@ -2,6 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Data.Stores;
+using ZalmeVex.Tests.CoreServices;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Till.Ordering;
@@ -31,6 +33,25 @@ public sealed class DayTests
         Assert.True(z.Closed, z.Message);
         Assert.Equal(1, z.Report!.Number);
         Assert.True(await till.Documents.IsDayClosedAsync(order.Document.BusinessDate));
+    }
+
+    [Fact]
+    public async Task A_day_left_without_its_Z_is_warned_at_login_until_a_late_Z_closes_it()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(TillDb.Product(101, "Еспресо", 80m), 1m);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+        var clock = (TestClock)till.Services.GetRequiredService<IClock>();
+        clock.Now = clock.Now.AddDays(1);
+        var closures = new ClosureCheck(till.Services.GetRequiredService<IDbBridge>(), new BusinessDay(BusinessDay.DefaultStart), clock);
+
+        Assert.Contains("Z", await LoginRules.WarningAsync(closures, null, null));
+
+        till.Dialogs.Answers.Enqueue(true);
+        Assert.True((await new DayEnd(till.Services, till.Dialogs).ZAsync(this, TillDb.Boss)).Closed);
+        Assert.Null(await LoginRules.WarningAsync(closures, null, null));
     }
 
     [Fact]
