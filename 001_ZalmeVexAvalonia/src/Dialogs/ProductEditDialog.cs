@@ -228,7 +228,7 @@ public sealed class ProductEditDialog : Dialog<string>
             Uom: _uom.Text ?? string.Empty,
             Price: Money.FromDecimal(price),
             VatGroup: group,
-            Vatrate: _vatRules.RateFor(group),
+            VatRate: _vatRules.RateFor(group),
             MadeInMk: _madeInMk.IsChecked == true);
 
         _busy = true;
