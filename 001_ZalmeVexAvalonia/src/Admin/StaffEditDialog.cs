@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
 using ZalmeVex.Core.Ports;

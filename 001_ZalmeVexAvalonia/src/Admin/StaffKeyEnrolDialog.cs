@@ -1,4 +1,5 @@
 using avaloniaTimer = global::Avalonia.Threading.DispatcherTimer;
+using Avalonia.Controls;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
 using ZalmeVex.Till;

@@ -138,7 +138,7 @@ public sealed class UpdatePage : Dialogs.PageDialog
         if (!await _dialogs.AskAsync(this,
                 "Касата ќе се затвори и ќе се инсталира верзија " + _available.Version + "." +
                 Environment.NewLine + Environment.NewLine + _updates.PermissionQuestion,
-                confirm: "Ажурирај", destructive: true))
+                yes: "Ажурирај", danger: true))
             return;
 
         _install.Enabled = false;
@@ -183,9 +183,9 @@ public sealed class UpdatePage : Dialogs.PageDialog
         try
         {
             var result = await _updates.WaitForInstallAsync(_waiting.Token);
-            // Any result other than ReadyToRestart counts as a failure and the till stays on its
+            // Any result other than Done counts as a failure and the till stays on its
             // current version.
-            if (result == UpdateInstallProgress.ReadyToRestart)
+            if (result == UpdateInstallProgress.Done)
                 TillRestart.Restart(false);
             else
             {
