@@ -7,8 +7,8 @@ public sealed record FloorBuiltIn(string Name, string Resource, TableShape Shape
 
 /// <summary>
 /// The pictures that ship with the till: the three table types every floor starts with and the
-/// gallery of objects (plant, sofa, bar…). A built-in picture is kept in the floor's folder under
-/// its own name, so an object drawn with it is named by it.
+/// gallery of objects (plant, sofa, bar…). A built-in picture is kept in the floor's folder like any
+/// other, and an object drawn with it is named by it.
 /// </summary>
 public static class FloorBuiltIns
 {
@@ -16,7 +16,6 @@ public static class FloorBuiltIns
     public const string InstalledKey = "floor.builtin_types";
 
     private const string Prefix = "ZalmeVex.Till.Floor.Pictures.";
-    private const string FilePrefix = "builtin-";
 
     /// <summary>Every built-in picture: table types first.</summary>
     public static IReadOnlyList<FloorBuiltIn> Entries { get; } =
@@ -59,7 +58,7 @@ public static class FloorBuiltIns
         // A PNG's width and height are the big-endian numbers at bytes 16 and 20 of its header.
         var width = png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19];
         var height = png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23];
-        return pictures.Keep(FilePrefix + entry.Resource[Prefix.Length..], png, width, height);
+        return pictures.Keep(png, width, height);
     }
 
     /// <summary>Puts the built-in table types in once, on a floor that has none yet.</summary>
@@ -89,7 +88,9 @@ public static class FloorBuiltIns
                 TableShape.Oval => "Овал",
                 _ => "Правоаголник",
             },
-            _ => Entries.FirstOrDefault(e => floorObject.ImageFile == FilePrefix + e.Resource[Prefix.Length..])?.Name ?? "Слика",
+            _ => Entries.FirstOrDefault(e => IsAvailable(e)
+                && string.Equals(floorObject.ImageFile, FloorPictureFolder.NameOf(Bytes(e), ".png"), StringComparison.OrdinalIgnoreCase))?.Name
+                ?? "Слика",
         };
     }
 }

@@ -20,7 +20,7 @@ public sealed record ImportedPicture(string FileName, int Width, int Height);
 /// <summary>
 /// The folder of the floor's pictures (rooms, table types, objects). A picture taken in is
 /// scaled down to what the floor needs, kept as PNG where it has see-through parts and as JPEG
-/// otherwise, and named by its content, so the same picture taken twice is one file. How a
+/// otherwise, and named by its content (as the floor's backup on Stratus checks it), so the same picture taken twice is one file. How a
 /// picture is decoded is left to the screen's drawing library.
 /// </summary>
 public abstract class FloorPictureFolder
@@ -47,12 +47,15 @@ public abstract class FloorPictureFolder
     protected abstract IFloorPictureSource Decode(byte[] raw);
 
     /// <summary>Takes in the picture of a table type or an object.</summary>
-    public ImportedPicture ImportTable(byte[] raw) => Import(raw, TableSide, "t");
+    public ImportedPicture ImportTable(byte[] raw) => Import(raw, TableSide);
 
     /// <summary>Takes in the picture of a room.</summary>
-    public ImportedPicture ImportRoom(byte[] raw) => Import(raw, RoomSide, "r");
+    public ImportedPicture ImportRoom(byte[] raw) => Import(raw, RoomSide);
 
-    private ImportedPicture Import(byte[] raw, int side, string prefix)
+    /// <summary>A picture's file name: the hex of its SHA-256, as Stratus checks it on a restore.</summary>
+    public static string NameOf(byte[] bytes, string extension) => Convert.ToHexStringLower(SHA256.HashData(bytes)) + extension;
+
+    private ImportedPicture Import(byte[] raw, int side)
     {
         ArgumentNullException.ThrowIfNull(raw);
         if (raw.Length == 0) throw new InvalidOperationException("Датотеката е празна.");
@@ -64,7 +67,7 @@ public abstract class FloorPictureFolder
             var width = Math.Max(1, (int)Math.Round(source.Width * scale));
             var height = Math.Max(1, (int)Math.Round(source.Height * scale));
             var bytes = source.Encode(width, height, source.HasAlpha, 85);
-            var name = $"{prefix}-{Convert.ToHexStringLower(SHA256.HashData(bytes))[..20]}{(source.HasAlpha ? ".png" : ".jpg")}";
+            var name = NameOf(bytes, source.HasAlpha ? ".png" : ".jpg");
             try
             {
                 Directory.CreateDirectory(Folder);
@@ -84,8 +87,9 @@ public abstract class FloorPictureFolder
     }
 
     /// <summary>Writes a picture that needs no decoding under its own name (the built-in ones).</summary>
-    internal ImportedPicture Keep(string fileName, byte[] png, int width, int height)
+    internal ImportedPicture Keep(byte[] png, int width, int height)
     {
+        var fileName = NameOf(png, ".png");
         Directory.CreateDirectory(Folder);
         var path = Path.Combine(Folder, fileName);
         if (!File.Exists(path)) File.WriteAllBytes(path, png);

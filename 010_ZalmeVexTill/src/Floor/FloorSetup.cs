@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Printing;
+using ZalmeVex.Stratus;
 
 namespace ZalmeVex.Till;
 
@@ -282,6 +284,59 @@ public sealed class FloorSetup
     {
         await _plan.SetSectionImageAsync(sectionId, picture?.FileName, picture?.Width ?? 0, picture?.Height ?? 0).ConfigureAwait(false);
         await AuditAsync("FloorPictureSet", "section", sectionId, new { file = picture?.FileName }).ConfigureAwait(false);
+    }
+
+    // --- Call stickers ---
+
+    /// <summary>Where a guest's phone goes from a table's sticker: this path and the table's call token on Stratus.</summary>
+    public const string CallPath = "call/";
+
+    /// <summary>
+    /// Prints a sticker for each table of the section on the slip printer: the table's name and
+    /// the QR code a guest scans to call the waiter (through Stratus, which brings the call here).
+    /// </summary>
+    public async Task PrintCallStickersAsync(IServiceProvider services, ITillDialogs dialogs, object owner, Guid sectionId)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(dialogs);
+        if (services.GetService<StratusOptions>() is not { IsConfigured: true } stratus)
+        {
+            await dialogs.InformAsync(owner, "Повикот преку QR оди преку Stratus. Прво поврзете ја касата со Stratus.").ConfigureAwait(true);
+            return;
+        }
+        if (services.GetService<SlipService>() is not { IsConfigured: true } slips || services.GetService<TableCalls>() is not { } calls)
+        {
+            await dialogs.InformAsync(owner, "Нема поставен печатач за сметки.").ConfigureAwait(true);
+            return;
+        }
+        var tables = await _masterData.GetTablesAsync(sectionId).ConfigureAwait(true);
+        if (tables.Count == 0)
+        {
+            await dialogs.InformAsync(owner, "Во салата нема маси.").ConfigureAwait(true);
+            return;
+        }
+        if (!await dialogs.AskAsync(owner, $"Да се испечатат {tables.Count} налепници со QR за повик?", "Печати").ConfigureAwait(true))
+            return;
+        var address = new Uri(stratus.BaseUrl.TrimEnd('/') + "/");
+        using (dialogs.Busy(owner, "Се печатат налепниците…"))
+        {
+            foreach (var table in tables)
+            {
+                var token = await calls.TokenForAsync(table.Id).ConfigureAwait(true);
+                var slip = new SlipDocument { Title = "QR " + table.Name }
+                    .Heading(table.Name)
+                    .Qr(new Uri(address, CallPath + token).ToString(), "Скенирајте за да го повикате келнерот")
+                    .Blank();
+                var printed = await slips.PrintAsync(slip).ConfigureAwait(true);
+                if (!printed.Success)
+                {
+                    await dialogs.InformAsync(owner, $"Налепницата за „{table.Name}“ не се испечати: {printed.Message}").ConfigureAwait(true);
+                    return;
+                }
+            }
+        }
+        await AuditAsync("FloorCallStickersPrinted", "section", sectionId, new { tables = tables.Count }).ConfigureAwait(false);
+        dialogs.Toast(owner, $"Испечатени се {tables.Count} налепници.");
     }
 
     // --- Switches ---
