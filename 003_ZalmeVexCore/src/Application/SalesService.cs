@@ -231,6 +231,13 @@ public sealed class SalesService
             .ConfigureAwait(false);
     }
 
+    /// <summary>Closes a write-off or a stock-take (no payment, no fiscal receipt); returns its number.</summary>
+    public Task<int> CloseStockDocumentAsync(Document document, CancellationToken cancellationToken = default)
+    {
+        MustBeOpen(document);
+        return _documents.CloseAsync(document, FiscalMode.NonFiscal, _clock.Now, cancellationToken);
+    }
+
     /// <summary>
     /// Cancels a bill whose every line was cancelled. True when it did.
     /// </summary>
