@@ -56,8 +56,8 @@ public static class FloorHeat
     };
 
     /// <summary>How warm a table is drawn, 0 to 1: its takings against the best table's.</summary>
-    public static double HeatOf(TableTakings spent, long hottest) =>
-        hottest <= 0 || spent.Total.Minor <= 0 ? 0 : Math.Min(1, (double)spent.Total.Minor / hottest);
+    public static float HeatOf(TableTakings spent, long hottest) =>
+        hottest <= 0 || spent.Total.Minor <= 0 ? 0 : Math.Min(1f, (float)spent.Total.Minor / hottest);
 
     /// <summary>What a tap on a table tells in the heat view.</summary>
     public static string Describe(string tableName, int days, TableTakings spent)
