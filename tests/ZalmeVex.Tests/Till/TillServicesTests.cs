@@ -82,4 +82,52 @@ public sealed class TillServicesTests
         await host.StartAsync();
         await host.StopAsync(TimeSpan.FromSeconds(5));
     });
+
+    [Fact]
+    public Task PhoneServer_ServesASecondTillThatWorksOnTheMastersDatabase() => OnTillAsync(async (_, host) =>
+    {
+        var provider = host.Services;
+        var port = FreePort();
+        await provider.GetRequiredService<ISettingsStore>().SetAsync(PhoneService.PortKey, port.ToString());
+        await host.StartAsync();
+        try
+        {
+            Assert.True(provider.GetRequiredService<PhoneService>().IsRunning);
+            // A second till paired with this one, pinned to its certificate.
+            var pairing = new PhonePairing(provider.GetRequiredService<IPhoneStore>(), provider.GetRequiredService<IClock>());
+            var paired = await pairing.CompleteAsync(pairing.NewCode(1, DeviceKind.Till, null, false), "Каса 2");
+            var certificate = ZalmeVex.Web.PhoneCertificate.Load(Path.Combine(AppPaths.Root, ZalmeVex.Web.PhoneCertificate.FileName))!;
+            var client = new ZalmeVex.Web.Till.ClientConfig
+            {
+                MasterUrl = $"https://127.0.0.1:{port}", Token = paired!.Value.Token, DeviceId = paired.Value.Device.Id,
+                Thumbprint = certificate.Leaf.Thumbprint,
+            };
+            using var bridge = new MasterBridge(client);
+
+            var rows = await bridge.QueryAsync("SELECT name FROM sys_terminal");
+            Assert.Equal(provider.GetRequiredService<TerminalSettings>().Name, rows.First?.GetString("name"));
+            Assert.Equal(1, await bridge.ExecuteAsync("INSERT INTO sys_setting (key, value) VALUES (@key, @value)",
+                new Dictionary<string, object> { ["key"] = "second.till", ["value"] = "yes" }));
+            Assert.Equal("yes", await provider.GetRequiredService<ISettingsStore>().GetAsync("second.till"));
+            var batch = await bridge.ExecuteBatchAsync([new DbCommand("SELECT value FROM sys_setting WHERE key = 'second.till'", ReturnsRows: true)]);
+            Assert.Equal("yes", batch[0].Rows.First?.GetString("value"));
+
+            // An unknown till is refused, as data to show.
+            using var stranger = new MasterBridge(new ZalmeVex.Web.Till.ClientConfig
+                { MasterUrl = client.MasterUrl, Token = "nope", Thumbprint = client.Thumbprint });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => stranger.QueryAsync("SELECT 1"));
+        }
+        finally
+        {
+            await host.StopAsync(TimeSpan.FromSeconds(5));
+        }
+        Assert.False(provider.GetRequiredService<PhoneService>().IsRunning);
+    });
+
+    private static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
 }
