@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Till;
@@ -123,6 +124,52 @@ public sealed class TillServicesTests
         }
         Assert.False(provider.GetRequiredService<PhoneService>().IsRunning);
     });
+
+    [Fact]
+    public Task Training_RunsOnACopyOfTodaysDataThatEndsWithTheDay() => OnTillAsync(async (_, host) =>
+    {
+        var provider = host.Services;
+        await provider.GetRequiredService<ISettingsStore>().SetAsync("shop.name", "real");
+        var user = new UserInfo(1, "marko", "Марко", true, true);
+        Assert.True(await TrainingCopy.StartAsync(null, provider, Answering.Yes(), user));
+        Assert.True(TrainingCopy.Decide(TrainingCopy.RestartArguments(true).Split(' ')));
+
+        // The training till opens the copy: the real data is there, and what it writes stays there.
+        var training = new ServiceCollection().AddLogging();
+        TillServices.AddTill(training, new TillOptions(null, true, true));
+        await using (var copy = training.BuildServiceProvider())
+        {
+            Assert.Equal(AppPaths.TrainingDatabaseFile, copy.GetRequiredService<LocalBridge>().DatabasePath);
+            var settings = copy.GetRequiredService<ISettingsStore>();
+            Assert.Equal("real", await settings.GetAsync("shop.name"));
+            await settings.SetAsync("shop.name", "practice");
+            var day = copy.GetRequiredService<BusinessDay>();
+            Assert.False(TrainingCopy.Expired(day, copy.GetRequiredService<IClock>()));
+            Assert.True(TrainingCopy.Expired(day, new Later(TimeSpan.FromDays(1))));
+        }
+        Assert.Equal("real", await provider.GetRequiredService<ISettingsStore>().GetAsync("shop.name"));
+
+        // The next real start removes the copy.
+        await TrainingCopy.NoteEndedAsync(provider, false);
+        Assert.False(File.Exists(AppPaths.TrainingDatabaseFile));
+    });
+
+    private sealed class Later(TimeSpan by) : IClock
+    {
+        public DateTime Now => DateTime.Now + by;
+        public DateTime UtcNow => DateTime.UtcNow + by;
+    }
+
+    /// <summary>Dialogs that agree to every question and show nothing.</summary>
+    public class Answering : System.Reflection.DispatchProxy
+    {
+        public static ITillDialogs Yes() => Create<ITillDialogs, Answering>();
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task<bool>) ? Task.FromResult(true)
+            : method.ReturnType == typeof(Task) ? Task.CompletedTask
+            : null;
+    }
 
     private static int FreePort()
     {
