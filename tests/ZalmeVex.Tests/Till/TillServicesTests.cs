@@ -113,6 +113,35 @@ public sealed class TillServicesTests
             var batch = await bridge.ExecuteBatchAsync([new DbCommand("SELECT value FROM sys_setting WHERE key = 'second.till'", ReturnsRows: true)]);
             Assert.Equal("yes", batch[0].Rows.First?.GetString("value"));
 
+            // The second till's own container: the master's row under its own id, device settings kept locally.
+            var masterRoot = AppPaths.Root;
+            var ownRoot = Directory.CreateTempSubdirectory("zv-till2-").FullName;
+            Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", ownRoot);
+            try
+            {
+                var services = new ServiceCollection().AddLogging();
+                var logging = services.Count;
+                TillServices.AddTill(services, new TillOptions(client, false, true));
+                await using var second = services.BuildServiceProvider();
+                foreach (var type in services.Skip(logging).Select(d => d.ServiceType).Distinct())
+                    Assert.NotEmpty(second.GetServices(type));
+                var terminal = second.GetRequiredService<TerminalSettings>();
+                Assert.Equal(("Client", client.DeviceId), (terminal.Role, terminal.Id));
+                var settings = second.GetRequiredService<ISettingsStore>();
+                await settings.SetAsync("fiscal.port", "/dev/ttyUSB1");
+                await settings.SetAsync("shop.note", "shared");
+                var master = provider.GetRequiredService<ISettingsStore>();
+                Assert.Null(await master.GetAsync("fiscal.port"));
+                Assert.Equal("shared", await master.GetAsync("shop.note"));
+                Assert.Equal("/dev/ttyUSB1", await settings.GetAsync("fiscal.port"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", masterRoot);
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                Directory.Delete(ownRoot, true);
+            }
+
             // An unknown till is refused, as data to show.
             using var stranger = new MasterBridge(new ZalmeVex.Web.Till.ClientConfig
                 { MasterUrl = client.MasterUrl, Token = "nope", Thumbprint = client.Thumbprint });
