@@ -71,6 +71,14 @@ public static partial class TillServices
             sp.GetRequiredService<IDocumentStore>(), sp.GetRequiredService<UpdateQuestion>().AskAsync,
             Path.Combine(AppPaths.Root, "updates")));
 
+        // QR ordering from the tables: the menu goes up, the guests' orders come in, while the
+        // edition allows it.
+        services.AddSingleton(sp => new QrOrderSync(Client(sp), sp.GetRequiredService<QrOrders>(), token => QrMenuAsync(sp, token),
+            ProductPicture, sp.GetRequiredService<ISettingsStore>(), sp.GetService<ILogger<QrOrderSync>>())
+        {
+            Allowed = () => sp.GetRequiredService<EditionService>().Allows(Feature.QrOrdering),
+        });
+
         // The background work: the sync (woken early when a save asks for it), the licence and
         // plan checks, telemetry and the update question.
         services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(10),
@@ -87,10 +95,34 @@ public static partial class TillServices
                 if (sp.GetRequiredService<StratusOptions>().IsConfigured)
                     await sp.GetRequiredService<StratusPlanCheck>().RunAsync(token).ConfigureAwait(false);
             }, sp.GetService<ILogger<TillLoop>>()));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("QR orders", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
+            async token =>
+            {
+                if (sp.GetRequiredService<StratusOptions>().IsConfigured && !sp.GetRequiredService<BackendSelection>().IsErp)
+                    await sp.GetRequiredService<QrOrderSync>().RunAsync(token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>()));
         services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromHours(1),
             token => sp.GetRequiredService<TelemetryUploader>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
         services.AddSingleton<IHostedService>(sp => new TillLoop("update", TimeSpan.FromMinutes(5), () => TimeSpan.FromHours(6),
             token => sp.GetRequiredService<UpdateService>().CheckAsync(token), sp.GetService<ILogger<TillLoop>>()));
+    }
+
+    /// <summary>The QR menu of what the till sells now; null while QR ordering is off.</summary>
+    private static async Task<QrMenu?> QrMenuAsync(IServiceProvider sp, CancellationToken token)
+    {
+        var qr = await QrOrderSettings.LoadAsync(sp.GetRequiredService<ISettingsStore>(), token).ConfigureAwait(false);
+        if (!qr.Enabled) return null;
+        return await QrMenuBuilder.BuildAsync(sp.GetRequiredService<IMasterDataStore>(), sp.GetRequiredService<IModifierStore>(),
+            sp.GetRequiredService<IProductMenuStore>(), sp.GetRequiredService<HappyHour>(), sp.GetRequiredService<SoldOut>(), qr,
+            qr.StoreName, id => ProductPicture(id) is { } picture ? QrMenuBuilder.PictureHash(picture) : null,
+            sp.GetRequiredService<IClock>().Now, token).ConfigureAwait(false);
+    }
+
+    /// <summary>A product's button picture (SqliteButtonLookEditor keeps it as product-{id}.png), or null.</summary>
+    private static byte[]? ProductPicture(long productId)
+    {
+        var file = Path.Combine(AppPaths.ImagesFolder, $"product-{productId}.png");
+        return File.Exists(file) ? File.ReadAllBytes(file) : null;
     }
 
     /// <summary>One round with Stratus: the parts a save asked for, else everything.</summary>
