@@ -48,6 +48,8 @@ public static partial class TillServices
         services.AddSingleton(sp => new MasterDataSync(Client(sp), Db(sp), sp.GetRequiredService<ButtonImageSync>(),
             sp.GetService<ILogger<MasterDataSync>>(), sp.GetRequiredService<PriceRuleSync>(), sp.GetRequiredService<StationSync>(),
             sp.GetRequiredService<ModifierSync>(), sp.GetRequiredService<GuestPromotionSync>(), sp.GetRequiredService<InvoiceHeaderSync>()));
+        services.AddSingleton(sp => new OutboxUploader(Client(sp), Db(sp), AppPaths.FloorFolder, sp.GetRequiredService<StratusStatus>(),
+            sp.GetService<ILogger<OutboxUploader>>()));
         services.AddSingleton(sp => new CatalogueMigration(Client(sp), Db(sp), AppPaths.ImagesFolder, sp.GetService<ILogger<CatalogueMigration>>()));
         services.AddSingleton(sp => new FloorPlanRestore(Client(sp), sp.GetRequiredService<IFloorBackupStore>(), AppPaths.FloorFolder,
             sp.GetService<ILogger<FloorPlanRestore>>()));
@@ -79,10 +81,11 @@ public static partial class TillServices
             Allowed = () => sp.GetRequiredService<EditionService>().Allows(Feature.QrOrdering),
         });
 
-        // The background work: the sync (woken early when a save asks for it), the licence and
-        // plan checks, telemetry and the update question.
-        services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(10),
-            () => sp.GetRequiredService<StratusOptions>().SyncInterval, token => SyncStratusAsync(sp, token),
+        // The background work: the upload each minute and the pull each sync interval (both
+        // sooner when a save asks for them), the licence and plan checks, QR orders, telemetry and
+        // the update question.
+        services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(3),
+            () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, token),
             sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
             {
                 if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
@@ -125,7 +128,10 @@ public static partial class TillServices
         return File.Exists(file) ? File.ReadAllBytes(file) : null;
     }
 
-    /// <summary>One round with Stratus: the parts a save asked for, else everything.</summary>
+    /// <summary>
+    /// One round with Stratus: what waits in the outbox goes up; then the parts a save asked for
+    /// come down, or everything once the sync interval has passed.
+    /// </summary>
     private static async Task SyncStratusAsync(IServiceProvider sp, CancellationToken token)
     {
         var stratus = sp.GetRequiredService<StratusOptions>();
@@ -133,12 +139,16 @@ public static partial class TillServices
         var status = sp.GetRequiredService<StratusStatus>();
         status.IsConfigured = stratus.IsConfigured;
         if (!stratus.IsConfigured || sp.GetRequiredService<BackendSelection>().IsErp) return;
-        sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
+        await sp.GetRequiredService<OutboxUploader>().RunAsync(token).ConfigureAwait(false);
+        var asked = sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
+        var now = sp.GetRequiredService<IClock>().Now;
+        if (!asked && status.LastSync is { } last && now - last < stratus.SyncInterval) return;
         status.SyncStarted();
         var ok = false;
         try
         {
             ok = !(await sp.GetRequiredService<MasterDataSync>().RunAsync(token, parts).ConfigureAwait(false)).Failed;
+            if (ok && parts is null) status.LastSync = now;
         }
         finally
         {

@@ -155,6 +155,40 @@ public sealed class TillServicesTests
     });
 
     [Fact]
+    public async Task TheRunningTill_SyncsWithTheStratusStandInItsSettingsPointAt()
+    {
+        await using var stub = new ZalmeVex.Tests.Stratus.StratusStubFixture();
+        await stub.InitializeAsync();
+        await stub.SeedAsync("groups", """[{"id":502,"code":"G502","name":"Сокови"}]""");
+        await stub.SeedAsync("products", """[{"id":602,"code":"602","name":"Сок","groupCode":"G502","priceWVat":"120.00","vat":"18"}]""");
+        await OnTillAsync(async (_, host) =>
+        {
+            var settings = host.Services.GetRequiredService<ISettingsStore>();
+            await settings.SetAsync("stratus.baseUrl", stub.Url);
+            await settings.SetAsync("stratus.apiKey", "galrero-test");
+            await settings.SetAsync("stratus.posId", "1");
+            await settings.SetAsync("network.allowHttp", "1");
+            await host.StartAsync();
+            try
+            {
+                var bridge = host.Services.GetRequiredService<IDbBridge>();
+                var synced = false;
+                for (var i = 0; i < 100 && !synced; i++)
+                {
+                    await Task.Delay(200);
+                    synced = (await bridge.QueryAsync("SELECT name FROM md_product WHERE remote_id = 602")).First is not null;
+                }
+                Assert.True(synced);
+                Assert.NotNull(host.Services.GetRequiredService<ZalmeVex.Stratus.StratusStatus>().LastSync);
+            }
+            finally
+            {
+                await host.StopAsync(TimeSpan.FromSeconds(5));
+            }
+        });
+    }
+
+    [Fact]
     public Task Training_RunsOnACopyOfTodaysDataThatEndsWithTheDay() => OnTillAsync(async (_, host) =>
     {
         var provider = host.Services;
