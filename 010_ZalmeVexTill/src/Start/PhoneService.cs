@@ -45,14 +45,17 @@ public sealed class PhoneService(IServiceProvider till, ILogger<PhoneService>? l
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        if (till.GetService<TillOptions>()?.Client is not null || _server is not null) return;
+        var options = till.GetService<TillOptions>();
+        if (options?.Client is not null || _server is not null) return;
         var settings = till.GetRequiredService<ISettingsStore>();
         var port = int.TryParse(await settings.GetAsync(PortKey, cancellationToken).ConfigureAwait(false), NumberStyles.None,
             CultureInfo.InvariantCulture, out var p) && p > 0 ? p : DefaultPort;
         var idle = till.GetService<TerminalSettings>()?.AutoLogoutSeconds ?? TerminalSettings.DefaultAutoLogoutSeconds;
         try
         {
-            var server = new PhoneServer(new PhoneServerOptions(port, PhoneCertificate.LoadOrCreate(AppPaths.Root)), Forward,
+            var server = new PhoneServer(new PhoneServerOptions(port, PhoneCertificate.LoadOrCreate(AppPaths.Root),
+                // A copy that is not a real till serves this computer only.
+                LoopbackOnly: options?.NotRealTill == true), Forward,
                 new PhoneSettings(idle));
             await server.StartAsync(cancellationToken).ConfigureAwait(false);
             _server = server;

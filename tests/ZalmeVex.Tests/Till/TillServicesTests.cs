@@ -80,6 +80,7 @@ public sealed class TillServicesTests
         Assert.True(host.Services.GetRequiredService<TrustedClock>().WasAsked);
 
         Assert.NotEmpty(host.Services.GetServices<IHostedService>().OfType<TillLoop>());
+        await host.Services.GetRequiredService<ISettingsStore>().SetAsync(PhoneService.PortKey, FreePort().ToString());
         await host.StartAsync();
         await host.StopAsync(TimeSpan.FromSeconds(5));
     });
@@ -168,6 +169,7 @@ public sealed class TillServicesTests
             await settings.SetAsync("stratus.apiKey", "galrero-test");
             await settings.SetAsync("stratus.posId", "1");
             await settings.SetAsync("network.allowHttp", "1");
+            await settings.SetAsync(PhoneService.PortKey, FreePort().ToString());
             await host.StartAsync();
             try
             {
