@@ -54,13 +54,14 @@ public sealed class RemoteSupportTests
             relay = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", ["-D", "-e", "-f", Path.Combine(folder, "sshd_config")])
                 { RedirectStandardError = true, UseShellExecute = false })!;
             await settings.SetAsync(RemoteSupportRules.RelayKey, $"{Environment.UserName}@127.0.0.1:{port}");
+            for (var i = 0; i < 100 && !Listening(port); i++) await Task.Delay(100);
 
             var changes = 0;
             support.Changed += () => Interlocked.Increment(ref changes);
             Assert.Null(await support.StartAsync(RemoteSupportOrigin.Admin, 7));
             for (var i = 0; i < 150 && support.State != RemoteSupportState.Active; i++)
             {
-                Assert.NotEqual(RemoteSupportState.Off, support.State);
+                Assert.True(support.State != RemoteSupportState.Off, support.LastMessage);
                 await Task.Delay(100);
             }
             Assert.Equal(RemoteSupportState.Active, support.State);
@@ -106,6 +107,20 @@ public sealed class RemoteSupportTests
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static bool Listening(int port)
+    {
+        try
+        {
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
 
     private static async Task Run(string program, params string[] arguments)

@@ -173,15 +173,11 @@ public sealed class TillServicesTests
             await host.StartAsync();
             try
             {
-                var bridge = host.Services.GetRequiredService<IDbBridge>();
-                var synced = false;
-                for (var i = 0; i < 100 && !synced; i++)
-                {
-                    await Task.Delay(200);
-                    synced = (await bridge.QueryAsync("SELECT name FROM md_product WHERE remote_id = 602")).First is not null;
-                }
-                Assert.True(synced);
-                Assert.NotNull(host.Services.GetRequiredService<ZalmeVex.Stratus.StratusStatus>().LastSync);
+                var status = host.Services.GetRequiredService<ZalmeVex.Stratus.StratusStatus>();
+                for (var i = 0; i < 100 && status.LastSync is null; i++) await Task.Delay(200);
+                Assert.NotNull(status.LastSync);
+                var product = await host.Services.GetRequiredService<IDbBridge>().QueryAsync("SELECT name FROM md_product WHERE remote_id = 602");
+                Assert.Equal("Сок", product.First?.GetString("name"));
             }
             finally
             {
