@@ -69,6 +69,40 @@ public sealed class TillServicesTests
     });
 
     [Fact]
+    public Task EveryServiceTheScreensAskFor_Resolves() => OnTillAsync((_, host) =>
+    {
+        // The screens' own source says what they ask the container for; a type not written yet is
+        // left for later, and Program adds the three on-screen parts itself.
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "ZalmeVex.slnx"))) repo = repo.Parent!;
+        var asked = Directory.EnumerateFiles(Path.Combine(repo.FullName, "001_ZalmeVexAvalonia", "src"), "*.cs", SearchOption.AllDirectories)
+            .Concat(Directory.EnumerateFiles(Path.Combine(repo.FullName, "002_ZalmeVexAvaloniaControls", "src"), "*.cs", SearchOption.AllDirectories))
+            .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
+                @"(?:GetRequiredService|GetService|Find)<([A-Za-z0-9_.]+)>\(\)").Select(m => m.Groups[1].Value))
+            .Except(["ITillDialogs", "ZalmeVex.Till.ITillDialogs", "IInvoicePrinter", "ZalmeVex.Till.IInvoicePrinter", "IGuestDisplay"])
+            .ToHashSet();
+        var types = new[]
+            {
+                typeof(IClock), typeof(LocalBridge), typeof(ZalmeVex.Devices.Fiscal.StubFiscalDevice), typeof(ZalmeVex.Erp.ErpClient),
+                typeof(ZalmeVex.Printing.SlipService), typeof(ZalmeVex.Stratus.StratusClient), typeof(ZalmeVex.Web.PhoneServer),
+                typeof(TillServices),
+            }
+            .SelectMany(t => t.Assembly.GetExportedTypes()).ToList();
+        var missing = new List<string>();
+        var checkedCount = 0;
+        foreach (var name in asked)
+        {
+            var type = types.FirstOrDefault(t => t.FullName == name || t.FullName!.EndsWith("." + name, StringComparison.Ordinal));
+            if (type is null) continue;
+            checkedCount++;
+            if (host.Services.GetService(type) is null) missing.Add(name);
+        }
+        Assert.Empty(missing);
+        Assert.True(checkedCount > 50, $"only {checkedCount} of {asked.Count} found");
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public Task StartupChecks_ThenTheHostStartsAndStopsTheBackgroundWork() => OnTillAsync(async (_, host) =>
     {
         var steps = new List<string>();
