@@ -39,12 +39,16 @@ public static partial class TillServices
                 if (sp.GetRequiredService<BackendSelection>().IsErp) await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
                 else await Task.Delay(time, token).ConfigureAwait(false);
             }));
-        services.AddSingleton<IHostedService>(sp => new TillLoop("ERP upload", TimeSpan.FromSeconds(20), () => TimeSpan.FromMinutes(1),
-            async token =>
-            {
-                if (await ErpReadyAsync(sp, token).ConfigureAwait(false))
-                    await sp.GetRequiredService<ErpOutboxUploader>().RunAsync(null, token).ConfigureAwait(false);
-            }, sp.GetService<ILogger<TillLoop>>()));
+        // Training bills are practice: they never reach the back office.
+        if (!options.Training)
+        {
+            services.AddSingleton<IHostedService>(sp => new TillLoop("ERP upload", TimeSpan.FromSeconds(20), () => TimeSpan.FromMinutes(1),
+                async token =>
+                {
+                    if (await ErpReadyAsync(sp, token).ConfigureAwait(false))
+                        await sp.GetRequiredService<ErpOutboxUploader>().RunAsync(null, token).ConfigureAwait(false);
+                }, sp.GetService<ILogger<TillLoop>>()));
+        }
         services.AddSingleton<IHostedService>(sp => new TillLoop("ERP doorbell", TimeSpan.FromSeconds(5), () => TimeSpan.FromSeconds(30),
             async token =>
             {

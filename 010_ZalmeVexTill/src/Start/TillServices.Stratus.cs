@@ -85,7 +85,7 @@ public static partial class TillServices
         // sooner when a save asks for them), the licence and plan checks, QR orders, telemetry and
         // the update question.
         services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(3),
-            () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, token),
+            () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, options.Training, token),
             sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
             {
                 if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
@@ -101,7 +101,9 @@ public static partial class TillServices
         services.AddSingleton<IHostedService>(sp => new TillLoop("QR orders", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
             async token =>
             {
-                if (sp.GetRequiredService<StratusOptions>().IsConfigured && !sp.GetRequiredService<BackendSelection>().IsErp)
+                // Guests' real orders are not taken into a training copy.
+                if (!options.Training && sp.GetRequiredService<StratusOptions>().IsConfigured
+                    && !sp.GetRequiredService<BackendSelection>().IsErp)
                     await sp.GetRequiredService<QrOrderSync>().RunAsync(token).ConfigureAwait(false);
             }, sp.GetService<ILogger<TillLoop>>()));
         services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromHours(1),
@@ -129,17 +131,18 @@ public static partial class TillServices
     }
 
     /// <summary>
-    /// One round with Stratus: what waits in the outbox goes up; then the parts a save asked for
+    /// One round with Stratus: what waits in the outbox goes up (not in training); then the parts a save asked for
     /// come down, or everything once the sync interval has passed.
     /// </summary>
-    private static async Task SyncStratusAsync(IServiceProvider sp, CancellationToken token)
+    private static async Task SyncStratusAsync(IServiceProvider sp, bool training, CancellationToken token)
     {
         var stratus = sp.GetRequiredService<StratusOptions>();
         await stratus.LoadAsync(sp.GetRequiredService<ISettingsStore>(), token).ConfigureAwait(false);
         var status = sp.GetRequiredService<StratusStatus>();
         status.IsConfigured = stratus.IsConfigured;
         if (!stratus.IsConfigured || sp.GetRequiredService<BackendSelection>().IsErp) return;
-        await sp.GetRequiredService<OutboxUploader>().RunAsync(token).ConfigureAwait(false);
+        // Training bills are practice: they never reach the back office.
+        if (!training) await sp.GetRequiredService<OutboxUploader>().RunAsync(token).ConfigureAwait(false);
         var asked = sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
         var now = sp.GetRequiredService<IClock>().Now;
         if (!asked && status.LastSync is { } last && now - last < stratus.SyncInterval) return;
