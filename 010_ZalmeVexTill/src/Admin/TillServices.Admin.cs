@@ -20,7 +20,7 @@ public static partial class TillServices
 
         services.AddSingleton(sp => new OutboxUploader(sp.GetRequiredService<StratusClient>(), sp.GetRequiredService<IDbBridge>(),
             AppPaths.FloorFolder, sp.GetRequiredService<StratusStatus>(), sp.GetService<ILogger<OutboxUploader>>()));
-        if (options.Client is null) services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus upload", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
+        if (options.Client is null && !options.Training) services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus upload", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
             async token =>
             {
                 if (!sp.GetRequiredService<BackendSelection>().IsErp)

@@ -27,7 +27,9 @@ public static partial class TillServices
         services.AddSingleton(sp => new ErpDoorbell(sp.GetRequiredService<ErpOptions>(), sp.GetRequiredService<SyncSignals>(),
             sp.GetService<ILogger<ErpDoorbell>>()));
 
-        // On an ERP till: the pull (woken early by the doorbell or a save), the upload and the doorbell.
+        // On an ERP till that owns its database: the pull (woken early by the doorbell or a save),
+        // the upload and the doorbell.
+        if (options.Client is not null) return;
         services.AddSingleton<IHostedService>(sp => new TillLoop("ERP pull", TimeSpan.FromSeconds(10),
             () => sp.GetRequiredService<ErpOptions>().PullInterval, async token =>
             {

@@ -48,8 +48,6 @@ public static partial class TillServices
         services.AddSingleton(sp => new MasterDataSync(Client(sp), Db(sp), sp.GetRequiredService<ButtonImageSync>(),
             sp.GetService<ILogger<MasterDataSync>>(), sp.GetRequiredService<PriceRuleSync>(), sp.GetRequiredService<StationSync>(),
             sp.GetRequiredService<ModifierSync>(), sp.GetRequiredService<GuestPromotionSync>(), sp.GetRequiredService<InvoiceHeaderSync>()));
-        services.AddSingleton(sp => new OutboxUploader(Client(sp), Db(sp), AppPaths.FloorFolder, sp.GetRequiredService<StratusStatus>(),
-            sp.GetService<ILogger<OutboxUploader>>()));
         services.AddSingleton(sp => new CatalogueMigration(Client(sp), Db(sp), AppPaths.ImagesFolder, sp.GetService<ILogger<CatalogueMigration>>()));
         services.AddSingleton(sp => new FloorPlanRestore(Client(sp), sp.GetRequiredService<IFloorBackupStore>(), AppPaths.FloorFolder,
             sp.GetService<ILogger<FloorPlanRestore>>()));
@@ -81,30 +79,34 @@ public static partial class TillServices
             Allowed = () => sp.GetRequiredService<EditionService>().Allows(Feature.QrOrdering),
         });
 
-        // The background work: the upload each minute and the pull each sync interval (both
-        // sooner when a save asks for them), the licence and plan checks, QR orders, telemetry and
-        // the update question.
-        services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(3),
-            () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, options.Training, token),
-            sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
-            {
-                if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
-                else await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
-            }));
+        // The background work: the pull each sync interval (sooner when a save asks for it) and
+        // QR orders on the till that owns the database (a second till's is the master's; the
+        // outbox upload is AddBackupAndLicence's), the licence and plan checks, telemetry and the
+        // update question.
+        if (options.Client is null)
+        {
+            services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(3),
+                () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, token),
+                sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
+                {
+                    if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
+                    else await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
+                }));
+            services.AddSingleton<IHostedService>(sp => new TillLoop("QR orders", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
+                async token =>
+                {
+                    // Guests' real orders are not taken into a training copy.
+                    if (!options.Training && sp.GetRequiredService<StratusOptions>().IsConfigured
+                        && !sp.GetRequiredService<BackendSelection>().IsErp)
+                        await sp.GetRequiredService<QrOrderSync>().RunAsync(token).ConfigureAwait(false);
+                }, sp.GetService<ILogger<TillLoop>>()));
+        }
         services.AddSingleton<IHostedService>(sp => new TillLoop("licence", TimeSpan.FromMinutes(1), () => DesktopLicenceCheck.Interval,
             async token =>
             {
                 await sp.GetRequiredService<DesktopLicenceCheck>().RunAsync(token).ConfigureAwait(false);
                 if (sp.GetRequiredService<StratusOptions>().IsConfigured)
                     await sp.GetRequiredService<StratusPlanCheck>().RunAsync(token).ConfigureAwait(false);
-            }, sp.GetService<ILogger<TillLoop>>()));
-        services.AddSingleton<IHostedService>(sp => new TillLoop("QR orders", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
-            async token =>
-            {
-                // Guests' real orders are not taken into a training copy.
-                if (!options.Training && sp.GetRequiredService<StratusOptions>().IsConfigured
-                    && !sp.GetRequiredService<BackendSelection>().IsErp)
-                    await sp.GetRequiredService<QrOrderSync>().RunAsync(token).ConfigureAwait(false);
             }, sp.GetService<ILogger<TillLoop>>()));
         services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromHours(1),
             token => sp.GetRequiredService<TelemetryUploader>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
@@ -131,18 +133,16 @@ public static partial class TillServices
     }
 
     /// <summary>
-    /// One round with Stratus: what waits in the outbox goes up (not in training); then the parts a save asked for
-    /// come down, or everything once the sync interval has passed.
+    /// One round with Stratus: the parts a save asked for come down, or everything once the sync
+    /// interval has passed.
     /// </summary>
-    private static async Task SyncStratusAsync(IServiceProvider sp, bool training, CancellationToken token)
+    private static async Task SyncStratusAsync(IServiceProvider sp, CancellationToken token)
     {
         var stratus = sp.GetRequiredService<StratusOptions>();
         await stratus.LoadAsync(sp.GetRequiredService<ISettingsStore>(), token).ConfigureAwait(false);
         var status = sp.GetRequiredService<StratusStatus>();
         status.IsConfigured = stratus.IsConfigured;
         if (!stratus.IsConfigured || sp.GetRequiredService<BackendSelection>().IsErp) return;
-        // Training bills are practice: they never reach the back office.
-        if (!training) await sp.GetRequiredService<OutboxUploader>().RunAsync(token).ConfigureAwait(false);
         var asked = sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
         var now = sp.GetRequiredService<IClock>().Now;
         if (!asked && status.LastSync is { } last && now - last < stratus.SyncInterval) return;
