@@ -9,7 +9,9 @@ namespace ZalmeVex.Tests.Till.Admin;
 /// <summary>The till's services as AddTill joins them, on a migrated database under a fresh ZALMEVEX_ROOT (not started).</summary>
 public static class TillHost
 {
-    public static async Task RunAsync(Func<IServiceProvider, Task> test)
+    public static Task RunAsync(Func<IServiceProvider, Task> test) => RunHostAsync(host => test(host.Services));
+
+    public static async Task RunHostAsync(Func<IHost, Task> test)
     {
         var root = Directory.CreateTempSubdirectory("zv-admin-").FullName;
         var before = Environment.GetEnvironmentVariable("ZALMEVEX_ROOT");
@@ -23,7 +25,7 @@ public static class TillHost
             await provider.GetRequiredService<MigrationRunner>().MigrateAsync();
             await TerminalSettings.EnsureAsync(provider.GetRequiredService<IDbBridge>(),
                 provider.GetRequiredService<IIdGenerator>().NewId(), DateTime.Now);
-            await test(provider);
+            await test(host);
         }
         finally
         {
