@@ -155,7 +155,7 @@ public sealed class StratusPage : PageDialog
                     "Лиценцата се внесува во Администрација → „Лиценца“, и само на каса без Stratus. " +
                     "Клучот за Stratus го има во Stratus → Продавница → Продажни места и почнува со „galrero“.");
                 return;
-            case ActivationCodeKind.Legacy:
+            case ActivationCodeKind.OldZalmeVexKey:
                 await _dialogs.InformAsync(this,
                     "Овој клуч е за продажно место на стариот zalmeVex (почнува со „nsdocpos“) и Stratus не го прифаќа за galreRo.\n\n" +
                     "Во Stratus → Продавница → Продажни места направете продажно место за galreRo и земете го неговиот клуч.");
