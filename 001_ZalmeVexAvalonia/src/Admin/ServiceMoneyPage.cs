@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
 using ZalmeVex.Avalonia.Screens;
@@ -14,7 +15,8 @@ namespace ZalmeVex.Avalonia.Admin;
 /// </summary>
 public sealed class ServiceMoneyPage : PageDialog
 {
-    private readonly IFiscalOperations? _device;
+    private readonly FiscalCashService _money;
+    private readonly long _userId;
     private readonly ITillDialogs _dialogs;
     private readonly TextBox _amount = DevicesUi.Field(220, "0,00", 22);
     private readonly TextBlock _cash = DevicesUi.Label(string.Empty, 17);
@@ -23,7 +25,8 @@ public sealed class ServiceMoneyPage : PageDialog
 
     public ServiceMoneyPage(AdminContext context) : base("Службени пари", 640, 440)
     {
-        _device = FiscalPages.Operations(context);
+        _money = context.Services.GetRequiredService<FiscalCashService>();
+        _userId = context.User.Id;
         _dialogs = context.Dialogs;
         _in = DevicesUi.Button("Внеси (влог)", () => MoveAsync(false), TapKind.Primary, 220);
         _out = DevicesUi.Button("Подигни", () => MoveAsync(true), TapKind.Normal, 220);
@@ -40,11 +43,6 @@ public sealed class ServiceMoneyPage : PageDialog
 
     private async Task MoveAsync(bool withdraw)
     {
-        if (_device is null)
-        {
-            FiscalPages.Refuse(_state, FiscalPages.NoDevice);
-            return;
-        }
         if (!MoneyText.TryParse(_amount.Text, out Money amount) || amount.IsZero)
         {
             FiscalPages.Refuse(_state, "Внесете износ поголем од нула.");
@@ -56,11 +54,11 @@ public sealed class ServiceMoneyPage : PageDialog
 
         _in.Enabled = _out.Enabled = false;
         bool done;
-        try { done = await _device.CashInOutAsync(withdraw ? -amount : amount); }
+        try { done = await _money.CashInOutAsync(withdraw ? -amount : amount, _userId); }
         finally { _in.Enabled = _out.Enabled = true; }
         if (!done)
         {
-            FiscalPages.Refuse(_state, "Апаратот не го прифати износот.");
+            FiscalPages.Refuse(_state, "Апаратот не го прифати износот (или не прима службени пари).");
             return;
         }
         DevicesUi.Show(_state, new SetupMessage((withdraw ? "Подигнати " : "Внесени ") + MoneyText.Format(amount) + " ден.", false));
@@ -71,7 +69,7 @@ public sealed class ServiceMoneyPage : PageDialog
     /// <summary>The cash the device counts, with the day's service deposits and withdrawals.</summary>
     private async Task ShowCashAsync()
     {
-        FiscalCashInDevice? cash = _device is null ? null : await _device.ReadCashAsync();
+        FiscalCashInDevice? cash = await _money.ReadCashAsync();
         _cash.Text = cash is { } c
             ? $"Готовина: {MoneyText.Format(c.Cash)} ден.\nВнесено: {MoneyText.Format(c.ServiceIn)} ден.\nПодигнато: {MoneyText.Format(c.ServiceOut)} ден."
             : "Апаратот не ја кажува готовината.";
