@@ -1,13 +1,66 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Avalonia.Admin;
+using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
+using ZalmeVex.Data.Stores;
+using ZalmeVex.Tests.CoreServices;
 
 namespace ZalmeVex.Tests.Program.Admin;
 
 public sealed class AdminPagesTests
 {
+    /// <summary>A window whose dialog layer is the one dialogs open on, as MainWindow's is.</summary>
+    internal static DialogLayer ShowLayer()
+    {
+        var layer = new DialogLayer();
+        typeof(DialogLayer).GetProperty(nameof(DialogLayer.Current))!.SetValue(null, layer);
+        new Window { Width = 1280, Height = 800, Content = layer }.Show();
+        return layer;
+    }
+
+    /// <summary>Lets the dispatcher run until <paramref name="done"/> holds (or about two seconds pass).</summary>
+    internal static async Task UntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task LicenceTerms_AreShownUntilTheBoxIsTickedAndAcceptedThenNotAgain()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var services = new ServiceCollection()
+            .AddSingleton<ISettingsStore>(new SqliteSettingsStore(db.Bridge))
+            .AddSingleton<IClock>(new TestClock()).BuildServiceProvider();
+        var layer = ShowLayer();
+
+        var first = LicenceTermsDialog.EnsureAcceptedAsync(services);
+        await UntilAsync(() => layer.IsOpen);
+        var dialog = layer.GetVisualDescendants().OfType<LicenceTermsDialog>().Single();
+        layer.OnKey(Key.Enter);
+        await UntilAsync(() => first.IsCompleted);
+        Assert.False(first.IsCompleted);
+
+        dialog.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        layer.OnKey(Key.Enter);
+        Assert.True(await first.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.True(await LicenceTermsDialog.EnsureAcceptedAsync(services));
+        Assert.False(layer.IsOpen);
+    }
+
     [AvaloniaFact]
     public void ProductsPictureMaker_ShrinksAPictureToTheButtonSizeKeepingItsShape()
     {
