@@ -71,15 +71,36 @@ public static partial class TillServices
             sp.GetRequiredService<IDocumentStore>(), sp.GetRequiredService<UpdateQuestion>().AskAsync,
             Path.Combine(AppPaths.Root, "updates")));
 
-        // The background work: the sync (woken early when a save asks for it), the licence and
-        // plan checks, telemetry and the update question.
-        services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(10),
-            () => sp.GetRequiredService<StratusOptions>().SyncInterval, token => SyncStratusAsync(sp, token),
-            sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
-            {
-                if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
-                else await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
-            }));
+        // QR ordering from the tables: the menu goes up, the guests' orders come in, while the
+        // edition allows it.
+        services.AddSingleton(sp => new QrOrderSync(Client(sp), sp.GetRequiredService<QrOrders>(), token => QrMenuAsync(sp, token),
+            ProductPicture, sp.GetRequiredService<ISettingsStore>(), sp.GetService<ILogger<QrOrderSync>>())
+        {
+            Allowed = () => sp.GetRequiredService<EditionService>().Allows(Feature.QrOrdering),
+        });
+
+        // The background work: the pull each sync interval (sooner when a save asks for it) and
+        // QR orders on the till that owns the database (a second till's is the master's; the
+        // outbox upload is AddBackupAndLicence's), the licence and plan checks, telemetry and the
+        // update question.
+        if (options.Client is null)
+        {
+            services.AddSingleton<IHostedService>(sp => new TillLoop("Stratus sync", TimeSpan.FromSeconds(3),
+                () => TimeSpan.FromMinutes(1), token => SyncStratusAsync(sp, token),
+                sp.GetService<ILogger<TillLoop>>(), async (time, token) =>
+                {
+                    if (sp.GetRequiredService<BackendSelection>().IsErp) await Task.Delay(time, token).ConfigureAwait(false);
+                    else await sp.GetRequiredService<SyncSignals>().WaitAsync(time, token).ConfigureAwait(false);
+                }));
+            services.AddSingleton<IHostedService>(sp => new TillLoop("QR orders", TimeSpan.FromSeconds(30), () => TimeSpan.FromMinutes(1),
+                async token =>
+                {
+                    // Guests' real orders are not taken into a training copy.
+                    if (!options.Training && sp.GetRequiredService<StratusOptions>().IsConfigured
+                        && !sp.GetRequiredService<BackendSelection>().IsErp)
+                        await sp.GetRequiredService<QrOrderSync>().RunAsync(token).ConfigureAwait(false);
+                }, sp.GetService<ILogger<TillLoop>>()));
+        }
         services.AddSingleton<IHostedService>(sp => new TillLoop("licence", TimeSpan.FromMinutes(1), () => DesktopLicenceCheck.Interval,
             async token =>
             {
@@ -93,7 +114,28 @@ public static partial class TillServices
             token => sp.GetRequiredService<UpdateService>().CheckAsync(token), sp.GetService<ILogger<TillLoop>>()));
     }
 
-    /// <summary>One round with Stratus: the parts a save asked for, else everything.</summary>
+    /// <summary>The QR menu of what the till sells now; null while QR ordering is off.</summary>
+    private static async Task<QrMenu?> QrMenuAsync(IServiceProvider sp, CancellationToken token)
+    {
+        var qr = await QrOrderSettings.LoadAsync(sp.GetRequiredService<ISettingsStore>(), token).ConfigureAwait(false);
+        if (!qr.Enabled) return null;
+        return await QrMenuBuilder.BuildAsync(sp.GetRequiredService<IMasterDataStore>(), sp.GetRequiredService<IModifierStore>(),
+            sp.GetRequiredService<IProductMenuStore>(), sp.GetRequiredService<HappyHour>(), sp.GetRequiredService<SoldOut>(), qr,
+            qr.StoreName, id => ProductPicture(id) is { } picture ? QrMenuBuilder.PictureHash(picture) : null,
+            sp.GetRequiredService<IClock>().Now, token).ConfigureAwait(false);
+    }
+
+    /// <summary>A product's button picture (SqliteButtonLookEditor keeps it as product-{id}.png), or null.</summary>
+    private static byte[]? ProductPicture(long productId)
+    {
+        var file = Path.Combine(AppPaths.ImagesFolder, $"product-{productId}.png");
+        return File.Exists(file) ? File.ReadAllBytes(file) : null;
+    }
+
+    /// <summary>
+    /// One round with Stratus: the parts a save asked for come down, or everything once the sync
+    /// interval has passed.
+    /// </summary>
     private static async Task SyncStratusAsync(IServiceProvider sp, CancellationToken token)
     {
         var stratus = sp.GetRequiredService<StratusOptions>();
@@ -101,12 +143,15 @@ public static partial class TillServices
         var status = sp.GetRequiredService<StratusStatus>();
         status.IsConfigured = stratus.IsConfigured;
         if (!stratus.IsConfigured || sp.GetRequiredService<BackendSelection>().IsErp) return;
-        sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
+        var asked = sp.GetRequiredService<SyncSignals>().TakePull(out var parts);
+        var now = sp.GetRequiredService<IClock>().Now;
+        if (!asked && status.LastSync is { } last && now - last < stratus.SyncInterval) return;
         status.SyncStarted();
         var ok = false;
         try
         {
             ok = !(await sp.GetRequiredService<MasterDataSync>().RunAsync(token, parts).ConfigureAwait(false)).Failed;
+            if (ok && parts is null) status.LastSync = now;
         }
         finally
         {
