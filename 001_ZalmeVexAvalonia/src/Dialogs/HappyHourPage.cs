@@ -190,7 +190,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
     readonly HashSet<long> _chosenProducts;
     List<ProductInfo> _allProducts = [];
 
-    public HappyHourRuleDialog(PriceRule rule, IMasterDataStore masterData, ITillDialogs dialogs)
+    public HappyHourRuleDialog(PriceRule rule, IMasterDataStore masterData, ITillDialogs dialogs) : base(900, 640)
     {
         ArgumentNullException.ThrowIfNull(rule);
         _rule = rule;
@@ -223,7 +223,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         _name = new TextBox { Text = rule.Name, MinWidth = 320 };
         _percent = new NumericUpDown
         {
-            Value = rule.Percent.ToDecimal(), Minimum = new decimal(0.01), Maximum = 99,
+            Value = rule.Percent.Value, Minimum = new decimal(0.01), Maximum = 99,
             FormatString = "0", Width = 120,
         };
         _active.IsChecked = rule.IsActive;
@@ -231,7 +231,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         _search = new TextBox { Watermark = "Барај производ…", MinWidth = 320 };
         _search.TextChanged += (_, _) => FillProducts();
 
-        Title = rule.Id <= 0 ? "Нов попуст" : "Попуст";
+        Title = rule.Id == Guid.Empty ? "Нов попуст" : "Попуст";
 
         var grid = new Grid
         {
@@ -241,7 +241,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
 
         void AddRow(int row, string label, Control control)
         {
-            var caption = Ui.Text(label);
+            var caption = Ui.Text(label, 15);
             control.Margin = new Thickness(0, 3);
             Grid.SetRow(caption, row);
             Grid.SetRow(control, row);
@@ -263,7 +263,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
 
         var clock = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         clock.Children.Add(_from);
-        clock.Children.Add(Ui.Text("до"));
+        clock.Children.Add(Ui.Text("до", 15));
         clock.Children.Add(_to);
         AddRow(4, "Часот", clock);
 
@@ -326,6 +326,9 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         AttachedToVisualTree += async (_, _) => await LoadListsAsync();
     }
 
+    /// <summary>The dialog's name, as assistive technology reads it.</summary>
+    private string Title { set => global::Avalonia.Automation.AutomationProperties.SetName(this, value); }
+
     private static TimePicker Time() => new()
     {
         ClockIdentifier = "24HourClock", MinuteIncrement = 1, FontSize = 15, Height = 40,
@@ -382,7 +385,7 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
             return;
         }
         // The result is a copy of the incoming rule, so Id and any fields this dialog does not
-        // edit travel through unchanged; an Id of zero or less is shown here as a new rule.
+        // edit travel through unchanged; an empty Id is shown here as a new rule.
         Close(_rule with
         {
             Name = (_name.Text ?? string.Empty).Trim(),

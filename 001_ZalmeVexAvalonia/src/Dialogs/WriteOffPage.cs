@@ -136,7 +136,7 @@ public sealed class WriteOffPage : PageDialog
     private void ShowLines()
     {
         if (_session.Document is null) return;
-        _bill.SetLines(_session.Lines, _session.Total);
+        _bill.SetLines(_session.Lines.Select(l => new BillLineView(l.Id, l.Name, l.Quantity.Value, l.UnitPrice.Amount, l.Total.Amount)).ToList(), _session.Total.Amount);
         // Save stays enabled only while the session reports the document can be saved, so an empty
         // document cannot be saved.
         _save.Enabled = _session.CanSave;
