@@ -79,7 +79,8 @@ public sealed class TillServicesTests
             .Concat(Directory.EnumerateFiles(Path.Combine(repo.FullName, "002_ZalmeVexAvaloniaControls", "src"), "*.cs", SearchOption.AllDirectories))
             .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
                 @"(?:GetRequiredService|GetService|Find)<([A-Za-z0-9_.]+)>\(\)").Select(m => m.Groups[1].Value))
-            .Except(["ITillDialogs", "ZalmeVex.Till.ITillDialogs", "IInvoicePrinter", "ZalmeVex.Till.IInvoicePrinter", "IGuestDisplay"])
+            .Except(["ITillDialogs", "ZalmeVex.Till.ITillDialogs", "IInvoicePrinter", "ZalmeVex.Till.IInvoicePrinter", "IGuestDisplay",
+                "MasterPulse"]) // only a second till has a master to pulse
             .ToHashSet();
         var types = new[]
             {
