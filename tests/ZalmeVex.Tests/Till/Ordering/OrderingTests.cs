@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
@@ -132,5 +134,40 @@ public sealed class OrderingTests
         Assert.True(QuantityRules.TryRead("0", true, out _, out _));
         Assert.False(QuantityRules.TryRead("1,2345", true, out _, out _));
         Assert.Equal("1,5", QuantityRules.Format(1.5m));
+    }
+}
+
+public sealed class RetailTests
+{
+    [Fact]
+    public async Task A_retail_sale_by_barcode_with_a_quantity_is_parked_beside_another_and_paid()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var bridge = till.Services.GetRequiredService<IDbBridge>();
+        await ZalmeVex.Data.DemoData.SeedIfEmptyAsync(bridge, new UuidV7Generator());
+        var counter = new RetailCounter(till.Services.GetRequiredService<ParkedReceipts>(), till.Sales, TillDb.Marko.Id, false);
+        await counter.StartAsync();
+        Assert.True(counter.IsFresh);
+
+        var found = await new ProductLookup(till.Services.GetRequiredService<IMasterDataStore>()).FindAsync("38600000101");
+        Assert.True(found.IsFound);
+        await counter.AddAsync(found.Product!, Quantity.FromDecimal(3m));
+        var first = counter.Current!;
+        Assert.Equal(found.Product!.Price.Minor * 3, first.Total.Minor);
+
+        // A second receipt is parked beside the first; stepping back returns to it.
+        await counter.NewAsync();
+        await counter.AddAsync(found.Product, Quantity.One);
+        Assert.Equal(2, counter.Receipts.Count);
+        Assert.True(await counter.StepAsync(-1));
+        Assert.Equal(first.Id, counter.Current!.Id);
+
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, counter.Current);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+        await counter.AfterPaidAsync();
+        Assert.True(counter.IsFresh);
+        Assert.Single(counter.Receipts);
+        Assert.Equal(Quantity.FromDecimal(3m), Assert.Single(till.Device.Printed).Lines.Single().Quantity);
     }
 }
