@@ -359,13 +359,44 @@ public sealed class OrderController
         return next is not null && await ShowPartAsync(next.Id);
     }
 
-    /// <summary>Moves the chosen quantities to a new bill of the same table; the new part, or null.</summary>
+    /// <summary>
+    /// Moves the chosen quantities to a new bill of the same table, or (with several guests, by
+    /// guests) each guest's share to a bill of its own; the first new part, or null.
+    /// </summary>
     public async Task<Document?> SplitAsync(object owner)
     {
         if (Document.IsEmpty) { await Dialogs.InformAsync(owner, "Сметката е празна."); return null; }
         if (HasPendingRound) { await Dialogs.InformAsync(owner, "Прво потврдете ја нарачката."); return null; }
-        var portions = await Dialogs.SplitLinesAsync(owner, Document);
-        if (portions is null || portions.Values.All(q => q <= 0)) return null;
+        var how = Document.Guests < 2 ? "lines" : await Dialogs.ChooseAsync(owner, "Раздели ја сметката",
+        [
+            new DialogChoice("По ставки", "lines", Emphasis.Normal, true),
+            new DialogChoice("По гости", "guests", Emphasis.Normal, true),
+        ]);
+        IReadOnlyList<IReadOnlyDictionary<Guid, decimal>>? shares = how switch
+        {
+            "lines" => await Dialogs.SplitLinesAsync(owner, Document) is { } lines ? [lines] : null,
+            "guests" => await Dialogs.SplitGuestsAsync(owner, Document),
+            _ => null,
+        };
+        Document? first = null, last = null;
+        foreach (var share in shares ?? [])
+            if (share.Values.Any(q => q > 0) && await MoveToPartAsync(share) is { } part)
+                (first, last) = (first ?? part, part);
+        if (first is null) return null;
+        // A bill whose every line went to the parts goes, and the last part is shown instead.
+        if (Document.IsEmpty)
+        {
+            var emptied = Document;
+            Document = await _sales.GetRequiredAsync(last!.Id);
+            await DropIfEmptyAsync(emptied);
+        }
+        Changed();
+        return first;
+    }
+
+    /// <summary>Moves the quantities to a new bill of the same table.</summary>
+    private async Task<Document?> MoveToPartAsync(IReadOnlyDictionary<Guid, decimal> portions)
+    {
         var now = _clock.Now;
         var part = new Document
         {
@@ -389,9 +420,9 @@ public sealed class OrderController
                 reduced.Add(line);
             }
         }
+        if (moved.Count == 0) return null;
         await _documents.MoveLinesAsync(Document.Id, part.Id, moved, whole, now, reduced, newTarget: part);
         Document = await _sales.GetRequiredAsync(Document.Id);
-        Changed();
         return part;
     }
 
@@ -469,6 +500,8 @@ public sealed class OrderController
         }
         var number = await _documents.CloseAsync(paying, mode, _clock.Now);
         Document = await _sales.GetRequiredAsync(Document.Id);
+        if (mode == FiscalMode.Invoice)
+            await InvoicePrinting.PrintAsync(_services, Dialogs, owner, Document, _user.DisplayName, true);
         _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document),
             string.Join(" + ", answer.Payments.Select(p => PaymentName(p.Type))), slipNumber ?? number);
         Changed();

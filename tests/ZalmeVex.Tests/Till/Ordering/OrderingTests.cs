@@ -54,6 +54,33 @@ public sealed class OrderingTests
     }
 
     [Fact]
+    public async Task Split_by_guests_gives_each_guest_a_part_of_their_own()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var bill = await till.Sales.OpenBillAsync(TillDb.Marko.Id, Guid.NewGuid(), "Маса 7");
+        await till.Sales.SetGuestsAsync(bill, 2);
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, bill);
+        await order.AddAsync(Espresso, 2m);
+        await order.AddAsync(Pizza, 1m);
+        await order.ConfirmRoundAsync();
+        var espresso = order.Lines().Single(l => l.Name == "Еспресо").Id;
+        var pizza = order.Lines().Single(l => l.Name == "Пица").Id;
+        till.Dialogs.Answers.Enqueue("guests");
+        till.Dialogs.Answers.Enqueue(new List<IReadOnlyDictionary<Guid, decimal>>
+        {
+            new Dictionary<Guid, decimal> { [espresso] = 1m },
+            new Dictionary<Guid, decimal> { [pizza] = 1m, [espresso] = 1m },
+        });
+
+        Assert.NotNull(await order.SplitAsync(this));
+
+        // Nothing stayed on the first bill, so it went: the table holds the two guests' parts.
+        var parts = await till.Documents.GetOpenAsync();
+        Assert.Equal([80m, 530m], parts.Select(p => p.Total.Amount).Order());
+        Assert.DoesNotContain(parts, p => p.Id == bill.Id);
+    }
+
+    [Fact]
     public async Task A_bill_the_fiscal_device_refuses_stays_open_and_unpaid()
     {
         await using var till = await TillDb.CreateAsync();
