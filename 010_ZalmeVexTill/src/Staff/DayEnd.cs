@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
+using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
 
 namespace ZalmeVex.Till;
@@ -27,7 +28,8 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
         if (Reports is not { } reports) return new(false, "Фискалниот уред не печати извештаи.", null);
         var approver = user.IsSupervisor ? user : await dialogs.SupervisorAsync(owner, "Затвори ден (Z)").ConfigureAwait(false);
         if (approver is null) return new(false, null, null);
-        var open = await services.GetRequiredService<IDocumentStore>().GetOpenAsync().ConfigureAwait(false);
+        var open = (await services.GetRequiredService<IDocumentStore>().GetOpenAsync().ConfigureAwait(false))
+            .Where(d => d.Kind is DocumentKind.Receipt or DocumentKind.Void).ToList();
         if (open.Count > 0)
             return new(false, $"Има {open.Count} отворени сметки. Наплатете ги или откажете ги пред Z.", null);
         if (services.GetService<FiscalPrintQueue>() is { } queue
