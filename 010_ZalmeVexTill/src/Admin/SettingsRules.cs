@@ -1,0 +1,103 @@
+using System.Globalization;
+using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Licensing;
+using ZalmeVex.Core.Ports;
+
+namespace ZalmeVex.Till;
+
+/// <summary>Where the kitchen stations come from: a free till keeps the one it has (Local); a licensed one sets them up.</summary>
+public static class StationAvailability
+{
+    public static async Task<StationSource> ResolveAsync(IServiceProvider services)
+    {
+        if (services.GetService<EditionService>() is not { } editions) return StationSource.Local;
+        var edition = await editions.RefreshAsync().ConfigureAwait(false);
+        return edition.Kind == EditionKind.Free ? StationSource.Local : StationSource.Stratus;
+    }
+}
+
+/// <summary>The checks of a customer card (and of the till's own company on the invoice).</summary>
+public static class CustomerRules
+{
+    /// <summary>The tax number (ЕДБ) as kept: the "MK" prefix, spaces and dashes dropped.</summary>
+    public static string Edb(string text)
+    {
+        var edb = new string((text ?? string.Empty).Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
+        return edb.StartsWith("MK", StringComparison.OrdinalIgnoreCase) ? edb[2..] : edb;
+    }
+
+    /// <summary>Why the card cannot be kept; null when it can.</summary>
+    public static string? Problem(string name, string edb, string address, string city, string phone, string email)
+    {
+        if (name.Trim().Length == 0) return "Внесете го името на фирмата.";
+        var tax = Edb(edb);
+        if (tax.Length > 0 && (tax.Length != 13 || !tax.All(char.IsAsciiDigit))) return "ЕДБ има 13 цифри.";
+        if (email.Trim().Length > 0 && (!email.Contains('@', StringComparison.Ordinal) || email.Trim().Contains(' ', StringComparison.Ordinal)))
+            return "Е-поштата не е во ред.";
+        if (phone.Trim().Length > 0 && !phone.All(c => char.IsAsciiDigit(c) || c is '+' or ' ' or '/' or '-' or '(' or ')'))
+            return "Телефонот има само цифри.";
+        return address.Length > 200 || city.Length > 100 ? "Адресата е предолга." : null;
+    }
+}
+
+/// <summary>The phrases a waiter taps into a line's note ("без лук; со лимон").</summary>
+public static class NoteChips
+{
+    private static readonly string[] Default =
+        ["без лук", "без кромид", "без лути", "без шеќер", "без мраз", "со лимон", "добро печено", "средно печено", "без глутен", "за носење"];
+
+    /// <summary>The phrases of the stored or typed text (";" between them); the usual ones when it holds none.</summary>
+    public static IReadOnlyList<string> Parse(string? text)
+    {
+        var chips = (text ?? string.Empty).Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Distinct(StringComparer.CurrentCultureIgnoreCase).ToList();
+        return chips.Count == 0 ? Default : chips;
+    }
+}
+
+/// <summary>The update page's words.</summary>
+public static class UpdateWording
+{
+    public static string NotAsked(DateTime? lastAnswer) => lastAnswer is { } at
+        ? $"Последно прашано: {at.ToString("d.M.yyyy HH:mm", CultureInfo.InvariantCulture)}."
+        : "Уште не е прашано за нова верзија.";
+}
+
+/// <summary>The till's own invoice header, kept under <see cref="InvoiceHeader.LocalKey"/>; Stratus's wins where it sends one.</summary>
+public static class LocalInvoiceHeader
+{
+    public static async Task<InvoiceHeader?> ReadAsync(ISettingsStore settings) =>
+        InvoiceHeader.FromJson(await settings.GetAsync(InvoiceHeader.LocalKey).ConfigureAwait(false));
+
+    public static Task SaveAsync(ISettingsStore settings, InvoiceHeader header) =>
+        settings.SetAsync(InvoiceHeader.LocalKey, (header with { DownloadedAt = DateTime.Now }).ToJson());
+
+    /// <summary>A first header from the company's name and tax number.</summary>
+    public static string Draft(string name, string edb)
+    {
+        var tax = CustomerRules.Edb(edb);
+        return name.Trim() + (tax.Length > 0 ? $"\nЕДБ: MK{tax}" : string.Empty);
+    }
+
+    /// <summary>Why the header cannot be saved; null when it can.</summary>
+    public static string? Problem(string name, string edb, string header, string days)
+    {
+        if (name.Length == 0) return "Внесете го името на фирмата.";
+        if (CustomerRules.Problem(name, edb, string.Empty, string.Empty, string.Empty, string.Empty) is { } problem) return problem;
+        if (header.Length > 1000) return "Заглавието е предолго.";
+        return int.TryParse(days, NumberStyles.None, CultureInfo.InvariantCulture, out var term) && term is >= 0 and <= 365
+            ? null
+            : "Рокот е број на денови, од 0 до 365.";
+    }
+}
+
+/// <summary>The setup wizard's answer on unattended remote support.</summary>
+public static class RemoteSupportSetup
+{
+    public static async Task SaveUnattendedAsync(IServiceProvider services, bool allow)
+    {
+        if (services.GetService<RemoteSupport>() is { } support) await support.SetAllowFromStratusAsync(allow, 0).ConfigureAwait(false);
+        else await services.GetRequiredService<ISettingsStore>().SetAsync(RemoteSupportRules.UnattendedKey, allow ? "true" : "false").ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,25 @@
+using ZalmeVex.Core.Application;
+using ZalmeVex.Data.Stores;
+using ZalmeVex.Tests.CoreServices;
+using ZalmeVex.Till;
+
+namespace ZalmeVex.Tests.Till.Admin;
+
+public sealed class SettingsTests
+{
+    [Fact]
+    public async Task TheTillsOwnInvoiceHeaderIsCheckedAndUsedUntilStratusSendsOne()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var settings = new SqliteSettingsStore(db.Bridge);
+        Assert.NotNull(LocalInvoiceHeader.Problem("Фирма", "MK 403000000000", "", "15"));
+        Assert.NotNull(LocalInvoiceHeader.Problem("Фирма", "MK4030000000001", "", "дваесет"));
+        Assert.Null(LocalInvoiceHeader.Problem("Фирма", "MK4030000000001", "", "15"));
+        await LocalInvoiceHeader.SaveAsync(settings, new InvoiceHeader
+        {
+            CompanyName = "Фирма", CompanyEdb = CustomerRules.Edb("MK 4030000000001"), HeaderText = LocalInvoiceHeader.Draft("Фирма", "4030000000001"),
+        });
+        Assert.Equal("4030000000001", (await InvoiceHeader.InUseAsync(settings))?.CompanyEdb);
+        Assert.Equal("Фирма", (await LocalInvoiceHeader.ReadAsync(settings))?.CompanyName);
+    }
+}
