@@ -108,7 +108,7 @@ public sealed class Parity2DevicesShots : IShotSequence
         await ShotAsync(window, folder, Shot("manual-question"),
             () => ManualEntry.OpenAsync(context), 700);
         await ShotAsync(window, folder, Shot("manual"),
-            () => ManualPage.ShowAsync(ZalmeVex.Till.ManualKind.Till, null, true), 1500);
+            () => ManualPage.ShowAsync(ZalmeVex.Till.ManualKind.User, null, true), 1500);
     }
 
     private static async Task ShotAsync(MainWindow window, string folder, string name,

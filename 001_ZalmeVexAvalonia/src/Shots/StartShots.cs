@@ -104,12 +104,12 @@ public sealed class StartShots : IShotSequence
         window.SaveShot(folder, "avalonia-start-manual-which");
         dialogs.OnKey(Key.Escape);
         await which;
-        var manual = ManualPage.ShowAsync(Till.ManualKind.Login, "Најава");
+        var manual = ManualPage.ShowAsync(Till.ManualKind.User, "Најава");
         await Task.Delay(1_500);
         window.SaveShot(folder, "avalonia-start-manual");
         dialogs.OnKey(Key.Escape);
         await manual;
-        var quick = ManualPage.ShowAsync(Till.ManualKind.Setup, "Брз почеток", quickStart: true);
+        var quick = ManualPage.ShowAsync(Till.ManualKind.QuickStart, "Брз почеток", allowBrowser: true);
         await Task.Delay(1_500);
         window.SaveShot(folder, "avalonia-start-manual-admin");
         dialogs.OnKey(Key.Escape);
