@@ -150,8 +150,8 @@ public sealed class CatalogueShots : IShotSequence
 
         Task<string?> types = DialogLayer.Current.ShowAsync(new PictureChoiceDialog("Тип на „5“",
         [
-            new PictureChoiceItem("Без тип — само облик", "none", null, TableShape.Rectangle),
-            new PictureChoiceItem("Правоаголна за 6", "a", null, TableShape.Rectangle),
+            new PictureChoiceItem("Без тип — само облик", "none", null, TableShape.Square),
+            new PictureChoiceItem("Правоаголна за 6", "a", null, TableShape.Square),
             new PictureChoiceItem("Тркалезна за 4", "b", null, TableShape.Round),
             new PictureChoiceItem("Овална за 8", "c", null, TableShape.Oval),
         ]));
@@ -258,27 +258,27 @@ public sealed class CatalogueShots : IShotSequence
             && (await services.GetRequiredService<IModifierStore>().GetAsync()).IsEmpty
             && burek is not null)
         {
-            // Size group with exactly one choice, minSelected 1 and maxSelected 1. The prices are
+            // Size group with exactly one choice, minChoices 1 and maxChoices 1. The prices are
             // offsets from the base price, so a small size at -60 is 60 cheaper and the family
             // size is 240 dearer.
-            long size = await editor.AddGroupAsync("Големина на пица", ModifierKind.Variant, minSelected: 1, maxSelected: 1);
+            long size = await editor.AddGroupAsync("Големина на пица", ModifierKind.Variant, minChoices: 1, maxChoices: 1);
             added.Groups.Add(size);
-            await editor.AddOptionAsync(size, "Мала", Money.FromDecimal(-60));
-            await editor.AddOptionAsync(size, "Средна", Money.Zero);
-            await editor.AddOptionAsync(size, "Фамилијарна", Money.FromDecimal(240));
-            await editor.SetTargetAsync(size, "p", burek.Id);
+            await editor.AddOptionAsync(size, "Мала", Money.FromDecimal(-60), null);
+            await editor.AddOptionAsync(size, "Средна", Money.Zero, null);
+            await editor.AddOptionAsync(size, "Фамилијарна", Money.FromDecimal(240), null);
+            await editor.SetTargetAsync(size, "p", burek.Id, true);
 
             // Each group id is recorded right after it is created, so a failure halfway through
             // still leaves a list that UndoAsync can remove.
-            long extras = await editor.AddGroupAsync("Додатоци");
+            long extras = await editor.AddGroupAsync("Додатоци", ModifierKind.Extra, 0, 0);
             added.Groups.Add(extras);
-            await editor.AddOptionAsync(extras, "+ Сирење", Money.FromDecimal(30));
-            await editor.AddOptionAsync(extras, "Без лук", Money.Zero);
+            await editor.AddOptionAsync(extras, "+ Сирење", Money.FromDecimal(30), null);
+            await editor.AddOptionAsync(extras, "Без лук", Money.Zero, null);
             // Extras target the product's group, not the product itself, and only when the product
             // has a group.
             if (burek.GroupId is long pizzas)
             {
-                await editor.SetTargetAsync(extras, "g", pizzas);
+                await editor.SetTargetAsync(extras, "g", pizzas, true);
             }
 
             IReadOnlyList<ProductInfo> all = await masterData.SearchProductsAsync(string.Empty, 200);
@@ -304,7 +304,7 @@ public sealed class CatalogueShots : IShotSequence
             // Guid.Empty goes in and the saved id comes back from SaveAsync. That returned id is
             // the one recorded for deletion.
             PriceRule saved = await rules.SaveAsync(new PriceRule(Guid.Empty, "Среќен час",
-                Percent.FromDecimal(20), RuleDays.All, new TimeOnly(17, 0), new TimeOnly(19, 0), true,
+                Percent.FromDecimal(20), RuleDays.Every, new TimeOnly(17, 0), new TimeOnly(19, 0), true,
                 icecream?.GroupId is long p1 ? [p1] : [], water is null ? [] : [water.Id]));
             added = added with { Rule = saved.Id };
             // HappyHour is reloaded after saving, so the till uses the new rule. UndoAsync reloads

@@ -66,7 +66,7 @@ public sealed class Parity1DialogShots : IShotSequence
             ("number", () => window.Dialogs.ShowAsync(
                 new NumberDialog(
                     "Попуст % — Еспресо", 0m, -100m, 100m,
-                    hint: "На сите ставки на сметката")), () => Keys(
+                    option: "На сите ставки на сметката")), () => Keys(
                 window, Key.D1, Key.D5)),
             // quantity dialog, adding
             ("quantity-adding", () => espresso is null

@@ -68,7 +68,7 @@ public sealed class Parity2CatalogueShots : IShotSequence
         var beer = await master.FindByCodeAsync("101");
         // The product with code 101 must exist; if it is missing, the null-forgiving access throws
         // and the sequence stops.
-        var look = layer.ShowAsync<string>(new ButtonLookDialog(editor, dialogs, ButtonKind.First, beer!.Id, 90m));
+        var look = layer.ShowAsync<string>(new ButtonLookDialog(editor, dialogs, ButtonKind.Product, beer!.Id, 90m));
         await Task.Delay(600);
         window.SaveShot(folder, "avalonia-parity2-button-look" + suffix);
         // Escape closes only the topmost dialog, so the products page beneath stays open.

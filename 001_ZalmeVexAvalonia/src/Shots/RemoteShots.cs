@@ -59,7 +59,7 @@ public sealed class RemoteShots : IShotSequence
                 // The banner is pictured at the narrow width first, then hidden so the narrow page
                 // shot does not show it.
                 window.SaveShot(folder, "avalonia-remote-banner-1024");
-                banner.Show(false);
+                banner.Show(false, null, string.Empty);
                 await Show("page-1024");
             }
             finally
@@ -72,7 +72,7 @@ public sealed class RemoteShots : IShotSequence
         {
             // The outer finally hides and detaches the banner even when a shot throws, so later
             // sequences start without it.
-            banner.Show(false);
+            banner.Show(false, null, string.Empty);
             if (banner.Parent is Panel host)
             {
                 host.Children.Remove(banner);
