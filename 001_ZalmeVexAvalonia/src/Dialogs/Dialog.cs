@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -23,6 +24,9 @@ public abstract class Dialog<T> : Border, IKeyed where T : class
     public event Action? Closed;
 
     public Task<T> Result => _done.Task;
+
+    /// <summary>What the dialog is, as screen readers name it; a page shows its own title.</summary>
+    protected string? Title { get => AutomationProperties.GetName(this); set => AutomationProperties.SetName(this, value); }
 
     protected Dialog(double width)
     {

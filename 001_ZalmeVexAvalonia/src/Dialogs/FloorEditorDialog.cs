@@ -80,7 +80,7 @@ public sealed class FloorEditorDialog : Dialog<string>
     private FloorSection? _section;
     private Key? _keyForMe;
 
-    private FloorEditorDialog(IServiceProvider services, UserInfo user, Guid sectionId)
+    private FloorEditorDialog(IServiceProvider services, UserInfo user, Guid sectionId) : base(Fit(true), Fit(false))
     {
         _masterData = services.Find<IMasterDataStore>();
         _plan = services.Find<IFloorPlanStore>();
@@ -90,7 +90,7 @@ public sealed class FloorEditorDialog : Dialog<string>
         _setup = new FloorSetup(_masterData, _plan, _tables, _settings, _dialogs, user,
             services.Find<ICurrentEmployee>(), services.Find<ITrainingMode>(), services.Find<IMasterDataDeleter>(),
             services.Find<IOrderSplitStore>());
-        _pictures = new FloorSetupPictures(_plan);
+        _pictures = new FloorSetupPictures(ZalmeVex.Data.AppPaths.FloorFolder);
         _initialSectionId = sectionId;
 
         _sectionBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -162,7 +162,7 @@ public sealed class FloorEditorDialog : Dialog<string>
         global::Avalonia.Controls.Grid.SetRow(content, 1);
         shell.Children.Add(content);
 
-        Content = shell;
+        Child = shell;
         Width = Fit(true);
         Height = Fit(false);
         BuildTools();

@@ -74,7 +74,7 @@ public static class FloorSetupAsk
     /// <c>(true, type)</c> otherwise — the type null when «Без тип — само облик»
     /// is the row picked.
     /// </summary>
-    public static async Task<(bool down, TableType? picked)> TableTypeAsync(string tableName,
+    public static async Task<(bool Confirmed, TableType? Type)> TableTypeAsync(string tableName,
         IReadOnlyList<TableType> types, FloorSetupPictures pictures)
     {
         // The "none" row stays first so that choosing no type differs from Cancel: it gives a

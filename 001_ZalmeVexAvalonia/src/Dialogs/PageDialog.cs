@@ -69,7 +69,7 @@ public abstract class PageDialog : Dialog<string>
         return Math.Min(wanted, screen - margin);
     }
 
-    protected string Title { set => _title.Text = value; }
+    protected new string Title { set => _title.Text = value; }
 
     /// <summary>What fills the body.</summary>
     protected Control? Body
