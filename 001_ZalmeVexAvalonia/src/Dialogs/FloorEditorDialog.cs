@@ -13,6 +13,7 @@ using Avalonia.Threading;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Avalonia.Dialogs;
@@ -90,7 +91,7 @@ public sealed class FloorEditorDialog : Dialog<string>
         _setup = new FloorSetup(_masterData, _plan, _tables, _settings, _dialogs, user,
             services.Find<ICurrentEmployee>(), services.Find<ITrainingMode>(), services.Find<IMasterDataDeleter>(),
             services.Find<IOrderSplitStore>());
-        _pictures = new FloorSetupPictures(ZalmeVex.Data.AppPaths.FloorFolder);
+        _pictures = new FloorSetupPictures(AppPaths.FloorFolder);
         _initialSectionId = sectionId;
 
         _sectionBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -185,6 +186,9 @@ public sealed class FloorEditorDialog : Dialog<string>
             _pictures.Dispose();
         };
     }
+
+    /// <summary>The dialog's name, as assistive technology reads it.</summary>
+    private string Title { set => global::Avalonia.Automation.AutomationProperties.SetName(this, value); }
 
     /// <summary>За тестовите.</summary>
     internal FloorEditorView Floor => _floor;
