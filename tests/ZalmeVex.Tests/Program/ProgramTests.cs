@@ -1,0 +1,75 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using ZalmeVex.Avalonia.Screens;
+using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
+using ZalmeVex.Till;
+
+namespace ZalmeVex.Tests.Program;
+
+/// <summary>The till's screens over the services Program.Main builds, on the demo data, headless.</summary>
+[Collection("TillServicesTests")]
+public sealed class ProgramTests
+{
+    /// <summary>Runs <paramref name="test"/> on a migrated, demo-seeded till under a fresh ZALMEVEX_ROOT.</summary>
+    private static async Task OnDemoTillAsync(Func<IServiceProvider, Task> test)
+    {
+        var root = Directory.CreateTempSubdirectory("zv-program-").FullName;
+        var before = Environment.GetEnvironmentVariable("ZALMEVEX_ROOT");
+        Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", root);
+        try
+        {
+            AppPaths.EnsureCreated();
+            var options = new TillOptions(null, false, true);
+            using var host = Host.CreateDefaultBuilder().ConfigureServices(services =>
+            {
+                TillServices.AddTill(services, options);
+                RemoteSupportServices.AddRemoteSupport(services, options);
+            }).Build();
+            var provider = host.Services;
+            await provider.GetRequiredService<MigrationRunner>().MigrateAsync();
+            await DemoData.SeedIfEmptyAsync(provider.GetRequiredService<IDbBridge>(), provider.GetRequiredService<IIdGenerator>());
+            await TerminalSettings.EnsureAsync(provider.GetRequiredService<IDbBridge>(),
+                provider.GetRequiredService<IIdGenerator>().NewId(), DateTime.Now);
+            await test(provider);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZALMEVEX_ROOT", before);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>Types a PIN on the login screen as a person does, slower than a key card's burst.</summary>
+    private static async Task TypeAsync(LoginScreen login, params Key[] keys)
+    {
+        foreach (var key in keys)
+        {
+            login.OnKey(key);
+            await Task.Delay(90);
+        }
+    }
+
+    [AvaloniaFact]
+    public Task The_demo_PIN_logs_marko_in_and_a_wrong_one_does_not() => OnDemoTillAsync(async services =>
+    {
+        var login = new LoginScreen(services);
+        var window = new Window { Width = 1366, Height = 768, Content = login };
+        window.Show();
+        var logged = new TaskCompletionSource<UserInfo>();
+        login.LoggedIn += user => logged.TrySetResult(user);
+
+        await TypeAsync(login, Key.D9, Key.D9, Key.D9, Key.D9, Key.Enter);
+        await Task.Delay(300);
+        Assert.False(logged.Task.IsCompleted);
+
+        await TypeAsync(login, Key.D1, Key.D1, Key.D1, Key.D1, Key.Enter);
+        var marko = await logged.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("marko", marko.Username);
+        window.Close();
+    });
+}
