@@ -101,3 +101,33 @@ public static class RemoteSupportSetup
         else await services.GetRequiredService<ISettingsStore>().SetAsync(RemoteSupportRules.UnattendedKey, allow ? "true" : "false").ConfigureAwait(false);
     }
 }
+
+/// <summary>The sold-out page's lists and the turn of a product off or on for today.</summary>
+public static class SoldOutEditing
+{
+    public static async Task<IReadOnlyList<ProductInfo>> AllProductsAsync(IMasterDataStore masterData) =>
+        (await HappyHourEditing.CatalogueAsync(masterData).ConfigureAwait(false)).Products;
+
+    /// <summary>The products still on sale that match the search.</summary>
+    public static IReadOnlyList<ProductInfo> StillOn(IReadOnlyList<ProductInfo> all, IReadOnlyCollection<long> off, string? search)
+    {
+        var needle = (search ?? string.Empty).Trim();
+        return [.. all.Where(p => !off.Contains(p.Id) && (needle.Length == 0
+            || p.Name.Contains(needle, StringComparison.CurrentCultureIgnoreCase) || p.Code.StartsWith(needle, StringComparison.OrdinalIgnoreCase)))];
+    }
+
+    public static IReadOnlyList<ProductInfo> TurnedOff(IReadOnlyList<ProductInfo> all, IReadOnlyCollection<long> off) =>
+        [.. all.Where(p => off.Contains(p.Id))];
+
+    public static string RowText(ProductInfo product) => $"{product.Code}  {product.Name}";
+
+    /// <summary>Turns the product off (or back on) for today; the words for the toast.</summary>
+    public static async Task<string> TurnAsync(SoldOut soldOut, IAuditLog? audit, UserInfo user, ProductInfo product, bool off)
+    {
+        await soldOut.SetAsync(product.Id, off, user.Id).ConfigureAwait(false);
+        if (audit is not null)
+            await audit.WriteAsync(off ? "product.sold_out" : "product.back_on", "product", product.Id.ToString(CultureInfo.InvariantCulture),
+                user.Id, data: new { product.Name }).ConfigureAwait(false);
+        return off ? $"{product.Name}: распродадено за денес." : $"{product.Name}: пак се продава.";
+    }
+}
