@@ -26,7 +26,12 @@ public sealed class SecondTillTests
         try
         {
             var protector = sp.GetRequiredService<ISecretProtector>();
-            var code = sp.GetRequiredService<PhonePairing>().NewCode(1, DeviceKind.Till, null, false);
+            var dialogs = new ScriptedDialogs();
+            var admin = new PhonesAdmin(sp.GetRequiredService<PhoneService>(), sp.GetRequiredService<PhonePairing>(),
+                sp.GetRequiredService<IPhoneStore>(), sp.GetRequiredService<ISettingsStore>(), dialogs);
+            var boss = new UserInfo(1, "boss", "Шеф", true, true);
+            var (code, link) = admin.NewCode(boss, DeviceKind.Till)!.Value;
+            Assert.EndsWith($":{port}/pair?t={code}", link);
             Assert.NotNull(await SetupWizardSteps.PairAsync($"127.0.0.1:{port}", null, "000000", "Каса 2", protector));
             Assert.Null(await SetupWizardSteps.PairAsync($"127.0.0.1:{port}", null, code, "Каса 2", protector));
 
@@ -47,6 +52,10 @@ public sealed class SecondTillTests
             pulse.ReportUnreachable();
             Assert.True(pulse.Down);
             Assert.Equal(2, changes);
+
+            // Revoked on the master's phones page, the second till is turned away.
+            Assert.True(await admin.RevokeAsync(this, Assert.Single(await admin.DevicesAsync()), boss));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.QueryAsync("SELECT 1"));
         }
         finally
         {
