@@ -187,9 +187,6 @@ public sealed class FloorEditorDialog : Dialog<string>
         };
     }
 
-    /// <summary>The dialog's name, as assistive technology reads it.</summary>
-    private string Title { set => global::Avalonia.Automation.AutomationProperties.SetName(this, value); }
-
     /// <summary>За тестовите.</summary>
     internal FloorEditorView Floor => _floor;
 

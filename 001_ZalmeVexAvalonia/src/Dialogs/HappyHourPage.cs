@@ -326,9 +326,6 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         AttachedToVisualTree += async (_, _) => await LoadListsAsync();
     }
 
-    /// <summary>The dialog's name, as assistive technology reads it.</summary>
-    private string Title { set => global::Avalonia.Automation.AutomationProperties.SetName(this, value); }
-
     private static TimePicker Time() => new()
     {
         ClockIdentifier = "24HourClock", MinuteIncrement = 1, FontSize = 15, Height = 40,
