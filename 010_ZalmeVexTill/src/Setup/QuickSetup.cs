@@ -161,7 +161,9 @@ public static partial class SetupWizardSteps
     public static async Task<IReadOnlyList<string>> FinishAsync(IServiceProvider services, QuickSetupPlan? plan)
     {
         var problems = new List<string>();
+        // A second till brings no plan; its own device settings say it was set up.
         if (plan is null) return problems;
+        await services.GetRequiredService<ISettingsStore>().SetAsync(DoneKey, "1").ConfigureAwait(false);
         var staff = services.GetRequiredService<IStaffEditor>();
         var admin = (await staff.ListAsync().ConfigureAwait(false)).FirstOrDefault(u => u.IsLocal && u.IsSupervisor && u.Pin == "0000");
         if (admin is not null && plan.Administrator.Pin.Length > 0)

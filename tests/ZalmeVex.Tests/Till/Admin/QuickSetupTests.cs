@@ -10,6 +10,7 @@ public sealed class QuickSetupTests
     [Fact]
     public Task AQuickSetupCreatesItsUsersProductsAndARoomOfTables() => TillHost.RunAsync(async sp =>
     {
+        Assert.Equal(SetupNeed.Everything, await SetupWizardSteps.NeedAsync(sp, client: false));
         var plan = SetupWizardSteps.PlanFor(null, retail: false, free: true);
         Assert.NotNull(QuickSetup.AdministratorProblem(plan, "Марија", "0000"));
         plan.Administrator = plan.Administrator with { Name = "Марија", Pin = "4321" };
@@ -21,6 +22,9 @@ public sealed class QuickSetupTests
         Assert.Null(QuickSetup.RoomsProblem(plan));
 
         Assert.Null(SetupWizardSteps.ProblemsText(await SetupWizardSteps.FinishAsync(sp, plan)));
+        Assert.Equal(SetupNeed.LicenceOnly, await SetupWizardSteps.NeedAsync(sp, client: false));
+        await SetupWizardSteps.SaveLicenceAsync(sp.GetRequiredService<ISettingsStore>(), own: true);
+        Assert.Equal(SetupNeed.None, await SetupWizardSteps.NeedAsync(sp, client: false));
         var staff = await sp.GetRequiredService<IStaffEditor>().ListAsync();
         Assert.Contains(staff, u => u.DisplayName == "Марија" && u.Pin == "4321" && u.IsSupervisor);
         Assert.Contains(staff, u => u.DisplayName == "Ана");
