@@ -131,3 +131,52 @@ public static class SoldOutEditing
         return off ? $"{product.Name}: распродадено за денес." : $"{product.Name}: пак се продава.";
     }
 }
+
+/// <summary>The service page's values: what the table bill prints, how long a table waits for it, and the shift's and floor's switches.</summary>
+public sealed record ServiceSettingsValues(string WifiName, string WifiPassword, string ReviewUrl, int WaitMinutes, bool CashCount,
+    bool RatingQr, bool ShowTakings, bool ShowHeat)
+{
+    public static async Task<ServiceSettingsValues> LoadAsync(ISettingsStore settings)
+    {
+        async Task<string> Read(string key) => await settings.GetAsync(key).ConfigureAwait(false) ?? string.Empty;
+        return new ServiceSettingsValues(await Read(ServiceSettingKeys.WifiName).ConfigureAwait(false),
+            await Read(ServiceSettingKeys.WifiPassword).ConfigureAwait(false), await Read(ServiceSettingKeys.ReviewUrl).ConfigureAwait(false),
+            int.TryParse(await Read(ServiceSettingKeys.BillWaitMinutes).ConfigureAwait(false), out var wait) && wait >= 0 ? wait : 20,
+            await settings.GetBoolAsync(ServiceSettingKeys.ShiftCashCount).ConfigureAwait(false),
+            await settings.GetBoolAsync(ServiceSettingKeys.RatingQr).ConfigureAwait(false),
+            await settings.GetBoolAsync(ServiceSettingKeys.FloorShowTakings, true).ConfigureAwait(false),
+            await settings.GetBoolAsync(ServiceSettingKeys.FloorShowHeat, true).ConfigureAwait(false));
+    }
+
+    /// <summary>Checks and saves; false (and said why) when something is refused.</summary>
+    public async Task<bool> SaveAsync(ISettingsStore settings, ITillDialogs dialogs, object owner)
+    {
+        var review = ReviewUrl.Trim();
+        if (review.Length > 0 && (!Uri.TryCreate(review, UriKind.Absolute, out var uri) || uri.Scheme is not ("https" or "http")))
+        {
+            await dialogs.InformAsync(owner, "Адресата за оценка почнува со https://").ConfigureAwait(false);
+            return false;
+        }
+        if (WaitMinutes is < 0 or > 600)
+        {
+            await dialogs.InformAsync(owner, "Чекањето на сметка е од 0 до 600 минути.").ConfigureAwait(false);
+            return false;
+        }
+        await settings.SetAsync(ServiceSettingKeys.WifiName, WifiName.Trim()).ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.WifiPassword, WifiPassword.Trim()).ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.ReviewUrl, review).ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.BillWaitMinutes, WaitMinutes.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.ShiftCashCount, CashCount ? "true" : "false").ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.RatingQr, RatingQr ? "true" : "false").ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.FloorShowTakings, ShowTakings ? "true" : "false").ConfigureAwait(false);
+        await settings.SetAsync(ServiceSettingKeys.FloorShowHeat, ShowHeat ? "true" : "false").ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>Whether the table bill can go to a slip (POS) printer here.</summary>
+    public static bool HasPosPrinter(ZalmeVex.Printing.SlipService? printing) => printing?.IsConfigured == true;
+
+    public static string PrinterHint(ZalmeVex.Printing.SlipService? printing) => HasPosPrinter(printing)
+        ? $"Сметката за маса се печати на {printing!.PrinterName}."
+        : "Нема POS печатач: сметката за маса не се печати. Печатачот се поставува во Администрација → Уреди.";
+}

@@ -22,4 +22,18 @@ public sealed class SettingsTests
         Assert.Equal("4030000000001", (await InvoiceHeader.InUseAsync(settings))?.CompanyEdb);
         Assert.Equal("Фирма", (await LocalInvoiceHeader.ReadAsync(settings))?.CompanyName);
     }
+
+    [Fact]
+    public async Task TheServicePageKeepsWhatTheFloorAndBillRead_AndRefusesABadReviewAddress()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var settings = new SqliteSettingsStore(db.Bridge);
+        var dialogs = new ScriptedDialogs();
+        var values = (await ServiceSettingsValues.LoadAsync(settings)) with { WifiName = "Кафе", WaitMinutes = 35, ShowHeat = false };
+        Assert.False(await (values with { ReviewUrl = "javascript:x" }).SaveAsync(settings, dialogs, this));
+        Assert.True(await values.SaveAsync(settings, dialogs, this));
+        Assert.Equal("35", await settings.GetAsync(ZalmeVex.Core.Ports.ServiceSettingKeys.BillWaitMinutes));
+        Assert.False(await settings.GetBoolAsync(ZalmeVex.Core.Ports.ServiceSettingKeys.FloorShowHeat, true));
+        Assert.Equal(values, await ServiceSettingsValues.LoadAsync(settings));
+    }
 }
