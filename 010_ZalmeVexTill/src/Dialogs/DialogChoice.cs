@@ -23,4 +23,4 @@ public enum PinRule
 }
 
 /// <summary>A line of state on a setup page; <see cref="Bad"/> shows it in red.</summary>
-public sealed record SetupMessage(string Text, bool Bad);
+public readonly record struct SetupMessage(string Text, bool Bad);
