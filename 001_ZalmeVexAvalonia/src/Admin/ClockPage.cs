@@ -131,7 +131,7 @@ public sealed class ClockPage : PageDialog
         // changed.
         if (!_close.Enabled || Selected is not { } shift || shift.Out != null)
             return;
-        var entered = await DialogLayer.Current!.ShowAsync(new ClockShiftTimeDialog(Till.WorkHoursReport.CloseCaption(shift), shift, correcting: false));
+        var entered = await DialogLayer.Current!.ShowAsync(new ClockShiftTimeDialog(Till.WorkHoursReport.CloseCaption(shift), shift, askStart: false));
         if (entered is null)
             return;
         // The month is reloaded only when the report says the close went through.
@@ -143,7 +143,7 @@ public sealed class ClockPage : PageDialog
     {
         if (!_correct.Enabled || Selected is not { } shift)
             return;
-        var entered = await DialogLayer.Current!.ShowAsync(new ClockShiftTimeDialog(Till.WorkHoursReport.CorrectCaption(shift), shift, correcting: true));
+        var entered = await DialogLayer.Current!.ShowAsync(new ClockShiftTimeDialog(Till.WorkHoursReport.CorrectCaption(shift), shift, askStart: true));
         if (entered is null)
             return;
         if (await _report.CorrectAsync(this, shift, entered.Start, entered.End, entered.Note, _supervisor))

@@ -212,7 +212,7 @@ public sealed class LicencePage : PageDialog
                     Close("stratus");
                 }
                 return;
-            case ActivationCodeKind.LegacyDocPosKey:
+            case ActivationCodeKind.OldZalmeVexKey:
                 // A key is not a licence: say what it is rather than that the licence is no good.
                 await _dialogs.InformAsync(
                     this,

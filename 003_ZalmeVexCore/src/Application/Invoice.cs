@@ -36,6 +36,8 @@ public sealed record InvoiceHeader
     public bool ShowIssuedBy { get; init; } = true;
     public bool ShowReceivedBy { get; init; } = true;
     public DateTime DownloadedAt { get; init; }
+    /// <summary>This till's own header, typed in on the till rather than taken from Stratus.</summary>
+    public bool IsLocal { get; init; }
 
     /// <summary>The logo's picture bytes, or null without a (readable) logo.</summary>
     public byte[]? Logo
