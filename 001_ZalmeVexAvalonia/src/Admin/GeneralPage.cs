@@ -9,6 +9,7 @@ using ZalmeVex.Data;
 using ZalmeVex.Till;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Avalonia.Screens;
 using Serilog;
 using System;
 using System.Collections.Generic;
