@@ -15,7 +15,8 @@ namespace ZalmeVex.Avalonia.Admin;
 
 /// <summary>
 /// Pairs a kitchen screen (a tablet or a monitor's browser) with one station: the screen opens the
-/// QR's link, and the dialog closes with "paired" as soon as the till has the new screen.
+/// QR's link on this till's network address, and as soon as the till has the new screen it is given
+/// the station and the dialog closes with "paired".
 /// </summary>
 public sealed class PhonesPairScreenDialog : Dialog<string>
 {
@@ -35,13 +36,15 @@ public sealed class PhonesPairScreenDialog : Dialog<string>
         _clock = services.GetRequiredService<IClock>();
         _since = _clock.Now;
         _until = _since + PhonePairing.CodeLifetime;
-        Uri? address = services.GetService<PhoneService>()?.Address;
+        var admin = new PhonesAdmin(services.GetRequiredService<PhoneService>(), services.GetRequiredService<PhonePairing>(),
+            _store, services.GetRequiredService<ISettingsStore>(), services.GetRequiredService<ITillDialogs>());
+        (string Code, string Link)? code = admin.NewCode(new UserInfo(userId, string.Empty, string.Empty, false, false), DeviceKind.Screen);
 
         var stack = new StackPanel { Spacing = 10 };
         stack.Children.Add(Caption("Поврзи екран за „" + station.Name + "“", 18));
         var close = new Tap("Затвори", "Enter", TapKind.Ghost) { Height = 56 };
         close.Click += (_, _) => Close(null!);
-        if (address is null)
+        if (code is not { Link: var link })
         {
             stack.Children.Add(Caption("Серверот за телефони и екрани не работи на оваа каса.", 15));
             stack.Children.Add(close);
@@ -49,8 +52,6 @@ public sealed class PhonesPairScreenDialog : Dialog<string>
             return;
         }
 
-        string code = services.GetRequiredService<PhonePairing>().NewCode(userId, DeviceKind.Screen, [station.Id], false);
-        string link = new Uri(address, "/pair?t=" + code).ToString();
         stack.Children.Add(new PhonesQrView { Modules = QrCode.Modules(link), Width = 300, Height = 300, HorizontalAlignment = HorizontalAlignment.Center });
         stack.Children.Add(new SelectableTextBlock { Text = link, FontSize = 14, Foreground = Ui.Ink, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center });
         stack.Children.Add(Caption("Отворете го линкот на екранот (скенирајте го кодот или внесете ја адресата во прелистувачот).", 15));
@@ -71,7 +72,7 @@ public sealed class PhonesPairScreenDialog : Dialog<string>
         return true;
     }
 
-    /// <summary>Closes with "paired" once a screen for this station was paired after the code was shown.</summary>
+    /// <summary>The first screen paired after the code was shown gets this station, and the dialog closes with "paired".</summary>
     private async Task CheckAsync()
     {
         if (_checking) return;
@@ -79,8 +80,9 @@ public sealed class PhonesPairScreenDialog : Dialog<string>
         try
         {
             IReadOnlyList<PhoneDevice> devices = await _store.GetAllAsync();
-            if (devices.Any(d => d.IsScreen && !d.IsRevoked && d.PairedAt >= _since && d.Stations?.Contains(_station.Id) == true))
+            if (devices.FirstOrDefault(d => d.IsScreen && !d.IsRevoked && d.PairedAt >= _since) is { } screen)
             {
+                await _store.SetStationsAsync(screen.Id, [_station.Id]);
                 Close("paired");
                 return;
             }
