@@ -149,7 +149,7 @@ public sealed class StratusMigrationWizard : PageDialog
         _content.Content = _tableView;
     }
 
-    private void Fill(List<MigrationItem> items)
+    private void Fill(IReadOnlyList<MigrationItem> items)
     {
         // Rows are rebuilt on every step change. Choices live on the MigrationItem objects in
         // _plan, not in the controls, so going back shows what was chosen earlier.
