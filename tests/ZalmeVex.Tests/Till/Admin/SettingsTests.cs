@@ -36,4 +36,19 @@ public sealed class SettingsTests
         Assert.False(await settings.GetBoolAsync(ZalmeVex.Core.Ports.ServiceSettingKeys.FloorShowHeat, true));
         Assert.Equal(values, await ServiceSettingsValues.LoadAsync(settings));
     }
+
+    [Fact]
+    public async Task TheGuestScreenTakesTheSecondMonitor_AndItsSettingsAreKeptForIt()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var settings = new SqliteSettingsStore(db.Bridge);
+        var setup = new GuestScreenSetup(settings, new ScriptedDialogs());
+        var (monitors, selected) = GuestScreenSetup.Monitors(["DP-1", "HDMI-1"], null);
+        Assert.Equal("HDMI-1", monitors[selected].DeviceName);
+        var values = await setup.LoadAsync() with { Enabled = true };
+        Assert.True((await setup.SaveAsync(values))?.Bad);
+        Assert.Null(await setup.SaveAsync(values with { Display = "HDMI-1", SlideSeconds = "12" }));
+        Assert.Equal("12", await settings.GetAsync(ZalmeVex.Core.Ports.GuestScreenKeys.SlideSeconds));
+        Assert.Equal(1, GuestScreenSetup.Monitors(["DP-1", "HDMI-1"], (await setup.LoadAsync()).Display).Selected);
+    }
 }
