@@ -5,7 +5,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ZalmeVex.Till;
 
-namespace ZalmeVex.Avalonia.Screens;
+namespace ZalmeVex.Avalonia;
 
 /// <summary>
 /// What lies behind the login card: the shop's own picture when one is set, otherwise the
