@@ -140,7 +140,7 @@ public sealed class StartShots : IShotSequence
         mask.Lift();
         await masked;
         // адреса на која нема мастер: екранот останува да чека
-        window.Show(new WaitForMasterScreen(new() { MasterUrl = "https://127.0.0.1:9/", Name = "Каса 2" }), "galreRo");
+        window.Show(new WaitForMasterScreen(new() { MasterUrl = "https://127.0.0.1:9/", Name = "Каса 2" }), "galreRo", string.Empty);
         await Task.Delay(2_500);
         window.SaveShot(folder, "avalonia-start-wait-master");
         window.ShowHome(admin);     // назад на почетниот екран
