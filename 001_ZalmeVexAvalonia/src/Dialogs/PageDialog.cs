@@ -65,7 +65,7 @@ public abstract class PageDialog : Dialog<string>
     {
         // Without a main window the fallback stands in for the screen width; for example, a wish
         // of 620 on a 600-wide window gives 560.
-        var screen = MainWindow.Current?.Bounds.Width ?? fallback;
+        var screen = (global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Width ?? fallback;
         return Math.Min(wanted, screen - margin);
     }
 

@@ -6,14 +6,19 @@ using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Avalonia.Admin;
+using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Avalonia.Screens;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Data.Stores;
 using ZalmeVex.Tests.CoreServices;
+using ZalmeVex.Tests.Till.Admin;
+using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Program.Admin;
 
@@ -36,6 +41,37 @@ public sealed class AdminPagesTests
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task ErpDocuments_ListWhatWasSentAndPutARefusedOneBackInTheQueue()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var refused = Guid.NewGuid();
+        await db.Bridge.ExecuteAsync(
+            """
+            INSERT INTO outbox (id, entity_type, entity_id, status, created_at, attempts, last_error, erp_id) VALUES
+              (@sent, 'Document', 'd1', 'Sent', '2026-07-15 10:00:00', 1, NULL, 'ERP-7'),
+              (@refused, 'Customer', 'c1', 'Rejected', '2026-07-15 11:00:00', 3, 'ЕДБ не постои', NULL);
+            """,
+            new Dictionary<string, object?> { ["sent"] = Guid.NewGuid(), ["refused"] = refused });
+        var services = new ServiceCollection().AddSingleton<IDbBridge>(db.Bridge).BuildServiceProvider();
+        var page = new ErpDocumentsPage(new AdminContext(services, new UserInfo(1, "admin", "Админ", true, true), new ScriptedDialogs()));
+        _ = ShowLayer().ShowAsync(page);
+        var list = page.GetLogicalDescendants().OfType<CatalogueList>().Single();
+        await UntilAsync(() => list.Count == 2);
+        Assert.Equal(2, list.Count);
+
+        list.Select(0);
+        var again = page.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Испрати повторно");
+        Assert.True(again.Enabled);
+        again.Fire();
+        await UntilAsync(() => !again.Enabled);
+
+        var row = (await db.Bridge.QueryAsync("SELECT status, attempts FROM outbox WHERE id = @id",
+            new Dictionary<string, object?> { ["id"] = refused })).Single!;
+        Assert.Equal("Pending", row.GetString("status"));
+        Assert.Equal(0, row.GetInt64("attempts"));
     }
 
     [AvaloniaFact]
