@@ -39,11 +39,12 @@ internal static class DevicesUi
     };
 
     /// <summary>
-    /// A NaN width leaves the field sized by its layout; a number fixes it.
+    /// A NaN width leaves the field sized by its layout; a number fixes it. A max length of 0 takes any length.
     /// </summary>
-    public static TextBox Field(double width = double.NaN, string? placeholder = null, double size = 17) => new()
+    public static TextBox Field(double width = double.NaN, string? placeholder = null, double size = 17, int maxLength = 0) => new()
     {
         Width = width,
+        MaxLength = maxLength,
         FontSize = size,
         Height = 46,
         PlaceholderText = placeholder,
