@@ -76,7 +76,7 @@ public sealed class CatalogueShots : IShotSequence
             await EscAsync(window, lookDialog);
         }
 
-        ModifiersPage modifiers = new(services, context.Dialogs);
+        ModifiersPage modifiers = new(services, context.Dialogs, false);
         Task<string?> modifiersOpen = DialogLayer.Current.ShowAsync(modifiers);
         await Task.Delay(900);
         window.SaveShot(folder, "avalonia-catalogue-modifiers");
@@ -170,7 +170,7 @@ public sealed class CatalogueShots : IShotSequence
         window.SaveShot(folder, "avalonia-catalogue-products-1024");
         await EscAsync(window, smallOpen);
         await ShotAsync(window, folder, "avalonia-catalogue-modifiers-1024",
-            new ModifiersPage(services, context.Dialogs));
+            new ModifiersPage(services, context.Dialogs, false));
         await ShotAsync(window, folder, "avalonia-catalogue-stock-take-1024", new StockTakePage(context));
         await ShotAsync(window, folder, "avalonia-catalogue-write-off-1024", new WriteOffPage(context));
         // The size is restored only when these shots succeed. If one throws, the window stays at

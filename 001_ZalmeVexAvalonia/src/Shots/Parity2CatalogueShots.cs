@@ -76,7 +76,7 @@ public sealed class Parity2CatalogueShots : IShotSequence
 
         // Уредникот на модификатори, со и без право на измена
         await ShotAsync(window, folder, "avalonia-parity2-modifiers" + suffix,
-            new ModifiersPage(services, context.Dialogs));
+            new ModifiersPage(services, context.Dialogs, false));
         await ShotAsync(window, folder, "avalonia-parity2-modifiers-readonly" + suffix,
             new ModifiersPage(services, context.Dialogs, readOnly: true));
         await EscAsync(open);
