@@ -80,7 +80,8 @@ public sealed class TillServicesTests
             .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
                 @"(?:GetRequiredService|GetService|Find)<([A-Za-z0-9_.]+)>\(\)").Select(m => m.Groups[1].Value))
             .Except(["ITillDialogs", "ZalmeVex.Till.ITillDialogs", "IInvoicePrinter", "ZalmeVex.Till.IInvoicePrinter", "IGuestDisplay",
-                "MasterPulse"]) // only a second till has a master to pulse
+                "MasterPulse", // only a second till has a master to pulse
+                "PulseTunnel"]) // no tunnel program in this build: the top bar asks and goes without
             .ToHashSet();
         var types = new[]
             {
