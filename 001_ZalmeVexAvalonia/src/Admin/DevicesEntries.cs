@@ -45,7 +45,7 @@ public static class DevicesEntries
         // an argument.
         var source = await StationAvailability.ResolveAsync(context.Services);
         // When the source is Off, the page never opens and a message is shown instead.
-        if (source == StationSource.Off)
+        if (source == StationSource.None)
         {
             await context.Dialogs.InformAsync(null, StationPrinterSetup.NotInFreeMessage);
             return;

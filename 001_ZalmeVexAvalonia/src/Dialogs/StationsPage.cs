@@ -75,7 +75,7 @@ public sealed class StationsPage : PageDialog
             _stations,
             services.GetService<IStationEditor>(),
             services.GetRequiredService<IMasterDataStore>(),
-            editable: source != StationSource.Local,
+            readOnly: source == StationSource.Local,
             _setup,
             _dialogs
         );
