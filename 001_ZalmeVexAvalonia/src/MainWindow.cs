@@ -165,6 +165,8 @@ public sealed class MainWindow : Window
             // renders it through RenderTargetBitmap.
             Position = new PixelPoint(-5000, 0);
             ShowInTaskbar = false;
+            // A restart the pictures ask for (training, restore) is only pictured; the tour goes on.
+            TillRestart.Intercept = _ => { };
             Opened += async (_, _) =>
             {
                 await ShotsAsync(shots);

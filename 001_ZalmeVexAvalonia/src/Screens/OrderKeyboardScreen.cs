@@ -15,7 +15,7 @@ namespace ZalmeVex.Avalonia.Screens;
 
 /// <summary>
 /// The order typed at a keyboard: a name to search for, a quantity and a code or barcode, each
-/// taken with Enter, beside the bill. F5 sends the round, F12 pays, F4 takes off the chosen line,
+/// taken with Enter, beside the bill. F5 sends the round, F12 pays, F4 takes off the chosen line, F7 turns storno on and off,
 /// Shift+F3 gives the whole bill a discount, Esc leaves.
 /// </summary>
 public sealed class OrderKeyboardScreen : DockPanel, IKeyed
@@ -27,6 +27,7 @@ public sealed class OrderKeyboardScreen : DockPanel, IKeyed
     private readonly TextBox _name = Box(320);
     private readonly TextBox _quantity = Box(110);
     private readonly TextBox _code = Box(240);
+    private readonly WrapPanel _found = new() { Margin = new Thickness(12, 0) };
     private bool _busy;
     private bool _left;
 
@@ -49,6 +50,8 @@ public sealed class OrderKeyboardScreen : DockPanel, IKeyed
         };
         DockPanel.SetDock(entry, Dock.Top);
         Children.Add(entry);
+        DockPanel.SetDock(_found, Dock.Top);
+        Children.Add(_found);
         var keys = new WrapPanel { Margin = new Thickness(12, 6) };
         foreach (var (label, key, action) in new (string, string, Func<Task>)[]
         {
@@ -92,13 +95,20 @@ public sealed class OrderKeyboardScreen : DockPanel, IKeyed
         if (product is not null) await AddAsync(product, amount);
     });
 
-    /// <summary>Searches the names for <paramref name="text"/>: one match is added, several are offered to choose from.</summary>
+    /// <summary>Searches the names for <paramref name="text"/>: one match is added, several are shown above the bill to tap.</summary>
     public Task SearchForAsync(string text) => Run(async () =>
     {
         _name.Text = string.Empty;
+        _found.Children.Clear();
         if (text.Trim().Length == 0) return;
         var found = await _lookup.SearchAsync(text);
-        var product = found.Count == 1 ? found[0] : found.Count > 1 ? await PickAsync(text, found) : null;
+        foreach (var match in found.Count > 1 ? found : [])
+        {
+            var tap = new Tap(match.Name, match.Code, TapKind.Secondary) { Width = 220, Height = 56, Margin = new Thickness(4) };
+            tap.Click += (_, _) => _ = Run(async () => { _found.Children.Clear(); await AddAsync(match, 1m); });
+            _found.Children.Add(tap);
+        }
+        var product = found.Count == 1 ? found[0] : null;
         if (found.Count == 0)
         {
             Beep.Play();
@@ -204,6 +214,7 @@ public sealed class OrderKeyboardScreen : DockPanel, IKeyed
             Key.F4 => RemoveAsync,
             Key.F3 when modifiers.HasFlag(KeyModifiers.Shift) => DiscountAsync,
             Key.F5 => SendAsync,
+            Key.F7 => async () => { await _order.ToggleVoidAsync(this); ShowBill(); },
             Key.F12 => PayAsync,
             Key.Escape => BackAsync,
             _ => null,

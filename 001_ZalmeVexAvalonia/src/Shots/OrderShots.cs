@@ -67,6 +67,8 @@ public sealed class OrderShots : IShotSequence
         await Task.Delay(200);
         keyboard.OnKey(Key.Escape);
         await Task.Delay(400);
+        // Leaving with unsent lines asks first; the question is dismissed so the quick sale starts clear.
+        while (window.Dialogs.IsOpen) { window.Dialogs.OnKey(Key.Escape); await Task.Delay(200); }
 
         // ===== Брзата продажба =====
         var quick = await sales.OpenQuickBillAsync(marko.Id);

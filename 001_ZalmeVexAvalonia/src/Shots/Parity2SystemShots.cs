@@ -35,11 +35,11 @@ public sealed class Parity2SystemShots : IShotSequence
             var opening = open();
             await Task.Delay(wait);                                 // modals render, background work starts
             window.SaveShot(folder, $"avalonia-parity2-{name}");
-            // Enter is pressed until no dialog remains, so nested dialogs opened by one entry
+            // Enter (or Escape where a page takes no Enter) is pressed until no dialog remains, so nested dialogs opened by one entry
             // point are closed as well.
             while (window.Dialogs.IsOpen)                           // back out so the next shot starts clean
             {
-                window.Dialogs.OnKey(global::Avalonia.Input.Key.Enter);
+                if (!window.Dialogs.OnKey(global::Avalonia.Input.Key.Enter)) window.Dialogs.OnKey(global::Avalonia.Input.Key.Escape);
                 await Task.Delay(150);
             }
 

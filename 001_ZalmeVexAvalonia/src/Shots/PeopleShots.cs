@@ -52,11 +52,11 @@ public sealed class PeopleShots : IShotSequence
             new StaffKeyEnrolDialog(StaffAdmin.EnrolCaption("Ана")));
         await Task.Delay(400);
         window.SaveShot(folder, "avalonia-people-staff-key");
-        // The first Enter closes the enrol dialog and the second closes the staff page beneath it,
+        // The first Escape closes the enrol dialog and the second closes the staff page beneath it,
         // so two presses are needed in this order.
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await enrol;
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await staffShown;
 
         // 2. A clocked-in pair, so the table has something to correct.
@@ -81,11 +81,11 @@ public sealed class PeopleShots : IShotSequence
             await Task.Delay(500);
             window.SaveShot(folder, "avalonia-people-clock-correct");
             // Only the correction dialog closes here; the clock page is closed further down.
-            layer.OnKey(global::Avalonia.Input.Key.Enter);
+            layer.OnKey(global::Avalonia.Input.Key.Escape);
             await shift;
         }
 
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await hoursShown;
 
         // 3. Phones page with a pairing code shown, and the device-added screen.
@@ -108,14 +108,14 @@ public sealed class PeopleShots : IShotSequence
             window.SaveShot(folder, "avalonia-people-phones-qr");
         }
 
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await phonesShown;
 
         var screen = layer.ShowAsync<string>(new PhonesPairScreenDialog(services, goran.Id,
             new KitchenStation(1, "Кујна", null, 0, true)));
         await Task.Delay(400);
         window.SaveShot(folder, "avalonia-people-pair-screen");
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await screen;
 
         // 4. Tip and service charge.
@@ -123,7 +123,7 @@ public sealed class PeopleShots : IShotSequence
         var serviceShown = layer.ShowAsync<string>(service);
         await Task.Delay(700);
         window.SaveShot(folder, "avalonia-people-service");
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await serviceShown;
     }
 }

@@ -37,7 +37,7 @@ public sealed class QuickSetupShots : IShotSequence
                 var open = layer.ShowAsync<string>(wizard);
                 await Task.Delay(600);
                 window.SaveShot(folder, $"avalonia-quicksetup-{variant}-{i + 1}-{shown[i]}");
-                layer.OnKey(global::Avalonia.Input.Key.Enter);
+                layer.OnKey(global::Avalonia.Input.Key.Escape);
                 await open;
             }
         }
@@ -52,7 +52,7 @@ public sealed class QuickSetupShots : IShotSequence
         var shownTerminal = layer.ShowAsync<string>(terminal);
         await Task.Delay(600);
         window.SaveShot(folder, "avalonia-quicksetup-retail-0-terminal");
-        layer.OnKey(global::Avalonia.Input.Key.Enter);
+        layer.OnKey(global::Avalonia.Input.Key.Escape);
         await shownTerminal;
 
         var width = window.Width;

@@ -35,7 +35,7 @@ public sealed class RemoteShots : IShotSequence
             await Shot(name);
             while (window.Dialogs.IsOpen)
             {
-                window.Dialogs.OnKey(global::Avalonia.Input.Key.Enter);
+                if (!window.Dialogs.OnKey(global::Avalonia.Input.Key.Enter)) window.Dialogs.OnKey(global::Avalonia.Input.Key.Escape);
                 await Task.Delay(150);
             }
             await opening;

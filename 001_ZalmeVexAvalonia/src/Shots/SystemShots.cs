@@ -29,11 +29,11 @@ public sealed class SystemShots : IShotSequence
             var task = open();
             await Task.Delay(wait);
             window.SaveShot(folder, "avalonia-system-" + name);
-            // Enter is pressed until every stacked dialog closes, so nested confirmations don't
+            // Enter (or Escape where a page takes no Enter) is pressed until every stacked dialog closes, so nested confirmations don't
             // leave the next shot blocked.
             while (window.Dialogs.IsOpen)
             {
-                window.Dialogs.OnKey(Key.Enter);
+                if (!window.Dialogs.OnKey(Key.Enter)) window.Dialogs.OnKey(Key.Escape);
                 await Task.Delay(150);
             }
 
