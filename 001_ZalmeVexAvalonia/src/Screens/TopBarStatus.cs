@@ -102,7 +102,7 @@ public static class TopBarStatus
             // the backend is not ERP. For example, a non-ERP backend with unconfigured options
             // gives off even if stratus.IsConfigured is true.
             var off = !stratus.IsConfigured || options is not null && !options.IsConfigured && backend?.IsErp != true;
-            bar.ShowStratus(off, stratus.IsOnline, stratus.PendingUploads);
+            bar.ShowStratus(!off && stratus.IsOnline, till?.Training == true, stratus.PendingUploads);
             bar.ShowRefresh(!off && sync is not null, stratus.Syncing, stratus.LastSync, stratus.LastSyncFailed);
         }
     }

@@ -47,7 +47,7 @@ public sealed class StratusConnection(ISettingsStore settings, StratusOptions op
         return $"Касата сега праќа во {options.EnvironmentName}.";
     }
 
-    /// <summary>Saves what was typed, signs in with the key and, once Stratus takes it, syncs.</summary>
+    /// <summary>Saves what was typed, signs in with the key and, once Stratus takes it, syncs; <paramref name="log"/> runs on the caller's thread.</summary>
     public async Task ActivateAsync(StratusTyped typed, Action<string> log)
     {
         var url = typed.Url.Trim().TrimEnd('/');
@@ -67,24 +67,23 @@ public sealed class StratusConnection(ISettingsStore settings, StratusOptions op
             log("Синхронизацијата е на секои 1 до 1440 минути.");
             return;
         }
-        await settings.SetAsync(UrlKey, url).ConfigureAwait(false);
-        await settings.SetAsync(ApiKeyKey, key).ConfigureAwait(false);
-        await settings.SetAsync("network.allowHttp", typed.AllowHttp ? "1" : "0").ConfigureAwait(false);
-        await settings.SetAsync(StratusOptions.SyncMinutesKey, minutes.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
-        await options.LoadAsync(settings).ConfigureAwait(false);
+        await settings.SetAsync(UrlKey, url);
+        await settings.SetAsync(ApiKeyKey, key);
+        await settings.SetAsync("network.allowHttp", typed.AllowHttp ? "1" : "0");
+        await settings.SetAsync(StratusOptions.SyncMinutesKey, minutes.ToString(CultureInfo.InvariantCulture));
+        await options.LoadAsync(settings);
         log("Се поврзува…");
-        var token = await client.GetTokenAsync().ConfigureAwait(false);
+        var token = await client.GetTokenAsync();
         if (token is not { Success: true })
         {
             log("Stratus не го прифати клучот: " + (token?.ErrorDescription is { Length: > 0 } why ? why : client.LastError));
             return;
         }
-        await settings.SetAsync(PosKey, token.PosId.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
-        await settings.SetAsync(StratusOptions.ConnectedAtKey, DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
-            .ConfigureAwait(false);
-        await options.LoadAsync(settings).ConfigureAwait(false);
+        await settings.SetAsync(PosKey, token.PosId.ToString(CultureInfo.InvariantCulture));
+        await settings.SetAsync(StratusOptions.ConnectedAtKey, DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
+        await options.LoadAsync(settings);
         log($"Поврзано: продажно место {token.PosId}.");
-        await SyncNowAsync(log).ConfigureAwait(false);
+        await SyncNowAsync(log);
     }
 
     /// <summary>Takes what Stratus holds and sends what waits, saying how it went.</summary>
@@ -96,9 +95,9 @@ public sealed class StratusConnection(ISettingsStore settings, StratusOptions op
             return;
         }
         log("Се синхронизира…");
-        var report = await sync.RunAsync().ConfigureAwait(false);
+        var report = await sync.RunAsync();
         log(report.Failed ? "Синхронизацијата не успеа: " + report.Error : "Преземено: " + report);
-        var sent = await outbox.RunAsync().ConfigureAwait(false);
+        var sent = await outbox.RunAsync();
         log($"Испратено: {sent}.");
         signals?.PullNow();
     }

@@ -33,7 +33,7 @@ public static partial class SetupWizardSteps
     public const string LicenceKey = "setup.licence";
 
     /// <summary>The fiscal device kinds the wizard offers, in its order.</summary>
-    public static readonly IReadOnlyList<string> DeviceKinds = ["serial", "tcp", "none"];
+    public static readonly IReadOnlyList<string> DeviceKinds = ["serial", "tcp", "stub"];
 
     public static async Task<SetupNeed> NeedAsync(IServiceProvider services, bool client)
     {
@@ -67,13 +67,13 @@ public static partial class SetupWizardSteps
     {
         async Task<string> Read(string key) => await settings.GetAsync(key).ConfigureAwait(false) ?? string.Empty;
         var kind = await Read(FiscalDeviceFactory.KindKey).ConfigureAwait(false);
-        return new SetupDevice(kind.Length == 0 ? "none" : kind, await Read(FiscalDeviceFactory.PortKey).ConfigureAwait(false),
+        return new SetupDevice(kind.Length == 0 ? "stub" : kind, await Read(FiscalDeviceFactory.PortKey).ConfigureAwait(false),
             await Read(FiscalDeviceFactory.ModelKey).ConfigureAwait(false), await Read(FiscalDeviceFactory.BaudKey).ConfigureAwait(false));
     }
 
     public static async Task SaveDeviceAsync(ISettingsStore settings, string kind, string port, string model, string baud)
     {
-        var none = kind == "none";
+        var none = kind == "stub";
         await settings.SetAsync(FiscalDeviceFactory.KindKey, kind).ConfigureAwait(false);
         await settings.SetAsync(FiscalDeviceFactory.PortKey, none ? null : port).ConfigureAwait(false);
         await settings.SetAsync(FiscalDeviceFactory.ModelKey, none ? null : model).ConfigureAwait(false);
