@@ -102,7 +102,9 @@ public sealed class CatalogueList : Border
     public void SetRows(IEnumerable<CatalogueRow> rows)
     {
         ArgumentNullException.ThrowIfNull(rows);
-        _rows.Children.Clear();
+        // The header row, when there is one, stays above the new rows.
+        var header = _rows.Children.Count - _shown.Count;
+        _rows.Children.RemoveRange(header, _shown.Count);
         _shown.Clear();
         _selected = -1;
         foreach (var row in rows)

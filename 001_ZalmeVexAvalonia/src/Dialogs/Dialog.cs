@@ -37,8 +37,8 @@ public abstract class Dialog<T> : Border, IKeyed where T : class
         BoxShadow = BoxShadows.Parse("0 12 48 0 #80000000");
     }
 
-    /// <summary>A box of a set width and, unless NaN, a set height.</summary>
-    protected Dialog(double widthDip, double heightDip = double.NaN) : this(widthDip) => Height = heightDip;
+    /// <summary>A box of a set width and, unless NaN, a set height that still fits the window.</summary>
+    protected Dialog(double widthDip, double heightDip = double.NaN) : this(widthDip) => Height = BillListFrame.FitHeight(heightDip);
 
     /// <summary>Closes with no result, as Escape does.</summary>
     protected void Close() => Close(default!);

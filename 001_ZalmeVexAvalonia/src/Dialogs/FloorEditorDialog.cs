@@ -405,7 +405,9 @@ public sealed class FloorEditorDialog : Dialog<string>
     private void OnWindowKey(object? sender, KeyEventArgs e)
     {
         // Only keys that OnKey recorded for this dialog are handled. Any other key passes through
-        // untouched, and the record is cleared so that one key press acts once.
+        // untouched, and the record is cleared so that one key press acts once. A window runs its
+        // tunnelling handlers last-added first, so the front editor records the key itself here.
+        if (Parent is Control { Parent: DialogLayer layer } shade && layer.Children[^1] == shade) OnKey(e.Key);
         if (_keyForMe != e.Key) return;
         _keyForMe = null;
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);

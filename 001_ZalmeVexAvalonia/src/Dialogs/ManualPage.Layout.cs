@@ -10,12 +10,12 @@ namespace ZalmeVex.Avalonia.Dialogs;
 public sealed partial class ManualPage
 {
     private ManualPage(ManualKind kind, PreparedManual prepared, string? startAt, bool allowBrowser)
-        : base(1120, 760)
+        : base(1120)
     {
         _manual = prepared;
         Title = prepared.Sections.FirstOrDefault(s => s.Level == 1)?.Title ?? "Упатство";
         _page = new StackPanel { Spacing = 8, Margin = new Thickness(0, 0, 18, 0) };
-        _pageScroll = new ScrollViewer { Content = _page, Height = 600 };
+        _pageScroll = new ScrollViewer { Content = _page, Height = 480 };
         _search.FontSize = 16;
         _search.Height = 44;
         _search.TextChanged += (_, _) => FillContents();
@@ -24,7 +24,7 @@ public sealed partial class ManualPage
         DockPanel.SetDock(_search, Dock.Top);
         left.Children.Add(_search);
         left.Children.Add(new ScrollViewer { Content = _contents, Margin = new Thickness(0, 8, 0, 0) });
-        var body = new Grid { ColumnDefinitions = new ColumnDefinitions("300,*"), Height = 600 };
+        var body = new Grid { ColumnDefinitions = new ColumnDefinitions("300,*"), Height = 480 };
         body.Children.Add(left);
         Grid.SetColumn(_pageScroll, 1);
         body.Children.Add(_pageScroll);

@@ -43,17 +43,22 @@ public abstract class PageDialog : Dialog<string>
         };
 
         _body = new() { Content = null };
-        Child = new StackPanel
+        // The body takes what the title and the bottom row leave, so a page of a set height keeps its buttons on it.
+        var separator = new Separator();
+        Child = new DockPanel
         {
-            Spacing = 8,
+            VerticalSpacing = 8,
             Children =
             {
                 _title,
-                _body,
-                new Separator(),
                 (_bottom = new() { LastChildFill = false, Children = { _buttons } }),
+                separator,
+                _body,
             },
         };
+        DockPanel.SetDock(_title, Dock.Top);
+        DockPanel.SetDock(_bottom, Dock.Bottom);
+        DockPanel.SetDock(separator, Dock.Bottom);
     }
 
     /// <summary>A page with its title.</summary>
