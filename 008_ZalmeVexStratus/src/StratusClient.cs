@@ -154,6 +154,10 @@ public sealed class StratusClient
         => CallAsync<StratusBackupResponse>("getBackup",
             new() { ["backupPosId"] = backup.PosId.ToString(CultureInfo.InvariantCulture), ["name"] = backup.Name }, cancellationToken);
 
+    /// <summary>Keeps a copy of the till's database (a backup file) in Stratus, under its file name.</summary>
+    public Task<StratusResponseEcho?> PutBackupAsync(string name, byte[] content, CancellationToken cancellationToken = default)
+        => CallAsync<StratusResponseEcho>("putBackup", new() { ["name"] = name, ["content"] = Convert.ToBase64String(content) }, cancellationToken);
+
     /// <summary>Tells Stratus the till's LAN address; the answer names the host the phones reach it by, if Stratus gives one.</summary>
     public Task<StratusPhoneNameResponse?> SetPhoneAddressAsync(string? lanIp, CancellationToken cancellationToken = default)
         => CallAsync<StratusPhoneNameResponse>("setPhoneAddress", new() { ["lanIp"] = lanIp ?? string.Empty }, cancellationToken);

@@ -1,6 +1,6 @@
 // STAND-IN for Stratus, the vendor's cloud back office that the till's StratusClient (008), TelemetryUploader,
 // DesktopLicenceCheck and QrActivationClient talk to. It is not the real service: a small in-memory server
-// that stores what the till uploads and imports and returns what it holds (with change cursors), and answers
+// that stores what the till uploads, imports and backs up and returns what it holds (with change cursors), and answers
 // every licence, plan-lease, desktop-licence and QR-activation request with a refusal.
 //
 // Start:  dotnet run --project stubs/Stratus -- --urls http://127.0.0.1:5080

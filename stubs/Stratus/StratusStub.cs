@@ -204,6 +204,15 @@ public sealed class StubState
             case "upload": return Upload(form("entityType"), form("items"));
             case "getBackups":
                 return StratusStub.Ok(new JsonObject { ["backups"] = new JsonArray([.. Rows("backups").Select(b => new JsonObject { ["posName"] = b["posName"]?.DeepClone(), ["posId"] = b["posId"]?.DeepClone(), ["name"] = b["name"]?.DeepClone(), ["size"] = b["size"]?.DeepClone() })]) });
+            case "putBackup":
+                // Kept by till and file name: the same copy sent twice is one copy.
+                Put("backups", new JsonObject
+                {
+                    ["id"] = form("posId") + "/" + form("name"), ["posName"] = "Каса " + form("posId"),
+                    ["posId"] = long.TryParse(form("posId"), out var sender) ? sender : 1, ["name"] = form("name"),
+                    ["size"] = Convert.FromBase64String(form("content")).Length, ["content"] = form("content"),
+                });
+                return StratusStub.Ok(new JsonObject());
             case "getBackup":
                 var backup = Rows("backups").FirstOrDefault(b => b["name"]?.ToString() == form("name") && b["posId"]?.ToString() == form("backupPosId"));
                 return backup is null ? StratusStub.Fail(404, "no such backup") : StratusStub.Ok(new JsonObject { ["content"] = backup["content"]?.DeepClone() });

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Threading.Channels;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using ZalmeVex.Core.Licensing;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Stratus;
@@ -154,7 +155,8 @@ public sealed class BackupRules(DatabaseBackup backup, ISettingsStore settings, 
 
 /// <summary>
 /// The backups' background work: the daily copy at the set hour, and every copy the till takes
-/// (daily, after a Z report, before an upgrade, by hand) packed into the extra folder or USB.
+/// (daily, after a Z report, before an upgrade, by hand) packed into the extra folder or USB, and
+/// sent to Stratus when the page asks and the licence allows (<see cref="Feature.BackupToStratus"/>).
 /// </summary>
 public sealed class BackupWorker : BackgroundService
 {
@@ -163,11 +165,15 @@ public sealed class BackupWorker : BackgroundService
     private readonly IClock _clock;
     private readonly StratusOptions? _stratus;
     private readonly ILogger<BackupWorker>? _log;
+    private readonly StratusClient? _client;
+    private readonly EditionService? _edition;
     private readonly Channel<string> _written = Channel.CreateUnbounded<string>();
 
     public BackupWorker(DatabaseBackup backup, ISettingsStore settings, IClock clock, StratusOptions? stratus = null,
-        ILogger<BackupWorker>? log = null)
+        ILogger<BackupWorker>? log = null, StratusClient? client = null, EditionService? edition = null)
     {
+        _client = client;
+        _edition = edition;
         _backup = backup;
         _settings = settings;
         _clock = clock;
@@ -176,8 +182,8 @@ public sealed class BackupWorker : BackgroundService
         _backup.Written += path => _written.Writer.TryWrite(path);
     }
 
-    /// <summary>Whether this till has Stratus to send copies to.</summary>
-    public bool StratusPossible => _stratus?.IsConfigured == true;
+    /// <summary>Whether this till has Stratus to send copies to, and a licence that lets it.</summary>
+    public bool StratusPossible => _stratus?.IsConfigured == true && _edition?.Allows(Feature.BackupToStratus) == true;
 
     /// <summary>The daily copy, once the set hour has passed today; returns its path when one was taken.</summary>
     public async Task<string?> DailyAsync(CancellationToken cancellationToken = default)
@@ -191,9 +197,10 @@ public sealed class BackupWorker : BackgroundService
         return await _backup.AtHourAsync(now, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Packs a copy into the extra folder, when one is set; returns where it went.</summary>
+    /// <summary>Packs a copy into the extra folder, when one is set, and sends it to Stratus when asked; returns where it went in the folder.</summary>
     public async Task<string?> CopyOutAsync(string path, CancellationToken cancellationToken = default)
     {
+        await SendAsync(path, cancellationToken).ConfigureAwait(false);
         var folder = (await _settings.GetAsync(BackupRules.FolderKey, cancellationToken).ConfigureAwait(false))?.Trim();
         if (string.IsNullOrEmpty(folder) || !File.Exists(path)) return null;
         try
@@ -206,6 +213,17 @@ public sealed class BackupWorker : BackgroundService
             _log?.LogWarning(ex, "Backup not copied to {Folder}", folder);
             return null;
         }
+    }
+
+    /// <summary>Sends the copy to Stratus when the page's box is on and the till may; a failure only logs.</summary>
+    private async Task SendAsync(string path, CancellationToken cancellationToken)
+    {
+        if (!StratusPossible || _client is null || !File.Exists(path)
+            || !await _settings.GetBoolAsync(BackupRules.StratusKey, false, cancellationToken).ConfigureAwait(false))
+            return;
+        var sent = await _client.PutBackupAsync(Path.GetFileName(path), await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false),
+            cancellationToken).ConfigureAwait(false);
+        if (sent is not { Success: true }) _log?.LogWarning("Backup {File} not sent to Stratus: {Why}", Path.GetFileName(path), _client.LastError);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -70,7 +70,7 @@ public sealed class StationPrinterSetup
         }
         else
         {
-            var printer = SlipPrinterFactory.ForTarget(target);
+            await using var printer = SlipPrinterFactory.ForTarget(target);
             result = await printer.PrintAsync(SlipBuilder.Test(printer.Name, printer.Columns));
         }
         if (result.Success) _dialogs.Toast(owner, "Пробата за „" + station.Name + "“ е испечатена.");

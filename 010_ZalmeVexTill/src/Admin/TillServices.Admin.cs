@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Licensing;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Stratus;
@@ -14,7 +15,8 @@ public static partial class TillServices
     static partial void AddBackupAndLicence(IServiceCollection services, TillOptions options)
     {
         services.AddSingleton(sp => new BackupWorker(sp.GetRequiredService<DatabaseBackup>(), sp.GetRequiredService<ISettingsStore>(),
-            sp.GetRequiredService<IClock>(), sp.GetService<StratusOptions>(), sp.GetService<ILogger<BackupWorker>>()));
+            sp.GetRequiredService<IClock>(), sp.GetService<StratusOptions>(), sp.GetService<ILogger<BackupWorker>>(),
+            sp.GetService<StratusClient>(), sp.GetService<EditionService>()));
         // A second till's database is the master's: the master backs it up.
         if (options.Client is null) services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<BackupWorker>());
 

@@ -8,7 +8,8 @@ namespace ZalmeVex.Till;
 /// <summary>
 /// Sends a confirmed round to the kitchen: each line goes to its station (the product's route,
 /// else its group's, else the default station), printed on the station's own slip printer or
-/// the till's, and shown on the kitchen screens. A slip that does not print is kept as a slip
+/// the till's, and shown on the kitchen screens; with the full-order setting the whole round also
+/// prints on the till's printer for the table. A station slip that does not print is kept as a slip
 /// failure, to be printed again from the bill.
 /// </summary>
 public sealed class KitchenSlips : IRoundPrinter
@@ -66,6 +67,16 @@ public sealed class KitchenSlips : IRoundPrinter
                     document.TableName, waiterName, document.Guests, null, _clock.Now, null,
                     part.Select(l => new KitchenTicketLine(l.Id, l.Name, l.Quantity, l.Comment, false)).ToList()),
                     cancellationToken).ConfigureAwait(false);
+        }
+        if (!setup.IsEmpty && await _settings.GetBoolAsync(StationPrinterSetup.FullOrderKey, false, cancellationToken).ConfigureAwait(false))
+        {
+            // The table's copy of the whole round on the till's own printer, each item with its parts (child lines).
+            var ids = lines.Select(l => l.Id).ToHashSet();
+            var parts = lines.Where(l => l.ParentLineId is { } p && ids.Contains(p)).GroupBy(l => l.ParentLineId!.Value)
+                .ToDictionary(g => g.Key, g => (IReadOnlyList<string>)g.Select(l => l.Name).ToList());
+            var full = await _slips.PrintFullOrderAsync(document, round, lines.Where(l => l.ParentLineId is not { } p || !ids.Contains(p)).ToList(),
+                parts, waiterName, _clock.Now, null, null, cancellationToken).ConfigureAwait(false);
+            if (result.Success) result = full;
         }
         return result;
     }

@@ -69,8 +69,8 @@ public sealed class AdminEntriesTests
             }
             // Pages still loading after they closed finish before the database goes.
             for (var i = 0; i < 100; i++) { global::Avalonia.Threading.Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
-            // Those that ask first (through the dialogs, answered no here) open no page.
-            Assert.Equal(keys.Except(["messages", "manual", "exit", "training"]).Order(), pages.Keys.Order());
+            // Those that ask first (through the dialogs, answered no here) open no page, nor do the stations on a free till.
+            Assert.Equal(keys.Except(["messages", "manual", "exit", "training", "stations"]).Order(), pages.Keys.Order());
             // Tiles whose pages are not in the build yet are all that keeps this from passing whole.
             Assert.SkipWhen(missing.Count > 0, "No entry in the build yet for: " + string.Join(", ", missing));
         }

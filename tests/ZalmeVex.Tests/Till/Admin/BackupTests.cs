@@ -1,6 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Data.Stores;
+using ZalmeVex.Stratus;
 using ZalmeVex.Tests.CoreServices;
+using ZalmeVex.Tests.Stratus;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Till.Admin;
@@ -50,4 +54,29 @@ public sealed class BackupTests
             Directory.Delete(dir, true);
         }
     }
+}
+
+[Collection(nameof(TillServicesTests))]
+public sealed class StratusBackupTests(StratusStubFixture stub) : IClassFixture<StratusStubFixture>
+{
+    [Fact]
+    public Task AFreeTill_SendsNoCopyToStratus_AndThePageGreysTheBox() => TillHost.RunAsync(async sp =>
+    {
+        var settings = sp.GetRequiredService<ISettingsStore>();
+        await settings.SetAsync(StratusOptions.BaseUrlKey, stub.Url);
+        await settings.SetAsync(StratusOptions.ApiKeyKey, "galrero-test");
+        await settings.SetAsync("network.allowHttp", "1");
+        var rules = new BackupRules(sp.GetRequiredService<DatabaseBackup>(), settings, sp.GetRequiredService<IClock>(),
+            sp.GetService<BackupWorker>());
+        var dialogs = new ScriptedDialogs();
+
+        // The box is kept, but the licence (refused by the stand-in) does not allow Stratus copies.
+        Assert.True(await rules.SaveAsync(this, dialogs, string.Empty, string.Empty, true, 5));
+        Assert.True(await rules.NowAsync(this, dialogs));
+        var shown = await rules.LoadAsync();
+        Assert.True(shown.ToStratus);
+        Assert.False(shown.StratusPossible);
+        var (copies, _) = await RestoreRules.ListAsync(stub.Client());
+        Assert.Empty(copies);
+    });
 }

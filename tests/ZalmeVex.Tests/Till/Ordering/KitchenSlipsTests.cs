@@ -43,4 +43,38 @@ public sealed class KitchenSlipsTests
         Assert.Empty(await till.Services.GetRequiredService<KitchenSlips>().FailedAsync(bill.Id));
         File.Delete(kitchenFile);
     }
+
+    [Fact]
+    public async Task With_the_full_order_switch_the_whole_round_also_prints_on_the_tills_printer()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var stations = new SqliteStationStore(till.Services.GetRequiredService<IDbBridge>());
+        await stations.SetDefaultAsync(await stations.AddAsync("Шанк", null));
+        var bar = (await stations.GetAsync()).Stations.Single();
+        var barFile = Path.Combine(Path.GetTempPath(), $"zv-bar-{Guid.NewGuid():N}.txt");
+        var setup = new StationPrinterSetup(till.Services.GetRequiredService<ISettingsStore>(), till.Dialogs, null, null, null);
+        var bill = await till.Sales.OpenBillAsync(TillDb.Marko.Id, Guid.NewGuid(), "Маса 4");
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, bill);
+        try
+        {
+            // Switched off, the round goes to the station's printer alone.
+            await setup.SaveAsync(this, [(bar, barFile)], 8, 15, false);
+            await order.AddAsync(TillDb.Product(101, "Еспресо", 80m), 1m);
+            Assert.True((await order.ConfirmRoundAsync()).Success);
+            Assert.False(File.Exists(till.SlipFile));
+
+            // Switched on, the table's copy of the whole round prints on the till's own printer too.
+            await setup.SaveAsync(this, [(bar, barFile)], 8, 15, true);
+            await order.AddAsync(TillDb.Product(102, "Кола", 120m), 1m);
+            Assert.True((await order.ConfirmRoundAsync()).Success);
+            Assert.Contains("Кола", await File.ReadAllTextAsync(barFile));
+            var full = await File.ReadAllTextAsync(till.SlipFile);
+            Assert.Contains("Кола", full);
+            Assert.DoesNotContain("Еспресо", full);
+        }
+        finally
+        {
+            File.Delete(barFile);
+        }
+    }
 }
