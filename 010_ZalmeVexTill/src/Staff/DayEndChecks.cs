@@ -30,7 +30,7 @@ public static class DayPaymentsCheck
     public static async Task<(string Text, bool Bad)?> CompareAsync(IServiceProvider services)
     {
         if (services.GetService<IFiscalDevice>() is not IFiscalDeviceInfo device) return null;
-        var payments = await device.ReadDayPaymentsAsync().ConfigureAwait(false);
+        if (await device.ReadDayPaymentsAsync().ConfigureAwait(false) is not { } payments) return null;
         var documents = services.GetRequiredService<IDocumentStore>();
         var day = services.GetRequiredService<BusinessDay>().DateOf(services.GetRequiredService<IClock>().Now);
         Money cash = Money.Zero, card = Money.Zero;
