@@ -44,8 +44,8 @@ public static class DevicesEntries
         // The station source must be resolved before the page opens, because the page gets it as
         // an argument.
         var source = await StationAvailability.ResolveAsync(context.Services);
-        // When the source is Off, the page never opens and a message is shown instead.
-        if (source == StationSource.None)
+        // On a free till (Local), the page never opens and a message is shown instead.
+        if (source == StationSource.Local)
         {
             await context.Dialogs.InformAsync(null, StationPrinterSetup.NotInFreeMessage);
             return;

@@ -6,14 +6,14 @@ using ZalmeVex.Core.Ports;
 
 namespace ZalmeVex.Till;
 
-/// <summary>Where the kitchen stations come from: a free till has none (None: it prints everything on its own printer); a licensed one sets them up.</summary>
+/// <summary>Where the kitchen stations come from: a free till keeps the one it has (Local: the admin tile says they are not in the free version); a licensed one sets them up in Stratus.</summary>
 public static class StationAvailability
 {
     public static async Task<StationSource> ResolveAsync(IServiceProvider services)
     {
-        if (services.GetService<EditionService>() is not { } editions) return StationSource.None;
+        if (services.GetService<EditionService>() is not { } editions) return StationSource.Local;
         var edition = await editions.RefreshAsync().ConfigureAwait(false);
-        return edition.Kind == EditionKind.Free ? StationSource.None : StationSource.Stratus;
+        return edition.Kind == EditionKind.Free ? StationSource.Local : StationSource.Stratus;
     }
 }
 

@@ -65,6 +65,6 @@ public sealed class StationsTests(StratusStubFixture stub) : IClassFixture<Strat
         await sp.GetRequiredService<StratusPlanCheck>().RunAsync();
 
         // The stations page is not opened: the free edition's message is shown instead.
-        Assert.Equal(StationSource.None, await StationAvailability.ResolveAsync(sp));
+        Assert.Equal(StationSource.Local, await StationAvailability.ResolveAsync(sp));
     });
 }
