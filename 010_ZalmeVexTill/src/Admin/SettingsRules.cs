@@ -6,7 +6,7 @@ using ZalmeVex.Core.Ports;
 
 namespace ZalmeVex.Till;
 
-/// <summary>Where the kitchen stations come from: a free till keeps the one it has (Local); a licensed one sets them up.</summary>
+/// <summary>Where the kitchen stations come from: a free till keeps the one it has (Local: the admin tile says they are not in the free version); a licensed one sets them up in Stratus.</summary>
 public static class StationAvailability
 {
     public static async Task<StationSource> ResolveAsync(IServiceProvider services)
