@@ -12,6 +12,7 @@ using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Program.Admin;
 
+[Collection(nameof(ZalmeVex.Tests.Till.TillServicesTests))]
 public sealed class AdminEntriesTests
 {
     /// <summary>Every tile's key as AdminScreen lists them, with the header's manual and the footer's exit.</summary>

@@ -6,6 +6,7 @@ using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Till.Admin;
 
+[Collection(nameof(TillServicesTests))]
 public sealed class ReportSheetsTests
 {
     [Fact]
