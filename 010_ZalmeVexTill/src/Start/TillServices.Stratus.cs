@@ -108,8 +108,13 @@ public static partial class TillServices
                 if (sp.GetRequiredService<StratusOptions>().IsConfigured)
                     await sp.GetRequiredService<StratusPlanCheck>().RunAsync(token).ConfigureAwait(false);
             }, sp.GetService<ILogger<TillLoop>>()));
-        services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromHours(1),
-            token => sp.GetRequiredService<TelemetryUploader>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
+        // The day's usage report is queued, then sent with any that still wait.
+        services.AddSingleton<IHostedService>(sp => new TillLoop("telemetry", TimeSpan.FromMinutes(2), () => TimeSpan.FromDays(1),
+            async token =>
+            {
+                await sp.GetRequiredService<TelemetryReport>().QueueAsync(token).ConfigureAwait(false);
+                await sp.GetRequiredService<TelemetryUploader>().RunAsync(token).ConfigureAwait(false);
+            }, sp.GetService<ILogger<TillLoop>>()));
         services.AddSingleton<IHostedService>(sp => new TillLoop("update", TimeSpan.FromMinutes(5), () => TimeSpan.FromHours(6),
             token => sp.GetRequiredService<UpdateService>().CheckAsync(token), sp.GetService<ILogger<TillLoop>>()));
     }
