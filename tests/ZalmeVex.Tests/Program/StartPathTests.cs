@@ -1,0 +1,59 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using ZalmeVex.Avalonia.Admin;
+using ZalmeVex.Avalonia.Controls;
+using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Tests.Program.Admin;
+using ZalmeVex.Tests.Stratus;
+using ZalmeVex.Tests.Till;
+using ZalmeVex.Tests.Till.Admin;
+
+namespace ZalmeVex.Tests.Program;
+
+/// <summary>The screens a till started as the README says goes through first: the setup wizard and the Stratus page.</summary>
+[Collection(nameof(TillServicesTests))]
+public sealed class StartPathTests
+{
+    [AvaloniaFact]
+    public Task Wizard_LetsANewTillGoOnWithoutAFiscalDevice() => TillHost.RunAsync(async services =>
+    {
+        var layer = AdminPagesTests.ShowLayer();
+        _ = SetupWizardDialog.EnsureSetUpAsync(services);
+        await AdminPagesTests.UntilAsync(() => layer.IsOpen);
+        var wizard = layer.GetLogicalDescendants().OfType<SetupWizardDialog>().Single();
+        var next = wizard.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Следно");
+        ComboBox? Kind() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(c => c.ItemCount == 3 && c.Items[2] is "Без фискален апарат");
+        for (var page = 0; page < 3 && Kind() is null; page++)
+        {
+            next.Fire();
+            await AdminPagesTests.UntilAsync(() => Kind() is not null);
+        }
+        var kind = Kind()!;
+        Assert.False(next.Enabled);
+
+        kind.SelectedIndex = 2;
+        Assert.True(next.Enabled);
+    });
+
+    [AvaloniaFact]
+    public async Task StratusPage_ConnectsToTheStandInAndWritesItsLogOnThePage()
+    {
+        await using var stub = new StratusStubFixture();
+        await stub.InitializeAsync();
+        await TillHost.RunAsync(async services =>
+        {
+            var page = new StratusPage(services, new ScriptedDialogs());
+            _ = AdminPagesTests.ShowLayer().ShowAsync(page);
+            var boxes = page.GetLogicalDescendants().OfType<TextBox>().ToList();
+            boxes[0].Text = stub.Url;
+            boxes[1].Text = "galrero-test";
+            page.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+            page.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Зачувај и активирај").Fire();
+
+            var log = boxes[^1];
+            await AdminPagesTests.UntilAsync(() => log.Text?.Contains("Испратено") == true);
+            Assert.Contains("Поврзано", log.Text);
+        });
+    }
+}
