@@ -250,7 +250,7 @@ public sealed class MainWindow : Window
             // Waits at most 900 ms. The continuation swallows the timeout so the still-open dialog
             // can be captured and closed with Escape.
             await DialogLayer.Current.ShowAsync(new DayEndDialog(_services, new Core.Ports.UserInfo(3, "goran", "Горан", true, true)))
-                .WaitAsync(TimeSpan.FromMilliseconds(900)).ContinueWith(_ => { }, TaskScheduler.Default);
+                .WaitAsync(TimeSpan.FromMilliseconds(900)).ContinueWith(t => _ = t.Exception, TaskScheduler.Default);
             Save(folder, "avalonia-1-day-end");
             _dialogs.OnKey(Key.Escape);
             var marko = new Core.Ports.UserInfo(1, "marko", "Марко", false, false);

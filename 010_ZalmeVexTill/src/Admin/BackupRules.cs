@@ -104,16 +104,17 @@ public sealed class BackupRules(DatabaseBackup backup, ISettingsStore settings, 
     {
         string? path;
         BackupCheck check;
+        // The awaits stay on the caller's thread: the busy box and the messages are the page's.
         using (dialogs.Busy(owner, "Се прави копија…"))
         {
-            path = await backup.NowAsync(clock.Now).ConfigureAwait(false);
+            path = await backup.NowAsync(clock.Now);
             if (path is null)
             {
                 await dialogs.InformAsync(owner, "Копијата не успеа: погледни го дневникот.").ConfigureAwait(false);
                 return false;
             }
-            if (worker is not null) await worker.CopyOutAsync(path).ConfigureAwait(false);
-            check = await DatabaseBackup.VerifyAsync(path).ConfigureAwait(false);
+            if (worker is not null) await worker.CopyOutAsync(path);
+            check = await DatabaseBackup.VerifyAsync(path);
         }
         await dialogs.InformAsync(owner, check.Ok
             ? $"Копијата е направена и проверена: {Path.GetFileName(path)}, {check.Bills} сметки."

@@ -88,7 +88,8 @@ public sealed class ErpConnection(IServiceProvider services, ITillDialogs dialog
     /// <summary>Looks at the ERP and, when it answers, makes it the till's backend.</summary>
     public async Task<bool> ConnectAsync(object owner, string url, Action<ErpProbe> probed)
     {
-        var probe = await ProbeAsync(url).ConfigureAwait(false);
+        // Stays on the caller's thread: the page shows the probe and asks on it.
+        var probe = await ProbeAsync(url);
         probed(probe);
         if (probe.Bad) return false;
         if (!await dialogs.AskAsync(owner, "Артиклите, корисниците и цените ќе доаѓаат од ERP, а сметките ќе одат таму. Да се поврзе?",
@@ -138,7 +139,7 @@ public sealed class ErpConnection(IServiceProvider services, ITillDialogs dialog
                 : "Ова е лиценца за самостојна каса. Се внесува во „Лиценца“.").ConfigureAwait(false);
             return false;
         }
-        await Settings.SetAsync("erp.licence", text.Trim()).ConfigureAwait(false);
+        await Settings.SetAsync("erp.licence", text.Trim());
         await CheckLicenceAsync(owner).ConfigureAwait(false);
         return true;
     }
@@ -146,7 +147,8 @@ public sealed class ErpConnection(IServiceProvider services, ITillDialogs dialog
     /// <summary>Reads the licence state again and says it.</summary>
     public async Task CheckLicenceAsync(object owner)
     {
-        var edition = await services.GetRequiredService<EditionService>().RefreshAsync().ConfigureAwait(false);
+        // Stays on the caller's thread, where the message is shown.
+        var edition = await services.GetRequiredService<EditionService>().RefreshAsync();
         await dialogs.InformAsync(owner, LicenceLine(edition)).ConfigureAwait(false);
     }
 

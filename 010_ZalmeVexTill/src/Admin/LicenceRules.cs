@@ -47,7 +47,8 @@ public sealed class DesktopLicenceRules(DesktopLicenceGate gate, DesktopLicenceC
     /// <summary>Asks the licence server now and says its answer.</summary>
     public async Task CheckAsync(object owner)
     {
-        var (_, message) = await check.RunAsync().ConfigureAwait(false);
+        // Stays on the caller's thread, where the answer is shown.
+        var (_, message) = await check.RunAsync();
         await dialogs.InformAsync(owner, message).ConfigureAwait(false);
     }
 
@@ -72,7 +73,8 @@ public sealed class StratusLicenceRules(EditionService edition, StratusLicenceGa
     public async Task CheckAsync(object owner)
     {
         if (plan is null) return;
-        var (_, message) = await plan.RunAsync().ConfigureAwait(false);
+        // Stays on the caller's thread, where the answer is shown.
+        var (_, message) = await plan.RunAsync();
         await dialogs.InformAsync(owner, message).ConfigureAwait(false);
     }
 }

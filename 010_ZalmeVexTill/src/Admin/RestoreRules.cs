@@ -8,6 +8,7 @@ namespace ZalmeVex.Till;
 /// The restore page's checks and work: a copy from a file or USB (plain or <c>.db.gz</c>) or from
 /// Stratus is opened apart and checked, and once confirmed parked beside the database; the next
 /// start puts it in place (<see cref="DatabaseRestore"/>).
+/// Its steps stay on the page's thread, where they ask and tell.
 /// </summary>
 public sealed class RestoreRules(string databaseFile, ITillDialogs dialogs)
 {
@@ -18,21 +19,21 @@ public sealed class RestoreRules(string databaseFile, ITillDialogs dialogs)
         key = key.Trim();
         if (url.Length == 0 || key.Length == 0)
         {
-            await dialogs.InformAsync(owner, "Упиши ја адресата на Stratus и клучот на касата.").ConfigureAwait(false);
+            await dialogs.InformAsync(owner, "Упиши ја адресата на Stratus и клучот на касата.");
             return null;
         }
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("https" or "http"))
         {
-            await dialogs.InformAsync(owner, "Адресата на Stratus почнува со https://").ConfigureAwait(false);
+            await dialogs.InformAsync(owner, "Адресата на Stratus почнува со https://");
             return null;
         }
         var options = new StratusOptions { BaseUrl = url, ApiKey = key, AllowHttp = uri.Scheme == "http" };
         var client = new StratusClient(new HttpClient { Timeout = TimeSpan.FromMinutes(2) }, options);
-        var token = await client.GetTokenAsync().ConfigureAwait(false);
+        var token = await client.GetTokenAsync();
         if (token is not { Success: true })
         {
             await dialogs.InformAsync(owner, "Stratus не ја прифати касата: "
-                + (token?.ErrorDescription is { Length: > 0 } why ? why : client.LastError)).ConfigureAwait(false);
+                + (token?.ErrorDescription is { Length: > 0 } why ? why : client.LastError));
             return null;
         }
         return client;
@@ -62,22 +63,22 @@ public sealed class RestoreRules(string databaseFile, ITillDialogs dialogs)
             {
                 if (!File.Exists(file))
                 {
-                    await dialogs.InformAsync(owner, $"Датотеката {file} не постои.").ConfigureAwait(false);
+                    await dialogs.InformAsync(owner, $"Датотеката {file} не постои.");
                     return false;
                 }
                 status("Се отпакува копијата…");
-                await UnpackAsync(File.OpenRead(file), file.EndsWith(".gz", StringComparison.OrdinalIgnoreCase), temp).ConfigureAwait(false);
+                await UnpackAsync(File.OpenRead(file), file.EndsWith(".gz", StringComparison.OrdinalIgnoreCase), temp);
             }
             else if (cloud is not null)
             {
-                var client = await ClientAsync(owner, url, key).ConfigureAwait(false);
+                var client = await ClientAsync(owner, url, key);
                 if (client is null) return false;
                 status("Се презема копијата од Stratus…");
-                var reply = await client.GetBackupAsync(cloud).ConfigureAwait(false);
+                var reply = await client.GetBackupAsync(cloud);
                 if (reply is not { Success: true } || reply.Content.Length == 0)
                 {
                     await dialogs.InformAsync(owner, "Stratus не ја даде копијата: "
-                        + (reply?.ErrorDescription is { Length: > 0 } why ? why : client.LastError)).ConfigureAwait(false);
+                        + (reply?.ErrorDescription is { Length: > 0 } why ? why : client.LastError));
                     return false;
                 }
                 byte[] bytes;
@@ -87,45 +88,45 @@ public sealed class RestoreRules(string databaseFile, ITillDialogs dialogs)
                 }
                 catch (FormatException)
                 {
-                    await dialogs.InformAsync(owner, "Копијата од Stratus е оштетена.").ConfigureAwait(false);
+                    await dialogs.InformAsync(owner, "Копијата од Stratus е оштетена.");
                     return false;
                 }
                 await UnpackAsync(new MemoryStream(bytes), cloud.Name.EndsWith(".gz", StringComparison.OrdinalIgnoreCase), temp)
-                    .ConfigureAwait(false);
+                    ;
             }
             else
             {
-                await dialogs.InformAsync(owner, "Избери датотека или копија од Stratus.").ConfigureAwait(false);
+                await dialogs.InformAsync(owner, "Избери датотека или копија од Stratus.");
                 return false;
             }
 
             status("Се проверува копијата…");
-            var check = await DatabaseBackup.VerifyAsync(temp).ConfigureAwait(false);
+            var check = await DatabaseBackup.VerifyAsync(temp);
             if (!check.Ok || check.SchemaVersion < 1)
             {
                 status(string.Empty);
-                await dialogs.InformAsync(owner, "Ова не е добра копија на касата: " + (check.Error ?? "нема верзија.")).ConfigureAwait(false);
+                await dialogs.InformAsync(owner, "Ова не е добра копија на касата: " + (check.Error ?? "нема верзија."));
                 return false;
             }
             if (check.SchemaVersion > MigrationRunner.NewestVersion)
             {
                 status(string.Empty);
                 await dialogs.InformAsync(owner, $"Копијата е од понова верзија ({check.SchemaVersion}): прво надгради ја касата.")
-                    .ConfigureAwait(false);
+                    ;
                 return false;
             }
             status(BackupRules.Describe(check));
             if (!await dialogs.AskAsync(owner, BackupRules.Describe(check) + "\nКасата ќе продолжи со оваа база по повторното "
-                    + "пуштање; сегашната база останува меѓу резервните копии. Да се врати?", "Врати", danger: true).ConfigureAwait(false))
+                    + "пуштање; сегашната база останува меѓу резервните копии. Да се врати?", "Врати", danger: true))
                 return false;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databaseFile))!);
             File.Copy(temp, DatabaseRestore.PendingFile(databaseFile), overwrite: true);
-            await dialogs.InformAsync(owner, "Копијата е подготвена: ќе се врати кога касата ќе се пушти одново.").ConfigureAwait(false);
+            await dialogs.InformAsync(owner, "Копијата е подготвена: ќе се врати кога касата ќе се пушти одново.");
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            await dialogs.InformAsync(owner, "Копијата не може да се прочита: " + ex.Message).ConfigureAwait(false);
+            await dialogs.InformAsync(owner, "Копијата не може да се прочита: " + ex.Message);
             return false;
         }
         finally

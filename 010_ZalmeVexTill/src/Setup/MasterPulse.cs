@@ -28,7 +28,8 @@ public static class MasterWait
         try
         {
             using var http = new HttpClient(MasterBridge.Handler(client.Thumbprint)) { BaseAddress = client.Master, Timeout = TimeSpan.FromSeconds(5) };
-            var ping = await http.GetFromJsonAsync<JsonObject>("till/ping").ConfigureAwait(false);
+            // No ConfigureAwait(false): the waiting screen is told why on its own dispatcher.
+            var ping = await http.GetFromJsonAsync<JsonObject>("till/ping");
             return new MasterAnswer(ping?["host"]?.GetValue<string>() ?? string.Empty, ping?["schemaVersion"]?.GetValue<int>() ?? 0);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
