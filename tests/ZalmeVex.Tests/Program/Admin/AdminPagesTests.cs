@@ -75,6 +75,28 @@ public sealed class AdminPagesTests
     }
 
     [AvaloniaFact]
+    public Task ErpPage_ConnectsToTheStandInAndSaysSoOnThePage() => TillHost.RunAsync(async sp =>
+    {
+        const string key = "ABCD-EFGH-JKMN";
+        await using var erp = ZalmeVex.Stubs.Erp.ErpStub.Create(["--urls", "http://127.0.0.1:0", "--Key", key]);
+        await erp.StartAsync();
+        await sp.GetRequiredService<ISettingsStore>().SetAsync(ZalmeVex.Erp.ErpOptions.KeyKey, key);
+        var dialogs = new ScriptedDialogs();
+        await new ErpConnection(sp, dialogs).SetAllowHttpAsync(true);
+        var page = new ErpPage(new AdminContext(sp, new UserInfo(1, "admin", "Админ", true, true), dialogs));
+        _ = ShowLayer().ShowAsync(page);
+        await UntilAsync(() => page.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Не е поврзана") == true));
+
+        // The probe's answer and the question come back to the page's own thread.
+        page.GetLogicalDescendants().OfType<TextBox>().First().Text = erp.Urls.First();
+        page.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Поврзи").Fire();
+        for (var i = 0; i < 5 && !page.GetLogicalDescendants().OfType<Tap>().Any(t => t.Label == "Откачи"); i++)
+            await UntilAsync(() => page.GetLogicalDescendants().OfType<Tap>().Any(t => t.Label == "Откачи"));
+        Assert.Contains(page.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Поврзана со") == true);
+        Assert.Contains(page.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("ERP stand-in") == true);
+    });
+
+    [AvaloniaFact]
     public async Task LicenceTerms_AreShownUntilTheBoxIsTickedAndAcceptedThenNotAgain()
     {
         await using var db = await ServiceDb.CreateAsync();
