@@ -53,7 +53,7 @@ public sealed class PhonesPage : PageDialog
         _code.Children.Add(_qr);
         _code.Children.Add(_link);
         _code.Children.Add(_until);
-        var right = new StackPanel { Spacing = 10, Margin = new Thickness(16, 0, 0, 0) };
+        var right = new StackPanel { Spacing = 10, Width = 310, Margin = new Thickness(16, 0, 0, 0) };
         right.Children.Add(phone);
         right.Children.Add(scanner);
         right.Children.Add(_code);
