@@ -161,7 +161,8 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
         var mode = original.FiscalMode ?? FiscalMode.NonFiscal;
         if (mode == FiscalMode.Fiscal)
         {
-            var printed = await services.GetRequiredService<FiscalPrintQueue>().PrintAsync(storno, isVoid: true).ConfigureAwait(false);
+            // Stays on the caller's thread, where a failure is said.
+            var printed = await services.GetRequiredService<FiscalPrintQueue>().PrintAsync(storno, isVoid: true);
             if (!printed.Success)
             {
                 await _documents.ReopenAsync(storno.Id, _clock.Now).ConfigureAwait(false);
@@ -208,7 +209,8 @@ public static class InvoicePrinting
         {
             var sheet = InvoiceSheet.From(document, customer, header, header.Number(number, document.BusinessDate.Year),
                 document.BusinessDate, issuedBy);
-            why = await printer.PrintAsync(sheet, await settings.GetAsync(PrinterKey).ConfigureAwait(false)).ConfigureAwait(false);
+            // Back on the caller's thread, where a failure is said.
+            why = await printer.PrintAsync(sheet, await settings.GetAsync(PrinterKey).ConfigureAwait(false));
             if (why is null)
             {
                 if (!first) dialogs.Toast(owner, $"Фактурата {sheet.Number} е испечатена повторно.");

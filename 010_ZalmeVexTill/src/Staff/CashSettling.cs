@@ -95,7 +95,8 @@ public sealed class CashSettling(IServiceProvider services, ITillDialogs dialogs
             .Add($"Избројано: {MoneyText.Format(settled.Counted)}")
             .Add($"Разлика:   {Signed(settled.Difference)}").Blank()
             .Add($"Раздолжил: {user.DisplayName}, {settled.CreatedAt:dd.MM.yyyy HH:mm}");
-        var printed = await services.GetRequiredService<SlipService>().PrintAsync(slip).ConfigureAwait(false);
+        // Stays on the caller's thread, where a failure is said.
+        var printed = await services.GetRequiredService<SlipService>().PrintAsync(slip);
         if (!printed.Success) await dialogs.InformAsync(owner, "Не е испечатено: " + printed.Message).ConfigureAwait(false);
     }
 

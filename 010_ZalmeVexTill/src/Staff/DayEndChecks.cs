@@ -13,7 +13,8 @@ public static class DayEndUpdateOffer
     public static async Task<bool> AskAsync(object owner, IServiceProvider services, ITillDialogs dialogs)
     {
         if (services.GetService<UpdateService>() is not { } updates) return false;
-        var check = await updates.CheckAsync().ConfigureAwait(false);
+        // Stays on the caller's thread, where the question is asked.
+        var check = await updates.CheckAsync();
         return check.Available is { } manifest
             && await dialogs.AskAsync(owner, $"Денот е затворен. Достапна е нова верзија {manifest.Version}. Да се ажурира сега?",
                 "Ажурирај").ConfigureAwait(false);
