@@ -86,14 +86,14 @@ public sealed class BackupRules(DatabaseBackup backup, ISettingsStore settings, 
             }
             if (DatabaseBackup.IsSameDrive(folder, AppPaths.Root) && !await dialogs.AskAsync(owner,
                     "Папката е на истиот диск како касата: ако дискот откаже, ќе ги нема и копиите. Да се зачува сепак?",
-                    "Зачувај").ConfigureAwait(false))
+                    "Зачувај"))
                 return false;
         }
         keep = Math.Clamp(keep, 1, 365);
-        await settings.SetAsync(HourKey, hour).ConfigureAwait(false);
-        await settings.SetAsync(FolderKey, folder).ConfigureAwait(false);
-        await settings.SetAsync(StratusKey, toStratus ? "1" : "0").ConfigureAwait(false);
-        await settings.SetAsync(KeepKey, keep.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+        await settings.SetAsync(HourKey, hour);
+        await settings.SetAsync(FolderKey, folder);
+        await settings.SetAsync(StratusKey, toStratus ? "1" : "0");
+        await settings.SetAsync(KeepKey, keep.ToString(CultureInfo.InvariantCulture));
         backup.Keep = keep;
         dialogs.Toast(owner, "Зачувано.");
         return true;
@@ -130,7 +130,7 @@ public sealed class BackupRules(DatabaseBackup backup, ISettingsStore settings, 
             await dialogs.InformAsync(owner, "Прво избери копија од листата.").ConfigureAwait(false);
             return;
         }
-        var check = await DatabaseBackup.VerifyAsync(file.Path).ConfigureAwait(false);
+        var check = await DatabaseBackup.VerifyAsync(file.Path);
         await dialogs.InformAsync(owner, Describe(check)).ConfigureAwait(false);
     }
 

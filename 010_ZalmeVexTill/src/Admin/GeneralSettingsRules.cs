@@ -47,7 +47,7 @@ public sealed class GeneralSettingsRules(TerminalSettings terminal, IDbBridge db
     {
         if (LicensedMode is not null) choice = choice with { Vertical = terminal.Vertical };
         if (choice.AutoLogoutSeconds is < 0 or > 3600) return new GeneralSaved(true, "Автоматската одјава е од 0 до 3600 секунди.");
-        var open = (await documents.GetOpenAsync().ConfigureAwait(false)).Count;
+        var open = (await documents.GetOpenAsync()).Count;
         if ((Switches(choice.Vertical) || choice.DayStart != terminal.BusinessDayStart || choice.IsVatPayer != terminal.IsVatPayer) && open > 0)
             return new GeneralSaved(true, $"Има {open} отворени сметки: режимот, почетокот на денот и ДДВ се менуваат кога се затворени.");
         if (choice.IsVatPayer != terminal.IsVatPayer && !await dialogs.AskAsync(owner, choice.IsVatPayer

@@ -35,7 +35,7 @@ public sealed class DesktopLicenceRules(DesktopLicenceGate gate, DesktopLicenceC
     /// <summary>Takes a pasted licence; true when the gate accepted it (then the server is asked for its lease).</summary>
     public async Task<bool> EnterAsync(object owner, string text)
     {
-        if (await gate.EnterAsync(text).ConfigureAwait(false) is { } why)
+        if (await gate.EnterAsync(text) is { } why)
         {
             await dialogs.InformAsync(owner, why).ConfigureAwait(false);
             return false;
@@ -123,8 +123,8 @@ public static class LicenceNag
                 : null;
         if (text is null) return;
         var today = services.GetRequiredService<IClock>().Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        if (await settings.GetAsync(ShownKey).ConfigureAwait(false) == today) return;
-        await settings.SetAsync(ShownKey, today).ConfigureAwait(false);
+        if (await settings.GetAsync(ShownKey) == today) return;
+        await settings.SetAsync(ShownKey, today);
         await dialogs.InformAsync(owner, text).ConfigureAwait(false);
     }
 }

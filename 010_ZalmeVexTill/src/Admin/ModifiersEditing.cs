@@ -47,7 +47,7 @@ public sealed class ModifiersEditing(IModifierEditor? editor, IMasterDataStore m
 
     public async Task<bool> AddGroupAsync(object owner)
     {
-        if (editor is null || await NameAsync(owner, "Нова група додатоци", string.Empty).ConfigureAwait(false) is not { } name) return false;
+        if (editor is null || await NameAsync(owner, "Нова група додатоци", string.Empty) is not { } name) return false;
         var kind = await dialogs.ChooseAsync(owner, "Каква е групата?",
         [
             new DialogChoice("Избор: се бира една опција (на пр. големина)", nameof(ModifierKind.Variant), Emphasis.Normal, true),
@@ -78,7 +78,7 @@ public sealed class ModifiersEditing(IModifierEditor? editor, IMasterDataStore m
 
     public async Task<bool> AddOptionAsync(object owner, ModifierGroup? group)
     {
-        if (editor is null || group is null || await NameAsync(owner, "Нова опција", string.Empty).ConfigureAwait(false) is not { } name)
+        if (editor is null || group is null || await NameAsync(owner, "Нова опција", string.Empty) is not { } name)
             return false;
         if (await dialogs.NumberAsync(owner, $"Доплата за „{name}“ (ден.)", 0, -100_000, 100_000).ConfigureAwait(false) is not { } price)
             return false;
@@ -89,7 +89,7 @@ public sealed class ModifiersEditing(IModifierEditor? editor, IMasterDataStore m
     public async Task<bool> EditOptionAsync(object owner, ModifierGroup? group, ModifierOption? option)
     {
         if (editor is null || group is null || option is null
-            || await NameAsync(owner, "Опција", option.Name).ConfigureAwait(false) is not { } name)
+            || await NameAsync(owner, "Опција", option.Name) is not { } name)
             return false;
         if (await dialogs.NumberAsync(owner, $"Доплата за „{name}“ (ден.)", option.PriceDelta.Amount, -100_000, 100_000).ConfigureAwait(false)
             is not { } price)
@@ -111,7 +111,7 @@ public sealed class ModifiersEditing(IModifierEditor? editor, IMasterDataStore m
 
     public async Task<bool> AddComponentAsync(object owner, ModifierSetup setup, long? productId)
     {
-        if (editor is null || productId is not { } combo || await pickProduct().ConfigureAwait(false) is not { } component) return false;
+        if (editor is null || productId is not { } combo || await pickProduct() is not { } component) return false;
         if (component.Id == combo)
         {
             await dialogs.InformAsync(owner, "Менито не може да го содржи самото себе.").ConfigureAwait(false);
@@ -135,7 +135,7 @@ public sealed class ModifiersEditing(IModifierEditor? editor, IMasterDataStore m
     public async Task<bool> RemoveComboAsync(object owner, long? productId)
     {
         if (editor is null || productId is not { } combo
-            || !await dialogs.AskAsync(owner, $"„{await ProductNameAsync(combo).ConfigureAwait(false)}“ повеќе нема да е мени. Продолжи?", "Отстрани",
+            || !await dialogs.AskAsync(owner, $"„{await ProductNameAsync(combo)}“ повеќе нема да е мени. Продолжи?", "Отстрани",
                 danger: true).ConfigureAwait(false))
             return false;
         await editor.SetComboAsync(combo, []).ConfigureAwait(false);

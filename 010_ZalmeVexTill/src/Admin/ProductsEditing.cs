@@ -60,14 +60,14 @@ public static class ProductsEditing
         string? problem = code.Length == 0 ? "Внесете шифра."
             : name.Length == 0 ? "Внесете опис."
             : draft.Uom.Trim().Length == 0 ? "Внесете единица мерка (на пример ком)."
-            : await catalog.CodeTakenAsync(code, id).ConfigureAwait(false) ? $"Шифрата {code} ја има друг производ."
+            : await catalog.CodeTakenAsync(code, id) ? $"Шифрата {code} ја има друг производ."
             : null;
         if (problem is not null)
         {
             await dialogs.InformAsync(owner, problem).ConfigureAwait(false);
             return null;
         }
-        if (draft.Price.Minor == 0 && !await dialogs.AskAsync(owner, "Цената е 0. Да се зачува сепак?", "Зачувај").ConfigureAwait(false))
+        if (draft.Price.Minor == 0 && !await dialogs.AskAsync(owner, "Цената е 0. Да се зачува сепак?", "Зачувај"))
             return null;
         var clean = draft with
         {
@@ -78,10 +78,10 @@ public static class ProductsEditing
         {
             if (id is { } existing)
             {
-                await catalog.UpdateProductAsync(existing, clean).ConfigureAwait(false);
+                await catalog.UpdateProductAsync(existing, clean);
                 return existing;
             }
-            return await catalog.CreateProductAsync(clean).ConfigureAwait(false);
+            return await catalog.CreateProductAsync(clean);
         }
         catch (InvalidOperationException ex)
         {
@@ -103,13 +103,12 @@ public static class ProductsEditing
         {
             if (entry.IsRemoved)
             {
-                await catalog.RestoreProductAsync(entry.Id).ConfigureAwait(false);
+                await catalog.RestoreProductAsync(entry.Id);
                 return true;
             }
-            if (!await dialogs.AskAsync(owner, $"„{entry.Name}“ повеќе нема да се продава. Да се тргне?", "Тргни", danger: true)
-                    .ConfigureAwait(false))
+            if (!await dialogs.AskAsync(owner, $"„{entry.Name}“ повеќе нема да се продава. Да се тргне?", "Тргни", danger: true))
                 return false;
-            await catalog.RetireProductAsync(entry.Id).ConfigureAwait(false);
+            await catalog.RetireProductAsync(entry.Id);
             return true;
         }
         catch (InvalidOperationException ex)

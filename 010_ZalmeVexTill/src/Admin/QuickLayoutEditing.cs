@@ -60,10 +60,10 @@ public sealed class QuickLayoutEditing(IQuickLayoutStore store, IMasterDataStore
     public async Task<int?> AddAsync(ITillDialogs dialogs, object owner, Func<string, IReadOnlyList<ProductInfo>, Task<ProductInfo?>> choose)
     {
         var text = (await dialogs.TextAsync(owner, "Ново копче", "Шифра, баркод или назив на артиклот", string.Empty, 40, false)
-            .ConfigureAwait(false))?.Trim();
+            )?.Trim();
         if (string.IsNullOrEmpty(text)) return null;
-        var found = await lookup.FindAsync(text).ConfigureAwait(false);
-        var product = found.IsFound ? found.Product : found.NeedsChoice ? await choose(text, found.Candidates).ConfigureAwait(false) : null;
+        var found = await lookup.FindAsync(text);
+        var product = found.IsFound ? found.Product : found.NeedsChoice ? await choose(text, found.Candidates) : null;
         if (product is null)
         {
             if (!found.NeedsChoice) await dialogs.InformAsync(owner, $"Нема артикл „{text}“.").ConfigureAwait(false);

@@ -107,7 +107,7 @@ public sealed class StockTakeSession(IMasterDataStore masterData, SalesService s
     /// <summary>Resumes the stock take left open, once confirmed, or starts a new one.</summary>
     public async Task StartOrResumeAsync(ITillDialogs dialogs, object owner)
     {
-        var open = await sales.FindOpenStockTakeAsync().ConfigureAwait(false);
+        var open = await sales.FindOpenStockTakeAsync();
         if (open is not null && !open.IsEmpty
             && await dialogs.AskAsync(owner, $"Има започнат попис со {open.ActiveLines.Count} ставки. Да се продолжи?", "Продолжи")
                 .ConfigureAwait(false))

@@ -118,7 +118,7 @@ public sealed class FloorSetup
     {
         ArgumentNullException.ThrowIfNull(dialogs);
         ArgumentNullException.ThrowIfNull(section);
-        var tables = await _masterData.GetTablesAsync(section.Id).ConfigureAwait(false);
+        var tables = await _masterData.GetTablesAsync(section.Id);
         if (tables.Count > 0)
         {
             await dialogs.InformAsync(owner, $"Салата „{section.Name}“ има {tables.Count} маси. Прво избришете ги или преместете ги.")
@@ -335,7 +335,7 @@ public sealed class FloorSetup
                 }
             }
         }
-        await AuditAsync("FloorCallStickersPrinted", "section", sectionId, new { tables = tables.Count }).ConfigureAwait(false);
+        await AuditAsync("FloorCallStickersPrinted", "section", sectionId, new { tables = tables.Count });
         dialogs.Toast(owner, $"Испечатени се {tables.Count} налепници.");
     }
 

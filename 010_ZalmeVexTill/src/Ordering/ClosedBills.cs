@@ -122,17 +122,17 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
     {
         if (!MayVoid(bill)) return false;
         var approver = user.IsSupervisor ? user
-            : await dialogs.SupervisorAsync(owner, "Сторно", $"Сторно на сметка бр. {bill.Number}").ConfigureAwait(false);
+            : await dialogs.SupervisorAsync(owner, "Сторно", $"Сторно на сметка бр. {bill.Number}");
         if (approver is null) return false;
         if (!await dialogs.AskAsync(owner, $"Да се сторнира сметка бр. {bill.Number} ({MoneyText.Format(bill.Total)})?",
-                "Сторнирај", true).ConfigureAwait(false))
+                "Сторнирај", true))
             return false;
-        if (await _documents.GetVoidOfAsync(bill.Id).ConfigureAwait(false) is { Status: DocumentStatus.Closed })
+        if (await _documents.GetVoidOfAsync(bill.Id) is { Status: DocumentStatus.Closed })
         {
             await dialogs.InformAsync(owner, "Сметката е веќе сторнирана.").ConfigureAwait(false);
             return false;
         }
-        if (await _documents.GetAsync(bill.Id).ConfigureAwait(false) is not { } original) return false;
+        if (await _documents.GetAsync(bill.Id) is not { } original) return false;
 
         var ids = services.GetRequiredService<IIdGenerator>();
         var now = _clock.Now;
@@ -142,7 +142,7 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
             OwnerUserId = user.Id, TableName = original.TableName, CustomerId = original.CustomerId,
             OriginalDocumentId = original.Id, OpenedAt = now, Version = 1,
         };
-        await _documents.InsertAsync(header).ConfigureAwait(false);
+        await _documents.InsertAsync(header);
         foreach (var line in original.ActiveLines)
         {
             var copy = new DocumentLine
@@ -152,12 +152,12 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
                 Quantity = line.Quantity, DiscountKind = line.DiscountKind, DiscountPercent = line.DiscountPercent,
                 DiscountAmount = line.DiscountAmount, Round = 1, AddedByUserId = user.Id, AddedAt = now,
             };
-            await _documents.AddLineAsync(header.Id, copy).ConfigureAwait(false);
+            await _documents.AddLineAsync(header.Id, copy);
             header.AddLine(copy);
         }
         var storno = Document.Rehydrate(header, DocumentStatus.Paying, null, null, null, [],
             original.Payments.Select(p => new Payment(p.Type, p.Amount, p.Amount, Money.Zero)));
-        await _documents.MarkPayingAsync(storno, now).ConfigureAwait(false);
+        await _documents.MarkPayingAsync(storno, now);
         var mode = original.FiscalMode ?? FiscalMode.NonFiscal;
         if (mode == FiscalMode.Fiscal)
         {
@@ -165,8 +165,8 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
             var printed = await services.GetRequiredService<FiscalPrintQueue>().PrintAsync(storno, isVoid: true);
             if (!printed.Success)
             {
-                await _documents.ReopenAsync(storno.Id, _clock.Now).ConfigureAwait(false);
-                await _documents.CancelAsync(storno, _clock.Now).ConfigureAwait(false);
+                await _documents.ReopenAsync(storno.Id, _clock.Now);
+                await _documents.CancelAsync(storno, _clock.Now);
                 await dialogs.InformAsync(owner, "Фискалното сторно не е испечатено: " + printed.ErrorMessage).ConfigureAwait(false);
                 return false;
             }
@@ -200,9 +200,9 @@ public static class InvoicePrinting
         InvoiceHeader? header = null;
         CustomerInfo? customer = null;
         if (services.GetService<IInvoicePrinter>() is not { } printer) why = "Нема печатач за фактури на овој компјутер.";
-        else if ((header = await InvoiceHeader.InUseAsync(settings).ConfigureAwait(false)) is null) why = "Нема заглавие за фактури.";
+        else if ((header = await InvoiceHeader.InUseAsync(settings)) is null) why = "Нема заглавие за фактури.";
         else if (document.CustomerId is not { } customerId
-                 || (customer = await services.GetRequiredService<ICustomerStore>().GetAsync(customerId).ConfigureAwait(false)) is null)
+                 || (customer = await services.GetRequiredService<ICustomerStore>().GetAsync(customerId)) is null)
             why = "Сметката нема купувач.";
         else if (document.Number is not { } number) why = "Сметката не е затворена.";
         else
@@ -210,7 +210,7 @@ public static class InvoicePrinting
             var sheet = InvoiceSheet.From(document, customer, header, header.Number(number, document.BusinessDate.Year),
                 document.BusinessDate, issuedBy);
             // Back on the caller's thread, where a failure is said.
-            why = await printer.PrintAsync(sheet, await settings.GetAsync(PrinterKey).ConfigureAwait(false));
+            why = await printer.PrintAsync(sheet, await settings.GetAsync(PrinterKey));
             if (why is null)
             {
                 if (!first) dialogs.Toast(owner, $"Фактурата {sheet.Number} е испечатена повторно.");

@@ -52,7 +52,7 @@ public sealed class OpenBillActions(IServiceProvider services, ITillDialogs dial
     public async Task<bool> TransferAsync(object owner, OpenDocumentInfo bill)
     {
         if (!IsMine(bill) && !user.IsSupervisor
-            && await dialogs.SupervisorAsync(owner, "Пренеси сметка").ConfigureAwait(false) is null)
+            && await dialogs.SupervisorAsync(owner, "Пренеси сметка") is null)
             return false;
         var waiter = await dialogs.PinAsync(owner, "Пренеси сметка", $"{Describe(bill)}: ПИН на келнерот што ја презема",
             PinRule.TakeOver, bill.OwnerUserId).ConfigureAwait(false);
@@ -76,7 +76,7 @@ public sealed class OpenBillActions(IServiceProvider services, ITillDialogs dial
     public async Task<bool> MergeAsync(object owner, OpenDocumentInfo source, OpenDocumentInfo target)
     {
         if ((!IsMine(source) || !IsMine(target)) && !user.IsSupervisor
-            && await dialogs.SupervisorAsync(owner, "Спои сметки").ConfigureAwait(false) is null)
+            && await dialogs.SupervisorAsync(owner, "Спои сметки") is null)
             return false;
         if (!await dialogs.AskAsync(owner, $"„{Describe(source)}“ ({AmountOf(source)}) да се спои во „{Describe(target)}“?", "Спои")
                 .ConfigureAwait(false))

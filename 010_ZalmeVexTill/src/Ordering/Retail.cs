@@ -186,9 +186,9 @@ public sealed class ReceiptsFloor(IServiceProvider services, ITillDialogs dialog
         }
         var key = await dialogs.ChooseAsync(owner, "Која сметка да се откаже?", mine.Select(r =>
             new DialogChoice($"{r.Index + 1} — {MoneyText.Format(r.Receipt.Total)}", r.Receipt.Id.ToString(), Emphasis.Normal, true))
-            .ToList()).ConfigureAwait(false);
+            .ToList());
         if (key is null || !Guid.TryParse(key, out var id)) return false;
-        if (await services.GetRequiredService<IDocumentStore>().GetAsync(id).ConfigureAwait(false) is not { } document) return false;
+        if (await services.GetRequiredService<IDocumentStore>().GetAsync(id) is not { } document) return false;
         if (!document.IsEmpty && !await dialogs.AskAsync(owner, "Сметката има ставки. Да се откаже?", "Откажи", true).ConfigureAwait(false))
             return false;
         await _parked.DiscardAsync(document, user.Id).ConfigureAwait(false);

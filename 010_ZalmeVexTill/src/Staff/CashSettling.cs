@@ -69,8 +69,8 @@ public sealed class CashSettling(IServiceProvider services, ITillDialogs dialogs
             await dialogs.InformAsync(owner, "Внесете ја избројаната готовина.").ConfigureAwait(false);
             return false;
         }
-        if (await SupervisorAsync(owner, "Раздолжување").ConfigureAwait(false) is not { } supervisor) return false;
-        var settled = await _settlements.SettleAsync(expected, Money.FromDecimal(amount), supervisor.Id).ConfigureAwait(false);
+        if (await SupervisorAsync(owner, "Раздолжување") is not { } supervisor) return false;
+        var settled = await _settlements.SettleAsync(expected, Money.FromDecimal(amount), supervisor.Id);
         dialogs.Toast(owner, $"{settled.Name} е раздолжен.");
         return true;
     }
@@ -78,8 +78,7 @@ public sealed class CashSettling(IServiceProvider services, ITillDialogs dialogs
     /// <summary>Cancels a settlement (to count again); a supervisor allows it. True when cancelled.</summary>
     public async Task<bool> CancelAsync(object owner, CashSettlement settled)
     {
-        if (!await dialogs.AskAsync(owner, $"Да се откаже раздолжувањето на {settled.Name}?", "Откажи раздолжување", true)
-                .ConfigureAwait(false))
+        if (!await dialogs.AskAsync(owner, $"Да се откаже раздолжувањето на {settled.Name}?", "Откажи раздолжување", true))
             return false;
         if (await SupervisorAsync(owner, "Откажи раздолжување").ConfigureAwait(false) is not { } supervisor) return false;
         await _settlements.CancelAsync(settled.Id, supervisor.Id).ConfigureAwait(false);

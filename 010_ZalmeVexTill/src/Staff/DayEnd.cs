@@ -26,14 +26,14 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
     public async Task<DayEndOutcome> ZAsync(object owner, UserInfo user)
     {
         if (Reports is not { } reports) return new(false, "Фискалниот уред не печати извештаи.", null);
-        var approver = user.IsSupervisor ? user : await dialogs.SupervisorAsync(owner, "Затвори ден (Z)").ConfigureAwait(false);
+        var approver = user.IsSupervisor ? user : await dialogs.SupervisorAsync(owner, "Затвори ден (Z)");
         if (approver is null) return new(false, null, null);
-        var open = (await services.GetRequiredService<IDocumentStore>().GetOpenAsync().ConfigureAwait(false))
+        var open = (await services.GetRequiredService<IDocumentStore>().GetOpenAsync())
             .Where(d => d.Kind is DocumentKind.Receipt or DocumentKind.Void).ToList();
         if (open.Count > 0)
             return new(false, $"Има {open.Count} отворени сметки. Наплатете ги или откажете ги пред Z.", null);
         if (services.GetService<FiscalPrintQueue>() is { } queue
-            && (await queue.RecoverAsync().ConfigureAwait(false)).Count > 0)
+            && (await queue.RecoverAsync()).Count > 0)
             return new(false, "Има фискална сметка што не е разрешена. Проверете го уредот.", null);
         if (!await dialogs.AskAsync(owner, "Да се затвори фискалниот ден (Z)? Ова не може да се врати.", "Затвори ден")
                 .ConfigureAwait(false))

@@ -20,7 +20,7 @@ public static class DayMessages
     {
         var day = Today(services);
         List<DayMessage> fresh;
-        var today = await TodayAsync(services).ConfigureAwait(false);
+        var today = await TodayAsync(services);
         lock (Announced) fresh = today.Where(m => Announced.Add((user.Id, day, m.Id))).ToList();
         if (fresh.Count > 0)
             await services.GetRequiredService<ITillDialogs>()
@@ -32,10 +32,10 @@ public static class DayMessages
     {
         if (!user.IsSupervisor || services.GetService<IDayMessageStore>() is not { } store) return;
         var dialogs = services.GetRequiredService<ITillDialogs>();
-        var today = await TodayAsync(services).ConfigureAwait(false);
+        var today = await TodayAsync(services);
         var choices = new List<DialogChoice> { new("Нова порака", "new", Emphasis.Normal, true) };
         choices.AddRange(today.Select(m => new DialogChoice("Избриши: " + m.Text, m.Id.ToString(), Emphasis.Normal, true)));
-        var key = await dialogs.ChooseAsync(owner, "Пораки за денес", choices).ConfigureAwait(false);
+        var key = await dialogs.ChooseAsync(owner, "Пораки за денес", choices);
         if (key == "new")
         {
             var text = await dialogs.TextAsync(owner, "Нова порака", "Порака за сите за денес", string.Empty, 200, false).ConfigureAwait(false);

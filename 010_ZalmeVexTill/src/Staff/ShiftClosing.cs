@@ -44,22 +44,22 @@ public static class ShiftClosing
             new DialogChoice("Одјава", "logout", Emphasis.Normal, true),
             new DialogChoice("Затвори смена", "close", Emphasis.Normal, true),
             new DialogChoice("Назад", "back", Emphasis.Normal, true),
-        ]).ConfigureAwait(false);
+        ]);
         if (choice == "logout") return true;
         if (choice != "close") return false;
 
-        var takings = await ShiftTakingsAsync(services, user).ConfigureAwait(false);
+        var takings = await ShiftTakingsAsync(services, user);
         if (takings.OpenBills > 0
             && !await dialogs.AskAsync(owner, $"Имате {takings.OpenBills} отворени сметки ({MoneyText.Format(takings.OpenTotal)}). Сепак да се затвори смената?",
-                "Затвори").ConfigureAwait(false))
+                "Затвори"))
             return false;
-        var counted = await count($"Готовина во касата — {user.DisplayName}").ConfigureAwait(false);
+        var counted = await count($"Готовина во касата — {user.DisplayName}");
         if (counted is null) return false;
         var clock = services.GetRequiredService<IClock>();
         var day = services.GetRequiredService<BusinessDay>().DateOf(clock.Now);
         var cashCount = new ShiftCashCount(services.GetRequiredService<IIdGenerator>().NewId(), user.Id, day, takings.Since,
             clock.Now, takings.Cash, counted.Counted, counted.Notes);
-        await services.GetRequiredService<IShiftStore>().SaveCountAsync(cashCount).ConfigureAwait(false);
+        await services.GetRequiredService<IShiftStore>().SaveCountAsync(cashCount);
         await dialogs.InformAsync(owner, $"Очекувано {MoneyText.Format(cashCount.Expected)}, избројано {MoneyText.Format(cashCount.Counted)}.\n"
             + (cashCount.Difference.IsZero ? "Касата е точна." : cashCount.Difference.IsNegative
                 ? $"Недостасуваат {MoneyText.Format(-cashCount.Difference)}." : $"Вишок {MoneyText.Format(cashCount.Difference)}."))

@@ -52,10 +52,10 @@ public sealed class StaffAdmin(IStaffEditor editor, IUserKeyStore? keys, IClock?
             await dialogs.InformAsync(owner, "Кодот на клучот е прекраток. Обидете се пак.").ConfigureAwait(false);
             return false;
         }
-        if (await keys.FindUserAsync(normalised).ConfigureAwait(false) is { } holder && holder.Id != userId
-            && !await dialogs.AskAsync(owner, $"Клучот е на {holder.DisplayName}. Да се даде на {name}?", "Дај").ConfigureAwait(false))
+        if (await keys.FindUserAsync(normalised) is { } holder && holder.Id != userId
+            && !await dialogs.AskAsync(owner, $"Клучот е на {holder.DisplayName}. Да се даде на {name}?", "Дај"))
             return false;
-        await keys.AssignAsync(userId, normalised, byUserId, clock?.Now ?? DateTime.Now).ConfigureAwait(false);
+        await keys.AssignAsync(userId, normalised, byUserId, clock?.Now ?? DateTime.Now);
         dialogs.Toast(owner, $"Клучот е даден на {name}.");
         return true;
     }
@@ -75,7 +75,7 @@ public sealed class StaffAdmin(IStaffEditor editor, IUserKeyStore? keys, IClock?
         if (!entry.IsLocal) return false;
         if (entry.IsRetired)
         {
-            if (await editor.PinTakenAsync(entry.Pin, entry.Id).ConfigureAwait(false))
+            if (await editor.PinTakenAsync(entry.Pin, entry.Id))
             {
                 await dialogs.InformAsync(owner, "Неговиот ПИН веќе го користи друг корисник. Сменете го пред враќање.").ConfigureAwait(false);
                 return false;
@@ -103,7 +103,7 @@ public sealed class StaffAdmin(IStaffEditor editor, IUserKeyStore? keys, IClock?
         var pin = draft.Pin.Trim();
         string? why = name.Length == 0 ? "Внесете име."
             : pin.Length != 4 || !pin.All(char.IsAsciiDigit) ? "ПИН-от мора да има 4 цифри."
-            : await editor.PinTakenAsync(pin, id).ConfigureAwait(false) ? "Овој ПИН веќе го користи друг корисник."
+            : await editor.PinTakenAsync(pin, id) ? "Овој ПИН веќе го користи друг корисник."
             : null;
         if (why is not null)
         {

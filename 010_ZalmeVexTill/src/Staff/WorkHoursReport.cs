@@ -63,7 +63,7 @@ public sealed class WorkHoursReport(IWorkShiftStore shifts, WorkClock clock, ITi
     {
         try
         {
-            await work().ConfigureAwait(false);
+            await work();
             return true;
         }
         catch (InvalidOperationException refused)
