@@ -1,4 +1,3 @@
-using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
 
@@ -123,18 +122,9 @@ public sealed class FiscalPrintQueue
         return left;
     }
 
-    /// <summary>The active lines and the payments, as the device takes them.</summary>
+    /// <summary>The active lines and the payments, as the device takes them; an amount off goes as the percent of the line it makes.</summary>
     private static FiscalReceipt ReceiptOf(Document document, bool isVoid) => new(
         document.Id, isVoid,
-        document.ActiveLines.Select(l => new FiscalReceiptLine(l.Name, l.VatGroup, l.UnitPrice, l.Quantity, DiscountOf(l), l.MadeInMk)).ToList(),
+        document.ActiveLines.Select(l => new FiscalReceiptLine(l.Name, l.VatGroup, l.UnitPrice, l.Quantity, l.DiscountAsPercent, l.MadeInMk)).ToList(),
         document.Payments.Select(p => new FiscalPayment(p.Type, p.Tendered.IsZero ? p.Amount : p.Tendered)).ToList());
-
-    /// <summary>An amount off is given to the device as the percent of the line it makes.</summary>
-    private static Percent DiscountOf(DocumentLine line)
-    {
-        if (line.DiscountKind == DiscountKind.Percent) return line.DiscountPercent;
-        if (line.DiscountKind != DiscountKind.Amount || line.DiscountAmount.IsZero) return Percent.Zero;
-        var gross = LinePricing.LineTotal(line.UnitPrice, line.Quantity, DiscountKind.None, Percent.Zero, Money.Zero);
-        return gross.IsZero ? Percent.Zero : Percent.FromDecimal(line.DiscountAmount.Amount * 100m / gross.Amount);
-    }
 }

@@ -112,7 +112,7 @@ public sealed record InvoiceSheet(
         var active = document.ActiveLines;
         var lines = active.Select((line, index) => new InvoiceSheetLine(
             index + 1, line.Code, line.Name, line.Uom, line.Quantity, line.UnitPrice,
-            DiscountOf(line), line.VatGroup, line.VatRate, line.Total)).ToList();
+            line.DiscountAsPercent, line.VatGroup, line.VatRate, line.Total)).ToList();
         var vat = active
             .GroupBy(line => (line.VatGroup, line.VatRate))
             .OrderBy(g => g.Key.VatGroup)
@@ -135,15 +135,5 @@ public sealed record InvoiceSheet(
             AmountInWords.Denars(total),
             document.Number is { } bill ? $"Сметка бр. {bill}" : string.Empty,
             issuedBy);
-    }
-
-    /// <summary>The discount as a percent: a percent discount as given, an amount as its share of the gross.</summary>
-    private static Percent DiscountOf(DocumentLine line)
-    {
-        if (line.DiscountKind == DiscountKind.Percent) return line.DiscountPercent;
-        if (line.DiscountKind != DiscountKind.Amount) return Percent.Zero;
-        var gross = LinePricing.LineTotal(line.UnitPrice, line.Quantity, DiscountKind.None, Percent.Zero, Money.Zero);
-        return gross.IsZero ? Percent.Zero
-            : new Percent((int)Math.Round(line.DiscountAmount.Minor * 10000m / gross.Minor, MidpointRounding.AwayFromZero));
     }
 }

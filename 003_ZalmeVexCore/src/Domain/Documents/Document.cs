@@ -129,6 +129,19 @@ public sealed class DocumentLine
 
     /// <summary>Sent to the kitchen (round 1 or later).</summary>
     public bool IsConfirmed => Round > 0;
+
+    /// <summary>The discount as a percent: a percent discount as given, an amount as its share of the gross.</summary>
+    public Percent DiscountAsPercent
+    {
+        get
+        {
+            if (DiscountKind == DiscountKind.Percent) return DiscountPercent;
+            if (DiscountKind != DiscountKind.Amount) return Percent.Zero;
+            var gross = LinePricing.LineTotal(UnitPrice, Quantity, DiscountKind.None, Percent.Zero, Money.Zero);
+            return gross.IsZero ? Percent.Zero
+                : new Percent((int)Math.Round(DiscountAmount.Minor * 10000m / gross.Minor, MidpointRounding.AwayFromZero));
+        }
+    }
 }
 
 /// <summary>One payment on a bill; Change is what went back on cash.</summary>
