@@ -28,17 +28,21 @@ public sealed class FiscalDeviceCheck
     /// <summary>Asks the device how it stands and keeps the answer; gives the problem, null when ready.</summary>
     public async Task<string?> CheckAsync(CancellationToken cancellationToken = default)
     {
-        FiscalDeviceStatus status;
+        Note(await ReadAsync(_device, cancellationToken).ConfigureAwait(false));
+        return Problem;
+    }
+
+    /// <summary>The device's status; a device that cannot be reached is read as offline, with why.</summary>
+    internal static async Task<FiscalDeviceStatus> ReadAsync(IFiscalDevice device, CancellationToken cancellationToken = default)
+    {
         try
         {
-            status = await _device.GetStatusAsync(cancellationToken).ConfigureAwait(false);
+            return await device.GetStatusAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException or UnauthorizedAccessException)
         {
-            status = new FiscalDeviceStatus(false, false, false, ex.Message);
+            return new FiscalDeviceStatus(false, false, false, ex.Message);
         }
-        Note(status);
-        return Problem;
     }
 
     /// <summary>Keeps a status read elsewhere (the device's page).</summary>

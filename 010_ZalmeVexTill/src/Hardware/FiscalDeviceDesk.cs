@@ -31,15 +31,7 @@ public sealed class FiscalDeviceDesk
     /// <summary>The device's state; the start-up check learns it too.</summary>
     public async Task<FiscalDeskStatus> StatusAsync()
     {
-        FiscalDeviceStatus status;
-        try
-        {
-            status = await _device.GetStatusAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException or UnauthorizedAccessException)
-        {
-            status = new FiscalDeviceStatus(false, false, false, ex.Message);
-        }
+        var status = await FiscalDeviceCheck.ReadAsync(_device).ConfigureAwait(false);
         _check?.Note(status);
         var problem = FiscalDeviceCheck.ProblemOf(status);
         return new FiscalDeskStatus(problem ?? $"{_device.Name}: подготвен.", problem is null,
