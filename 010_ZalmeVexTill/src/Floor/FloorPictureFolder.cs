@@ -67,18 +67,14 @@ public abstract class FloorPictureFolder
             var width = Math.Max(1, (int)Math.Round(source.Width * scale));
             var height = Math.Max(1, (int)Math.Round(source.Height * scale));
             var bytes = source.Encode(width, height, source.HasAlpha, 85);
-            var name = NameOf(bytes, source.HasAlpha ? ".png" : ".jpg");
             try
             {
-                Directory.CreateDirectory(Folder);
-                var path = Path.Combine(Folder, name);
-                if (!File.Exists(path)) File.WriteAllBytes(path, bytes);
+                return Keep(bytes, width, height, source.HasAlpha ? ".png" : ".jpg");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 throw new InvalidOperationException("Сликата не може да се зачува: " + ex.Message, ex);
             }
-            return new ImportedPicture(name, width, height);
         }
         finally
         {
@@ -86,13 +82,13 @@ public abstract class FloorPictureFolder
         }
     }
 
-    /// <summary>Writes a picture that needs no decoding under its own name (the built-in ones).</summary>
-    internal ImportedPicture Keep(byte[] png, int width, int height)
+    /// <summary>Writes an encoded picture under its own name, unless it is there already (also the built-in ones).</summary>
+    internal ImportedPicture Keep(byte[] bytes, int width, int height, string extension = ".png")
     {
-        var fileName = NameOf(png, ".png");
+        var fileName = NameOf(bytes, extension);
         Directory.CreateDirectory(Folder);
         var path = Path.Combine(Folder, fileName);
-        if (!File.Exists(path)) File.WriteAllBytes(path, png);
+        if (!File.Exists(path)) File.WriteAllBytes(path, bytes);
         return new ImportedPicture(fileName, width, height);
     }
 }
