@@ -1,8 +1,6 @@
-using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Web;
 
 namespace ZalmeVex.Till;
 
@@ -20,16 +18,9 @@ public sealed class PhonesAdmin(PhoneService phones, PhonePairing pairing, IPhon
     {
         if (!phones.IsRunning || phones.Address is not { } address) return null;
         var code = pairing.NewCode(user.Id, kind, null, false);
-        var host = settings.GetAsync(HostKey).GetAwaiter().GetResult() is { Length: > 0 } named ? named : LanAddress() ?? address.Host;
+        var host = settings.GetAsync(HostKey).GetAwaiter().GetResult() is { Length: > 0 } named ? named : LanAddress.Best()?.ToString() ?? address.Host;
         return (code, $"https://{host}:{address.Port}/pair?t={Uri.EscapeDataString(code)}");
     }
-
-    /// <summary>This computer's address on its local network, if it has one.</summary>
-    private static string? LanAddress() => NetworkInterface.GetAllNetworkInterfaces()
-        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-        .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-        .Select(a => a.Address)
-        .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))?.ToString();
 
     /// <summary>The devices paired and not revoked.</summary>
     public async Task<IReadOnlyList<PhoneDevice>> DevicesAsync() =>
