@@ -58,9 +58,7 @@ public sealed class HappyHourEditing(IPriceRuleStore store, HappyHour happyHour,
         IMasterDataStore masterData)
     {
         var groups = await masterData.GetGroupsAsync().ConfigureAwait(false);
-        var products = new List<ProductInfo>();
-        foreach (var group in groups) products.AddRange(await masterData.GetProductsOfGroupAsync(group.Id).ConfigureAwait(false));
-        products.AddRange(await masterData.SearchProductsAsync(string.Empty, 10_000).ConfigureAwait(false));
+        var products = await masterData.SearchProductsAsync(string.Empty, 10_000).ConfigureAwait(false);
         return (groups, [.. products.DistinctBy(p => p.Id).OrderBy(p => p.Name, StringComparer.CurrentCulture)]);
     }
 
