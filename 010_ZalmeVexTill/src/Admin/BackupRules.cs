@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Threading.Channels;
 using Microsoft.Extensions.Hosting;
@@ -169,6 +170,8 @@ public sealed class BackupWorker : BackgroundService
     private readonly StratusClient? _client;
     private readonly EditionService? _edition;
     private readonly Channel<string> _written = Channel.CreateUnbounded<string>();
+    // The page's "copy now" copies out at once and its copy also comes through Written: each goes out once.
+    private readonly ConcurrentDictionary<string, Lazy<Task<string?>>> _copiedOut = new();
 
     public BackupWorker(DatabaseBackup backup, ISettingsStore settings, IClock clock, StratusOptions? stratus = null,
         ILogger<BackupWorker>? log = null, StratusClient? client = null, EditionService? edition = null)
@@ -199,7 +202,10 @@ public sealed class BackupWorker : BackgroundService
     }
 
     /// <summary>Packs a copy into the extra folder, when one is set, and sends it to Stratus when asked; returns where it went in the folder.</summary>
-    public async Task<string?> CopyOutAsync(string path, CancellationToken cancellationToken = default)
+    public Task<string?> CopyOutAsync(string path, CancellationToken cancellationToken = default)
+        => _copiedOut.GetOrAdd(path, _ => new(() => CopyOutOnceAsync(path, cancellationToken))).Value;
+
+    private async Task<string?> CopyOutOnceAsync(string path, CancellationToken cancellationToken)
     {
         await SendAsync(path, cancellationToken).ConfigureAwait(false);
         var folder = (await _settings.GetAsync(BackupRules.FolderKey, cancellationToken).ConfigureAwait(false))?.Trim();
