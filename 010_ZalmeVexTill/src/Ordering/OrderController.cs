@@ -333,13 +333,8 @@ public sealed class OrderController
         if (Document.TableId is not { } table) return [];
         var open = (await _documents.GetOpenAsync()).Where(d => d.TableId == table).ToList();
         if (open.Count < 2) return [];
-        var tabs = new List<BillTab>();
-        foreach (var (info, i) in open.Select((d, i) => (d, i)))
-        {
-            var total = info.Id == Document.Id ? Document.Total : (await _documents.GetAsync(info.Id))?.Total ?? Money.Zero;
-            tabs.Add(new BillTab(info.Id, $"Дел {i + 1}", total.Amount, info.Id == Document.Id));
-        }
-        return tabs;
+        return open.Select((info, i) => new BillTab(info.Id, $"Дел {i + 1}",
+            (info.Id == Document.Id ? Document.Total : info.Total).Amount, info.Id == Document.Id)).ToList();
     }
 
     /// <summary>Shows another part of the table's bill. True when it changed.</summary>
