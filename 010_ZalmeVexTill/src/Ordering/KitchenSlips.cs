@@ -103,16 +103,12 @@ public sealed class KitchenSlips : IRoundPrinter
     private async Task<SlipPrintResult> PrintPartAsync(Document document, int round, IReadOnlyList<DocumentLine> part,
         KitchenStation? station, string waiterName, CancellationToken cancellationToken)
     {
-        if (station is null)
-            return await _slips.PrintStationOrderAsync(document, round, part, string.Empty, waiterName, _clock.Now, null,
-                null, cancellationToken).ConfigureAwait(false);
-        var target = await _settings.GetAsync(PrinterKey(station.Id), cancellationToken).ConfigureAwait(false);
-        if (string.IsNullOrWhiteSpace(target))
-            return await _slips.PrintStationOrderAsync(document, round, part, station.Name, waiterName, _clock.Now, null,
-                null, cancellationToken).ConfigureAwait(false);
-        await using var printer = SlipPrinterFactory.ForTarget(target.Trim());
-        return await _slips.PrintStationOrderAsync(document, round, part, station.Name, waiterName, _clock.Now, null,
-            printer, cancellationToken).ConfigureAwait(false);
+        var target = station is null ? null
+            : await _settings.GetAsync(PrinterKey(station.Id), cancellationToken).ConfigureAwait(false);
+        // Without a printer of its own the station's slip goes on the till's.
+        await using var printer = string.IsNullOrWhiteSpace(target) ? null : SlipPrinterFactory.ForTarget(target.Trim());
+        return await _slips.PrintStationOrderAsync(document, round, part, station?.Name ?? string.Empty, waiterName, _clock.Now,
+            null, printer, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>The lines by station; without stations every line goes on one slip.</summary>
