@@ -44,18 +44,18 @@ public sealed class MasterBridge : IDbBridge, IDisposable
         return handler;
     }
 
-    public async Task<DbResult> QueryAsync(string sql, IReadOnlyDictionary<string, object>? parameters = null,
+    public async Task<DbResult> QueryAsync(string sql, IReadOnlyDictionary<string, object?>? parameters = null,
         CancellationToken cancellationToken = default)
     {
-        var answer = await PostAsync("till/query", new JsonObject { ["sql"] = sql, ["p"] = Encode(parameters) }, cancellationToken)
+        var answer = await PostAsync("till/query", new JsonObject { ["sql"] = sql, ["p"] = DbWire.EncodeParameters(parameters) }, cancellationToken)
             .ConfigureAwait(false);
         return DbWire.DecodeRows(answer["rows"]);
     }
 
-    public async Task<int> ExecuteAsync(string sql, IReadOnlyDictionary<string, object>? parameters = null,
+    public async Task<int> ExecuteAsync(string sql, IReadOnlyDictionary<string, object?>? parameters = null,
         CancellationToken cancellationToken = default)
     {
-        var answer = await PostAsync("till/execute", new JsonObject { ["sql"] = sql, ["p"] = Encode(parameters) }, cancellationToken)
+        var answer = await PostAsync("till/execute", new JsonObject { ["sql"] = sql, ["p"] = DbWire.EncodeParameters(parameters) }, cancellationToken)
             .ConfigureAwait(false);
         return answer["affected"]?.GetValue<int>() ?? 0;
     }
@@ -72,9 +72,6 @@ public sealed class MasterBridge : IDbBridge, IDisposable
                 result?["rows"] is JsonArray rows ? DbWire.DecodeRows(rows) : DbResult.Empty))
             .ToList();
     }
-
-    private static JsonObject? Encode(IReadOnlyDictionary<string, object>? parameters)
-        => parameters is null ? null : DbWire.EncodeParameters(parameters.ToDictionary(p => p.Key, p => (object?)p.Value));
 
     private async Task<JsonObject> PostAsync(string path, JsonObject body, CancellationToken cancellationToken)
     {
