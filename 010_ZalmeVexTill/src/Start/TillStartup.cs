@@ -31,7 +31,7 @@ public static class TillStartup
         {
             try
             {
-                await SlowChecksAsync(services, client, progress).ConfigureAwait(false);
+                await SlowChecksAsync(services, log).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -41,11 +41,10 @@ public static class TillStartup
         });
     }
 
-    private static async Task SlowChecksAsync(IServiceProvider services, bool client, Action<string> progress)
+    private static async Task SlowChecksAsync(IServiceProvider services, ILogger? log)
     {
         var time = await services.GetRequiredService<ClockSync>().RunAsync().ConfigureAwait(false);
-        services.GetService<ILoggerFactory>()?.CreateLogger(nameof(TillStartup))
-            .LogInformation("Time: {Source}, off by {Offset}", time.Source, time.Offset);
+        log?.LogInformation("Time: {Source}, off by {Offset}", time.Source, time.Offset);
         // Here the fiscal device check (FiscalDeviceCheck) runs once its type is in.
     }
 }
