@@ -497,18 +497,11 @@ public sealed class OrderController
         Document = await _sales.GetRequiredAsync(Document.Id);
         if (mode == FiscalMode.Invoice)
             await InvoicePrinting.PrintAsync(_services, Dialogs, owner, Document, _user.DisplayName, true);
-        _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document),
-            string.Join(" + ", answer.Payments.Select(p => PaymentName(p.Type))), slipNumber ?? number);
+        _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document), string.Join(" + ",
+            answer.Payments.Select(p => ClosedBillDetails.PaymentText(p.Type).ToLowerInvariant())), slipNumber ?? number);
         Changed();
         return true;
     }
-
-    private static string PaymentName(PaymentType type) => type switch
-    {
-        PaymentType.Card => "картичка",
-        PaymentType.Invoice => "фактура",
-        _ => "готовина",
-    };
 
     private static GuestBill GuestBillOf(Document document) => new(document.ActiveLines.Select(l =>
         new GuestLine(l.Id, l.Name, l.Comment, l.Quantity.Value, l.Total.Amount, l.ParentLineId is not null)).ToList(),
