@@ -333,13 +333,8 @@ public sealed class OrderController
         if (Document.TableId is not { } table) return [];
         var open = (await _documents.GetOpenAsync()).Where(d => d.TableId == table).ToList();
         if (open.Count < 2) return [];
-        var tabs = new List<BillTab>();
-        foreach (var (info, i) in open.Select((d, i) => (d, i)))
-        {
-            var total = info.Id == Document.Id ? Document.Total : (await _documents.GetAsync(info.Id))?.Total ?? Money.Zero;
-            tabs.Add(new BillTab(info.Id, $"Дел {i + 1}", total.Amount, info.Id == Document.Id));
-        }
-        return tabs;
+        return open.Select((info, i) => new BillTab(info.Id, $"Дел {i + 1}",
+            (info.Id == Document.Id ? Document.Total : info.Total).Amount, info.Id == Document.Id)).ToList();
     }
 
     /// <summary>Shows another part of the table's bill. True when it changed.</summary>
@@ -502,18 +497,11 @@ public sealed class OrderController
         Document = await _sales.GetRequiredAsync(Document.Id);
         if (mode == FiscalMode.Invoice)
             await InvoicePrinting.PrintAsync(_services, Dialogs, owner, Document, _user.DisplayName, true);
-        _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document),
-            string.Join(" + ", answer.Payments.Select(p => PaymentName(p.Type))), slipNumber ?? number);
+        _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document), string.Join(" + ",
+            answer.Payments.Select(p => ClosedBillDetails.PaymentText(p.Type).ToLowerInvariant())), slipNumber ?? number);
         Changed();
         return true;
     }
-
-    private static string PaymentName(PaymentType type) => type switch
-    {
-        PaymentType.Card => "картичка",
-        PaymentType.Invoice => "фактура",
-        _ => "готовина",
-    };
 
     private static GuestBill GuestBillOf(Document document) => new(document.ActiveLines.Select(l =>
         new GuestLine(l.Id, l.Name, l.Comment, l.Quantity.Value, l.Total.Amount, l.ParentLineId is not null)).ToList(),
