@@ -107,7 +107,7 @@ public sealed class StaffEditDialog : Dialog<object>
         buttons.Children.Add(_save);
         buttons.Children.Add(cancel);
         // An edit sheet must fit the screen, fields above buttons.
-        var layout = new DockPanel { MaxHeight = ((global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Height ?? 768) - 80 };
+        var layout = new DockPanel { MaxHeight = (MainWindow.Current?.Bounds.Height ?? 768) - 80 };
         DockPanel.SetDock(caption, Dock.Top);
         DockPanel.SetDock(buttons, Dock.Bottom);
         layout.Children.Add(caption);

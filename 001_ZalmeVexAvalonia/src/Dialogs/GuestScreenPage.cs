@@ -88,7 +88,7 @@ public sealed class GuestScreenPage : PageDialog
     }
 
     /// <summary>The window the page is shown in, or the main window.</summary>
-    private TopLevel? Owner => TopLevel.GetTopLevel(this) ?? (global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+    private TopLevel? Owner => TopLevel.GetTopLevel(this) ?? MainWindow.Current;
 
 
     private async Task LoadAsync()

@@ -70,7 +70,7 @@ public abstract class PageDialog : Dialog<string>
     {
         // Without a main window the fallback stands in for the screen width; for example, a wish
         // of 620 on a 600-wide window gives 560.
-        var screen = (global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Width ?? fallback;
+        var screen = MainWindow.Current?.Bounds.Width ?? fallback;
         return Math.Min(wanted, screen - margin);
     }
 

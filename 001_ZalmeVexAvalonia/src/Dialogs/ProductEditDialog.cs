@@ -109,7 +109,7 @@ public sealed class ProductEditDialog : Dialog<string>
 
         // The dialog height is capped to the window, with 768 used before a window exists. This
         // keeps the actions in view while the fields scroll.
-        var inner = new DockPanel { MaxHeight = ((global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Height ?? 768) - 80 };
+        var inner = new DockPanel { MaxHeight = (MainWindow.Current?.Bounds.Height ?? 768) - 80 };
         DockPanel.SetDock(title, Dock.Top);
         DockPanel.SetDock(actions, Dock.Bottom);
         inner.Children.Add(title);

@@ -49,7 +49,7 @@ public sealed class WriteOffPage : PageDialog
             new CatalogueColumn("Цена", "110", true), new CatalogueColumn("Залиха", "100", true));
         // With no current window the width counts as 1366, giving the wider 470 panel; windows
         // under 1200 wide get 400 so the catalogue keeps room.
-        _bill = new BillPanel(sendable: false) { Width = ((global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Width ?? 1366) < 1200 ? 400 : 470, Margin = new Thickness(14, 0, 0, 0) };
+        _bill = new BillPanel(sendable: false) { Width = (MainWindow.Current?.Bounds.Width ?? 1366) < 1200 ? 400 : 470, Margin = new Thickness(14, 0, 0, 0) };
 
         var add = new Tap("Додади", null, TapKind.Primary, null, 15) { Width = 150, Height = 42, VerticalAlignment = VerticalAlignment.Bottom };
         add.Click += async (_, _) => await AddAsync();
