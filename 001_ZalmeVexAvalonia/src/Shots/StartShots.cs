@@ -23,7 +23,7 @@ public sealed class StartShots : IShotSequence
         var ctx = new AdminContext(p, admin, p.GetRequiredService<ITillDialogs>());
 
         var login = new LoginScreen(p);
-        window.Show(login, "Најава", string.Empty);
+        window.Show(login, "Најава");
         await Task.Delay(900);
         window.SaveShot(folder, "avalonia-start-login");
         login.ClockModeForPictures();
@@ -43,7 +43,7 @@ public sealed class StartShots : IShotSequence
             {
                 await store.SetAsync("floor.view", view);
                 var roomLogin = new LoginScreen(p);
-                window.Show(roomLogin, "Најава", string.Empty);
+                window.Show(roomLogin, "Најава");
                 await Task.Delay(1200);                 // масите да се вчитаат
                 window.SaveShot(folder, name);
                 var master = p.GetRequiredService<IMasterDataStore>();
@@ -70,7 +70,7 @@ public sealed class StartShots : IShotSequence
         // The error is rethrown only after both settings are restored, and ExceptionDispatchInfo
         // keeps the original stack trace instead of starting a new one here.
         if (passed is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)passed).Throw();
-        window.Show(new LoginScreen(p), "Поставување", string.Empty);
+        window.Show(new LoginScreen(p), "Поставување");
         await Task.Delay(500);
         string[] names = ["role", "licence", "terminal", "device", "printer", "users", "groups", "products", "floor", "done"];
         for (var i = 0; i < names.Length; i++)
@@ -140,7 +140,7 @@ public sealed class StartShots : IShotSequence
         mask.Lift();
         await masked;
         // адреса на која нема мастер: екранот останува да чека
-        window.Show(new WaitForMasterScreen(new() { MasterUrl = "https://127.0.0.1:9/", Name = "Каса 2" }), "galreRo", string.Empty);
+        window.Show(new WaitForMasterScreen(new() { MasterUrl = "https://127.0.0.1:9/", Name = "Каса 2" }), "galreRo");
         await Task.Delay(2_500);
         window.SaveShot(folder, "avalonia-start-wait-master");
         window.ShowHome(admin);     // назад на почетниот екран
