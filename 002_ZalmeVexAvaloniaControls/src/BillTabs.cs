@@ -36,16 +36,12 @@ public sealed class BillTabs : Border
 
     /// <summary>A strip that raises <paramref name="chosen"/> with the bill asked for.</summary>
     /// <param name="chosen">The owner's switch to that bill.</param>
-    /// <param name="toast">The owner's toast, kept for a word to the cashier.</param>
+    /// <param name="toast">The owner's toast; the strip has no word of its own for the cashier, so it is not kept.</param>
     public BillTabs(Action<Guid> chosen, Action<object, string>? toast = null) : this()
     {
         ArgumentNullException.ThrowIfNull(chosen);
         BillChosen += chosen;
-        Toast = toast;
     }
-
-    /// <summary>The owner's toast, when the strip was given one.</summary>
-    public Action<object, string>? Toast { get; }
 
     /// <summary>Lays out the open bills, the current one marked.</summary>
     public void Show(IReadOnlyList<BillTab> tabs)
