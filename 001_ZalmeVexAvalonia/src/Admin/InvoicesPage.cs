@@ -43,7 +43,7 @@ public sealed class InvoicesPage : PageDialog
     private readonly TextBlock _state = DevicesUi.StateLine();
     private IReadOnlyList<string> _names = [];
 
-    public InvoicesPage(IServiceProvider services) : base("Фактури", 760, 720)
+    public InvoicesPage(IServiceProvider services) : base("Фактури", width: 760, height: 720)
     {
         _services = services;
         _settings = services.GetRequiredService<ISettingsStore>();

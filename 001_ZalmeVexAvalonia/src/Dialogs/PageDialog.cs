@@ -62,8 +62,8 @@ public abstract class PageDialog : Dialog<string>
     }
 
     /// <summary>A page with its title.</summary>
-    protected PageDialog(string title, double widthDip, double heightDip = double.NaN)
-        : this(widthDip, heightDip) => Title = title;
+    protected PageDialog(string title, double width, double height = double.NaN)
+        : this(width, height) => Title = title;
 
     /// <summary>A width that still fits onscreen, so a dialog does not open off it.</summary>
     static double Fit(double wanted, double margin, double fallback)
