@@ -62,15 +62,15 @@ public abstract class PageDialog : Dialog<string>
     }
 
     /// <summary>A page with its title.</summary>
-    protected PageDialog(string title, double widthDip, double heightDip = double.NaN)
-        : this(widthDip, heightDip) => Title = title;
+    protected PageDialog(string title, double width, double height = double.NaN)
+        : this(width, height) => Title = title;
 
     /// <summary>A width that still fits onscreen, so a dialog does not open off it.</summary>
     static double Fit(double wanted, double margin, double fallback)
     {
         // Without a main window the fallback stands in for the screen width; for example, a wish
         // of 620 on a 600-wide window gives 560.
-        var screen = (global::Avalonia.Application.Current?.ApplicationLifetime as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Bounds.Width ?? fallback;
+        var screen = MainWindow.Current?.Bounds.Width ?? fallback;
         return Math.Min(wanted, screen - margin);
     }
 
