@@ -22,6 +22,7 @@ using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Program.Admin;
 
+[Collection(nameof(ZalmeVex.Tests.Till.TillServicesTests))]
 public sealed class AdminPagesTests
 {
     /// <summary>A window whose dialog layer is the one dialogs open on, as MainWindow's is.</summary>
