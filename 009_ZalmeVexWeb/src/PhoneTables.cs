@@ -152,7 +152,6 @@ public sealed class PhoneTables : IAsyncDisposable
                 : bills!.Any(b => b.PreBillPrintedAt != null) ? TableState.BillPrinted
                 : overview ? TableState.Mine
                 : bills!.All(b => b.OwnerUserId != user.Id) ? TableState.OtherWaiter
-                : bills!.Any(b => b.OwnerUserId == user.Id) ? TableState.Mine
                 : TableState.Mine;
 
             tiles.Add(new PhoneTableTile(
