@@ -390,8 +390,7 @@ public sealed class FloorEditorDialog : Dialog<string>
     {
         switch (key)
         {
-            case Key.Left or Key.Right or Key.Up or Key.Down or Key.Delete
-                or Key.A or Key.C or Key.V or Key.Z or Key.Y:
+            case var mapKey when IsMapKey(mapKey):
                 _keyForMe = key;
                 // The key is only recorded here and reported as not consumed. The window's
                 // tunnelling handler then acts on it, and only when that handler sees the same
@@ -402,12 +401,16 @@ public sealed class FloorEditorDialog : Dialog<string>
         }
     }
 
+    /// <summary>The keys the map takes: the arrows, Delete and A/C/V/Z/Y.</summary>
+    private static bool IsMapKey(Key key) => key is Key.Left or Key.Right or Key.Up or Key.Down or Key.Delete
+        or Key.A or Key.C or Key.V or Key.Z or Key.Y;
+
     private void OnWindowKey(object? sender, KeyEventArgs e)
     {
         // Only keys that OnKey recorded for this dialog are handled. Any other key passes through
         // untouched, and the record is cleared so that one key press acts once. A window runs its
         // tunnelling handlers last-added first, so the front editor records the key itself here.
-        if (Parent is Control { Parent: DialogLayer layer } shade && layer.Children[^1] == shade) OnKey(e.Key);
+        if (IsMapKey(e.Key) && Parent is Control { Parent: DialogLayer layer } shade && layer.Children[^1] == shade) _keyForMe = e.Key;
         if (_keyForMe != e.Key) return;
         _keyForMe = null;
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
