@@ -37,6 +37,7 @@ public sealed class PhoneService(IServiceProvider till, ILogger<PhoneService>? l
     ];
 
     private PhoneServer? _server;
+    private CancellationTokenSource? _renewing;
 
     /// <summary>Where the server listens, once it runs.</summary>
     public Uri? Address => _server?.Address;
@@ -53,18 +54,53 @@ public sealed class PhoneService(IServiceProvider till, ILogger<PhoneService>? l
         var idle = till.GetService<TerminalSettings>()?.AutoLogoutSeconds ?? TerminalSettings.DefaultAutoLogoutSeconds;
         try
         {
-            var server = new PhoneServer(new PhoneServerOptions(port, PhoneCertificate.LoadOrCreate(AppPaths.Root),
+            var tls = PhoneCertificate.LoadOrCreate(AppPaths.Root);
+            var server = new PhoneServer(new PhoneServerOptions(port, tls,
                 // A copy that is not a real till serves this computer only.
                 LoopbackOnly: options?.NotRealTill == true), Forward,
                 new PhoneSettings(idle));
             await server.StartAsync(cancellationToken).ConfigureAwait(false);
             _server = server;
             log?.LogInformation("Phone server listening on {Address}", server.Address);
+            if (till.GetService<ZalmeVex.Stratus.StratusOptions>()?.IsConfigured == true)
+            {
+                _renewing = new CancellationTokenSource();
+                _ = RenewAsync(new PhoneCertificateRenewer(new StratusPhoneNames(till.GetRequiredService<ZalmeVex.Stratus.StratusClient>()),
+                    AppPaths.Root, tls, log: log), _renewing.Token);
+            }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or System.Net.Sockets.SocketException)
         {
             // A port taken by another program leaves the till without phones, not without a start.
             log?.LogWarning(ex, "Phone server not started on port {Port}", port);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the phones' certificate one that Stratus signed for the till's name: asked again in a
+    /// minute while a certificate is being issued, else once a day.
+    /// </summary>
+    private async Task RenewAsync(PhoneCertificateRenewer renewer, CancellationToken cancellationToken)
+    {
+        try
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                var done = true;
+                try
+                {
+                    done = await renewer.RunOnceAsync(cancellationToken).ConfigureAwait(false);
+                    if (renewer.Problem is { } problem) log?.LogInformation("Phone certificate: {Problem}", problem);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    log?.LogWarning(ex, "Phone certificate not renewed");
+                }
+                await Task.Delay(done ? TimeSpan.FromDays(1) : TimeSpan.FromMinutes(1), cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException)
+        {
         }
     }
 
@@ -79,6 +115,7 @@ public sealed class PhoneService(IServiceProvider till, ILogger<PhoneService>? l
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
+        _renewing?.Cancel();
         if (_server is { } server)
         {
             _server = null;
