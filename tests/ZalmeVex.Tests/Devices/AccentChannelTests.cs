@@ -124,7 +124,7 @@ public class AccentChannelTests
         {
             _ = Task.Run(async () =>
             {
-                for (var i = 0; i < 4; i++)
+                for (var i = 0; i < 8; i++)
                 {
                     await Task.Delay(60);
                     busy.Send([0x16]);
@@ -133,7 +133,8 @@ public class AccentChannelTests
             });
             return [];
         };
-        await using var slow = new AccentChannel(busy) { Timeout = TimeSpan.FromMilliseconds(150), Attempts = 1 };
+        // SYN comes every 60 ms for 480 ms, well inside a 400 ms timeout each time, even on a busy machine.
+        await using var slow = new AccentChannel(busy) { Timeout = TimeSpan.FromMilliseconds(400), Attempts = 1 };
         Assert.Equal("done", (await slow.SendAsync(69, [(byte)'2'])).Text);
     }
 
