@@ -45,6 +45,5 @@ public static class TillStartup
     {
         var time = await services.GetRequiredService<ClockSync>().RunAsync().ConfigureAwait(false);
         log?.LogInformation("Time: {Source}, off by {Offset}", time.Source, time.Offset);
-        // Here the fiscal device check (FiscalDeviceCheck) runs once its type is in.
     }
 }
