@@ -93,12 +93,7 @@ public static class AvaloniaGuestScreen
     });
 
     /// <summary>Shows the bill as it stands; null (no order) empties the screen.</summary>
-    public static void ShowBill(Document? document) => _window?.View.ShowBill(document is null ? null! : BillOf(document));
-
-    /// <summary>The bill as the guest sees it: every line that stands, an extra under its product.</summary>
-    internal static GuestBill BillOf(Document document) => new(document.ActiveLines.Select(l =>
-        new GuestLine(l.Id, l.Name, l.Comment, l.Quantity.Value, l.Total.Amount, l.ParentLineId is not null)).ToList(),
-        document.Total.Amount);
+    public static void ShowBill(Document? document) => _window?.View.ShowBill(document is null ? null! : GuestBill.Of(document));
 
     internal static GuestScreenView? View => _window?.View;
 }

@@ -19,6 +19,11 @@ public sealed record GuestBill(IReadOnlyList<GuestLine> Lines, decimal Total)
     /// <summary>No lines and nothing due.</summary>
     public static GuestBill Empty { get; } = new([], 0m);
 
+    /// <summary>The bill as the guest sees it: every line that stands, an extra under its product.</summary>
+    public static GuestBill Of(ZalmeVex.Core.Domain.Documents.Document document) => new(document.ActiveLines.Select(l =>
+        new GuestLine(l.Id, l.Name, l.Comment, l.Quantity.Value, l.Total.Amount, l.ParentLineId is not null)).ToList(),
+        document.Total.Amount);
+
     /// <summary>A small bill for the setup page and the pictures, so the screen can be judged.</summary>
     public static GuestBill Demo()
     {

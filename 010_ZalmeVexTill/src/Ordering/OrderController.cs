@@ -497,15 +497,11 @@ public sealed class OrderController
         Document = await _sales.GetRequiredAsync(Document.Id);
         if (mode == FiscalMode.Invoice)
             await InvoicePrinting.PrintAsync(_services, Dialogs, owner, Document, _user.DisplayName, true);
-        _services.GetService<IGuestDisplay>()?.Paid(GuestBillOf(Document), string.Join(" + ",
+        _services.GetService<IGuestDisplay>()?.Paid(GuestBill.Of(Document), string.Join(" + ",
             answer.Payments.Select(p => ClosedBillDetails.PaymentText(p.Type).ToLowerInvariant())), slipNumber ?? number);
         Changed();
         return true;
     }
-
-    private static GuestBill GuestBillOf(Document document) => new(document.ActiveLines.Select(l =>
-        new GuestLine(l.Id, l.Name, l.Comment, l.Quantity.Value, l.Total.Amount, l.ParentLineId is not null)).ToList(),
-        document.Total.Amount);
 
     /// <summary>Leaves the bill: an empty bill that holds nothing is dropped.</summary>
     public async Task LeaveAsync(object? owner = null)
