@@ -102,12 +102,16 @@ public sealed class FloorSetup
         return section;
     }
 
-    /// <summary>Renames the section; why not, or null when renamed.</summary>
+    /// <summary>Renames the section; why not (told to the user too), or null when renamed.</summary>
     public async Task<string?> RenameSectionAsync(SectionInfo section, string name)
     {
         ArgumentNullException.ThrowIfNull(section);
-        var others = (await _masterData.GetSectionsAsync().ConfigureAwait(false)).Where(s => s.Id != section.Id).ToList();
-        if (SectionNameProblem(others, name) is { } problem) return problem;
+        var others = (await _masterData.GetSectionsAsync()).Where(s => s.Id != section.Id).ToList();
+        if (SectionNameProblem(others, name) is { } problem)
+        {
+            await _dialogs.InformAsync(null, problem);
+            return problem;
+        }
         await _tables.RenameSectionAsync(section.Id, name).ConfigureAwait(false);
         await AuditAsync("FloorSectionRenamed", "section", section.Id, new { from = section.Name, to = name.Trim() }).ConfigureAwait(false);
         return null;

@@ -36,7 +36,7 @@ public sealed class FloorSetupTests : IAsyncLifetime
         try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
     }
 
-    private FloorSetup Setup() => new(_masterData, _plan, _tables, new SqliteSettingsStore(_bridge), Dialogs.AnswerYes(), _goran,
+    private FloorSetup Setup(ITillDialogs? dialogs = null) => new(_masterData, _plan, _tables, new SqliteSettingsStore(_bridge), dialogs ?? Dialogs.AnswerYes(), _goran,
         null, null, new MasterDataDeleter(_tables, _plan, null), _busy);
 
     [Fact]
@@ -46,6 +46,11 @@ public sealed class FloorSetupTests : IAsyncLifetime
         var section = await setup.CreateSectionAsync("Тераса");
         Assert.NotNull(FloorSetup.SectionNameProblem(await _masterData.GetSectionsAsync(), " тераса "));
         Assert.Null(FloorSetup.SectionNameProblem(await _masterData.GetSectionsAsync(), "Бар"));
+        // A rename the name check refuses is told on the page (it reads no answer), and the name stays.
+        var said = new ZalmeVex.Tests.Till.Admin.ScriptedDialogs();
+        Assert.NotNull(await Setup(said).RenameSectionAsync(section, " "));
+        Assert.Equal(["Внесете име на салата."], said.Said);
+        Assert.Equal("Тераса", Assert.Single(await _masterData.GetSectionsAsync()).Name);
 
         var table = await setup.CreateTableAsync(section.Id, "5");
         Assert.Equal("5", Assert.Single(await _masterData.GetTablesAsync(section.Id)).Name);
