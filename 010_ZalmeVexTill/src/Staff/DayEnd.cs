@@ -4,6 +4,8 @@ using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
+using ZalmeVex.Data;
+using ZalmeVex.Data.Reports;
 
 namespace ZalmeVex.Till;
 
@@ -49,8 +51,8 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
 
     /// <summary>
     /// The closure row (under the latest day of fiscal bills it closes, today when there are
-    /// none, so a Z taken the next morning closes the day before), its outbox entry for the back
-    /// office, and the audit.
+    /// none, so a Z taken the next morning closes the day before), its outbox entries for the back
+    /// office (the closure and the day's summary), the audit, and the backup copy after a Z.
     /// </summary>
     private async Task KeepAsync(FiscalReportResult report, UserInfo approver)
     {
@@ -87,8 +89,12 @@ public sealed class DayEnd(IServiceProvider services, ITillDialogs dialogs)
                 ["at"] = now,
             }),
         ]).ConfigureAwait(false);
+        await DaySummaryOutbox.QueueAsync(bridge, ids, day, now).ConfigureAwait(false);
         if (services.GetService<IAuditLog>() is { } audit)
             await audit.WriteAsync("DayClosed", "fiscal_closure", id.ToString(), approver.Id,
                 data: new { report.Number, Total = report.Total.Minor }).ConfigureAwait(false);
+        // A second till's database is the master's: the master backs it up.
+        if (services.GetService<TillOptions>()?.Client is null && services.GetService<DatabaseBackup>() is { } backup)
+            await backup.AfterClosureAsync(now).ConfigureAwait(false);
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Data.Stores;
@@ -54,6 +55,18 @@ public sealed class BackupTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public Task AZ_LeavesACopyMarkedZ_AndTheClosedDaysSummaryInTheOutbox() => TillHost.RunAsync(async sp =>
+    {
+        var z = await new DayEnd(sp, new ScriptedDialogs()).ZAsync(this, new UserInfo(3, "goran", "Горан", true, true));
+
+        Assert.True(z.Closed, z.Message);
+        Assert.Single(Directory.GetFiles(AppPaths.BackupFolder, "zalmevex-*-z.db"));
+        var day = sp.GetRequiredService<BusinessDay>().DateOf(sp.GetRequiredService<IClock>().Now);
+        var summary = (await sp.GetRequiredService<IDbBridge>().QueryAsync("SELECT entity_id FROM outbox WHERE entity_type = 'DaySummary';")).Rows.Single();
+        Assert.Equal(day.ToString("yyyy-MM-dd"), summary.GetString("entity_id"));
+    });
 }
 
 [Collection(nameof(TillServicesTests))]
