@@ -47,8 +47,10 @@ public static partial class TillServices
             services.AddSingleton<IHostedService>(sp => new TillLoop("ERP upload", TimeSpan.FromSeconds(20), () => TimeSpan.FromMinutes(1),
                 async token =>
                 {
+                    // What the ERP accepts decides where closures go; a failed question leaves it unknown (null).
                     if (await ErpReadyAsync(sp, token).ConfigureAwait(false))
-                        await sp.GetRequiredService<ErpOutboxUploader>().RunAsync(null, token).ConfigureAwait(false);
+                        await sp.GetRequiredService<ErpOutboxUploader>().RunAsync(
+                            (await sp.GetRequiredService<ErpClient>().GetInfoAsync(token).ConfigureAwait(false)).Value, token).ConfigureAwait(false);
                 }, sp.GetService<ILogger<TillLoop>>()));
         }
         services.AddSingleton<IHostedService>(sp => new TillLoop("ERP doorbell", TimeSpan.FromSeconds(5), () => TimeSpan.FromSeconds(30),
