@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Web;
 using ZalmeVex.Web.Till;
@@ -24,5 +25,10 @@ public static partial class TillServices
         });
         services.AddSingleton(sp => new PhoneService(sp, sp.GetService<ILogger<PhoneService>>()));
         services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<PhoneService>());
+        // The phone server runs on the master or a till of its own: the pulse tunnel follows its setting there.
+        if (options.Client is not null) return;
+        services.AddSingleton(sp => new PulseTunnel(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<PulseAccess>()));
+        services.AddSingleton<IHostedService>(sp => new TillLoop("pulse tunnel", TimeSpan.FromSeconds(2), () => TimeSpan.FromSeconds(10),
+            token => sp.GetRequiredService<PulseTunnel>().RunAsync(token), sp.GetService<ILogger<TillLoop>>()));
     }
 }

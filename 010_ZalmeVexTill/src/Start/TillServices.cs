@@ -60,7 +60,7 @@ public static partial class TillServices
     static partial void AddPhones(IServiceCollection services, TillOptions options);
     // The Till's own groups, one file each: ordering (ParkedReceipts, KitchenSlips), the floor
     // (ICurrentEmployee, ITrainingMode, IMasterDataDeleter, IOrderSplitStore), staff, admin, backup
-    // and licence (BackupWorker, OutboxUploader), the second till (MasterPulse, PulseTunnel) and
+    // and licence (BackupWorker, OutboxUploader), the second till (MasterPulse) and
     // hardware (FiscalDeviceCheck, FiscalCashService), with their background work.
     static partial void AddOrdering(IServiceCollection services, TillOptions options);
     static partial void AddFloor(IServiceCollection services, TillOptions options);

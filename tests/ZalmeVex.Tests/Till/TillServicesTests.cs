@@ -80,8 +80,7 @@ public sealed class TillServicesTests
             .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
                 @"(?:GetRequiredService|GetService|Find)<([A-Za-z0-9_.]+)>\(\)").Select(m => m.Groups[1].Value))
             .Except(["ITillDialogs", "ZalmeVex.Till.ITillDialogs", "IInvoicePrinter", "ZalmeVex.Till.IInvoicePrinter", "IGuestDisplay",
-                "MasterPulse", // only a second till has a master to pulse
-                "PulseTunnel"]) // no tunnel program in this build: the top bar asks and goes without
+                "MasterPulse"]) // only a second till has a master to pulse
             .ToHashSet();
         var types = new[]
             {
@@ -189,6 +188,33 @@ public sealed class TillServicesTests
             await host.StopAsync(TimeSpan.FromSeconds(5));
         }
         Assert.False(provider.GetRequiredService<PhoneService>().IsRunning);
+    });
+
+    [Fact]
+    public Task PulseTunnel_OpensTheRemoteDoorUnderTheHostNameItsSettingGives() => OnTillAsync(async (_, host) =>
+    {
+        var settings = host.Services.GetRequiredService<ISettingsStore>();
+        var port = FreePort();
+        await settings.SetAsync(PhoneService.PortKey, port.ToString());
+        await settings.SetAsync(PulseTunnel.HostKey, "remote-shop.example");
+        var tunnel = host.Services.GetRequiredService<PulseTunnel>();
+        var changed = new TaskCompletionSource();
+        tunnel.Changed += () => changed.TrySetResult();
+        await host.StartAsync();
+        try
+        {
+            await changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal((PulseState.Online, "remote-shop.example"), (tunnel.State, tunnel.Hostname));
+            // Through the remote door the claim page answers (a closed door answers 404).
+            using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+            using var claim = new HttpRequestMessage(HttpMethod.Get, $"https://127.0.0.1:{port}/pulse/claim?c=x");
+            claim.Headers.Host = "remote-shop.example";
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(claim)).StatusCode);
+        }
+        finally
+        {
+            await host.StopAsync(TimeSpan.FromSeconds(5));
+        }
     });
 
     [Fact]
