@@ -65,15 +65,12 @@ public sealed class ClosedBillsDialog : Dialog<string>
         footer.Children.Add(center);
         _list.SelectionChanged += ShowSelection;
         _list.Activated += _ => DetailsAsync();
-        // Setting both dates here fires the change handlers before the dialog is shown. The dialog
-        // also loads again when it is attached to the visual tree.
-        _from.SelectedDate = _to.SelectedDate = _voiding.Today.ToDateTime(TimeOnly.MinValue);
         _from.SelectedDateChanged += (_, _) => LoadAsync();
         _to.SelectedDateChanged += (_, _) => LoadAsync();
         var today = new Tap("Денес", fontSize: 15)
         { Width = 130, Height = 46, Margin = new Thickness(10, 0, 0, 0) };
         // Each date change starts its own load. The load counter keeps only the last one.
-        today.Click += (_, _) => _from.SelectedDate = _to.SelectedDate = _voiding.Today.ToDateTime(TimeOnly.MinValue);
+        today.Click += (_, _) => ShowTodayAsync();
         var period = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 0, 0, 12) };
         period.Children.Add(Ui.Text("Од датум", 16));
         period.Children.Add(_from);
@@ -89,12 +86,17 @@ public sealed class ClosedBillsDialog : Dialog<string>
         heading.Children.Add(period);
         _summary.Margin = new Thickness(0, 8, 0, 0);
         Child = BillListFrame.Build(heading, _list, _summary, footer);
-        AttachedToVisualTree += (_, _) => LoadAsync();
+        // The first attach sets today's trading day, whose date change loads it; later ones load again.
+        AttachedToVisualTree += (_, _) => _ = _from.SelectedDate is null ? ShowTodayAsync() : LoadAsync();
     }
+
+    /// <summary>Shows today's trading day (after the day's Z, the next).</summary>
+    private async Task ShowTodayAsync() =>
+        _from.SelectedDate = _to.SelectedDate = (await _voiding.TodayAsync()).ToDateTime(TimeOnly.MinValue);
 
     /// <summary>
     /// A cleared picker counts as today's date on the local clock. The initial dates come from
-    /// _voiding.Today, which can differ from it.
+    /// _voiding.TodayAsync, which can differ from it.
     /// </summary>
     private DateOnly First => DateOnly.FromDateTime(_from.SelectedDate ?? DateTime.Today);
     private DateOnly Last => DateOnly.FromDateTime(_to.SelectedDate ?? DateTime.Today);

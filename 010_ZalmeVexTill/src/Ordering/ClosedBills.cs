@@ -91,8 +91,8 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
     private readonly IDocumentStore _documents = services.GetRequiredService<IDocumentStore>();
     private readonly IClock _clock = services.GetRequiredService<IClock>();
 
-    /// <summary>Today's business day.</summary>
-    public DateOnly Today => services.GetRequiredService<BusinessDay>().DateOf(_clock.Now);
+    /// <summary>Today's trading day (after the day's Z, the next).</summary>
+    public Task<DateOnly> TodayAsync() => services.GetRequiredService<TradingDay>().TodayAsync();
 
     /// <summary>The closed bills of the days, newest first: all for a supervisor, else the user's own.</summary>
     public async Task<IReadOnlyList<ClosedDocumentInfo>> BetweenAsync(DateOnly first, DateOnly last) =>
@@ -138,7 +138,7 @@ public sealed class ClosedBillVoiding(IServiceProvider services, ITillDialogs di
         var now = _clock.Now;
         var header = new Document
         {
-            Id = ids.NewId(), Kind = DocumentKind.Void, BusinessDate = Today, TerminalId = original.TerminalId,
+            Id = ids.NewId(), Kind = DocumentKind.Void, BusinessDate = await TodayAsync(), TerminalId = original.TerminalId,
             OwnerUserId = user.Id, TableName = original.TableName, CustomerId = original.CustomerId,
             OriginalDocumentId = original.Id, OpenedAt = now, Version = 1,
         };

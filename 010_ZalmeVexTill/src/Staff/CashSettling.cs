@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data.Reports;
@@ -17,7 +18,7 @@ public sealed class CashSettling(IServiceProvider services, ITillDialogs dialogs
 {
     private readonly CashSettlementService _settlements = services.GetRequiredService<CashSettlementService>();
 
-    private DateOnly Day => services.GetRequiredService<BusinessDay>().DateOf(services.GetRequiredService<IClock>().Now);
+    private DateOnly Day { get; set; } = services.GetRequiredService<BusinessDay>().DateOf(services.GetRequiredService<IClock>().Now);
 
     /// <summary>The business day settled.</summary>
     public string DayText => $"Работен ден {Day:dd.MM.yyyy}";
@@ -25,7 +26,7 @@ public sealed class CashSettling(IServiceProvider services, ITillDialogs dialogs
     /// <summary>The waiters who sold today, each with whether they are settled.</summary>
     public async Task<IReadOnlyList<SettlementRow>> WaitersAsync()
     {
-        var day = Day;
+        var day = Day = await services.GetRequiredService<TradingDay>().TodayAsync().ConfigureAwait(false);
         var rows = new List<SettlementRow>();
         foreach (var waiter in await _settlements.WaitersAsync(day).ConfigureAwait(false))
         {

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Ports;
 
@@ -56,7 +57,7 @@ public static class ShiftClosing
         var counted = await count($"Готовина во касата — {user.DisplayName}");
         if (counted is null) return false;
         var clock = services.GetRequiredService<IClock>();
-        var day = services.GetRequiredService<BusinessDay>().DateOf(clock.Now);
+        var day = await services.GetRequiredService<TradingDay>().TodayAsync();
         var cashCount = new ShiftCashCount(services.GetRequiredService<IIdGenerator>().NewId(), user.Id, day, takings.Since,
             clock.Now, takings.Cash, counted.Counted, counted.Notes);
         await services.GetRequiredService<IShiftStore>().SaveCountAsync(cashCount);

@@ -36,6 +36,22 @@ public sealed class DayTests
     }
 
     [Fact]
+    public async Task A_bill_paid_after_the_Z_is_listed_among_todays_closed_bills()
+    {
+        await using var till = await TillDb.CreateAsync();
+        till.Dialogs.Answers.Enqueue(true);
+        Assert.True((await new DayEnd(till.Services, till.Dialogs).ZAsync(this, TillDb.Boss)).Closed);
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(TillDb.Product(101, "Еспресо", 80m), 1m);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", true, true, out _));
+        Assert.True(await order.PayAsync(this));
+
+        var voiding = new ClosedBillVoiding(till.Services, till.Dialogs, TillDb.Boss);
+        var today = await voiding.TodayAsync();
+        Assert.Equal(order.Document.Id, Assert.Single(await voiding.BetweenAsync(today, today)).Id);
+    }
+
+    [Fact]
     public async Task A_day_left_without_its_Z_is_warned_at_login_until_a_late_Z_closes_it()
     {
         await using var till = await TillDb.CreateAsync();

@@ -118,14 +118,15 @@ public sealed class OrderingTests
         Assert.True(await order.PayAsync(this));
 
         var voiding = new ClosedBillVoiding(till.Services, till.Dialogs, TillDb.Boss);
-        var bill = Assert.Single(await voiding.BetweenAsync(voiding.Today, voiding.Today));
+        var today = await voiding.TodayAsync();
+        var bill = Assert.Single(await voiding.BetweenAsync(today, today));
         Assert.True(ClosedBillVoiding.MayVoid(bill));
         till.Dialogs.Answers.Enqueue(true);
         Assert.True(await voiding.VoidAsync(this, bill));
 
         Assert.True(till.Device.Printed[1].IsVoid);
         Assert.Equal(Money.FromDecimal(900m), till.Device.Printed[1].Payments.Single().Amount);
-        var bills = await voiding.BetweenAsync(voiding.Today, voiding.Today);
+        var bills = await voiding.BetweenAsync(today, today);
         var voided = bills.Single(b => b.Id == bill.Id);
         Assert.NotNull(voided.VoidedByNumber);
         Assert.False(ClosedBillVoiding.MayVoid(voided));

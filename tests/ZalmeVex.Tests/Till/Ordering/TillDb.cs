@@ -35,6 +35,7 @@ internal sealed class TillDb : IAsyncDisposable
         services.AddSingleton<IIdGenerator>(ids);
         services.AddSingleton(new BusinessDay(BusinessDay.DefaultStart));
         services.AddSingleton<IDocumentStore>(new SqliteDocumentStore(db.Bridge, ids, clock: clock));
+        services.AddSingleton(sp => new TradingDay(sp.GetRequiredService<BusinessDay>(), sp.GetRequiredService<IDocumentStore>(), clock));
         services.AddSingleton<IMasterDataStore>(new SqliteMasterDataStore(db.Bridge));
         services.AddSingleton<ISettingsStore>(new SqliteSettingsStore(db.Bridge));
         services.AddSingleton<IStationStore>(new SqliteStationStore(db.Bridge));
