@@ -497,6 +497,9 @@ public sealed class OrderController
         Document = await _sales.GetRequiredAsync(Document.Id);
         if (mode == FiscalMode.Invoice)
             await InvoicePrinting.PrintAsync(_services, Dialogs, owner, Document, _user.DisplayName, true);
+        if (mode == FiscalMode.NonFiscal && await _services.GetRequiredService<SlipService>()
+                .PrintBillAsync(Document, number, _user.DisplayName, _clock.Now) is { Success: false } bill)
+            Dialogs.Toast(owner, "Сметката не е испечатена: " + bill.Message);
         _services.GetService<IGuestDisplay>()?.Paid(GuestBill.Of(Document), string.Join(" + ",
             answer.Payments.Select(p => ClosedBillDetails.PaymentText(p.Type).ToLowerInvariant())), slipNumber ?? number);
         Changed();

@@ -98,6 +98,20 @@ public sealed class OrderingTests
     }
 
     [Fact]
+    public async Task A_non_fiscal_bill_prints_its_bill_slip()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(Espresso, 1m);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", false, true, out _));
+
+        Assert.True(await order.PayAsync(this));
+
+        Assert.Empty(till.Device.Printed);
+        Assert.Contains($"Сметка #{order.Document.Number:000}", await File.ReadAllTextAsync(till.SlipFile));
+    }
+
+    [Fact]
     public async Task Leaving_an_empty_bill_drops_it()
     {
         await using var till = await TillDb.CreateAsync();
