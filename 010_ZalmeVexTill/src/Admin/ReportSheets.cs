@@ -3,6 +3,7 @@ namespace ZalmeVex.Till;
 using System.Globalization;
 using System.Text;
 using ZalmeVex.Core.Domain;
+using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data.Reports;
 
@@ -55,7 +56,7 @@ public sealed class ReportSheets(DayReportService days, SupervisorReports superv
         text.Append(CultureInfo.InvariantCulture, $"{from:dd.MM.yyyy} – {to:dd.MM.yyyy}   Промет: {M(summary.Turnover)}   ");
         text.Append(CultureInfo.InvariantCulture, $"Фискални: {summary.FiscalBills} ({M(summary.FiscalTotal)})   Нефискални: {summary.NonFiscalBills} ({M(summary.NonFiscalTotal)})   ");
         text.Append(CultureInfo.InvariantCulture, $"Сторна: {summary.VoidBills} ({M(summary.VoidTotal)})   Отворени: {summary.OpenBills} ({M(summary.OpenTotal)})");
-        if (summary.Payments.Count > 0) text.AppendLine().Append(string.Join("   ", summary.Payments.Select(p => $"{p.Type}: {p.Count} ({M(p.Total)})")));
+        if (summary.Payments.Count > 0) text.AppendLine().Append(string.Join("   ", summary.Payments.Select(p => $"{ClosedBillDetails.PaymentText(Enum.Parse<PaymentType>(p.Type))}: {p.Count} ({M(p.Total)})")));
         Summary = text.ToString();
         Users = new("По келнер", [new("Келнер", 3), new("Сметки", 1, true), new("Сторна", 1, true), new("Готовина", 2, true), new("Вкупно", 2, true)],
             [.. summary.ByUser.Select(u => new ReportRow([u.Name, N(u.Bills), N(u.Voids), M(u.Cash), M(u.Total)]))]);
@@ -64,7 +65,7 @@ public sealed class ReportSheets(DayReportService days, SupervisorReports superv
             [.. products.Select(p => new ReportRow([p.Code, p.Name, Q(p.Quantity), Q(p.Cancelled), M(p.Total)], p.Cancelled.Value != 0))]);
         BillRows = await days.BillsAsync(from, to).ConfigureAwait(false);
         Bills = new("Сметки", [new("Број", 1, true), new("Вид", 1), new("Фискал", 1), new("Маса", 2), new("Келнер", 2), new("Затворена", 2), new("Вкупно", 2, true)],
-            [.. BillRows.Select(b => new ReportRow([N(b.Number), b.Kind, b.FiscalMode, b.TableName, b.UserName, b.ClosedAt?.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture) ?? string.Empty, M(b.Total)], b.IsVoid))]);
+            [.. BillRows.Select(b => new ReportRow([N(b.Number), b.IsVoid ? "Сторно" : "Сметка", ClosedBillDetails.ModeText(Enum.Parse<FiscalMode>(b.FiscalMode)), b.TableName, b.UserName, b.ClosedAt?.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture) ?? string.Empty, M(b.Total)], b.IsVoid))]);
         var discounts = await supervisor.DiscountsByUserAsync(from, to).ConfigureAwait(false);
         var cancels = await supervisor.CancelledLinesByUserAsync(from, to).ConfigureAwait(false);
         Discounts = new("Попусти", [new("Келнер", 3), new("Сметки / ставки", 1, true), new("Вредност", 2, true), new("Удел %", 1, true)],
