@@ -1,3 +1,4 @@
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Ports;
 
@@ -5,19 +6,28 @@ namespace ZalmeVex.Till;
 
 /// <summary>
 /// The fiscal device's money that is not a sale: the drawer opened without a bill and the service
-/// money put in or taken out. Each is written to the audit log; a device without these functions
-/// refuses them.
+/// money put in or taken out. Each is written to the audit log, and the service money also as the
+/// day's cash movement that the cash settlement counts; a device without these functions refuses them.
 /// </summary>
 public sealed class FiscalCashService
 {
     private readonly IFiscalDevice _device;
     private readonly IAuditLog? _audit;
+    private readonly IDbBridge? _db;
+    private readonly TradingDay? _day;
+    private readonly IIdGenerator? _ids;
+    private readonly IClock? _clock;
 
-    public FiscalCashService(IFiscalDevice device, IAuditLog? audit = null)
+    public FiscalCashService(IFiscalDevice device, IAuditLog? audit = null, IDbBridge? db = null, TradingDay? day = null,
+        IIdGenerator? ids = null, IClock? clock = null)
     {
         ArgumentNullException.ThrowIfNull(device);
         _device = device;
         _audit = audit;
+        _db = db;
+        _day = day;
+        _ids = ids;
+        _clock = clock;
     }
 
     private IFiscalOperations? Operations => _device as IFiscalOperations;
@@ -41,6 +51,15 @@ public sealed class FiscalCashService
         if (done && _audit is not null)
             await _audit.WriteAsync(amount.IsNegative ? "Fiscal.CashOut" : "Fiscal.CashIn", "fiscal", _device.Name, userId,
                 data: new { amount = amount.Minor }, cancellationToken: cancellationToken).ConfigureAwait(false);
+        if (done && _db is not null)
+            await _db.ExecuteAsync("""
+                INSERT INTO fiscal_cash_movement (id, business_date, user_id, amount_minor, created_at)
+                VALUES (@id, @day, @user, @amount, @at);
+                """, new Dictionary<string, object?>
+            {
+                ["id"] = _ids!.NewId(), ["day"] = await _day!.TodayAsync(cancellationToken).ConfigureAwait(false),
+                ["user"] = userId, ["amount"] = amount.Minor, ["at"] = _clock!.Now,
+            }, cancellationToken).ConfigureAwait(false);
         return done;
     }
 

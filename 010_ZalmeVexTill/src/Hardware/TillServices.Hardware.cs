@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
 
 namespace ZalmeVex.Till;
@@ -9,6 +10,8 @@ public static partial class TillServices
     static partial void AddHardware(IServiceCollection services, TillOptions options)
     {
         services.AddSingleton(sp => new FiscalDeviceCheck(sp.GetRequiredService<IFiscalDevice>()));
-        services.AddSingleton(sp => new FiscalCashService(sp.GetRequiredService<IFiscalDevice>(), sp.GetService<IAuditLog>()));
+        services.AddSingleton(sp => new FiscalCashService(sp.GetRequiredService<IFiscalDevice>(), sp.GetService<IAuditLog>(),
+            sp.GetRequiredService<IDbBridge>(), sp.GetRequiredService<TradingDay>(), sp.GetRequiredService<IIdGenerator>(),
+            sp.GetRequiredService<IClock>()));
     }
 }

@@ -1,5 +1,9 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
+using ZalmeVex.Data.Reports;
 using ZalmeVex.Devices.Fiscal;
+using ZalmeVex.Tests.Till.Admin;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Till.Floor;
@@ -90,6 +94,16 @@ public sealed class FilesAndDeviceTests : IDisposable
         Assert.Equal("Фиоката е отворена.", await desk.OpenDrawerAsync());
         Assert.False(await new FiscalCashService(new UnconfiguredFiscalDevice("x")).CashInOutAsync(Money.FromDecimal(10)));
     }
+
+    [Fact]
+    public Task ServiceMoney_CountsInTheWaitersCashSettlement() => TillHost.RunAsync(async sp =>
+    {
+        Assert.True(await sp.GetRequiredService<FiscalCashService>().CashInOutAsync(Money.FromDecimal(-300), 1));
+
+        var day = await sp.GetRequiredService<TradingDay>().TodayAsync();
+        var expected = await sp.GetRequiredService<CashSettlementService>().ExpectedAsync(1, day);
+        Assert.Equal(Money.FromDecimal(-300), expected.DrawerMovements);
+    });
 
     [Fact]
     public void Manual_FindsASectionByAWordOfItsText()
