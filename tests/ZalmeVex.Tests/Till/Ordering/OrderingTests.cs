@@ -98,6 +98,20 @@ public sealed class OrderingTests
     }
 
     [Fact]
+    public async Task A_non_fiscal_bill_prints_its_bill_slip()
+    {
+        await using var till = await TillDb.CreateAsync();
+        var order = new OrderController(till.Sales, till.Services, TillDb.Marko, await till.Sales.OpenQuickBillAsync(TillDb.Marko.Id));
+        await order.AddAsync(Espresso, 1m);
+        till.Dialogs.Answers.Enqueue(PaymentRules.Compose(PaymentType.Cash, order.Total, "", false, true, out _));
+
+        Assert.True(await order.PayAsync(this));
+
+        Assert.Empty(till.Device.Printed);
+        Assert.Contains($"Сметка #{order.Document.Number:000}", await File.ReadAllTextAsync(till.SlipFile));
+    }
+
+    [Fact]
     public async Task Leaving_an_empty_bill_drops_it()
     {
         await using var till = await TillDb.CreateAsync();
@@ -118,14 +132,15 @@ public sealed class OrderingTests
         Assert.True(await order.PayAsync(this));
 
         var voiding = new ClosedBillVoiding(till.Services, till.Dialogs, TillDb.Boss);
-        var bill = Assert.Single(await voiding.BetweenAsync(voiding.Today, voiding.Today));
+        var today = await voiding.TodayAsync();
+        var bill = Assert.Single(await voiding.BetweenAsync(today, today));
         Assert.True(ClosedBillVoiding.MayVoid(bill));
         till.Dialogs.Answers.Enqueue(true);
         Assert.True(await voiding.VoidAsync(this, bill));
 
         Assert.True(till.Device.Printed[1].IsVoid);
         Assert.Equal(Money.FromDecimal(900m), till.Device.Printed[1].Payments.Single().Amount);
-        var bills = await voiding.BetweenAsync(voiding.Today, voiding.Today);
+        var bills = await voiding.BetweenAsync(today, today);
         var voided = bills.Single(b => b.Id == bill.Id);
         Assert.NotNull(voided.VoidedByNumber);
         Assert.False(ClosedBillVoiding.MayVoid(voided));
