@@ -17,6 +17,7 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
     public const string AskGuestsKey = "tables.ask_guests";
 
     private readonly TableLocks? _locks = services.GetService<TableLocks>();
+    private readonly MasterBridge? _master = services.GetService<IDbBridge>() as MasterBridge;
     private Guid? _held;
 
     /// <summary>The order of the table (a quick sale without one); null when it does not open.</summary>
@@ -28,7 +29,14 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
         if (_locks is not null)
         {
             var device = services.GetService<TerminalSettings>()?.Name ?? Environment.MachineName;
-            if (_locks.TryTake(table, _locks.Device, device, user.Id, user.DisplayName) is { } holder)
+            var holder = _locks.TryTake(table, _locks.Device, device, user.Id, user.DisplayName);
+            // A second till holds it on its master too, where the master's, phones' and other tills' locks are.
+            if (holder is null && _master is not null)
+            {
+                _held = table;
+                holder = await _master.TakeLockAsync(table, user.Id, user.DisplayName).ConfigureAwait(true);
+            }
+            if (holder is not null)
             {
                 await dialogs.InformAsync(owner, $"„{tableName}“ е отворена на {holder.DeviceName} ({holder.UserName}).")
                     .ConfigureAwait(true);
@@ -67,6 +75,7 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
     public void Release()
     {
         if (_held is { } table && _locks is not null) _locks.Release(table, _locks.Device);
+        if (_held is { } mine && _master is not null) _ = _master.ReleaseLockAsync(mine);
         _held = null;
         services.GetService<FloorSignal>()?.Raise();
     }

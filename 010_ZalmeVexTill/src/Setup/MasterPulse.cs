@@ -52,8 +52,8 @@ public static class MasterWait
 
 /// <summary>
 /// A second till's pulse to its master (<c>/till/pulse</c>): it keeps this till's table locks
-/// alive there, hears of floor changes, passes its own floor and kitchen changes on, and says
-/// whether the master is reachable.
+/// alive there, holds here the tables others hold there, hears of floor changes, passes its own
+/// floor and kitchen changes on, and says whether the master is reachable.
 /// </summary>
 public sealed class MasterPulse : BackgroundService
 {
@@ -111,6 +111,7 @@ public sealed class MasterPulse : BackgroundService
         foreach (var (table, holder) in _locks.Snapshot())
         {
             if (holder.Device == _client.Device) holds.Add(table.ToString());
+            _locks.Touch(table, _client.Device);
         }
         try
         {
@@ -125,6 +126,7 @@ public sealed class MasterPulse : BackgroundService
             var floor = answer?["floor"]?.GetValue<int>();
             if (floor is not null && _floorVersion is not null && floor != _floorVersion) _floor.RaiseLocal();
             _floorVersion = floor;
+            if (answer?["locks"] is JsonArray locks) Mirror(locks);
             Set(true);
             return true;
         }
@@ -135,6 +137,19 @@ public sealed class MasterPulse : BackgroundService
             Set(false);
             return false;
         }
+    }
+
+    /// <summary>Holds here what others hold on the master, and lets go of what they gave back, so the floor shows it.</summary>
+    private void Mirror(JsonArray locks)
+    {
+        var others = locks.Select(held => (Table: held!["table"]!.GetValue<Guid>(), Holder: MasterBridge.Holder(held)))
+            .Where(held => held.Holder.Device != _client.Device).ToList();
+        foreach (var (table, holder) in _locks.Snapshot())
+        {
+            if (holder.Device != _client.Device && !others.Any(o => o.Table == table && o.Holder.Device == holder.Device))
+                _locks.Release(table, holder.Device);
+        }
+        foreach (var (table, holder) in others) _locks.TryTake(table, holder.Device, holder.DeviceName, holder.UserId, holder.UserName);
     }
 
     private async Task PokeAsync(string path)

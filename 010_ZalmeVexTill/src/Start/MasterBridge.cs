@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Web.Till;
 
@@ -72,6 +73,30 @@ public sealed class MasterBridge : IDbBridge, IDisposable
                 result?["rows"] is JsonArray rows ? DbWire.DecodeRows(rows) : DbResult.Empty))
             .ToList();
     }
+
+    /// <summary>Takes the table on the master for this till: null when this till holds it there, the other holder otherwise.</summary>
+    public async Task<TableLockHolder?> TakeLockAsync(Guid table, long userId, string userName)
+    {
+        var answer = await PostAsync("till/locks/take", new JsonObject { ["table"] = table, ["userId"] = userId, ["userName"] = userName }, default)
+            .ConfigureAwait(false);
+        return answer["holder"] is JsonObject holder ? Holder(holder) : null;
+    }
+
+    /// <summary>Gives the table back on the master; one it does not hear of runs out there (<see cref="TableLocks.Expiry"/>).</summary>
+    public async Task ReleaseLockAsync(Guid table)
+    {
+        try
+        {
+            await PostAsync("till/locks/release", new JsonObject { ["table"] = table }, default).ConfigureAwait(false);
+        }
+        catch (MasterUnreachableException)
+        {
+        }
+    }
+
+    /// <summary>A holder as the master's lock routes and pulse write it.</summary>
+    public static TableLockHolder Holder(JsonNode holder) => new(holder["device"]!.GetValue<string>(), holder["deviceName"]!.GetValue<string>(),
+        holder["userId"]!.GetValue<long>(), holder["userName"]!.GetValue<string>(), holder["since"]!.GetValue<DateTime>());
 
     private async Task<JsonObject> PostAsync(string path, JsonObject body, CancellationToken cancellationToken)
     {

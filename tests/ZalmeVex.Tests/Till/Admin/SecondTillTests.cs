@@ -5,6 +5,7 @@ using Microsoft.Extensions.Hosting;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
+using ZalmeVex.Tests.Till.Ordering;
 using ZalmeVex.Till;
 using ZalmeVex.Web.Till;
 
@@ -14,7 +15,7 @@ namespace ZalmeVex.Tests.Till.Admin;
 public sealed class SecondTillTests
 {
     [Fact]
-    public Task ASecondTillPairsWithARunningMasterOnLoopback_AndItsPulseReachesIt() => TillHost.RunHostAsync(async host =>
+    public Task ASecondTillPairsWithARunningMasterOnLoopback_ItsPulseReachesIt_AndItHoldsTablesThere() => TillHost.RunHostAsync(async host =>
     {
         var sp = host.Services;
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -52,6 +53,28 @@ public sealed class SecondTillTests
             pulse.ReportUnreachable();
             Assert.True(pulse.Down);
             Assert.Equal(2, changes);
+
+            // Tables are held on the master: one a phone holds there is refused with its name and shows on the
+            // second till's floor after a pulse; one the second till opens is held there until it is left.
+            using var second = Host.CreateDefaultBuilder().ConfigureServices(s => TillServices.AddTill(s, new TillOptions(client, false, true))).Build();
+            var tables = sp.GetRequiredService<ITableConfigStore>();
+            var table = await tables.CreateAsync((await tables.CreateSectionAsync("Сала")).Id, "5", true);
+            var locks = sp.GetRequiredService<TableLocks>();
+            locks.TryTake(table.Id, "phone:1", "Телефон 1", 2, "Ана");
+            var opening = new TableOpening(second.Services, dialogs, TillDb.Marko);
+            Assert.Null(await opening.OpenAsync(this, table.Id, "5"));
+            Assert.Equal("„5“ е отворена на Телефон 1 (Ана).", dialogs.Said[^1]);
+            opening.Release();
+            var secondPulse = second.Services.GetRequiredService<MasterPulse>();
+            Assert.True(await secondPulse.PulseAsync());
+            Assert.Equal("Телефон 1", second.Services.GetRequiredService<TableLocks>().HeldByOther(table.Id, client.Device)?.DeviceName);
+            locks.Release(table.Id, "phone:1");
+            Assert.True(await secondPulse.PulseAsync());
+            Assert.Null(await opening.OpenAsync(this, table.Id, "5")); // held, then no answer to how many guests
+            Assert.Equal("Каса 2", locks.HeldByOther(table.Id, locks.Device)?.DeviceName);
+            opening.Release();
+            for (var wait = 0; wait < 50 && locks.Snapshot().Count > 0; wait++) await Task.Delay(100);
+            Assert.Empty(locks.Snapshot());
 
             // Revoked on the master's phones page, the second till is turned away.
             Assert.True(await admin.RevokeAsync(this, Assert.Single(await admin.DevicesAsync()), boss));
