@@ -134,7 +134,6 @@ public sealed class MainWindow : Window
         }), RoutingStrategies.Bubble, true);
         Current = this;
         DialogLayer.Current = _dialogs;
-        RemoteSupportBanner.Watch(this);
         if (shots is null)
         {
             _screen.Content = new StartingScreen();
@@ -474,6 +473,8 @@ public sealed class MainWindow : Window
                 Close();
                 return;
             }
+            // Remote support reads this till's settings, which a second till has from its master.
+            RemoteSupportBanner.Watch(this);
             if (!await LicenceTermsDialog.EnsureAcceptedAsync(_services))
             {
                 Log.Information("Условите не се прифатени; касата не стартува");

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Microsoft.Extensions.Hosting;
+using ZalmeVex.Avalonia;
 using ZalmeVex.Avalonia.Admin;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
@@ -8,6 +10,8 @@ using ZalmeVex.Tests.Program.Admin;
 using ZalmeVex.Tests.Stratus;
 using ZalmeVex.Tests.Till;
 using ZalmeVex.Tests.Till.Admin;
+using ZalmeVex.Till;
+using ZalmeVex.Web.Till;
 
 namespace ZalmeVex.Tests.Program;
 
@@ -34,6 +38,19 @@ public sealed class StartPathTests
 
         kind.SelectedIndex = 2;
         Assert.True(next.Enabled);
+    });
+
+    [AvaloniaFact]
+    public Task SecondTill_WhoseMasterIsDown_OpensItsWindowToWaitForIt() => TillHost.RunAsync(_ =>
+    {
+        var options = new TillOptions(new ClientConfig { MasterUrl = "https://127.0.0.1:1/", Token = "token" }, false, true);
+        using var second = Host.CreateDefaultBuilder().ConfigureServices(services =>
+        {
+            TillServices.AddTill(services, options);
+            RemoteSupportServices.AddRemoteSupport(services, options);
+        }).Build();
+        new MainWindow(second.Services).Close();
+        return Task.CompletedTask;
     });
 
     [AvaloniaFact]
