@@ -49,7 +49,10 @@ public sealed class StartPathTests
             TillServices.AddTill(services, options);
             RemoteSupportServices.AddRemoteSupport(services, options);
         }).Build();
+        var current = MainWindow.Current;
         new MainWindow(second.Services).Close();
+        // The pages' dialogs take their width from the shown window.
+        typeof(MainWindow).GetProperty(nameof(MainWindow.Current))!.SetValue(null, current);
         return Task.CompletedTask;
     });
 
