@@ -877,7 +877,7 @@ public sealed class SetupWizardDialog : Dialog<string>
             var terminal = _services.GetRequiredService<TerminalSettings>();
             var database = _services.GetRequiredService<IDbBridge>();
             var retail = _vertical.SelectedIndex == 1;
-            var touch = _screenMode.SelectedIndex == 1;
+            var touch = _screenMode.SelectedIndex == 0;
             // An empty time picker counts as 05:00, the same as its starting value.
             var started = _dayStart.SelectedTime ?? TimeSpan.FromHours(5);
             await SetupWizardSteps.SaveTerminalAsync(terminal, database, retail, touch,
