@@ -40,7 +40,7 @@ public enum TapKind
     Bad = Danger, Destructive = Danger,
     Tinted = Colour, Product = Colour, Palette = Colour, Group = Colour,
     Undecided = Card, Outline = Card, Hero = Card,
-    Supervisor = Dark, Inverse = Dark,
+    Supervisor = Dark, Inverse = Card,
     Ghost = Quiet, Mute = Quiet
 }
 
