@@ -20,6 +20,9 @@ public enum PinRule
 
     /// <summary>Any user who may take the table over from its owner.</summary>
     TakeOver,
+
+    /// <summary>Any active user's PIN or key.</summary>
+    User,
 }
 
 /// <summary>A line of state on a setup page; <see cref="Bad"/> shows it in red.</summary>

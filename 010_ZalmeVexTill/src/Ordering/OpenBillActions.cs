@@ -55,7 +55,7 @@ public sealed class OpenBillActions(IServiceProvider services, ITillDialogs dial
             && await dialogs.SupervisorAsync(owner, "Пренеси сметка") is null)
             return false;
         var waiter = await dialogs.PinAsync(owner, "Пренеси сметка", $"{Describe(bill)}: ПИН на келнерот што ја презема",
-            PinRule.TakeOver, bill.OwnerUserId).ConfigureAwait(false);
+            PinRule.User).ConfigureAwait(false);
         if (waiter is null || waiter.Id == bill.OwnerUserId) return false;
         if (bill.TableId is { } table)
             await services.GetRequiredService<SalesService>().TransferTableAsync(table, waiter.Id, user.Id).ConfigureAwait(false);

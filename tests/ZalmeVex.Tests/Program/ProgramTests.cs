@@ -1,11 +1,16 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using ZalmeVex.Avalonia;
+using ZalmeVex.Avalonia.Dialogs;
 using ZalmeVex.Avalonia.Screens;
+using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
+using ZalmeVex.Tests.Program.Admin;
 using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Program;
@@ -71,5 +76,28 @@ public sealed class ProgramTests
         var marko = await logged.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("marko", marko.Username);
         window.Close();
+    });
+
+    [AvaloniaFact]
+    public Task Marko_hands_his_table_to_ana_when_she_types_her_PIN() => OnDemoTillAsync(async services =>
+    {
+        var layer = AdminPagesTests.ShowLayer();
+        var users = services.GetRequiredService<IMasterDataStore>();
+        var marko = (await users.FindUserByPinAsync("1111"))!;
+        var table = Guid.NewGuid();
+        await services.GetRequiredService<SalesService>().OpenBillAsync(marko.Id, table, "5");
+        var actions = new OpenBillActions(services, new AvaloniaDialogs(services), marko);
+        var handing = actions.TransferAsync(this, (await actions.LoadAsync()).Single());
+        await AdminPagesTests.UntilAsync(() => layer.IsOpen);
+
+        var pin = layer.GetLogicalDescendants().OfType<SupervisorDialog>().Single();
+        foreach (var key in new[] { Key.D2, Key.D2, Key.D2, Key.D2, Key.Enter })
+        {
+            pin.OnKey(key);
+            await Task.Delay(90);
+        }
+        Assert.True(await handing.WaitAsync(TimeSpan.FromSeconds(10)));
+        var ana = (await users.FindUserByPinAsync("2222"))!;
+        Assert.Equal(ana.Id, (await services.GetRequiredService<IDocumentStore>().GetOpenForTableAsync(table))!.OwnerUserId);
     });
 }
