@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Avalonia.GuestScreen;
 using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain;
 using ZalmeVex.Core.Domain.Documents;
@@ -370,6 +371,7 @@ public sealed class OrderScreen : Grid, IKeyed
     private void ShowBill()
     {
         _bill.SetLines(_order.Lines(), _order.Total, _order.AmountToPay);
+        AvaloniaGuestScreen.ShowBill(_order.Document);
         _guestsOnBill.Show();
         // F5 is usable only while a round waits to be sent. F11 is usable only when nothing is
         // pending, so a repeat cannot pile onto an unsent round.

@@ -6,7 +6,7 @@ namespace ZalmeVex.Till;
 /// </summary>
 public interface IGuestDisplay
 {
-    /// <summary>Shows the bill as it stands now; <see cref="GuestBill.Empty"/> clears it.</summary>
+    /// <summary>Shows the bill as it stands now; null (no order) clears it.</summary>
     void ShowBill(GuestBill bill);
 
     /// <summary>Shows the paid bill with how it was paid and the fiscal number, if any.</summary>

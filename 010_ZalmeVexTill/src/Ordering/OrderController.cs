@@ -507,7 +507,7 @@ public sealed class OrderController
     public async Task LeaveAsync(object? owner = null)
     {
         await DropIfEmptyAsync(Document);
-        _services.GetService<IGuestDisplay>()?.ShowBill(GuestBill.Empty);
+        _services.GetService<IGuestDisplay>()?.ShowBill(null!);
     }
 
     private async Task DropIfEmptyAsync(Document document)
