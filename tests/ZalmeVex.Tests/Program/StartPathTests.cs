@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Microsoft.Extensions.DependencyInjection;
 using ZalmeVex.Avalonia.Admin;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Data;
 using ZalmeVex.Tests.Program.Admin;
 using ZalmeVex.Tests.Stratus;
 using ZalmeVex.Tests.Till;
@@ -34,6 +36,28 @@ public sealed class StartPathTests
 
         kind.SelectedIndex = 2;
         Assert.True(next.Enabled);
+    });
+
+    [AvaloniaFact]
+    public Task Wizard_SavesTheOrderScreenThatIsChosen() => TillHost.RunAsync(async services =>
+    {
+        var layer = AdminPagesTests.ShowLayer();
+        _ = SetupWizardDialog.EnsureSetUpAsync(services);
+        await AdminPagesTests.UntilAsync(() => layer.IsOpen);
+        var wizard = layer.GetLogicalDescendants().OfType<SetupWizardDialog>().Single();
+        var next = wizard.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Следно");
+        ComboBox? Screen() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(c => c.ItemCount == 2 && c.Items[1] is "Тастатура");
+        for (var page = 0; page < 3 && Screen() is null; page++)
+        {
+            next.Fire();
+            await AdminPagesTests.UntilAsync(() => Screen() is not null);
+        }
+
+        Screen()!.SelectedIndex = 1;
+        next.Fire();
+        var terminal = services.GetRequiredService<TerminalSettings>();
+        await AdminPagesTests.UntilAsync(() => terminal.DefaultScreenMode == "Keyboard");
+        Assert.Equal("Keyboard", terminal.DefaultScreenMode);
     });
 
     [AvaloniaFact]
