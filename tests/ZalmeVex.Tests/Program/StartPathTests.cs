@@ -1,11 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ZalmeVex.Avalonia;
 using ZalmeVex.Avalonia.Admin;
 using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
+using ZalmeVex.Data;
 using ZalmeVex.Tests.Program.Admin;
 using ZalmeVex.Tests.Stratus;
 using ZalmeVex.Tests.Till;
@@ -54,6 +56,28 @@ public sealed class StartPathTests
         // The pages' dialogs take their width from the shown window.
         typeof(MainWindow).GetProperty(nameof(MainWindow.Current))!.SetValue(null, current);
         return Task.CompletedTask;
+    });
+
+    [AvaloniaFact]
+    public Task Wizard_SavesTheOrderScreenThatIsChosen() => TillHost.RunAsync(async services =>
+    {
+        var layer = AdminPagesTests.ShowLayer();
+        _ = SetupWizardDialog.EnsureSetUpAsync(services);
+        await AdminPagesTests.UntilAsync(() => layer.IsOpen);
+        var wizard = layer.GetLogicalDescendants().OfType<SetupWizardDialog>().Single();
+        var next = wizard.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Следно");
+        ComboBox? Screen() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(c => c.ItemCount == 2 && c.Items[1] is "Тастатура");
+        for (var page = 0; page < 3 && Screen() is null; page++)
+        {
+            next.Fire();
+            await AdminPagesTests.UntilAsync(() => Screen() is not null);
+        }
+
+        Screen()!.SelectedIndex = 1;
+        next.Fire();
+        var terminal = services.GetRequiredService<TerminalSettings>();
+        await AdminPagesTests.UntilAsync(() => terminal.DefaultScreenMode == "Keyboard");
+        Assert.Equal("Keyboard", terminal.DefaultScreenMode);
     });
 
     [AvaloniaFact]
