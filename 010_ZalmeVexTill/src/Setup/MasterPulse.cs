@@ -156,7 +156,8 @@ public sealed class MasterPulse : BackgroundService
     {
         try
         {
-            using var response = await _http.PostAsync(path, null).ConfigureAwait(false);
+            using var content = new StringContent("{}", Encoding.UTF8, "application/json");
+            using var response = await _http.PostAsync(path, content).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

@@ -68,6 +68,11 @@ public sealed class SecondTillTests
             var secondPulse = second.Services.GetRequiredService<MasterPulse>();
             Assert.True(await secondPulse.PulseAsync());
             Assert.Equal("Телефон 1", second.Services.GetRequiredService<TableLocks>().HeldByOther(table.Id, client.Device)?.DeviceName);
+            // A floor change made here is told to the master.
+            var told = new TaskCompletionSource();
+            sp.GetRequiredService<FloorSignal>().Changed += () => told.TrySetResult();
+            second.Services.GetRequiredService<FloorSignal>().Raise();
+            await told.Task.WaitAsync(TimeSpan.FromSeconds(5));
             locks.Release(table.Id, "phone:1");
             Assert.True(await secondPulse.PulseAsync());
             Assert.Null(await opening.OpenAsync(this, table.Id, "5")); // held, then no answer to how many guests
