@@ -3,6 +3,7 @@ using ZalmeVex.Core.Application;
 using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
+using ZalmeVex.Web;
 
 namespace ZalmeVex.Till;
 
@@ -19,6 +20,7 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
     private readonly TableLocks? _locks = services.GetService<TableLocks>();
     private readonly MasterBridge? _master = services.GetService<IDbBridge>() as MasterBridge;
     private Guid? _held;
+    private Timer? _heartbeat;
 
     /// <summary>The order of the table (a quick sale without one); null when it does not open.</summary>
     public async Task<Document?> OpenAsync(object owner, Guid? tableId, string tableName)
@@ -43,6 +45,8 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
                 return null;
             }
             _held = table;
+            // Keeps the lock alive while the order is open, as a phone's open table does.
+            _heartbeat = new Timer(_ => _locks.Touch(table, _locks.Device), null, PhoneTables.Heartbeat, PhoneTables.Heartbeat);
         }
 
         var documents = services.GetRequiredService<IDocumentStore>();
@@ -74,6 +78,7 @@ public sealed class TableOpening(IServiceProvider services, ITillDialogs dialogs
     /// <summary>Gives the table back to the other tills and phones.</summary>
     public void Release()
     {
+        _heartbeat?.Dispose();
         if (_held is { } table && _locks is not null) _locks.Release(table, _locks.Device);
         if (_held is { } mine && _master is not null) _ = _master.ReleaseLockAsync(mine);
         _held = null;

@@ -111,7 +111,6 @@ public sealed class MasterPulse : BackgroundService
         foreach (var (table, holder) in _locks.Snapshot())
         {
             if (holder.Device == _client.Device) holds.Add(table.ToString());
-            _locks.Touch(table, _client.Device);
         }
         try
         {
