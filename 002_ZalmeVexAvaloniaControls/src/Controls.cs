@@ -38,8 +38,8 @@ public enum TapKind
     Do = Primary, Execute = Primary, Command = Primary, Create = Primary, Info = Primary, Tool = Primary,
     Paid = Pay, Good = Pay, Success = Pay, Positive = Pay, Green = Pay,
     Bad = Danger, Destructive = Danger,
-    Tinted = Colour, Product = Colour, Palette = Colour, Group = Colour,
-    Undecided = Card, Outline = Card, Hero = Card,
+    Tinted = Colour, Palette = Colour, Group = Colour,
+    Product = Card, Undecided = Card, Outline = Card, Hero = Card,
     Supervisor = Dark, Inverse = Card,
     Ghost = Quiet, Mute = Quiet
 }
