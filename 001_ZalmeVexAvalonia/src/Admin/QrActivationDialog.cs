@@ -89,8 +89,17 @@ public sealed class QrActivationDialog : Dialog<string>
         _again.IsVisible = false;
         Show(QrActivationView.Starting);
         // The shared token is passed so closing the dialog aborts an in-flight request; a
-        // cancellation here is not caught, so the task simply ends faulted or cancelled.
-        Show(await _activation.StartAsync(DateTime.Now, _stop.Token));
+        // cancellation here ends the start quietly without showing anything.
+        QrActivationView started;
+        try
+        {
+            started = await _activation.StartAsync(DateTime.Now, _stop.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        Show(started);
         // The loop is started without awaiting so the Click and attach handlers return at once;
         // each press of "Нов код" starts a fresh loop.
         _ = PollLoopAsync();
