@@ -35,7 +35,7 @@ public sealed class NewCustomerDialog : Dialog<CustomerInfo>
 
     /// <summary>The name or ЕДБ already typed at the customer box, if there is any.</summary>
     public NewCustomerDialog(ICustomerStore customers, long userId, string? search = null)
-        : base(widthDip: 620)
+        : base(width: 620)
     {
         _customers = customers;
         _userId = userId;
