@@ -182,8 +182,6 @@ namespace ZalmeVex.Avalonia.Dialogs
         private async Task ChooseAsync(PaymentType type)
         {
             Disarm();
-            // Дел картичка живее само на „Готовина“ — промена на начин го гаси.
-            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             if (type == PaymentType.Invoice && _request.InvoiceRefusal is { } cannot)
             {
                 await DialogLayer.Current.ShowAsync(new MessageDialog($"Фактура: {cannot}"));
@@ -202,6 +200,8 @@ namespace ZalmeVex.Avalonia.Dialogs
                 if (!await choose()) return;
                 _invoiceAllowed = true;
             }
+            // Дел картичка живее само на „Готовина“ — промена на начин го гаси.
+            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             Apply(type);
         }
 
@@ -295,6 +295,7 @@ namespace ZalmeVex.Avalonia.Dialogs
 
             // For the exact key, given is null, so the typed amount is cleared and Compose decides
             // what an empty cash entry means.
+            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             Apply(type);
             _typed = given?.ToString("0", CultureInfo.InvariantCulture) ?? string.Empty;
             Show();

@@ -5,9 +5,11 @@ using Avalonia.LogicalTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ZalmeVex.Avalonia;
+using ZalmeVex.Avalonia.Controls;
 using ZalmeVex.Avalonia.Dialogs;
 using ZalmeVex.Avalonia.Screens;
 using ZalmeVex.Core.Application;
+using ZalmeVex.Core.Domain.Documents;
 using ZalmeVex.Core.Ports;
 using ZalmeVex.Data;
 using ZalmeVex.Tests.Program.Admin;
@@ -100,4 +102,19 @@ public sealed class ProgramTests
         var ana = (await users.FindUserByPinAsync("2222"))!;
         Assert.Equal(ana.Id, (await services.GetRequiredService<IDocumentStore>().GetOpenForTableAsync(table))!.OwnerUserId);
     });
+
+    [AvaloniaFact]
+    public async Task The_card_key_pays_the_whole_bill_by_card_after_a_card_part_was_set()
+    {
+        var layer = AdminPagesTests.ShowLayer();
+        var dialog = new PaymentDialog(new PaymentRequest(1000m, null, false, PaymentType.Cash, true));
+        var paid = layer.ShowAsync(dialog);
+        foreach (var key in new[] { Key.D3, Key.D0, Key.D0, Key.F4 })
+            dialog.OnKey(key);
+
+        dialog.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Плати со картичка").Fire();
+        var payment = Assert.Single((await paid.WaitAsync(TimeSpan.FromSeconds(5))).Payments);
+        Assert.Equal(PaymentType.Card, payment.Type);
+        Assert.Equal(new ZalmeVex.Core.Domain.Money(100000), payment.Amount);
+    }
 }
