@@ -20,6 +20,7 @@ public sealed class ProductMenuDialog : Dialog<string>
     private readonly long _productId;
     private readonly TextBox _description;
     private readonly List<CheckBox> _boxes = new();
+    private bool _loaded;
 
     public ProductMenuDialog(IProductMenuStore store, ITillDialogs dialogs, long productId, string productName)
         : base(640)
@@ -65,13 +66,21 @@ public sealed class ProductMenuDialog : Dialog<string>
         // empty fields until they arrive.
         AttachedToVisualTree += async (_, _) =>
         {
-            var info = await _store.GetAsync(productId);
-            _description.Text = info.Description;
-            for (var i = 0; i < _boxes.Count; i++)
+            try
             {
-                // Bit i of the stored mask checks box i; bits beyond the box count are ignored, so
-                // they are dropped on the next save.
-                _boxes[i].IsChecked = (info.Allergens & (1 << i)) != 0;
+                var info = await _store.GetAsync(productId);
+                _description.Text = info.Description;
+                for (var i = 0; i < _boxes.Count; i++)
+                {
+                    // Bit i of the stored mask checks box i; bits beyond the box count are ignored, so
+                    // they are dropped on the next save.
+                    _boxes[i].IsChecked = (info.Allergens & (1 << i)) != 0;
+                }
+                _loaded = true;
+            }
+            catch (Exception error)
+            {
+                await _dialogs.InformAsync(this, error.Message);
             }
         };
     }
@@ -90,6 +99,10 @@ public sealed class ProductMenuDialog : Dialog<string>
 
     private async Task SaveAsync()
     {
+        if (!_loaded)
+        {
+            return;
+        }
         var allergens = 0;
         for (var i = 0; i < _boxes.Count; i++)
         {
