@@ -80,7 +80,14 @@ public sealed class ReportsPage : PageDialog
         // The _loading guard skips the reload while ShowAsync runs, since LoadAsync already reads
         // the filter index; without it a selection change during a load would start a second
         // control load.
-        _kind.SelectionChanged += async (_, _) => { if (!_loading) { await _sheets.LoadControlAsync(From, To, _kind.SelectedIndex); _lines.Text = _sheets.ControlHint; ShowTab(_tab); } };
+        _kind.SelectionChanged += async (_, _) =>
+        {
+            if (!_loading)
+            {
+                try { await _sheets.LoadControlAsync(From, To, _kind.SelectedIndex); _lines.Text = _sheets.ControlHint; ShowTab(_tab); }
+                catch (Exception ex) when (ex is InvalidOperationException or IOException) { await _dialogs.InformAsync(this, ex.Message); }
+            }
+        };
 
         var top = new StackPanel();
         top.Children.Add(bar);
