@@ -25,7 +25,7 @@ public sealed class SlipPrinterPage : PageDialog
     /// that index when choosing and saving.
     /// </summary>
     private readonly CatalogueList _targets = CatalogueList.Of("*", [string.Empty]);   // наоѓања: принтери + сериски (COM) портови
-    private readonly TextBox _manual = DevicesUi.Field(maxLength: 17);
+    private readonly TextBox _manual = DevicesUi.Field();
     private readonly ComboBox _profile = new() { IsEditable = true, Width = 300, Height = 46, FontSize = 17, VerticalContentAlignment = VerticalAlignment.Center };
     private readonly TextBox _columns = DevicesUi.Field(width: 140);
     private readonly TextBox _baud = DevicesUi.Field(width: 140);
