@@ -423,7 +423,7 @@ namespace ZalmeVex.Avalonia.Screens
             // Keeps the card at least 8 units inside the top and bottom; Math.Max stops the upper
             // bound dropping below the lower when the card is taller than the screen, which would
             // make Math.Clamp throw.
-            y = Math.Clamp(y, view.Top + 8, Math.Max(view.Top, Bounds.Height - card.Height - 8));
+            y = Math.Clamp(y, view.Top + 8, Math.Max(view.Top + 8, Bounds.Height - card.Height - 8));
             // Margin is measured from the screen's top-left because the card is aligned Left/Top
             // over both rows; a negative x is floored to 0.
             return new Thickness(Math.Max(0, x), y, 0, 0);
