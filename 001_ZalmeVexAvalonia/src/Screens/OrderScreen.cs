@@ -375,9 +375,9 @@ public sealed class OrderScreen : Grid, IKeyed
         _guestsOnBill.Show();
         // F5 is usable only while a round waits to be sent. F11 is usable only when nothing is
         // pending, so a repeat cannot pile onto an unsent round.
-        _keys["F5"].Enabled = _table && _order.HasPendingRound;
+        _keys["F5"].Enabled = _table && _order.MayServe && _order.HasPendingRound;
         _keys["F11"].Enabled = _table && _order.MayServe && !_order.HasPendingRound;
-        _keys["F9"].Enabled = _table;
+        _keys["F9"].Enabled = _table && _order.MayServe;
     }
 
     private void ShowKind()
