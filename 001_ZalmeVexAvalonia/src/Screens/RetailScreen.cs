@@ -154,13 +154,16 @@ public sealed class RetailScreen : DockPanel, IKeyed
             finally
             {
                 _busy = false;
+                // Codes entered in the code box during the lookup waited in the queue; drain them now.
+                if (_scans.Count > 0)
+                    Dispatcher.UIThread.Post(() => _ = Run(() => Task.CompletedTask));
             }
         });
 
     private Tap Button(string key, string text, TapKind kind, Func<Task> action)
     {
         var tap = new Tap(text, key, kind) { Margin = new Thickness(4) };
-        tap.Click += async (_, _) => await action();
+        tap.Click += (_, _) => _ = Run(action);
         // Buttons without a shortcut key are stored under their label, so ShowButtons looks up
         // "Попуст на сметка" by its text; renaming that label breaks the lookup.
         _keys[key ?? text] = tap;
