@@ -37,7 +37,7 @@ public sealed class EntryShots : IShotSequence
         TextBox code = boxes[^1];
         (TextBox Box, string Text, string Label)[] taps =
         [
-            (name, "101", "one"), (code, "ко", "several"), (code, "жжж", "none"),
+            (code, "101", "one"), (name, "ко", "several"), (name, "жжж", "none"),
         ];
         foreach ((TextBox box, string text, string label) in taps)
         {
