@@ -169,9 +169,9 @@ public sealed class Tap : Border
     public void Reshape(Control content, TapKind kind, IBrush? colour)
     {
         ArgumentNullException.ThrowIfNull(content);
-        // The text constructor sets _label and keeps it at index 0, so nothing is removed for it.
+        // The content placed by an earlier call is at index 0; the label of a text tile stays.
         // For content tiles the old content is at index 0 unless only the shade is left.
-        if (_label is null && _grid.Children.Count > 0 && !ReferenceEquals(_grid.Children[0], _shade))
+        if (_grid.Children.Count > 0 && !ReferenceEquals(_grid.Children[0], _shade) && !ReferenceEquals(_grid.Children[0], _label))
             _grid.Children.RemoveAt(0);
         // Index 0 keeps the new content under the shade, which must stay last to draw on top.
         _grid.Children.Insert(0, content);
