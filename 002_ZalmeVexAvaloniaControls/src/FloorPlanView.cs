@@ -86,6 +86,7 @@ public sealed partial class FloorPlanView : Control
             _blink?.Stop();
             _hold?.Dispose();
         };
+        AttachedToVisualTree += (_, _) => _blink?.Start();
     }
 
     public void SetItems(IEnumerable<PlanItem> items)
