@@ -42,15 +42,15 @@ public sealed class BusinessDay
     public (DateTime From, DateTime To) RangeOf(DateOnly businessDate)
     {
         var from = businessDate.ToDateTime(Start);
-        // The end is one second before the next day's start, and Contains compares against it
-        // inclusively with <=.
+        // The end is one second before the next day's start; Contains compares against that
+        // next start exclusively with <.
         var to = from.AddDays(1).AddSeconds(-1);
         return (from, to);
     }
 
     public bool Contains(DateOnly businessDate, DateTime moment)
     {
-        var (from, to) = RangeOf(businessDate);
-        return moment >= from && moment <= to;
+        var (from, _) = RangeOf(businessDate);
+        return moment >= from && moment < from.AddDays(1);
     }
 }
