@@ -11,6 +11,10 @@ public static class FiscalRounding
         {
             majorUnits++;
         }
+        else if (remainderMinor <= -50)
+        {
+            majorUnits--;
+        }
 
         return new Money(majorUnits * 100);
     }
