@@ -398,7 +398,7 @@ VALUES (@id, @documentId, @round, @at, @userId, @terminalId);",
             cancellationToken);
 
     private static DbCommand ReleaseAdHocTable(Guid tableId) => new(
-        "DELETE FROM zalmevex_table WHERE id = @table AND is_fixed = 0;",
+        "DELETE FROM zalmevex_table WHERE id = @table AND is_fixed = 0 AND NOT EXISTS (SELECT 1 FROM document WHERE table_id = @table AND status IN ('Open', 'Paying'));",
         new Dictionary<string, object?> { ["table"] = tableId });
 
     /// <summary>
@@ -700,7 +700,8 @@ VALUES (@id, 'Document', @documentId, 20, @payload, 'Pending', @createdAt);",
         commands.Add(new DbCommand(
             @"DELETE FROM zalmevex_table
  WHERE is_fixed = 0
-   AND id = (SELECT table_id FROM document WHERE id = @source);", new Dictionary<string, object?> { ["source"] = sourceDocumentId }));
+   AND id = (SELECT table_id FROM document WHERE id = @source)
+   AND NOT EXISTS (SELECT 1 FROM document o WHERE o.table_id = zalmevex_table.id AND o.status IN ('Open', 'Paying'));", new Dictionary<string, object?> { ["source"] = sourceDocumentId }));
         commands.Add(BumpVersion(targetDocumentId));
         commands.Add(ChangeLog("document", sourceDocumentId, at));
         commands.Add(ChangeLog("document", targetDocumentId, at));
@@ -842,7 +843,9 @@ SELECT @id, IFNULL((SELECT section_id FROM zalmevex_table WHERE id = @targetTabl
             [
                 new DbCommand(@"DELETE FROM zalmevex_table
  WHERE is_fixed = 0
-   AND id = (SELECT table_id FROM document WHERE id = @id);",
+   AND id = (SELECT table_id FROM document WHERE id = @id)
+   AND NOT EXISTS (SELECT 1 FROM document_line WHERE document_id = @id)
+   AND NOT EXISTS (SELECT 1 FROM document o WHERE o.table_id = zalmevex_table.id AND o.id <> @id AND o.status IN ('Open', 'Paying'));",
                     new Dictionary<string, object?> { ["id"] = documentId }),
                 // An empty bill that other records still refer to is cancelled instead of deleted.
                 new DbCommand(

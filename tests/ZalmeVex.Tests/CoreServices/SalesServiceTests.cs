@@ -86,6 +86,28 @@ public class SalesServiceTests
     }
 
     [Fact]
+    public async Task A_table_made_for_the_bill_stays_while_a_part_of_the_bill_is_open_on_it()
+    {
+        await using var db = await ServiceDb.CreateAsync();
+        var (sales, documents) = Build(db, new TestClock());
+        var tables = new SqliteTableConfigStore(db.Bridge, new UuidV7Generator());
+        var section = await tables.CreateSectionAsync("Тераса");
+        var table = await tables.CreateAsync(section.Id, "Т1", isFixed: false);
+        var bill = await sales.OpenBillAsync(1, table.Id, table.Name);
+        var part = new Document
+        {
+            Id = Guid.NewGuid(), BusinessDate = bill.BusinessDate, OwnerUserId = 1, TableId = table.Id,
+            TableName = table.Name, SplitFromDocumentId = bill.Id, OpenedAt = bill.OpenedAt, Version = 1,
+        };
+        await documents.InsertAsync(part);
+
+        await sales.CancelAsync(bill, 1);
+        Assert.Contains(await new SqliteMasterDataStore(db.Bridge).GetTablesAsync(section.Id), t => t.Id == table.Id);
+        await sales.CancelAsync(part, 1);
+        Assert.DoesNotContain(await new SqliteMasterDataStore(db.Bridge).GetTablesAsync(section.Id), t => t.Id == table.Id);
+    }
+
+    [Fact]
     public async Task Modifiers_price_and_name_the_line()
     {
         await using var db = await ServiceDb.CreateAsync();
