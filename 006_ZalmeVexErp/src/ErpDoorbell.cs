@@ -114,7 +114,14 @@ public sealed class ErpDoorbell
             // Connecting gets fifteen seconds of its own; the listen loop afterwards uses the
             // caller's token and the silence check instead.
             connecting.CancelAfter(TimeSpan.FromSeconds(15));
-            await socket.ConnectAsync(Address(_options.BaseUrl), connecting.Token).ConfigureAwait(false);
+            try
+            {
+                await socket.ConnectAsync(Address(_options.BaseUrl), connecting.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                throw new TimeoutException("Connecting to the hub took longer than fifteen seconds");
+            }
         }
 
         await SendAsync(socket, JsonSerializer.Serialize(new { type = "hello", till = _options.TillId, v = "1" }), cancellationToken).ConfigureAwait(false);
