@@ -28,7 +28,7 @@ public sealed class ErpMasterDataSync
         _client = client;
         _bridge = bridge;
         _log = log;
-        // Optional: when given, its in-memory list is reloaded after a pull that brought happy hours.
+        // Optional: when given, its in-memory list is reloaded after every pull of happy hours.
         _happyHour = happyHour;
     }
 
@@ -57,7 +57,7 @@ public sealed class ErpMasterDataSync
             report.PriceRules = await PullAsync<ErpPriceRule>("priceRules", WritePriceRules).ConfigureAwait(false);
 
             // The calculator holds its list in memory; reloading it lets the pulled hours apply without a restart.
-            if (report.PriceRules > 0 && _happyHour is not null)
+            if (_happyHour is not null)
                 await _happyHour.LoadAsync(cancellationToken).ConfigureAwait(false);
         }
 
