@@ -121,7 +121,8 @@ public sealed class WindowsSlipPrinter : ISlipPrinter
             var item = document.Lines[line];
             // The first line of a page is always drawn, even if it overflows, so pagination always
             // advances.
-            if (onThisPage && y + step > bottom)
+            var need = item.Style == SlipStyle.QrCode ? (string.IsNullOrEmpty(item.RightText) ? 0 : step) + 125f : step;
+            if (onThisPage && y + need > bottom)
             {
                 return true;
             }
