@@ -25,6 +25,8 @@ public sealed class MasterDataSync
     private readonly GuestPromotionSync? _guestScreen;
     private readonly InvoiceHeaderSync? _invoiceHeader;
     private readonly ILogger<MasterDataSync>? _log;
+    // Set when the product sync of the current run stopped on a failed page.
+    private bool _productsFailed;
 
     public MasterDataSync(StratusClient client, IDbBridge bridge, ButtonImageSync? images = null,
         ILogger<MasterDataSync>? log = null, PriceRuleSync? priceRules = null, StationSync? stations = null,
@@ -47,6 +49,7 @@ public sealed class MasterDataSync
         IReadOnlySet<string>? parts = null)
     {
         var report = new SyncReport();
+        _productsFailed = false;
 
         // Only a full sync re-reads the config.
         if (parts == null)
@@ -68,7 +71,7 @@ public sealed class MasterDataSync
         // barcodes join to md_product. Stock only updates product rows that already exist.
         if (Wanted("groups"))    report.Groups    = await SyncGroupsAsync(cancellationToken).ConfigureAwait(false);
         if (Wanted("products"))  report.Products  = await SyncProductsAsync(cancellationToken).ConfigureAwait(false);
-        if (Wanted("barcodes"))  report.Barcodes  = await SyncBarcodesAsync(cancellationToken).ConfigureAwait(false);
+        if (Wanted("barcodes") && !_productsFailed) report.Barcodes = await SyncBarcodesAsync(cancellationToken).ConfigureAwait(false);
         if (Wanted("users"))     report.Users     = await SyncUsersAsync(cancellationToken).ConfigureAwait(false);
         if (Wanted("customers")) report.Customers = await SyncCustomersAsync(cancellationToken).ConfigureAwait(false);
         if (Wanted("stock"))     report.Stock     = await SyncStockAsync(cancellationToken).ConfigureAwait(false);
@@ -236,7 +239,8 @@ ON CONFLICT (key) DO UPDATE SET value = excluded.value;",
             var page = await _client.GetProductsAsync(cursor, PageSize, cancellationToken).ConfigureAwait(false);
             // A failed or empty page ends the loop. Pages stored before it stay stored, and their
             // cursor stays saved.
-            if (page == null || !page.Success || page.Products.Count == 0) break;
+            if (page == null || !page.Success) { _productsFailed = true; break; }
+            if (page.Products.Count == 0) break;
 
             var commands = new List<DbCommand>();
             foreach (var product in page.Products)
