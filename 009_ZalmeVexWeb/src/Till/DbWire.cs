@@ -26,8 +26,8 @@ public static class DbWire
             null => null,
             byte[] bytes => new JsonObject { ["b"] = Convert.ToBase64String(bytes) },
             string s => new JsonObject { ["s"] = s },
-            float or double or decimal => new JsonObject { ["f"] = Convert.ToDouble(value, CultureInfo.InvariantCulture) },
-            _ => new JsonObject { ["i"] = Convert.ToInt64(value, CultureInfo.InvariantCulture) }
+            float or double or decimal => new JsonObject { ["f"] = Convert.ToDouble(normalised, CultureInfo.InvariantCulture) },
+            _ => new JsonObject { ["i"] = Convert.ToInt64(normalised, CultureInfo.InvariantCulture) }
         };
     }
 
