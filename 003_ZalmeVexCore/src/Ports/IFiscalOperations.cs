@@ -69,8 +69,7 @@ public interface IFiscalOperations
     /// acceptor—that is what the cash-in device means its function 74,
     /// always against the cash in and out device at its port, whether the
     /// one placed beside the printer or a stand-alone acceptor whose
-    /// magnet answers on its own line (CLAUDE.md, function table—Device
-    /// codes). Null when the device is not there, because there can be no
+    /// magnet answers on its own line. Null when the device is not there, because there can be no
     /// answer about what is not there.
     /// </summary>
     Task<FiscalCashInDevice?> ReadCashAsync(CancellationToken cancellationToken = default);

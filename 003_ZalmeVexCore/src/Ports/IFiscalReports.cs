@@ -6,7 +6,7 @@ namespace ZalmeVex.Core.Ports;
 /// receipt port: a report touches neither fiscal state nor the slip ledger,
 /// lays nothing down for the ПРО logger, and means something else to the
 /// device. A transport asks the budget's printer for one over the device's
-/// command (CLAUDE.md, function table—Device codes); the numbers can only
+/// command; the numbers can only
 /// be compared against what the device printed. Port.
 /// </summary>
 public interface IFiscalReports

@@ -5,7 +5,7 @@ namespace ZalmeVex.Core.Ports;
 /// <summary>
 /// Local catalog and counterparty projection. Operators work against this store;
 /// it is filled exclusively by SyncMasterDataFromStratus.
-/// Port—the app never names the database engine (CLAUDE.md burden of proof).
+/// Port—the app never names the database engine.
 /// </summary>
 public interface IMasterDataStore
 {

@@ -40,8 +40,7 @@ public enum PrintJobState
 /// budget error (buffer overflow, peripheral failure, transport fault) is
 /// not a deterministic answer to anything and stays an exception with
 /// persisted state—NeedsCheck—for Stratus reconciliation. Budget
-/// exceptions are defined and collected in tax_engine.cs
-/// (CLAUDE.md, Flowcode behaviors and bug fixes).
+/// exceptions are defined and collected in tax_engine.cs.
 /// </summary>
 public enum PrintOutcome
 {
@@ -81,13 +80,12 @@ public interface IPrintJobStore
     /// <summary>
     /// Records the job for the document before the session is even opened,
     /// so recovery can repeat exactly the same sale or cancel call rather
-    /// than reconstructing it from the document (CLAUDE.md, receipt print
-    /// recovery). The returned job carries its sequence number: sequence_no
+    /// than reconstructing it from the document. The returned job carries its sequence number: sequence_no
     /// is the only identity the ПРО logger writes into its messages, and a
     /// receipt can sit unresolved in the ledger while a later one begins—the
     /// logger has to bind the events that belong to an unresolved receipt to
     /// its number, not to whatever number every later receipt happens to
-    /// carry (TAX BUGS CATALOGUE.md Bug 3, CLAUDE.md ПРО warning).
+    /// carry.
     /// </summary>
     Task<PrintJob> BeginAsync(
         Guid documentId, bool isVoid,
@@ -117,7 +115,7 @@ public interface IPrintJobStore
     /// documentId is the recovered row when the slip number is already in
     /// the ledger under a different sequence number (the v13 capture
     /// overwrote it where the device's log kept the earlier printing — the
-    /// wrong-sequence finding, TAX BUGS CATALOGUE.md Bug 20), null for a
+    /// wrong-sequence finding), null for a
     /// sale the ledger never heard of.
     /// </summary>
     Task RecordRecoveredAsync(

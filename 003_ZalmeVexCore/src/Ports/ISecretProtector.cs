@@ -3,8 +3,7 @@ namespace ZalmeVex.Core.Ports;
 /// <summary>
 /// Protects a device secret at rest and recovers it—the Windows adapter
 /// binds it to the machine (DPAPI LocalMachine), so a copied database
-/// file does not carry the key (ApiAccessSecret.cs, CLAUDE.md
-/// decisions). Port; infrastructure implements.
+/// file does not carry the key (ApiAccessSecret.cs). Port; infrastructure implements.
 /// </summary>
 public interface ISecretProtector
 {

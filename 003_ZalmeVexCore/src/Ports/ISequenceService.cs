@@ -4,9 +4,8 @@ namespace ZalmeVex.Core.Ports;
 
 /// <summary>
 /// Allocation of the official series by kind and year. Within one slip series,
-/// Flowcode numbering and fiscal slip numbering share one sequence (CLAUDE.md
-/// glossary).
-/// Port—the app never names the database engine (CLAUDE.md burden of proof).
+/// Flowcode numbering and fiscal slip numbering share one sequence.
+/// Port—the app never names the database engine.
 /// </summary>
 public interface ISequenceService
 {

@@ -3,9 +3,9 @@ namespace ZalmeVex.Core.Ports;
 /// <summary>
 /// Table notes and reservations, shared by every terminal on Stratus (folder
 /// comment/reservations on the table bin), with the service start written
-/// on the table's own ftd (folder bill_service on Stratus, CLAUDE.md).
+/// on the table's own ftd (folder bill_service on Stratus).
 /// The local projection serves the sale screen filter; both directions are
-/// only ever projected eventually (decision (b), CLAUDE.md architecture).
+/// only ever projected eventually.
 /// </summary>
 public interface ITableStateStore
 {
@@ -41,8 +41,8 @@ public interface ITableStateStore
     /// Starts the table's service on its bill's ftd (TableService:
     /// setService=true): legal only while the bill is still open and idle
     /// and the table free of service, so the period always belongs to one
-    /// open bill—whoever moves the table afterwards is responsible
-    /// (CLAUDE.md service time). Returns the start's wall-clock string, an
+    /// open bill—whoever moves the table afterwards is responsible.
+    /// Returns the start's wall-clock string, an
     /// empty one when the bill was not idle and nothing was written.
     /// </summary>
     Task<string> StartServiceAsync(Guid tableId, CancellationToken cancellationToken = default);

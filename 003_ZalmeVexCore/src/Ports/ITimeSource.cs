@@ -2,9 +2,9 @@ namespace ZalmeVex.Core.Ports;
 
 /// <summary>
 /// A source of the current time, in UTC. The fiscal situation carries
-/// moments as wall-clock strings (CLAUDE.md decisions), so callers
+/// moments as wall-clock strings, so callers
 /// convert to and from local time themselves. Rank orders the sources
-/// when several are configured (CLAUDE.md architecture: Stratus >
+/// when several are configured (Stratus >
 /// NTP > HTTP date > the device's clock > machine clock); implementations
 /// answer null from GetUtcNowAsync when they cannot answer.
 /// </summary>
@@ -29,8 +29,7 @@ public interface ITimeSource
 }
 
 /// <summary>
-/// The ranks of the time sources, in ascending order (CLAUDE.md
-/// architecture).
+/// The ranks of the time sources, in ascending order.
 /// </summary>
 public static class TimeSourceRank
 {
