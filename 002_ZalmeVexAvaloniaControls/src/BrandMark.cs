@@ -176,15 +176,15 @@ public sealed class BrandMark : Control
         x += light.WidthIncludingTrailingWhitespace;
 
         // Where "ns" ends, for the decorations placed after it.
-        var sber = x;
+        var lightEnd = x;
 
         // On this theme a heart stands in for the O.
-        var beatme = Festive.Current.Occasion == Occasion.November && Festive.Current.Theme == 3;
+        var heartForO = Festive.Current.Occasion == Occasion.November && Festive.Current.Theme == 3;
         // On the heart theme the O is drawn as a heart, so only the remaining letters are set as
         // text.
-        var rest = beatme ? "xygen" : Heavy;
+        var rest = heartForO ? "xygen" : Heavy;
 
-        if (beatme)
+        if (heartForO)
         {
             var heart = top * 0.36;
 
@@ -256,13 +256,13 @@ public sealed class BrandMark : Control
         if (g is not null)
         {
             // Anchors decorations just past "ns", over the start of the heavy part.
-            var dot = new Point(sber + top * 0.36, y);
+            var dot = new Point(lightEnd + top * 0.36, y);
 
             switch (Festive.Current.Occasion, Festive.Current.Theme)
             {
                 case (Occasion.January, 0) or (Occasion.February, 3):
-                    HolidayArt.Snowflake(g, new Point(sber + top * 0.15, y + top * 0.02), top * 0.14, Colors.White);
-                    HolidayArt.Snowflake(g, new Point(sber + advance * 0.62, y - top * 0.02), top * 0.11, Colors.White);
+                    HolidayArt.Snowflake(g, new Point(lightEnd + top * 0.15, y + top * 0.02), top * 0.14, Colors.White);
+                    HolidayArt.Snowflake(g, new Point(lightEnd + advance * 0.62, y - top * 0.02), top * 0.11, Colors.White);
                     HolidayArt.Snowflake(g, new Point(x + top * 0.12, middle + top * 0.32), top * 0.12, Colors.White);
                     break;
 
