@@ -82,8 +82,7 @@ public sealed class BrandMark : Control
 
         // The light part's height sets the vertical position for both parts, so they share one
         // baseline.
-        var lightSize = light;
-        var y = (Box - lightSize.Height) / 2;
+        var y = (Box - light.Height) / 2;
 
         g.DrawText(light, new Point(Gap + Box, y));
         // The heavy part starts where the light part ends, including any trailing space, so the
