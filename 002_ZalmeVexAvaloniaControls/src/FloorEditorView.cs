@@ -416,10 +416,10 @@ public sealed class FloorEditorView : Control
             && _selected is { } selected)
         {
             var (room, _) = Frame;
-            var handlePoint = Centre(selected, room);
+            var centre = Centre(selected, room);
             _reshape = new ReshapeStart(grabbed, selected.X, selected.Y, selected.Width, selected.Height,
                 selected.Rotation,
-                Math.Atan2(point.Y - handlePoint.Y, point.X - handlePoint.X) * 180 / Math.PI);
+                Math.Atan2(point.Y - centre.Y, point.X - centre.X) * 180 / Math.PI);
             _reshaped = false;
             _pressAt = point;
             e.Pointer.Capture(this);
@@ -747,10 +747,10 @@ public sealed class FloorEditorView : Control
         public double Height => _text.Height;
         private static global::Avalonia.Media.FormattedText MakeText(string text, double width, bool onDark)
         {
-            var text2 = Ui.Formatted(text, 16, onDark ? Brush.Parse("#F4F6F8") : Ui.Muted, FontWeight.Normal);
-            text2.MaxTextWidth = Math.Max(10, width);
-            text2.TextAlignment = TextAlignment.Center;
-            return text2;
+            var formatted = Ui.Formatted(text, 16, onDark ? Brush.Parse("#F4F6F8") : Ui.Muted, FontWeight.Normal);
+            formatted.MaxTextWidth = Math.Max(10, width);
+            formatted.TextAlignment = TextAlignment.Center;
+            return formatted;
         }
         public void Draw(DrawingContext context, Point at) => context.DrawText(_text, at);
     }
