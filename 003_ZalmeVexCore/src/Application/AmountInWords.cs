@@ -27,13 +27,13 @@ public static class AmountInWords
         // the sign is added back as a word.
         var abs = System.Math.Abs(amount.Minor);
         var denars = abs / 100;          // whole denars
-        var minutes = abs % 100;         // shown as digits, not spoken
+        var cents = abs % 100;         // shown as digits, not spoken
         var numberWords = denars == 0 ? "нула" : Number(denars);
         // Agreement follows the last digits: 1, 21 and 101 take "денар", while 11 and every other
         // number take "денари".
         var unit = denars % 10 == 1 && denars % 100 != 11 ? "денар" : "денари";
         var sign = amount.IsNegative ? "минус " : "";
-        return sign + numberWords + " " + unit + " и " + minutes.ToString("00") + "/100";
+        return sign + numberWords + " " + unit + " и " + cents.ToString("00") + "/100";
     }
 
     /// <summary>Whole-number part spoken in Macedonian: милион / илјада, last group masculine.</summary>
