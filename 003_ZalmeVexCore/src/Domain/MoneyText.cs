@@ -14,13 +14,13 @@ public static class MoneyText
     public static string Format(Money amount)
     {
         var minor = amount.Minor;
-        var row = minor < 0
+        var magnitude = minor < 0
             ? -(minor + 1) + 1 // абсолютное значение; long.MinValue верно читается после приведения к ulong
             : minor;
         // Example: -123456789 minor gives 1234567 and 89, formatted as "-1.234.567,89".
-        var rubles = (ulong)row / 100;
-        var kopecks = (ulong)row % 100;
-        var digits = rubles.ToString(CultureInfo.InvariantCulture);
+        var whole = (ulong)magnitude / 100;
+        var cents = (ulong)magnitude % 100;
+        var digits = whole.ToString(CultureInfo.InvariantCulture);
 
         var text = new StringBuilder(digits.Length + digits.Length / 3 + 4);
         if (minor < 0)
@@ -39,7 +39,7 @@ public static class MoneyText
             text.Append(digits[i]);
         }
 
-        return text.Append(',').Append(kopecks.ToString("00", CultureInfo.InvariantCulture)).ToString();
+        return text.Append(',').Append(cents.ToString("00", CultureInfo.InvariantCulture)).ToString();
     }
 
     public static string Format(decimal amount) => Format(Money.FromDecimal(amount));
@@ -50,7 +50,7 @@ public static class MoneyText
     public static string Denomination(decimal value)
     {
         var text = Format(value);
-        // Only an exact ",00" ending is trimmed, so "0,50" keeps its kopecks.
+        // Only an exact ",00" ending is trimmed, so "0,50" keeps its cents.
         return text.EndsWith(",00", StringComparison.Ordinal) ? text[..^3] : text;
     }
 
@@ -102,7 +102,7 @@ public static class MoneyText
             return false;
         }
 
-        string? rubles;
+        string? whole;
         string fraction;
         var comma = digits.IndexOf(',');
         if (comma >= 0)
@@ -112,21 +112,21 @@ public static class MoneyText
                 return false;
             }
 
-            rubles = digits[..comma];
+            whole = digits[..comma];
             fraction = digits[(comma + 1)..];
             // When there is a comma, dots may appear only as thousands groups before it. "1.000,5"
             // is accepted, but "1,000.5" and "12.34,5" are refused.
-            if (fraction.Contains('.') || !TryUngroup(rubles, out rubles))
+            if (fraction.Contains('.') || !TryUngroup(whole, out whole))
             {
                 return false;
             }
         }
         else if (!digits.Contains('.'))
         {
-            rubles = digits;
+            whole = digits;
             fraction = string.Empty;
         }
-        else if (TryUngroup(digits, out rubles))
+        else if (TryUngroup(digits, out whole))
         {
             fraction = string.Empty;
         }
@@ -140,18 +140,18 @@ public static class MoneyText
                 return false;
             }
 
-            rubles = digits[..dot];
+            whole = digits[..dot];
             fraction = digits[(dot + 1)..];
         }
 
         // A lone "," or "." is refused, while ",5" reads as 0.5.
-        if (rubles.Length == 0 && fraction.Length == 0)
+        if (whole.Length == 0 && fraction.Length == 0)
         {
             return false;
         }
 
-        rubles = rubles.Length == 0 ? "0" : rubles;
-        var rest = fraction.Length == 0 ? rubles : rubles + "." + fraction;
+        whole = whole.Length == 0 ? "0" : whole;
+        var rest = fraction.Length == 0 ? whole : whole + "." + fraction;
         // An overlong digit string that overflows decimal yields false.
         if (!decimal.TryParse(rest, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var parsed))
         {
