@@ -181,7 +181,7 @@ public sealed class RemoteSupportPage : PageDialog
         if (_loading)
             return;
         // An indeterminate checkbox is saved as false.
-        await _support.SetAllowFromStratusAsync((bool)(_unattended.IsChecked ?? false), _context.User.Id);
+        await _support.SetAllowFromStratusAsync(_unattended.IsChecked ?? false, _context.User.Id);
         _context.Dialogs.Toast(this, _unattended.IsChecked == true
             ? "Вектор Софт може да се поврзе и кога никој не е на касата."
             : "Вектор Софт може да се поврзе само кога некој на касата ќе дозволи.");
