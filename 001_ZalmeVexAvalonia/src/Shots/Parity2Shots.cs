@@ -22,9 +22,9 @@ public sealed class Parity2Shots : IShotSequence
                 window.Width = w;
                 await Task.Delay(400);
                 await WizardAsync(window, folder, suffix);
-                var p2 = new ZalmeVex.Core.Ports.UserInfo(3, "goran", "Горан", true, true);
-                window.Show(new ZalmeVex.Avalonia.Screens.AdminScreen(window.Services, p2),
-                    "Администрација", p2.DisplayName);
+                var admin = new ZalmeVex.Core.Ports.UserInfo(3, "goran", "Горан", true, true);
+                window.Show(new ZalmeVex.Avalonia.Screens.AdminScreen(window.Services, admin),
+                    "Администрација", admin.DisplayName);
                 await Task.Delay(700);
                 window.SaveShot(folder, "avalonia-parity2-admin" + suffix);
                 // Returning home as marko after the admin capture means each pass, and the next
