@@ -193,7 +193,7 @@ public sealed class StaffEditDialog : Dialog<object>
             // An imported account saves only its discount limit.
             if (!_editable && _entry != null)
             {
-                if (await _staff.SaveDiscountLimitAsync(this, _entry.Id, limit) is long od) Close(od);
+                if (await _staff.SaveDiscountLimitAsync(this, _entry.Id, limit) is long savedId) Close(savedId);
                 return;
             }
 
