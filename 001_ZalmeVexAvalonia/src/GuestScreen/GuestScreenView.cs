@@ -105,9 +105,9 @@ public sealed class GuestScreenView : Control
             _slideSeconds = int.TryParse(seconds, out var s) && s >= 3 ? s : 8;
             seconds = await settings.GetAsync("guest.thanks_seconds");
             _thanksSeconds = int.TryParse(seconds, out var t) && t >= 3 ? t : 10;
-            var hh = await settings.GetAsync("guest.happy_hour");
+            var happyHour = await settings.GetAsync("guest.happy_hour");
             // Only the exact text "0" turns the slide off; a missing key leaves it on.
-            _showHappyHour = hh != "0";
+            _showHappyHour = happyHour != "0";
             var review = await settings.GetAsync("prebill.review_url");
             _wifi = await settings.GetAsync("prebill.wifi_name");
             // A blank review URL means no QR code, and the thanks layout then moves its text
