@@ -713,7 +713,7 @@ public sealed class MainWindow : Window
         {
             // F11 goes to the screen first. The window toggles full screen only when no dialog is
             // open, the screen does not take the key, and the app runs windowed.
-            if (_dialogs.IsOpen || _screen.Content is not IKeyed inbox || !inbox.OnKey(e.Key, e.KeyModifiers))
+            if (_dialogs.IsOpen || _screen.Content is not IKeyed keyed || !keyed.OnKey(e.Key, e.KeyModifiers))
             {
                 if (!_dialogs.IsOpen && Environment.GetEnvironmentVariable("ZALMEVEX_WINDOWED") == "1")
                     WindowState = WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen;
