@@ -660,9 +660,9 @@ public sealed class FloorScreen : Grid, IKeyed
             byTable.TryGetValue(table.Id, out var open);
             memos.TryGetValue(table.Id, out var memo);
             var type = table.TypeId is { } typeId ? types.FirstOrDefault(t => t.Id == typeId) : null;
-            // Here "called" means the table has at least one open bill; it decides whether the
+            // Whether the table has at least one open bill; it decides whether the
             // memo shows as a note (bill open) or as a reservation (table free).
-            var called = open is { Count: > 0 };
+            var billOpen = open is { Count: > 0 };
             kitchen.TryGetValue(table.Id, out var mark);
             _heat.TryGetValue(table.Id, out var spent);
 
@@ -681,8 +681,8 @@ public sealed class FloorScreen : Grid, IKeyed
                     Badge = FloorText.BadgeOf(open, now, _user, _seeOtherAmounts),
                     Alert = FloorText.AlertOf(open, now, _timers, _billWaitMinutes),
                     SubCaption = _marked.Contains(table.Name) ? "⚑ " + FloorText.SubCaptionOf(open) : FloorText.SubCaptionOf(open),
-                    HasNote = called && !string.IsNullOrWhiteSpace(memo?.Note),
-                    Reservation = !called && memo is { IsReserved: true } ? FloorText.ReservationOf(memo) : null,
+                    HasNote = billOpen && !string.IsNullOrWhiteSpace(memo?.Note),
+                    Reservation = !billOpen && memo is { IsReserved: true } ? FloorText.ReservationOf(memo) : null,
                     Call = calls.GetValueOrDefault(table.Id),
                     Kitchen = mark.Mark, KitchenAlarm = mark.Alarm,
                     Faded = Faded(open)
