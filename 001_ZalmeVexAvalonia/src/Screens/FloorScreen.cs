@@ -721,7 +721,7 @@ public sealed class FloorScreen : Grid, IKeyed
 
         _busy = true;
         // What was tapped says so on its tile at once, before the bill is read.
-        if (tableId is { } presses) { _marked.Remove(tableName); ShowOpening(presses); }
+        if (tableId is { } tapped) { _marked.Remove(tableName); ShowOpening(tapped); }
         var opening = new TableOpening(_services, _dialogs, _user);
         // A bill handed over is released by whoever takes it.
         var handedOn = false;
