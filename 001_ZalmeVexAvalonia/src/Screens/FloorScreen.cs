@@ -698,7 +698,7 @@ public sealed class FloorScreen : Grid, IKeyed
                 State = TableState.Free,
                 Badge = FloorHeat.BadgeOf(spent),
                 SubCaption = FloorHeat.BillsOf(spent),
-                Heat = (float?)FloorHeat.HeatOf(spent, hottest),
+                Heat = FloorHeat.HeatOf(spent, hottest),
                 Call = calls.GetValueOrDefault(table.Id),
                 Kitchen = mark.Mark, KitchenAlarm = mark.Alarm
             };
