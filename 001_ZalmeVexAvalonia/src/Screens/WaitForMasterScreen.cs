@@ -152,8 +152,8 @@ public sealed class WaitForMasterScreen : Grid
 
             // A non-null text means the schemas do not match; the till then neither finishes nor
             // polls again, and only Exit or closing the window ends the wait.
-            var nuance = MasterWait.VersionProblem(answer.Schema);
-            if (nuance is not null)
+            var problem = MasterWait.VersionProblem(answer.Schema);
+            if (problem is not null)
             {
                 Log.Warning("Master schema {Master}, this till {Mine}", answer.Schema, MigrationRunner.NewestVersion);
 
@@ -162,7 +162,7 @@ public sealed class WaitForMasterScreen : Grid
                 // "reachable" would let the cashier sell on a book the main
                 // till cannot read.
                 _timer?.Dispose();
-                _why.Text = nuance;
+                _why.Text = problem;
                 _why.Foreground = Ui.Red;
                 // Hidden because retrying cannot help until the software is updated.
                 _retry.IsVisible = false;
