@@ -41,7 +41,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     {
         try
         {
-            var packet = await SendAsync(74, string.Empty, cancellationToken).ConfigureAwait(false);
+            var packet = await SendAsync(AccentCommands.Ping, string.Empty, cancellationToken).ConfigureAwait(false);
             var status = packet.DeviceStatus;
             // Without a status block the device is assumed to be ready, with no receipt open.
             return status is null
@@ -72,7 +72,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
         {
             // Command 85 opens a void receipt and 48 a sale receipt. The closing command at 102
             // must match it, 86 or 56.
-            var open = await SendAsync(receipt.IsVoid ? (byte)85 : (byte)48,
+            var open = await SendAsync(receipt.IsVoid ? AccentCommands.OpenVoidReceipt : AccentCommands.OpenReceipt,
                 $"{Options.OperatorCode},{Options.OperatorPassword},{Options.TillNumber}",
                 cancellationToken).ConfigureAwait(false);
             if (Refused(open, out var why))
@@ -82,7 +82,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
 
             foreach (var line in receipt.Lines)
             {
-                var sale = await SendAsync(49, FormatLine(line), cancellationToken).ConfigureAwait(false);
+                var sale = await SendAsync(AccentCommands.SellItem, FormatLine(line), cancellationToken).ConfigureAwait(false);
                 if (Refused(sale, out why))
                 {
                     return FiscalPrintResult.Failed("LINE", $"{why} (ставка „{line.Name}“)");
@@ -95,14 +95,14 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
 
             foreach (var command in PaymentCommands(receipt, deviceTotal))
             {
-                var pay = await SendAsync(53, command, cancellationToken).ConfigureAwait(false);
+                var pay = await SendAsync(AccentCommands.Total, command, cancellationToken).ConfigureAwait(false);
                 if (Refused(pay, out why))
                 {
                     return FiscalPrintResult.Failed("TOTAL", why);
                 }
             }
 
-            var close = await SendAsync(receipt.IsVoid ? (byte)86 : (byte)56,
+            var close = await SendAsync(receipt.IsVoid ? AccentCommands.CloseVoidReceipt : AccentCommands.CloseReceipt,
                 string.Empty, cancellationToken).ConfigureAwait(false);
             if (Refused(close, out why))
             {
@@ -116,7 +116,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             if (Options.CutPaper)
             {
                 // Paper cutting is best effort, and its result is ignored.
-                await TryAsync(45, string.Empty, cancellationToken).ConfigureAwait(false);
+                await TryAsync(AccentCommands.CutPaper, string.Empty, cancellationToken).ConfigureAwait(false);
             }
 
             return new FiscalPrintResult(
@@ -142,7 +142,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     {
         try
         {
-            var asked = await SendAsync(76, "T", cancellationToken).ConfigureAwait(false);
+            var asked = await SendAsync(AccentCommands.TransactionStatus, AccentCommands.CurrentReceipt, cancellationToken).ConfigureAwait(false);
             var was = asked.Text.Split(',');
             // A first field other than "1" means no receipt is open. The result is then an
             // accepted document carrying the last closed receipt's number, with nothing sent as
@@ -164,7 +164,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             // on the device's total.
             if (total - paid > Money.Zero)
             {
-                var settle = await SendAsync(53, "\t", cancellationToken).ConfigureAwait(false);
+                var settle = await SendAsync(AccentCommands.Total, "\t", cancellationToken).ConfigureAwait(false);
                 if (Refused(settle, out var why))
                 {
                     return FiscalPrintResult.Failed("RECOVER_TOTAL", why);
@@ -174,7 +174,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             // This check uses whatever status the last reply carried. A void receipt must be
             // closed with 86, because 56 closes only a sale receipt.
             var voiding = LastStatus?.VoidReceiptOpen == true;
-            var close = await SendAsync(voiding ? (byte)86 : (byte)56,
+            var close = await SendAsync(voiding ? AccentCommands.CloseVoidReceipt : AccentCommands.CloseReceipt,
                 string.Empty, cancellationToken).ConfigureAwait(false);
             if (Refused(close, out var stopped))
             {
@@ -191,24 +191,24 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     }
 
     public Task<FiscalReportResult> RunZReportAsync(CancellationToken cancellationToken = default)
-        => RunReportAsync("0", cancellationToken);
+        => RunReportAsync(AccentCommands.ZReport, cancellationToken);
 
     public Task<FiscalReportResult> RunXReportAsync(CancellationToken cancellationToken = default)
-        => RunReportAsync("2", cancellationToken);
+        => RunReportAsync(AccentCommands.XReport, cancellationToken);
 
     private async Task<FiscalReportResult> RunReportAsync(string option, CancellationToken cancellationToken)
     {
         try
         {
             // The day's total as the device holds it…
-            var cutoff = await SendAsync(67, string.Empty, cancellationToken).ConfigureAwait(false);
+            var cutoff = await SendAsync(AccentCommands.DailySums, string.Empty, cancellationToken).ConfigureAwait(false);
             // This is read with reading set to true, so a fatal device state does not prevent
             // reading the total before the report.
             var sold = Refused(cutoff, out _, reading: true) ? null : cutoff.Text.Split(',');
             var dayTotal = sold is { Length: > 0 } ? DeviceAmount(sold[0]) : Money.Zero;
 
             // …and the report itself.
-            var executed = await SendAsync(69, option, cancellationToken).ConfigureAwait(false);
+            var executed = await SendAsync(AccentCommands.DailyReport, option, cancellationToken).ConfigureAwait(false);
             if (Refused(executed, out var why))
             {
                 return FiscalReportResult.Failed(why);
@@ -246,7 +246,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
             // exchange.
             var before = amount.IsZero ? null : await ReadCashAsync(cancellationToken).ConfigureAwait(false);
 
-            var answer = await SendAsync(70, Signed(amount), cancellationToken).ConfigureAwait(false);
+            var answer = await SendAsync(AccentCommands.CashInOut, Signed(amount), cancellationToken).ConfigureAwait(false);
             _log?.LogInformation("Fiscal device: cash {Direction} {Amount}, answer „{Answer}“",
                 amount.IsNegative ? "out" : "in", amount, answer.Text);
 
@@ -291,7 +291,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     }
 
     public async Task<bool> OpenDrawerAsync(CancellationToken cancellationToken = default)
-        => await TryAsync(106, string.Empty, cancellationToken).ConfigureAwait(false);
+        => await TryAsync(AccentCommands.OpenDrawer, string.Empty, cancellationToken).ConfigureAwait(false);
 
     /// <summary>
     /// Writes the header lines printed above every receipt (command 43,
@@ -303,7 +303,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
         // before it stay on the device.
         for (var row = 0; row < lines.Count && row < 6; row++)
         {
-            if (!await TryAsync(43, $"{row + 1},{lines[row]}", cancellationToken).ConfigureAwait(false))
+            if (!await TryAsync(AccentCommands.SetHeader, $"{row + 1},{lines[row]}", cancellationToken).ConfigureAwait(false))
             {
                 return false;
             }
@@ -321,7 +321,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
         var range = $"{from.ToString("ddMMyy", CultureInfo.InvariantCulture)},{to.ToString("ddMMyy", CultureInfo.InvariantCulture)}";
         try
         {
-            var answer = await SendAsync(detailed ? (byte)94 : (byte)79,
+            var answer = await SendAsync(detailed ? AccentCommands.PeriodicDetailedByDate : AccentCommands.PeriodicShortByDate,
                 range, cancellationToken).ConfigureAwait(false);
             return Refused(answer, out var why)
                 ? ZalmeVex.Core.Ports.FiscalOperationResult.Failed(why)
@@ -342,7 +342,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
         var range = string.Create(CultureInfo.InvariantCulture, $"{first},{last}");
         try
         {
-            var answer = await SendAsync(detailed ? (byte)73 : (byte)95,
+            var answer = await SendAsync(detailed ? AccentCommands.PeriodicDetailedByNumber : AccentCommands.PeriodicShortByNumber,
                 range, cancellationToken).ConfigureAwait(false);
             return Refused(answer, out var why)
                 ? ZalmeVex.Core.Ports.FiscalOperationResult.Failed(why)
@@ -362,7 +362,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     {
         try
         {
-            var answer = await SendAsync(70, string.Empty, cancellationToken).ConfigureAwait(false);
+            var answer = await SendAsync(AccentCommands.CashInOut, string.Empty, cancellationToken).ConfigureAwait(false);
             var fields = answer.Text.Split(',');
             if (Refused(answer, out _, reading: true) || fields.Length < 4 || fields[0] != "P")
             {
@@ -381,11 +381,11 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     /// Sets the registrator's clock.
     /// </summary>
     public Task<bool> SetClockAsync(DateTime when, CancellationToken cancellationToken = default)
-        => TryAsync(61, when.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture), cancellationToken);
+        => TryAsync(AccentCommands.SetClock, when.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture), cancellationToken);
 
     public async Task<IReadOnlyList<Percent>?> ReadTaxRatesAsync(CancellationToken cancellationToken = default)
     {
-        var fields = await ReadFieldsAsync(97, string.Empty, cancellationToken).ConfigureAwait(false);
+        var fields = await ReadFieldsAsync(AccentCommands.TaxRates, string.Empty, cancellationToken).ConfigureAwait(false);
         if (fields is null || fields.Length < 4)
         {
             return null;
@@ -411,7 +411,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
 
     public async Task<FiscalTaxNumbers?> ReadTaxNumbersAsync(CancellationToken cancellationToken = default)
     {
-        var fields = await ReadFieldsAsync(99, string.Empty, cancellationToken).ConfigureAwait(false);
+        var fields = await ReadFieldsAsync(AccentCommands.TaxNumbers, string.Empty, cancellationToken).ConfigureAwait(false);
         // The second tax number is optional and becomes an empty string when it is absent.
         return fields is null || fields.Length < 1
             ? null
@@ -420,7 +420,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
 
     public async Task<FiscalDayPayments?> ReadDayPaymentsAsync(CancellationToken cancellationToken = default)
     {
-        var fields = await ReadFieldsAsync(110, string.Empty, cancellationToken).ConfigureAwait(false);
+        var fields = await ReadFieldsAsync(AccentCommands.DayPayments, string.Empty, cancellationToken).ConfigureAwait(false);
         // Fewer than six fields means the answer cannot be read, and the result is null.
         if (fields is null || fields.Length < 6)
         {
@@ -446,7 +446,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
         var collected = new List<string>();
         try
         {
-            var part = await SendAsync(119,
+            var part = await SendAsync(AccentCommands.Journal,
                 string.Create(CultureInfo.InvariantCulture, $"R{first},{last}"), cancellationToken).ConfigureAwait(false);
 
             const int limit = 1000;
@@ -482,7 +482,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
                     return exchange == 0 ? null : collected;
                 }
 
-                part = await SendAsync(119, "N", cancellationToken).ConfigureAwait(false);
+                part = await SendAsync(AccentCommands.Journal, "N", cancellationToken).ConfigureAwait(false);
             }
 
             // Only trailing blank rows are dropped, so blank rows between entries stay in place.
@@ -520,7 +520,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     {
         try
         {
-            var packet = await SendAsync(62, string.Empty, cancellationToken).ConfigureAwait(false);
+            var packet = await SendAsync(AccentCommands.GetClock, string.Empty, cancellationToken).ConfigureAwait(false);
             return Refused(packet, out _, reading: true)
                 ? null
                 : ZalmeVex.Core.Application.FiscalClockFormat.Parse(packet.Text);
@@ -536,7 +536,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     /// </summary>
     private async Task<int> LastDocumentNumberAsync(CancellationToken cancellationToken)
     {
-        var number = await SendAsync(113, string.Empty, cancellationToken).ConfigureAwait(false);
+        var number = await SendAsync(AccentCommands.LastDocumentNumber, string.Empty, cancellationToken).ConfigureAwait(false);
         return int.TryParse(number.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
             ? value
             : 0;
@@ -767,7 +767,7 @@ public sealed class AccentFiscalDevice : IFiscalDevice, IFiscalReports, IFiscalO
     private async Task<Money> DeviceTotalAsync(Money ours, CancellationToken cancellationToken)
     {
         // What is sent is what the device registered.
-        var asked = await SendAsync(76, "T", cancellationToken).ConfigureAwait(false);
+        var asked = await SendAsync(AccentCommands.TransactionStatus, AccentCommands.CurrentReceipt, cancellationToken).ConfigureAwait(false);
         var was = asked.Text.Split(',');
         // A refusal, a short answer or no open receipt falls back to the till's own total.
         if (Refused(asked, out _) || was.Length < 3 || was[0].Trim() != "1")
