@@ -27,7 +27,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         {
             // The reply text is used only when it failed; the readings come from the status bytes
             // the send stores in LastStatus.
-            var reply = await SendAsync(74, [], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.ReadStatus, [], cancellationToken).ConfigureAwait(false);
             if (LastStatus is not { } status)
             {
                 // With no status bytes received yet, the unit is taken to be ready with paper and
@@ -52,7 +52,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         // Tell the unit who is on the till and whether this slip is really a return.
         try
         {
-            var open = await SendAsync(48,
+            var open = await SendAsync(Sy55Commands.OpenReceipt,
                 [Options.OperatorCode, Options.OperatorPassword, Options.TillNumber, receipt.IsVoid ? "1" : "0"],
                 cancellationToken).ConfigureAwait(false);
             // On any failure after the open, the receipt stays open on the unit;
@@ -64,7 +64,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
 
             foreach (var line in receipt.Lines)
             {
-                var row = await SendAsync(49, LineFields(line), cancellationToken).ConfigureAwait(false);
+                var row = await SendAsync(Sy55Commands.SellItem, LineFields(line), cancellationToken).ConfigureAwait(false);
                 if (row.Failed)
                 {
                     return FiscalPrintResult.Failed("LINE", Reason(row) + " (ставка „" + line.Name + "“)");
@@ -74,7 +74,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
             // Paying takes a moment: the unit is given one between paying and closing.
             foreach (var payment in PaymentCommands(receipt))
             {
-                var paid = await SendAsync(53, payment, cancellationToken).ConfigureAwait(false);
+                var paid = await SendAsync(Sy55Commands.Total, payment, cancellationToken).ConfigureAwait(false);
                 if (paid.Failed)
                 {
                     return FiscalPrintResult.Failed("TOTAL", Reason(paid));
@@ -82,7 +82,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
                 await PauseAfterTotalAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            var close = await SendAsync(56, [], cancellationToken).ConfigureAwait(false);
+            var close = await SendAsync(Sy55Commands.CloseReceipt, [], cancellationToken).ConfigureAwait(false);
             if (close.Failed)
             {
                 return FiscalPrintResult.Failed("CLOSE", Reason(close));
@@ -103,7 +103,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
     {
         try
         {
-            var status = await SendAsync(76, [], cancellationToken).ConfigureAwait(false);
+            var status = await SendAsync(Sy55Commands.TransactionStatus, [], cancellationToken).ConfigureAwait(false);
             if (status.Failed)
             {
                 return FiscalPrintResult.Failed("RECOVER_STATUS", Reason(status));
@@ -120,7 +120,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
             log?.LogWarning("SY55 was holding an open receipt of {Total}, {Owing} unpaid", total, total - tendered);
 
             // Settle it cash, so its money is accounted for, then close it.
-            var settled = await SendAsync(53, ["0", string.Empty], cancellationToken).ConfigureAwait(false);
+            var settled = await SendAsync(Sy55Commands.Total, ["0", string.Empty], cancellationToken).ConfigureAwait(false);
             await PauseAfterTotalAsync(cancellationToken).ConfigureAwait(false);
             // Paying a slip the unit already considers settled is not a failure
             // here – it is what recovery deals with, so the slip still gets closed and counted.
@@ -129,7 +129,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
                 return FiscalPrintResult.Failed("RECOVER_TOTAL", Reason(settled));
             }
 
-            var closed = await SendAsync(56, [], cancellationToken).ConfigureAwait(false);
+            var closed = await SendAsync(Sy55Commands.CloseReceipt, [], cancellationToken).ConfigureAwait(false);
             if (closed.Failed)
             {
                 return FiscalPrintResult.Failed("RECOVER_CLOSE", Reason(closed));
@@ -152,7 +152,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
     {
         try
         {
-            var reply = await SendAsync(69, [type], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.Report, [type], cancellationToken).ConfigureAwait(false);
             if (reply.Failed)
             {
                 return FiscalReportResult.Failed(Reason(reply));
@@ -180,7 +180,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         {
             // The sign goes in its own field and the sum is sent positive: -50.00 goes out as "1"
             // and 50.00.
-            var reply = await SendAsync(70,
+            var reply = await SendAsync(Sy55Commands.CashInOut,
                 [amount.IsNegative ? "1" : "0", (amount.IsNegative ? -amount : amount).ToWire()], cancellationToken).ConfigureAwait(false);
             return !reply.Failed;
         }
@@ -194,7 +194,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
     {
         try
         {
-            var reply = await SendAsync(106, ["100"], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.OpenDrawer, ["100"], cancellationToken).ConfigureAwait(false);
             return !reply.Failed;
         }
         catch (AccentException) { return false; }
@@ -208,7 +208,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
     {
         try
         {
-            var reply = await SendAsync(94,
+            var reply = await SendAsync(Sy55Commands.FiscalMemoryByDate,
                 [detailed ? "1" : "0", Day(from), Day(to)], cancellationToken).ConfigureAwait(false);
             return reply.Failed ? FiscalOperationResult.Failed(Reason(reply)) : FiscalOperationResult.Ok;
         }
@@ -230,7 +230,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         {
             // A zero cash-in moves no money; the reply needs at least three fields to be read as
             // the drawer.
-            var reply = await SendAsync(70, ["0", "0.00"], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.CashInOut, ["0", "0.00"], cancellationToken).ConfigureAwait(false);
             return reply is { Failed: false, Fields.Count: >= 3 }
                 ? new FiscalCashInDevice(reply.Money(0), reply.Money(1), reply.Money(2))
                 : null;
@@ -247,7 +247,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
     {
         try
         {
-            var reply = await SendAsync(62, [], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.ReadClock, [], cancellationToken).ConfigureAwait(false);
             if (reply.Failed)
             {
                 return null;
@@ -266,7 +266,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         {
             // The suffix marks local summer time, so the stamp is read in the right offset.
             var stamp = when.ToString("dd-MM-yy HH:mm:ss", CultureInfo.InvariantCulture) + (TimeZoneInfo.Local.IsDaylightSavingTime(when) ? " DST" : string.Empty);
-            var reply = await SendAsync(61, [stamp], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.SetClock, [stamp], cancellationToken).ConfigureAwait(false);
             return !reply.Failed;
         }
         catch (AccentException) { return false; }
@@ -282,7 +282,7 @@ public sealed class Sy55FiscalDevice(AccentChannel channel, Sy55DeviceOptions? o
         {
             // Text longer than 20 characters is cut, not wrapped.
             var line = text.Length <= 20 ? text : text[..20];
-            var reply = await SendAsync(47, [line], cancellationToken).ConfigureAwait(false);
+            var reply = await SendAsync(Sy55Commands.DisplayText, [line], cancellationToken).ConfigureAwait(false);
             return !reply.Failed;
         }
         catch (AccentException) { return false; }
