@@ -8,7 +8,7 @@ using ZalmeVex.Core.Ports;
 
 namespace ZalmeVex.Data.Stores;
 
-/// <summary>Fiş iletilemediği kaydının kalıcı hâli (ADR-0006, K2.5j).</summary>
+/// <summary>Fiş iletilemediği kaydının kalıcı hâli.</summary>
 public sealed class SqliteSlipFailureStore : ISlipFailureStore
 {
     private readonly IDbBridge _bridge;

@@ -9,7 +9,7 @@ using ZalmeVex.Core.Ports;
 namespace ZalmeVex.Data.Stores;
 
 /// <summary>
-/// İstasyon ayarının okunuşu ve yazımı (ADR-0006, K2.5n):
+/// İstasyon ayarının okunuşu ve yazımı:
 /// <c>zalmevex_station</c> ile <c>zalmevex_station_route</c> tablolarıyla konuşur;
 /// kalemlerin istasyon dağılımı ürün grubu/ürün rotasından türetilir.
 /// </summary>

@@ -11,7 +11,7 @@ using ZalmeVex.Core.Ports;
 namespace ZalmeVex.Data.Stores;
 
 /// <summary>
-/// VU-3 çağrı tablolarının Zemin'deki hâli (K2.5m): kendi QR karesi
+/// Çağrı tablolarının Zemin'deki hâli: kendi QR karesi
 /// (<c>zalmevex_table_qr</c>), masadan gelen çağrılar (<c>table_call</c>) ve
 /// giden "tamam" bildirimleri (outbox).
 /// </summary>
