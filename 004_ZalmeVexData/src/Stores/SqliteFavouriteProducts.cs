@@ -74,7 +74,7 @@ public sealed class SqliteFavouriteProducts : IFavouriteProducts
         }
 
         // Најпродаваните артикли од затворените фискални сметки во периодот.
-        var top5 = await _bridge.QueryAsync(
+        var bestSellers = await _bridge.QueryAsync(
             @"SELECT l.product_id AS id
   FROM document_line l
   JOIN document d ON d.id = l.document_id
@@ -97,7 +97,7 @@ public sealed class SqliteFavouriteProducts : IFavouriteProducts
 
         // Best sellers that are already pinned are skipped. Because of that the query asks for
         // Depth rows, not Depth minus the pinned count.
-        foreach (var row in top5.Rows)
+        foreach (var row in bestSellers.Rows)
         {
             // Rows whose id is null are skipped.
             if (row.GetInt64("id") is not { } id) continue;
