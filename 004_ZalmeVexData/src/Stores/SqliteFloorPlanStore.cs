@@ -100,10 +100,10 @@ public sealed class SqliteFloorPlanStore : IFloorPlanStore
             """,
             new Dictionary<string, object?>
             {
-                ["x"] = table.X is { } px ? Math.Clamp(px, 0, 10000) : null,
-                ["y"] = table.Y is { } py ? Math.Clamp(py, 0, 10000) : null,
-                ["w"] = Math.Clamp(table.EffectiveWidth, 200, 4000),
-                ["h"] = Math.Clamp(table.EffectiveHeight, 200, 4000),
+                ["x"] = table.X is { } px ? Math.Clamp(px, 0, FloorUnits.Whole) : null,
+                ["y"] = table.Y is { } py ? Math.Clamp(py, 0, FloorUnits.Whole) : null,
+                ["w"] = Math.Clamp(table.EffectiveWidth, FloorUnits.MinTableSize, FloorUnits.MaxTableSize),
+                ["h"] = Math.Clamp(table.EffectiveHeight, FloorUnits.MinTableSize, FloorUnits.MaxTableSize),
                 ["shape"] = table.Shape.ToString(),
                 ["rotation"] = ((table.Rotation % 360) + 360) % 360,
                 ["type"] = table.TypeId,
