@@ -41,7 +41,7 @@ public sealed class StationSync
             {
                 ["id"] = s.Id,
                 ["name"] = s.Name,
-                ["color"] = string.IsNullOrWhiteSpace(s.Color) ? (object?)null : s.Color,
+                ["color"] = string.IsNullOrWhiteSpace(s.Color) ? null : s.Color,
                 ["sort"] = s.SortOrder,
                 ["default"] = s.IsDefault,
             })));
