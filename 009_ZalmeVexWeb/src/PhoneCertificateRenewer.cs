@@ -86,14 +86,14 @@ public sealed class PhoneCertificateRenewer
         {
             // If the authority gives no certificate status, the address status from above is used
             // in its place.
-            var status2 = await _authority.CertificateAsync(cancellationToken).ConfigureAwait(false) ?? status;
-            switch (status2.State)
+            var certificateStatus = await _authority.CertificateAsync(cancellationToken).ConfigureAwait(false) ?? status;
+            switch (certificateStatus.State)
             {
                 case "pending":
                     Problem = "Сертификатот се издава…";
                     return false;
                 case "issued":
-                    if (status2.CertificatePem is { Length: > 0 } pem && Install(pem, keyPath))
+                    if (certificateStatus.CertificatePem is { Length: > 0 } pem && Install(pem, keyPath))
                     {
                         // The key file is deleted only after Install has saved and loaded the
                         // certificate, so a failed install leaves the key for no use and falls
@@ -106,8 +106,8 @@ public sealed class PhoneCertificateRenewer
                     }
                     break;
                 case "failed":
-                    Problem = "Сертификатот не е издаден: " + status2.Error;
-                    _log?.LogWarning("Сертификатот за телефоните не е издаден: {Error}", status2.Error);
+                    Problem = "Сертификатот не е издаден: " + certificateStatus.Error;
+                    _log?.LogWarning("Сертификатот за телефоните не е издаден: {Error}", certificateStatus.Error);
                     File.Delete(keyPath);
                     return true;
             }
