@@ -113,7 +113,7 @@ public sealed class PhoneTables : IAsyncDisposable
 
         var now = _clock.Now;
         var kitchen = _board == null
-            ? (IReadOnlyList<KitchenState>)Array.Empty<KitchenState>()
+            ? Array.Empty<KitchenState>()
             : await _board.StatesAsync(open.Where(o => o.TableId != null).Select(o => o.Id).ToArray()).ConfigureAwait(false);
 
         var timers = await FloorTimerSettings.ReadAsync(_settings).ConfigureAwait(false);
@@ -354,7 +354,7 @@ public sealed class PhoneTables : IAsyncDisposable
     /// </summary>
     public async Task<IReadOnlyList<ModifierGroup>> ModifierGroupsAsync(ProductInfo product) =>
         _modifiers == null
-            ? (IReadOnlyList<ModifierGroup>)Array.Empty<ModifierGroup>()
+            ? Array.Empty<ModifierGroup>()
             : (await _modifiers.GetAsync().ConfigureAwait(false)).For(product.Id, product.GroupId);
 
     public async Task<string?> AddWithModifiersAsync(ProductInfo product, ModifierChoice choice, decimal quantity)
