@@ -30,10 +30,10 @@ public sealed class PhoneServer(PhoneServerOptions options,
     private readonly PhoneServerOptions _options = options;
     private readonly Action<IServiceCollection> _addServices = addServices;
     /// <summary>
-    /// Without settings, a PhoneSettings built from 120 is registered, so pages always find one in
-    /// the container.
+    /// Without settings, a PhoneSettings built from the default auto-logout is registered, so pages
+    /// always find one in the container.
     /// </summary>
-    private readonly PhoneSettings _settings = settings ?? new PhoneSettings(120);
+    private readonly PhoneSettings _settings = settings ?? new PhoneSettings(ZalmeVex.Data.TerminalSettings.DefaultAutoLogoutSeconds);
 
     private WebApplication? _app;
     public Uri? Address { get; private set; }

@@ -2,7 +2,7 @@ using ZalmeVex.Core.Application;
 
 namespace ZalmeVex.Web;
 
-public sealed record PhoneSettings(int IdleSeconds = 120);
+public sealed record PhoneSettings(int IdleSeconds = ZalmeVex.Data.TerminalSettings.DefaultAutoLogoutSeconds);
 
 /// Who is using each phone, today
 public sealed class PhoneLogins
