@@ -59,7 +59,7 @@ internal static class ScannerPage
 				// Only a phone registered as a scanner may post codes.
 				if (phone is not { IsScanner: true } ||
 					context.RequestServices.GetService<PhoneScans>() is not { } scans)
-					return Results.StatusCode(403);
+					return Results.StatusCode(StatusCodes.Status403Forbidden);
 
 				// A missing code is sent on as an empty string instead of null, so the scan
 				// service decides what an empty code means.
