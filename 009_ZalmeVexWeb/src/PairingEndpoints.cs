@@ -6,7 +6,7 @@ using ZalmeVex.Core.Application;
 namespace ZalmeVex.Web;
 
 /// <summary>
-/// The door of the phone terminal — `ns#/phones.md` §5: the phone offers
+/// The door of the phone terminal: the phone offers
 /// itself, the comptoir device confirms. The URL carries the pairing token;
 /// the cookie carries the device identity.
 /// </summary>
