@@ -10,6 +10,7 @@ using ZalmeVex.Till;
 
 namespace ZalmeVex.Tests.Till.Admin;
 
+[Collection(nameof(TillServicesTests))]
 public sealed class BackupTests
 {
     [Fact]
