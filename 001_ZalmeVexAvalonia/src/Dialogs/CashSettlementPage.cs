@@ -167,15 +167,15 @@ public sealed class CashSettlementPage : PageDialog
     {
         // No difference is shown until there is an expectation and a counted text the settling
         // logic accepts.
-        if (CashSettling.Difference(_expectation, _counted.Text) is not (string text, int lipsa))
+        if (CashSettling.Difference(_expectation, _counted.Text) is not (string text, int sign))
         {
             _difference.Text = string.Empty;
             return;
         }
         _difference.Text       = text;
         // Green for an exact count, red for a negative difference, orange for a positive one.
-        _difference.Foreground = lipsa == 0 ? Ui.Brush("#1B5E20")
-                               : lipsa <  0 ? Off
+        _difference.Foreground = sign == 0 ? Ui.Brush("#1B5E20")
+                               : sign <  0 ? Off
                                : Ui.Brush("#E69138");
     }
 
