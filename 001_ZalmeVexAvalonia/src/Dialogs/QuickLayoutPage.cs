@@ -49,10 +49,10 @@ namespace ZalmeVex.Avalonia.Dialogs
             // Services is read on the next line.
             var canvas = context ?? throw new ArgumentNullException(nameof(context));
             _context = context;
-            var settings = canvas.Services;
+            var services = canvas.Services;
             // The settings store is optional (GetService may yield null), while the other four are
             // required and make construction throw if absent.
-            _editing = new(settings.GetRequiredService<IQuickLayoutStore>(), settings.GetRequiredService<IMasterDataStore>(), settings.GetRequiredService<ProductLookup>(), settings.GetRequiredService<TerminalSettings>(), settings.GetService<ISettingsStore>());
+            _editing = new(services.GetRequiredService<IQuickLayoutStore>(), services.GetRequiredService<IMasterDataStore>(), services.GetRequiredService<ProductLookup>(), services.GetRequiredService<TerminalSettings>(), services.GetService<ISettingsStore>());
 
             DockPanel body = new();
             DockPanel.SetDock(_hint, Dock.Top);
