@@ -83,14 +83,14 @@ public sealed class CashSettlementPage : PageDialog
             Child           = _expected,
         };
 
-        TextBlock day = _day = Ui.Text(_settling.DayText, 15, Ui.Muted);
-        day.Margin = new Thickness(0, 0, 0, 8);
+        _day = Ui.Text(_settling.DayText, 15, Ui.Muted);
+        _day.Margin = new Thickness(0, 0, 0, 8);
 
         DockPanel body = new();
-        DockPanel.SetDock(day,      Dock.Top);
+        DockPanel.SetDock(_day,     Dock.Top);
         DockPanel.SetDock(totals,   Dock.Bottom);
         DockPanel.SetDock(expected, Dock.Bottom);
-        body.Children.Add(day);
+        body.Children.Add(_day);
         body.Children.Add(totals);
         body.Children.Add(expected);
         body.Children.Add(_list);

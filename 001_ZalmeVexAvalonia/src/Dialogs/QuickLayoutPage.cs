@@ -47,9 +47,8 @@ namespace ZalmeVex.Avalonia.Dialogs
 
             // Both fields come from the same non-null context; the null check must run before
             // Services is read on the next line.
-            var canvas = context ?? throw new ArgumentNullException(nameof(context));
-            _context = context;
-            var services = canvas.Services;
+            _context = context ?? throw new ArgumentNullException(nameof(context));
+            var services = _context.Services;
             // The settings store is optional (GetService may yield null), while the other four are
             // required and make construction throw if absent.
             _editing = new(services.GetRequiredService<IQuickLayoutStore>(), services.GetRequiredService<IMasterDataStore>(), services.GetRequiredService<ProductLookup>(), services.GetRequiredService<TerminalSettings>(), services.GetService<ISettingsStore>());
