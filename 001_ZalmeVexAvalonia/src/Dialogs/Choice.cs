@@ -91,9 +91,9 @@ public sealed class PictureChoiceDialog : Dialog<string>
         var available = MainWindow.Current?.Bounds.Size ?? new Size(1366, 768);
         // Rows that fit under the title and cancel row. On the 1366x768 fallback this is
         // (768-260)/160, which gives 3.
-        var height = Math.Max(1, (int)((available.Height - 260) / 160));
+        var height = Math.Max(1, (int)((available.Height - 260) / slot));
         // Columns the window can hold. On 1366 this is (1366-120)/160, which gives 7.
-        var across = Math.Max(1, (int)((available.Width - 120) / 160));
+        var across = Math.Max(1, (int)((available.Width - 120) / slot));
         // Ceiling of tiles per row count, at least 4, capped by the tile count and by what fits
         // across. With 20 tiles on 1366x768 this is ceil(20/3) = 7, so the width is 7*160+72 =
         // 1192. With 2 tiles the 4 is capped to 2, which gives 392.
