@@ -19,7 +19,7 @@ namespace ZalmeVex.Avalonia.Dialogs;
 /// </summary>
 public sealed class CashSettlementPage : PageDialog
 {
-    private static readonly IBrush Off = Ui.Brush("#C62828");
+    private static readonly IBrush Off = Ui.Red;
 
     private readonly CashSettling _settling;
     private TextBlock _day;

@@ -133,12 +133,11 @@ namespace ZalmeVex.Avalonia.Dialogs
 
         private async Task ShowAsync()
         {
-            var red = Ui.Brush("#C62828");
             var rows = await _editing.RowsAsync();
             // List rows are zero-based while key numbers start at 1, so row index = Number - 1;
             // key 3 becomes row 2, which is also the index Select and Remove receive.
-            _list.SetRows(rows.Select(r => new CatalogueRow(r.Number - 1, [r.Number.ToString(), r.Caption, r.Price, r.Colour], r.Product is null ? red : null)));
-            _hint.Foreground = _editing.TooMany ? red : Ui.Brush("#5B6B7B");
+            _list.SetRows(rows.Select(r => new CatalogueRow(r.Number - 1, [r.Number.ToString(), r.Caption, r.Price, r.Colour], r.Product is null ? Ui.Red : null)));
+            _hint.Foreground = _editing.TooMany ? Ui.Red : Ui.Muted;
             _hint.Text = _editing.HintText;
         }
 
