@@ -330,14 +330,14 @@ namespace ZalmeVex.Avalonia.Dialogs
             var icon = new global::Avalonia.Controls.Shapes.Path { Data = shape, Fill = shape == FileShape ? Ui.White : colour, Stroke = colour, StrokeThickness = 1.5, Stretch = Stretch.Uniform, Width = 26, Height = 26, Margin = new Thickness(12, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
             var info = Ui.Text(detail, 14, Ui.Muted, FontWeight.Normal);
             info.Margin = new Thickness(10, 0, 14, 0);
-            var name2 = Ui.Text(name, 17, Ui.Ink, FontWeight.SemiBold);
-            name2.TextTrimming = TextTrimming.CharacterEllipsis;
+            var nameText = Ui.Text(name, 17, Ui.Ink, FontWeight.SemiBold);
+            nameText.TextTrimming = TextTrimming.CharacterEllipsis;
             var face = new DockPanel();
             DockPanel.SetDock(icon, Dock.Left);
             DockPanel.SetDock(info, Dock.Right);
             face.Children.Add(icon);
             face.Children.Add(info);
-            face.Children.Add(name2);
+            face.Children.Add(nameText);
             var border = new Border { Child = face, Background = Brushes.Transparent, CornerRadius = new CornerRadius(5) };
             var row = new Tap(border, TapKind.Plain, null) { Height = RowHeight, HorizontalAlignment = HorizontalAlignment.Stretch };
             row.Click += async (_, _) => await touched();

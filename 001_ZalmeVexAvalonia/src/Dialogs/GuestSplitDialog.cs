@@ -205,10 +205,10 @@ public sealed class GuestSplitDialog : Dialog<IReadOnlyList<IReadOnlyDictionary<
         chip.PointerMoved += (_, e) =>
         {
             if (pressedAt is not { } at) return;
-            Point at2 = e.GetPosition(_stage);
+            Point point = e.GetPosition(_stage);
             if (carried is null)
             {
-                if (Math.Abs(at2.X - at.X) < DragDistance && Math.Abs(at2.Y - at.Y) < DragDistance)
+                if (Math.Abs(point.X - at.X) < DragDistance && Math.Abs(point.Y - at.Y) < DragDistance)
                     return;
                 carried = new Border { Width = chip.Bounds.Width, Height = chip.Bounds.Height,
                     Background = Ui.White, BorderBrush = Ui.Blue, BorderThickness = new Thickness(2),
@@ -220,8 +220,8 @@ public sealed class GuestSplitDialog : Dialog<IReadOnlyList<IReadOnlyDictionary<
             }
             // The ghost is centred on the pointer, so the drop target is judged by where the
             // pointer is, not by the ghost's corner.
-            Canvas.SetLeft(carried, at2.X - carried.Width / 2);
-            Canvas.SetTop(carried, at2.Y - carried.Height / 2);
+            Canvas.SetLeft(carried, point.X - carried.Width / 2);
+            Canvas.SetTop(carried, point.Y - carried.Height / 2);
         };
         chip.PointerReleased += (_, e) =>
         {

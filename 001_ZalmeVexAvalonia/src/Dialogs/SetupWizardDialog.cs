@@ -606,7 +606,7 @@ public sealed class SetupWizardDialog : Dialog<string>
         portControl.Children.Add(_tcpAddress);
         // The serial list and the TCP address share one grid cell. ShowDeviceKind shows exactly
         // one of them.
-        foreach (var (row, label, box, row2) in new (int, TextBlock, Control, List<Control>?)[]
+        foreach (var (row, label, box, rowControls) in new (int, TextBlock, Control, List<Control>?)[]
         {
             (0, Label("Врска"), _kind, null),
             (1, _portLabel, portControl, _portRow),
@@ -622,7 +622,7 @@ public sealed class SetupWizardDialog : Dialog<string>
             grid.Children.Add(label);
             grid.Children.Add(box);
             // The kind row passes null here and is added to no list.
-            row2?.AddRange(new Control[] { label, box });
+            rowControls?.AddRange(new Control[] { label, box });
         }
         _kind.Width = 280;
         _devicePage.Children.Add(grid);

@@ -68,9 +68,9 @@ public sealed class SplitLinesDialog : Dialog<IReadOnlyDictionary<Guid, decimal>
         _stays.FontSize = 22;
         stays.Children.Add(_stays);
         var goes = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right };
-        var goesT = Ui.Text("Нова сметка", 14, Ui.Muted);
-        goesT.HorizontalAlignment = HorizontalAlignment.Right;
-        goes.Children.Add(goesT);
+        var goesLabel = Ui.Text("Нова сметка", 14, Ui.Muted);
+        goesLabel.HorizontalAlignment = HorizontalAlignment.Right;
+        goes.Children.Add(goesLabel);
         _goes.FontSize = 22;
         _goes.HorizontalAlignment = HorizontalAlignment.Right;
         goes.Children.Add(_goes);
