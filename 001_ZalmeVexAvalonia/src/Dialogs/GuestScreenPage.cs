@@ -127,7 +127,7 @@ public sealed class GuestScreenPage : PageDialog
             // An unreadable picture gives a null thumbnail, so an empty dark box is shown in its
             // row.
             var thumbnail = Thumbnail(picture.Image);
-            return (Control)DevicesUi.Row(ThumbnailGap,
+            return DevicesUi.Row(ThumbnailGap,
                 new Border { Width = ThumbnailWidth, Height = ThumbnailHeight,
                     Background = ZalmeVex.Avalonia.Controls.Ui.Dark, ClipToBounds = true,
                     Child = thumbnail },

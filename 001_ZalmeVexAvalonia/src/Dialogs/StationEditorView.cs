@@ -121,10 +121,10 @@ internal sealed class StationEditorView : DockPanel
     {
         // Remember the selected station by Id, not by index, before reloading. After a reload the
         // order can change, so the same index could point at a different station.
-        long? selected = mList.SelectedIndex >= 0 && mList.SelectedIndex < mSetup.Stations.Count ? mSetup.Stations[mList.SelectedIndex].Id : (long?)null;
+        long? selected = mList.SelectedIndex >= 0 && mList.SelectedIndex < mSetup.Stations.Count ? mSetup.Stations[mList.SelectedIndex].Id : null;
         mSetup = await mStore.GetAsync();
 
-        mList.SetItems(mSetup.Stations.Select(s => (Control)DevicesUi.Row(10, new Border
+        mList.SetItems(mSetup.Stations.Select(s => DevicesUi.Row(10, new Border
         {
             Width = 14, Height = 14, CornerRadius = new CornerRadius(7),
             Background = Colour(s.Color) ?? Ui.Muted, VerticalAlignment = VerticalAlignment.Center
@@ -156,7 +156,7 @@ internal sealed class StationEditorView : DockPanel
             // and so follows the default station.
             mGroups.Children.Add(Line(group.Name,
                 StationBox(mSetup.GroupRoutes.TryGetValue(groupId, out long route)
-                    ? (long?)route : null, $"основната ({mSetup.Default?.Name})", async station => await mEditor.RouteGroupAsync(groupId, station)), null));
+                    ? route : null, $"основната ({mSetup.Default?.Name})", async station => await mEditor.RouteGroupAsync(groupId, station)), null));
         }
     }
 
