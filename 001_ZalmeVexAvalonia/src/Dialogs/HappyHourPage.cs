@@ -201,11 +201,11 @@ public sealed class HappyHourRuleDialog : Dialog<PriceRule>
         // all five weekdays are set, and "Викенд" ticked when either weekend day is set. Saving
         // rebuilds Days from these two boxes, so a rule that held only some weekdays comes back
         // with all five or none.
-        const RuleDays labour = RuleDays.Monday | RuleDays.Tuesday | RuleDays.Wednesday
+        const RuleDays weekdays = RuleDays.Monday | RuleDays.Tuesday | RuleDays.Wednesday
                               | RuleDays.Thursday | RuleDays.Friday;
         var dayBoxes = new[]
         {
-            new CheckBox { Content = "Работни денови", IsChecked = (rule.Days & labour) == labour },
+            new CheckBox { Content = "Работни денови", IsChecked = (rule.Days & weekdays) == weekdays },
             new CheckBox { Content = "Викенд", IsChecked = (rule.Days & (RuleDays.Saturday | RuleDays.Sunday)) != 0 },
         };
         (RuleDays, CheckBox)[] pairs =

@@ -191,20 +191,20 @@ public sealed class NumberDialog : Dialog<NumberAnswer>
         pad.Pressed += Press;
         body.Children.Add(pad);
         // Comma, C and Откажи in one row, the last column a little wider.
-        Grid bottomsAction = new() { ColumnDefinitions = new("*,*,1.12*"), Height = 64 };
+        Grid bottomRow = new() { ColumnDefinitions = new("*,*,1.12*"), Height = 64 };
         Tap comma = new(",", fontSize: 22) { Margin = new(4) };
         comma.Click += (_, _) => Press(",");
-        Tap cancel = new("C", fontSize: 22) { Margin = new(4) };
-        cancel.Click += (_, _) => Press("C");
+        Tap clear = new("C", fontSize: 22) { Margin = new(4) };
+        clear.Click += (_, _) => Press("C");
         Tap no = new("Откажи", kind: TapKind.Ghost, fontSize: 17) { Margin = new(4) };
         no.Click += (_, _) => Close(null);
 
-        Grid.SetColumn(cancel, 1);
+        Grid.SetColumn(clear, 1);
         Grid.SetColumn(no, 2);
-        bottomsAction.Children.Add(comma);
-        bottomsAction.Children.Add(cancel);
-        bottomsAction.Children.Add(no);
-        body.Children.Add(bottomsAction);
+        bottomRow.Children.Add(comma);
+        bottomRow.Children.Add(clear);
+        bottomRow.Children.Add(no);
+        body.Children.Add(bottomRow);
         if (option is not null)
         {
             // An option to tick along with the answer.
