@@ -44,8 +44,7 @@ namespace ZalmeVex.Avalonia.Dialogs
             _log = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Consolas, DejaVu Sans Mono, monospace"), FontSize = 13, Height = 110 };
             _context = context;
             var services = context.Services;
-            var user = context.User;
-            _user = user;
+            _user = context.User;
             _dialogs = context.Dialogs;
             // FiscalDeviceCheck is optional; the other services are required and throw if missing.
             _desk = new FiscalDeviceDesk(services.GetRequiredService<FiscalCashService>(), services.GetRequiredService<IFiscalDevice>(), _dialogs, services.GetService<FiscalDeviceCheck>());
@@ -66,7 +65,7 @@ namespace ZalmeVex.Avalonia.Dialogs
             stack.Children.Add(_log);
             Body = new ScrollViewer { Content = stack };
 
-            if (user.IsSupervisor)
+            if (_user.IsSupervisor)
             {
                 var change = DevicesUi.Button("Промени апарат…", () => ChangeDeviceAsync(), TapKind.Normal, 220, 56, null);
                 change.HorizontalAlignment = HorizontalAlignment.Left;

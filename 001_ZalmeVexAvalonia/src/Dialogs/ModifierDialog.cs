@@ -67,9 +67,7 @@ namespace ZalmeVex.Avalonia.Dialogs
                 foreach (var option in group.Options)
                 {
                     var button = new Controls.Tap(Caption(option, group), kind: Controls.TapKind.Secondary, radius: 15) { MinWidth = 120, Height = 52, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(10, 0) };
-                    var captured = group;
-                    var picked = option;
-                    button.Click += (_, _) => Toggle(captured, picked);
+                    button.Click += (_, _) => Toggle(group, option);
                     // Show finds each key by option id to decide its highlight, so each button is
                     // filed under its option's id.
                     _buttons[option.Id] = button;

@@ -993,8 +993,7 @@ public sealed class SetupWizardDialog : Dialog<string>
 
     private static ComboBox Choices(params string[] items)
     {
-        var box = new ComboBox { ItemsSource = items, SelectedIndex = 0, Height = 40, FontSize = 15 };
-        return box;
+        return new ComboBox { ItemsSource = items, SelectedIndex = 0, Height = 40, FontSize = 15 };
     }
 
     // --- first-run speed setup
