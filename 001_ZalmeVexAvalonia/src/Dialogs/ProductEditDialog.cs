@@ -73,11 +73,11 @@ public sealed class ProductEditDialog : Dialog<string>
         column.Children.Add(Field("Опис", _name));
         // This keeps the previous description, so the short name follows description edits only
         // where ProductsEditing.ShortNameFollowing decides it should.
-        var lastName = string.Empty;
+        var previousName = string.Empty;
         _name.TextChanged += (_, _) =>
         {
-            _shortName.Text = ProductsEditing.ShortNameFollowing(lastName, _name.Text, _shortName.Text);
-            lastName = _name.Text ?? string.Empty;
+            _shortName.Text = ProductsEditing.ShortNameFollowing(previousName, _name.Text, _shortName.Text);
+            previousName = _name.Text ?? string.Empty;
         };
         column.Children.Add(Field("Краток назив (за копче)", _shortName));
         _newGroup.Click += async (_, _) => await NewGroupAsync();
