@@ -19,7 +19,7 @@ namespace ZalmeVex.Avalonia.Dialogs;
 /// </summary>
 public sealed class CashSettlementPage : PageDialog
 {
-    private static readonly IBrush Off = Ui.Brush("#C62828");
+    private static readonly IBrush Off = Ui.Red;
 
     private readonly CashSettling _settling;
     private TextBlock _day;
@@ -83,14 +83,14 @@ public sealed class CashSettlementPage : PageDialog
             Child           = _expected,
         };
 
-        TextBlock day = _day = Ui.Text(_settling.DayText, 15, Ui.Muted);
-        day.Margin = new Thickness(0, 0, 0, 8);
+        _day = Ui.Text(_settling.DayText, 15, Ui.Muted);
+        _day.Margin = new Thickness(0, 0, 0, 8);
 
         DockPanel body = new();
-        DockPanel.SetDock(day,      Dock.Top);
+        DockPanel.SetDock(_day,     Dock.Top);
         DockPanel.SetDock(totals,   Dock.Bottom);
         DockPanel.SetDock(expected, Dock.Bottom);
-        body.Children.Add(day);
+        body.Children.Add(_day);
         body.Children.Add(totals);
         body.Children.Add(expected);
         body.Children.Add(_list);
@@ -167,15 +167,15 @@ public sealed class CashSettlementPage : PageDialog
     {
         // No difference is shown until there is an expectation and a counted text the settling
         // logic accepts.
-        if (CashSettling.Difference(_expectation, _counted.Text) is not (string text, int lipsa))
+        if (CashSettling.Difference(_expectation, _counted.Text) is not (string text, int sign))
         {
             _difference.Text = string.Empty;
             return;
         }
         _difference.Text       = text;
         // Green for an exact count, red for a negative difference, orange for a positive one.
-        _difference.Foreground = lipsa == 0 ? Ui.Brush("#1B5E20")
-                               : lipsa <  0 ? Off
+        _difference.Foreground = sign == 0 ? Ui.Brush("#1B5E20")
+                               : sign <  0 ? Off
                                : Ui.Brush("#E69138");
     }
 

@@ -47,12 +47,11 @@ namespace ZalmeVex.Avalonia.Dialogs
 
             // Both fields come from the same non-null context; the null check must run before
             // Services is read on the next line.
-            var canvas = context ?? throw new ArgumentNullException(nameof(context));
-            _context = context;
-            var settings = canvas.Services;
+            _context = context ?? throw new ArgumentNullException(nameof(context));
+            var services = _context.Services;
             // The settings store is optional (GetService may yield null), while the other four are
             // required and make construction throw if absent.
-            _editing = new(settings.GetRequiredService<IQuickLayoutStore>(), settings.GetRequiredService<IMasterDataStore>(), settings.GetRequiredService<ProductLookup>(), settings.GetRequiredService<TerminalSettings>(), settings.GetService<ISettingsStore>());
+            _editing = new(services.GetRequiredService<IQuickLayoutStore>(), services.GetRequiredService<IMasterDataStore>(), services.GetRequiredService<ProductLookup>(), services.GetRequiredService<TerminalSettings>(), services.GetService<ISettingsStore>());
 
             DockPanel body = new();
             DockPanel.SetDock(_hint, Dock.Top);
@@ -134,12 +133,11 @@ namespace ZalmeVex.Avalonia.Dialogs
 
         private async Task ShowAsync()
         {
-            var red = Ui.Brush("#C62828");
             var rows = await _editing.RowsAsync();
             // List rows are zero-based while key numbers start at 1, so row index = Number - 1;
             // key 3 becomes row 2, which is also the index Select and Remove receive.
-            _list.SetRows(rows.Select(r => new CatalogueRow(r.Number - 1, [r.Number.ToString(), r.Caption, r.Price, r.Colour], r.Product is null ? red : null)));
-            _hint.Foreground = _editing.TooMany ? red : Ui.Brush("#5B6B7B");
+            _list.SetRows(rows.Select(r => new CatalogueRow(r.Number - 1, [r.Number.ToString(), r.Caption, r.Price, r.Colour], r.Product is null ? Ui.Red : null)));
+            _hint.Foreground = _editing.TooMany ? Ui.Red : Ui.Muted;
             _hint.Text = _editing.HintText;
         }
 
