@@ -200,8 +200,6 @@ namespace ZalmeVex.Avalonia.Dialogs
                 if (!await choose()) return;
                 _invoiceAllowed = true;
             }
-            // Дел картичка живее само на „Готовина“ — промена на начин го гаси.
-            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             Apply(type);
         }
 
@@ -211,6 +209,8 @@ namespace ZalmeVex.Avalonia.Dialogs
             // back to checked.
             bool wasInvoice = _type == PaymentType.Invoice;
             _type = type;
+            // Дел картичка живее само на „Готовина“ — промена на начин го гаси.
+            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             for (int i = 0; i < _methods.Length; i++)
             {
                 _methods[i].Kind = Types[i] == type ? TapKind.Accent : TapKind.Neutral;
@@ -295,7 +295,6 @@ namespace ZalmeVex.Avalonia.Dialogs
 
             // For the exact key, given is null, so the typed amount is cleared and Compose decides
             // what an empty cash entry means.
-            if (type != PaymentType.Cash && _cardPart > 0) _cardPart = 0;
             Apply(type);
             _typed = given?.ToString("0", CultureInfo.InvariantCulture) ?? string.Empty;
             Show();
