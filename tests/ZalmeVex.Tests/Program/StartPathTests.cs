@@ -21,21 +21,27 @@ namespace ZalmeVex.Tests.Program;
 [Collection(nameof(TillServicesTests))]
 public sealed class StartPathTests
 {
-    [AvaloniaFact]
-    public Task Wizard_LetsANewTillGoOnWithoutAFiscalDevice() => TillHost.RunAsync(async services =>
+    /// <summary>Opens the first-run wizard and steps on until the combo box that <paramref name="wanted"/> picks is shown.</summary>
+    private static async Task<(Tap Next, ComboBox Box)> WizardAtAsync(IServiceProvider services, Func<ComboBox, bool> wanted)
     {
         var layer = AdminPagesTests.ShowLayer();
         _ = SetupWizardDialog.EnsureSetUpAsync(services);
         await AdminPagesTests.UntilAsync(() => layer.IsOpen);
         var wizard = layer.GetLogicalDescendants().OfType<SetupWizardDialog>().Single();
         var next = wizard.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Следно");
-        ComboBox? Kind() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(c => c.ItemCount == 3 && c.Items[2] is "Без фискален апарат");
-        for (var page = 0; page < 3 && Kind() is null; page++)
+        ComboBox? Box() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(wanted);
+        for (var page = 0; page < 3 && Box() is null; page++)
         {
             next.Fire();
-            await AdminPagesTests.UntilAsync(() => Kind() is not null);
+            await AdminPagesTests.UntilAsync(() => Box() is not null);
         }
-        var kind = Kind()!;
+        return (next, Box()!);
+    }
+
+    [AvaloniaFact]
+    public Task Wizard_LetsANewTillGoOnWithoutAFiscalDevice() => TillHost.RunAsync(async services =>
+    {
+        var (next, kind) = await WizardAtAsync(services, c => c.ItemCount == 3 && c.Items[2] is "Без фискален апарат");
         Assert.False(next.Enabled);
 
         kind.SelectedIndex = 2;
@@ -61,19 +67,9 @@ public sealed class StartPathTests
     [AvaloniaFact]
     public Task Wizard_SavesTheOrderScreenThatIsChosen() => TillHost.RunAsync(async services =>
     {
-        var layer = AdminPagesTests.ShowLayer();
-        _ = SetupWizardDialog.EnsureSetUpAsync(services);
-        await AdminPagesTests.UntilAsync(() => layer.IsOpen);
-        var wizard = layer.GetLogicalDescendants().OfType<SetupWizardDialog>().Single();
-        var next = wizard.GetLogicalDescendants().OfType<Tap>().Single(t => t.Label == "Следно");
-        ComboBox? Screen() => wizard.GetLogicalDescendants().OfType<ComboBox>().SingleOrDefault(c => c.ItemCount == 2 && c.Items[1] is "Тастатура");
-        for (var page = 0; page < 3 && Screen() is null; page++)
-        {
-            next.Fire();
-            await AdminPagesTests.UntilAsync(() => Screen() is not null);
-        }
+        var (next, screen) = await WizardAtAsync(services, c => c.ItemCount == 2 && c.Items[1] is "Тастатура");
 
-        Screen()!.SelectedIndex = 1;
+        screen.SelectedIndex = 1;
         next.Fire();
         var terminal = services.GetRequiredService<TerminalSettings>();
         await AdminPagesTests.UntilAsync(() => terminal.DefaultScreenMode == "Keyboard");
