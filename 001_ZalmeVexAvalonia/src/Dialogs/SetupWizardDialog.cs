@@ -775,8 +775,10 @@ public sealed class SetupWizardDialog : Dialog<string>
         Busy(true, "Се бараат порти…");
         try
         {
-            // The port search always tries 9600, whatever speed is selected.
-            var found = await FiscalProbe.FindAsync(_model.SelectedItem as string ?? string.Empty, 9600);
+            // The port search tries the chosen speed, or 9600, as the probe does, so the answer
+            // recorded below is for the speed on screen.
+            var baud = int.TryParse(_baud.SelectedItem as string, out var baudrate) ? baudrate : 9600;
+            var found = await FiscalProbe.FindAsync(_model.SelectedItem as string ?? string.Empty, baud);
             if (found == null)
             {
                 _deviceResult.Text = "Не е пронајден апарат на ниту една порта.\n" +
