@@ -749,14 +749,15 @@ public sealed class SetupWizardDialog : Dialog<string>
         ShowDeviceKind();
     }
 
+    // The chosen speed, or 9600.
+    private int Baud => int.TryParse(_baud.SelectedItem as string, out var baud) ? baud : 9600;
+
     private async Task ProbeAsync()
     {
-        // The chosen speed, or 9600.
-        var baud = int.TryParse(_baud.SelectedItem as string, out var baudrate) ? baudrate : 9600;
         Busy(true, "Се проверува апаратот…");
         try
         {
-            var result = await FiscalProbe.TryAsync(DeviceKind, Port, baud,
+            var result = await FiscalProbe.TryAsync(DeviceKind, Port, Baud,
                 _model.SelectedItem as string ?? string.Empty);
             // The answer is for these exact settings; changing any of them forgets it.
             _answeredOn = result.Found ? DeviceSettings : null;
@@ -775,10 +776,9 @@ public sealed class SetupWizardDialog : Dialog<string>
         Busy(true, "Се бараат порти…");
         try
         {
-            // The port search tries the chosen speed, or 9600, as the probe does, so the answer
-            // recorded below is for the speed on screen.
-            var baud = int.TryParse(_baud.SelectedItem as string, out var baudrate) ? baudrate : 9600;
-            var found = await FiscalProbe.FindAsync(_model.SelectedItem as string ?? string.Empty, baud);
+            // The port search tries the speed on screen, as the probe does, so the answer recorded
+            // below is for that speed.
+            var found = await FiscalProbe.FindAsync(_model.SelectedItem as string ?? string.Empty, Baud);
             if (found == null)
             {
                 _deviceResult.Text = "Не е пронајден апарат на ниту една порта.\n" +
